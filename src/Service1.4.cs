@@ -1,3 +1,4 @@
+using Consts = IS.GTNExpert.Core.Data.Consts;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -7,7 +8,6 @@ using IS.GTNExpert.Core.Data;
 using IS.GTNExpert.DAL.Common;
 using IS.GTNExpert.DAL.EPGU;
 using IS.GTNExpert.DAL.Registration;
-using IS.GTNExpert.Core.Data.Domain.Registration;
 using IS.GTNExpert.Platform.DAL.Common;
 using IS.GTNExpert.Platform.Core.Data;
 using IS.GTNExpert.UI.Stealing.Infrastructure;

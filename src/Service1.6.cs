@@ -1,42 +1,25 @@
+using Consts = IS.GTNExpert.Core.Data.Consts;
 using IS.GTNExpert.BLL.EPGU;
-using IS.GTNExpert.BLL.SMEV.Queue;
 using IS.GTNExpert.Core.Data;
 using IS.GTNExpert.DAL.AdministrativeViolation;
 using IS.GTNExpert.DAL.Common;
-using IS.GTNExpert.DAL.Common.Helpers;
 using IS.GTNExpert.DAL.EPGU;
-using IS.GTNExpert.DAL.NSI;
 using IS.GTNExpert.DAL.SMEV;
-using IS.GTNExpert.DAL.Stealing;
 using IS.GTNExpert.Platform.DAL.Common;
-using IS.GTNExpert.Platform.DAL.Common.Dictionary;
-using IS.GTNExpert.UI.Exam.ViewModels;
-using IS.GTNExpert.UI.Extensions;
-using IS.GTNExpert.UI.Stealing.ViewModels;
 using IS.GTNExpert.UI.Stealing;
-using IS.GTNExpert.UI.Stealing.Stuff;
 using Serilog;
 using System;
 using System.Configuration.Install;
 using System.Diagnostics;
 using System.Linq;
 using System.ServiceProcess;
-using IS.GTNExpert.DAL.Common.Model.Consts;
-using IS.GTNExpert.DAL.Common.Model.FieldNames;
 using IS.GTNExpert.DAL.Common.SMEVServiceReference;
-using IS.GTNExpert.DAL.EPGU.QueryParamObjects;
 using IS.GTNExpert.DAL.Registration;
-using IS.GTNExpert.DAL.Registration.QueryBuilders;
 using Hangfire;
 using Hangfire.Storage.SQLite;
 using IS.GTNExpert.DAL.GISGMP;
 using System.ServiceModel;
-using GTNExpertService.DataGovRU;
 using IS.GTNExpert.DAL.Attraction;
-using IS.GTNExpert.DAL.EPGU.Model.FieldNames;
-using IS.GTNExpert.Platform.Smev.Common.Dto;
-using IS.GTNExpert.Platform.Smev.Common.Dto.Exam;
-using IS.GTNExpert.Platform.Smev.Common.Dto.StatePrograms;
 
 namespace GTNExpertService {
     public partial class Service1 : ServiceBase {

@@ -1,3 +1,4 @@
+using Consts = IS.GTNExpert.Core.Data.Consts;
 using System;
 using System.Collections.Generic;
 using System.Configuration.Install;
@@ -14,21 +15,16 @@ using IS.GTNExpert.Core.Data;
 using IS.GTNExpert.DAL.Common;
 using IS.GTNExpert.DAL.EPGU;
 using IS.GTNExpert.DAL.GISGMP;
-using IS.GTNExpert.DAL.NSI;
-using IS.GTNExpert.DAL.Stealing;
 using IS.GTNExpert.DAL.SMEV;
 using IS.GTNExpert.DAL.AdministrativeViolation;
 
 using IS.GTNExpert.BLL.EPGU;
-using IS.GTNExpert.BLL.GISGMP;
 using IS.GTNExpert.BLL.NSI;
 
 using IS.GTNExpert.Platform.Common;
 using IS.GTNExpert.Platform.Core.Data;
 using IS.GTNExpert.Platform.DAL.Common;
-using IS.GTNExpert.Platform.Smev.Common;
 
-using GTNExpertService.Exceptions;
 
 using IS.GTNExpert.DAL.Attraction;
 using SMEV3Data = IS.GTNExpert.Core.Data.SMEV3;

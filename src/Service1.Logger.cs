@@ -10,9 +10,7 @@ using IS.GTNExpert.DAL.EPGU.PguServiceReference;
 using IS.GTNExpert.Core.Data;
 using IS.GTNExpert.Platform.Core.Data;
 using IS.GTNExpert.Platform.DAL.Common;
-using IS.GTNExpert.Platform.Smev.Common;
 using IS.GTNExpert.BLL.NSI;
-using IS.GTNExpert.BLL.GISGMP;
 using IS.GTNExpert.BLL.EPGU;
 
 namespace GTNExpertService

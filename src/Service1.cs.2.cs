@@ -12,29 +12,16 @@ using System.ServiceProcess;
 using System.Threading;
 using IS.GTNExpert.Platform.Core.Data;
 using IS.GTNExpert.Platform.Core.Data.Consts;
-using IS.GTNExpert.DAL.NSI;
 using IS.GTNExpert.Platform.BLL;
-using IS.GTNExpert.BLL.GISGMP.Service.GetPaymentDetails;
 using System.IO.Compression;
 using System.Net.Http;
-using IS.GTNExpert.Certificate.Controllers;
 using SMEVServiceLicense;
-using IS.GTNExpert.Core.Configuration.Configurations;
-using IS.GTNExpert.Platform.BLL.SMEV;
 using System.ServiceModel;
-using IS.GTNExpert.DAL.EPGU.RPGUService;
 using System.Web.Script.Serialization;
 using System.Net.Http.Headers;
 using Serilog;
-using IS.GTNExpert.Core.Data.Dto;
-using IS.GTNExpert.Core.Data.InspectionProject;
-using IS.GTNExpert.Platform.BLL.GovernmentServices;
-using IS.GTNExpert.Common.BLL.GisLoadOrderInfo;
-using IS.GTNExpert.DAL.GisLoadOrderInfo;
-using IS.GTNExpert.UI.Stealing.Async;
 using IS.GTNExpert.DAL.Exam;
 using IS.GTNExpert.Platform.Common;
-using IS.GTNExpert.Platform.DAL.NSI;
 
 namespace GTNExpertService
 {

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using IS.GTNExpert.Core.Configuration;
 using IS.GTNExpert.Core.Data;
-using IS.GTNExpert.Core.Data.Consts.SMEV;
-using IS.GTNExpert.Core.Data.View;
 using IS.GTNExpert.DAL.AdministrativeViolation;
 using IS.GTNExpert.DAL.Certificate;
 using IS.GTNExpert.DAL.Common;

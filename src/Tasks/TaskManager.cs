@@ -1,4 +1,5 @@
 using Hangfire;
+using Hangfire.Storage;
 using Hangfire.Storage.SQLite;
 using IS.GTNExpert.Platform.DAL.Common;
 using System;

@@ -1,0 +1,36 @@
+using System;
+using System.Linq;
+using IS.GTNExpert.Core.Data;
+
+namespace IS.GTNExpert.DAL.Common
+{
+    public class SendFileImnsDAO
+    {
+        private readonly UnitOfWork _unitOfWork;
+
+        public SendFileImnsDAO(UnitOfWork unitOfWork)
+        {
+            _unitOfWork = unitOfWork;
+        }
+
+        public SendFileImns GetByFileName(string fileName)
+        {
+            return _unitOfWork.DbSet<SendFileImns>().FirstOrDefault(x => x.FileName == fileName);
+        }
+    }
+
+    public class SendItemImnsDAO
+    {
+        private readonly UnitOfWork _unitOfWork;
+
+        public SendItemImnsDAO(UnitOfWork unitOfWork)
+        {
+            _unitOfWork = unitOfWork;
+        }
+
+        public void UpdateStatusSendItemImnsByFileName(long sendFileImnsId, int status, string fileName)
+        {
+            throw new NotImplementedException();
+        }
+    }
+}

@@ -1,0 +1,30 @@
+using System;
+using System.Collections.Generic;
+using IS.GTNExpert.DAL.Common;
+using IS.GTNExpert.Platform.Core.Data;
+
+namespace IS.GTNExpert.Platform.DAL.Common
+{
+    public class PlatformUSMTInformationMessageDAO
+    {
+        protected readonly UnitOfWork _unitOfWork;
+
+        public PlatformUSMTInformationMessageDAO(UnitOfWork unitOfWork)
+        {
+            _unitOfWork = unitOfWork;
+        }
+
+        public USMTInformationMessage CreateQueryPSM(List<string> docNumber, DateTime issueDate, long? inspectorId, string pguId)
+        {
+            throw new NotImplementedException();
+        }
+    }
+
+    public class PlatformUSMTQueryInfo
+    {
+        public long GetUser(int inspectorateCode)
+        {
+            throw new NotImplementedException();
+        }
+    }
+}

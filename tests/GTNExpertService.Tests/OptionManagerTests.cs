@@ -1,0 +1,38 @@
+using System;
+using System.IO;
+using Xunit;
+
+namespace GTNExpertService.Tests
+{
+    public class OptionManagerTests
+    {
+        [Fact]
+        public void SaveThenLoadReadsTheSameValuesAndADamagedFileFallsBackToTheBackup()
+        {
+            var folder = OptionManager.GetAppDataFolder();
+            Assert.StartsWith(Environment.GetEnvironmentVariable("XDG_DATA_HOME"), folder);
+            var file = Path.Combine(folder, "appConfigServer.xml");
+
+            OptionManager.ServerName = "127.0.0.1,14330";
+            OptionManager.AdminPassword = "пароль'1";
+            OptionManager.PeriodBackup = 7;
+            OptionManager.Save();
+            OptionManager.ServerName = null;
+            OptionManager.AdminPassword = null;
+            OptionManager.PeriodBackup = 0;
+
+            OptionManager.Load();
+            Assert.Equal("127.0.0.1,14330", OptionManager.ServerName);
+            Assert.Equal("пароль'1", OptionManager.AdminPassword);
+            Assert.Equal(7, OptionManager.PeriodBackup);
+            Assert.DoesNotContain("пароль", File.ReadAllText(file));
+
+            File.WriteAllText(file, "<configuration><appSettings><ServerName>");
+            OptionManager.ServerName = null;
+            OptionManager.Load();
+            Assert.Equal("127.0.0.1,14330", OptionManager.ServerName);
+            Assert.Equal(7, OptionManager.PeriodBackup);
+            Assert.True(File.Exists(Path.Combine(folder, "backup", "appConfigServerDamaged.xml")));
+        }
+    }
+}

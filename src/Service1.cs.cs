@@ -844,6 +844,7 @@ namespace GTNExpertService
                 Current.DbAdminPassword = OptionManager.AdminPassword;
                 Current.Inspector = new IS.GTNExpert.Platform.Core.Data.Inspector { Surname = OptionManager.UsmtInspector };
                 Current.NetNumber = 100;
+                LoadInspectorForSmev();
 
                 #region Бэкап
 

@@ -3,15 +3,21 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 dotnet build GTNExpertService.slnx -nologo -v q
+repo="$PWD"
+work="$(mktemp -d)"
 export MONO_IOMAP=all
-export XDG_DATA_HOME="$(mktemp -d)"
-export MONO_EVENTLOG_TYPE="local:$(mktemp -d)"
+export XDG_DATA_HOME="$work/home"
+export MONO_EVENTLOG_TYPE="local:$work/eventlog"
+dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll 1433 "$work/sqldata" > "$work/sqlserver.log" 2>&1 &
+sqlserver=$!
+trap 'kill $sqlserver 2>/dev/null' EXIT
+for i in $(seq 50); do grep -q "stand-in on" "$work/sqlserver.log" && break; sleep 0.2; done
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe"
 set +e
-mono "$runner" tests/GTNExpertService.Tests/bin/Debug/net48/GTNExpertService.Tests.dll -parallel none | tee "$XDG_DATA_HOME/xunit.log"
+(cd "$work" && mono "$runner" "$repo/tests/GTNExpertService.Tests/bin/Debug/net48/GTNExpertService.Tests.dll" -parallel none -noshadow) | tee "$work/xunit.log"
 code=${PIPESTATUS[0]}
 set -e
-python3 - "$XDG_DATA_HOME/xunit.log" <<'PY'
+python3 - "$work/xunit.log" <<'PY'
 import re, sys
 m = re.findall(r"Total: (\d+), Errors: (\d+), Failed: (\d+), Skipped: (\d+)", open(sys.argv[1]).read())
 total, errors, failed, skipped = (sum(int(x[i]) for x in m) for i in range(4))

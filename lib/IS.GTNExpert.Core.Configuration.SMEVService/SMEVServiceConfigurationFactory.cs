@@ -1,3 +1,6 @@
+using System.Configuration;
+using System.Linq;
+
 namespace IS.GTNExpert.Core.Configuration.SMEVService
 {
     public class SMEVServiceTypeSettings
@@ -10,15 +13,30 @@ namespace IS.GTNExpert.Core.Configuration.SMEVService
         public SMEVServiceTypeSettings QueryCarByOwnerServiceType { get; set; } = new SMEVServiceTypeSettings();
     }
 
+    /// <summary>
+    /// Service types of SMEV used by a region: appSettings key "SMEVService.&lt;ServiceType&gt;" lists the region codes, comma-separated.
+    /// </summary>
     public class SMEVServiceConfigurationFactory
     {
+        private readonly byte _regionCode;
+
         public SMEVServiceConfigurationFactory(byte regionCode)
         {
+            _regionCode = regionCode;
         }
 
         public DisplayFormSettings GetDisplayFormSettings()
         {
-            return new DisplayFormSettings();
+            return new DisplayFormSettings
+            {
+                QueryCarByOwnerServiceType = new SMEVServiceTypeSettings { IsUsed = IsUsed("QueryCarByOwnerServiceType") }
+            };
+        }
+
+        private bool IsUsed(string serviceType)
+        {
+            return (ConfigurationManager.AppSettings["SMEVService." + serviceType] ?? string.Empty)
+                .Split(',').Any(x => x.Trim() == _regionCode.ToString());
         }
     }
 }

@@ -45,3 +45,15 @@ namespace IS.GTNExpert.Platform.Core.Data
         public string ComputerService { get; set; }
     }
 }
+
+namespace IS.GTNExpert.Platform.Core.Data
+{
+    public class NetMachine
+    {
+        public long Id { get; set; }
+        public int NetNumber { get; set; }
+        public string MachineName { get; set; }
+        public long? Inspectorate_Id { get; set; }
+        public long? User_Id { get; set; }
+    }
+}

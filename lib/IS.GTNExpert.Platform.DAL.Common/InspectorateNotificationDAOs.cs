@@ -140,7 +140,19 @@ namespace IS.GTNExpert.Platform.DAL.Common
 
         public void CheckMachineName(int netNumber, long inspectorateId, bool register, long userId)
         {
-            throw new NotImplementedException();
+            var machine = _unitOfWork.DbSet<NetMachine>().FirstOrDefault(x => x.NetNumber == netNumber && x.Inspectorate_Id == inspectorateId);
+            if (machine == null)
+            {
+                if (!register)
+                {
+                    return;
+                }
+                machine = new NetMachine { NetNumber = netNumber, Inspectorate_Id = inspectorateId };
+                _unitOfWork.Add(machine);
+            }
+            machine.MachineName = Environment.MachineName;
+            machine.User_Id = userId;
+            _unitOfWork.SaveChanges();
         }
     }
 }

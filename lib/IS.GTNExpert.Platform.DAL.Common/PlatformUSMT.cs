@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using IS.GTNExpert.DAL.Common;
 using IS.GTNExpert.Platform.Core.Data;
 
@@ -24,7 +25,12 @@ namespace IS.GTNExpert.Platform.DAL.Common
     {
         public long GetUser(int inspectorateCode)
         {
-            throw new NotImplementedException();
+            using (var unitOfWork = new UnitOfWork(false))
+            {
+                var inspectorate = new InspectorateDAO(unitOfWork).GetByCode(inspectorateCode);
+                var inspector = inspectorate == null ? null : unitOfWork.DbSet<Inspector>().FirstOrDefault(x => x.Inspectorate_Id == inspectorate.Id);
+                return inspector?.Id ?? 0;
+            }
         }
     }
 }

@@ -13,7 +13,7 @@ namespace GTNExpertService.Tests
             Assert.StartsWith(Environment.GetEnvironmentVariable("XDG_DATA_HOME"), folder);
             var file = Path.Combine(folder, "appConfigServer.xml");
 
-            OptionManager.ServerName = "127.0.0.1,14330";
+            OptionManager.ServerName = "127.0.0.1";
             OptionManager.AdminPassword = "пароль'1";
             OptionManager.PeriodBackup = 7;
             OptionManager.Save();
@@ -22,7 +22,7 @@ namespace GTNExpertService.Tests
             OptionManager.PeriodBackup = 0;
 
             OptionManager.Load();
-            Assert.Equal("127.0.0.1,14330", OptionManager.ServerName);
+            Assert.Equal("127.0.0.1", OptionManager.ServerName);
             Assert.Equal("пароль'1", OptionManager.AdminPassword);
             Assert.Equal(7, OptionManager.PeriodBackup);
             Assert.DoesNotContain("пароль", File.ReadAllText(file));
@@ -30,7 +30,7 @@ namespace GTNExpertService.Tests
             File.WriteAllText(file, "<configuration><appSettings><ServerName>");
             OptionManager.ServerName = null;
             OptionManager.Load();
-            Assert.Equal("127.0.0.1,14330", OptionManager.ServerName);
+            Assert.Equal("127.0.0.1", OptionManager.ServerName);
             Assert.Equal(7, OptionManager.PeriodBackup);
             Assert.True(File.Exists(Path.Combine(folder, "backup", "appConfigServerDamaged.xml")));
         }

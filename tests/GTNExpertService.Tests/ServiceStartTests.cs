@@ -1,0 +1,68 @@
+using System;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using Hangfire;
+using Hangfire.Storage;
+using Xunit;
+
+namespace GTNExpertService.Tests
+{
+    public class ServiceStartTests
+    {
+        private static void WaitFor(Func<bool> condition)
+        {
+            var until = DateTime.Now.AddSeconds(60);
+            while (!condition() && DateTime.Now < until)
+            {
+                Thread.Sleep(500);
+            }
+            Assert.True(condition());
+        }
+
+        [Fact]
+        public void OnStartRegistersThisMachineWritesStateRowsAndSchedulesTheEnabledTasks()
+        {
+            Database.SetRegion(50, null);
+            Database.SetOption(137, "0");
+            Database.SetOption(390, "1");
+            Database.SetOption(398, "0");
+            Database.Execute("DELETE FROM WindowsGTNExpertServiceState");
+
+            var service = new Service1();
+            var onStart = typeof(Service1).GetMethod("OnStart", BindingFlags.NonPublic | BindingFlags.Instance);
+            onStart.Invoke(service, new object[] { new string[0] });
+            try
+            {
+                WaitFor(() => Environment.MachineName.Equals(Database.Scalar("SELECT ComputerService FROM DbVersionSet")));
+                WaitFor(() => Convert.ToInt64(Database.Scalar("SELECT COUNT(*) FROM NetMachineSet WHERE NetNumber = 100 AND MachineName = @p0", Environment.MachineName)) == 1);
+                WaitFor(() => JobStorage.Current.GetConnection().GetRecurringJobs().Any(x => x.Id == "CarRegistrationEndCheck"));
+                var jobs = JobStorage.Current.GetConnection().GetRecurringJobs();
+                Assert.Equal(Cron.Daily(), jobs.Single(x => x.Id == "CarRegistrationEndCheck").Cron);
+                Assert.DoesNotContain(jobs, x => x.Id == "GoldenRecordUnloading");
+                WaitFor(() => Convert.ToString(Database.Scalar("SELECT XML FROM WindowsGTNExpertServiceState WHERE Id = 28")).Contains("<CarRegistrationEndCheckStatistics>"));
+
+                Database.SetOption(390, "0");
+                WaitFor(() => !JobStorage.Current.GetConnection().GetRecurringJobs().Any(x => x.Id == "CarRegistrationEndCheck"));
+            }
+            finally
+            {
+                typeof(Service1).GetMethod("OnStop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, null);
+            }
+        }
+
+        [Fact]
+        public void RegistrationRefusesWhenAnotherMachineHoldsTheDatabase()
+        {
+            Database.SetRegion(50, "OTHER-MACHINE");
+            var loggerType = typeof(Service1).GetNestedType("Logger", BindingFlags.NonPublic);
+            var logger = Activator.CreateInstance(loggerType, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null,
+                new object[] { new EventLog { Source = EventLogConsts.Source, Log = EventLogConsts.Log }, new BackgroundWorker() }, null);
+
+            Assert.False((bool)loggerType.GetMethod("RegistrationInTheDatabase").Invoke(logger, null));
+            Assert.Equal("OTHER-MACHINE", Database.Scalar("SELECT ComputerService FROM DbVersionSet"));
+        }
+    }
+}

@@ -25,11 +25,13 @@ namespace GTNExpertService
         {
             /// <summary>
             /// Runs one full pass over every inspectorate; the flag is raised for the pass and
-            /// cleared at the end, but an exception escaping the pass leaves it set.
+            /// cleared at the end, also after an error.
             /// </summary>
             private void CheckAttraction(object callback)
             {
                 _checkAttractionInProcess = true;
+                try
+                {
                 using (UnitOfWork unitOfWork = new UnitOfWork(false))
                 {
                     var inspectorates = new InspectorateDAO(unitOfWork).GetAll();
@@ -80,8 +82,17 @@ namespace GTNExpertService
                         }
                     }
                 }
-
-                _checkAttractionInProcess = false;
+                }
+                catch (Exception ex)
+                {
+                    string text = Helper.GetFullMessage(ex);
+                    while (!Helper.IsLocked(OptionManager.LogPath("CheckAttraction_LOGS"), text));
+                    eventLog1.WriteEntry(text, EventLogEntryType.Error, (int) WindowsGTNExpertServiceStateConst.AttractionTO);
+                }
+                finally
+                {
+                    _checkAttractionInProcess = false;
+                }
             }
 
             /// <summary>

@@ -193,6 +193,7 @@ namespace GTNExpertService
                                     {
                                         // Failures are collected rather than thrown, so one bad
                                         // message does not stop the rest from being sent.
+                                        usmtinf.IsSent = false;
                                         errorMessage = errorMessage + Helper.GetFullMessage(ex) + Environment.NewLine;
                                     }
                                 }
@@ -389,7 +390,7 @@ namespace GTNExpertService
                         if (string.IsNullOrEmpty(Path))
                         {
                             OptionManager.BackupResult.BackupSuccess = false;
-                            OptionManager.BackupResult.BackupMessage = "Не выбрана папка.";
+                            text = "Не выбрана папка.";
                             OptionManager.BackupResult.BackupDate = DateTime.Now;
                             objectstr = "<Backup><Состояние>Не выбрана папка</Состояние><BackupDate>" + $"{DateTime.Now:dd.MM.yyyy HH:mm}" + "</BackupDate><BackupSuccess>false</BackupSuccess><NextDateBackup>" + $"{OptionManager.NextDateBackup:dd.MM.yyyy HH:mm}" + "</NextDateBackup></Backup>";
                         }
@@ -409,8 +410,6 @@ namespace GTNExpertService
                             isBegunOtherThread = false;
                         }
                         Helper.Base(WindowsGTNExpertServiceStateConst.Buckup, objectstr, eventLog1);
-                        // text stays empty on success and on the missing-folder path, so on the
-                        // missing-folder path the message set above is replaced by an empty one.
                         OptionManager.BackupResult.BackupMessage = text;
                         OptionManager.BackupResult.BackupDate = DateTime.Now;
                         OptionManager.Save();

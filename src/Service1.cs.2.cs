@@ -587,7 +587,7 @@ namespace GTNExpertService
 
                     // The count shown is questionsCounter from RefreshResult, not the number of
                     // groups.
-                    string notificationText = string.Format("Получены {0} новых(ое) ответ(ов) из СМЭВ.", questionsCounter,
+                    string notificationText = string.Format("Получены {0} новых(ое) ответ(ов) из СМЭВ: {1}.", questionsCounter,
                         stringWithEpguAnswers);
                     notificationDAO.AddNotification(inspectorate.Id, notificationText,
                         NotificationTypeConst.NotificationInformation,

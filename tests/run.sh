@@ -5,13 +5,16 @@ cd "$(dirname "$0")/.."
 dotnet build GTNExpertService.slnx -nologo -v q
 repo="$PWD"
 work="$(mktemp -d)"
-export MONO_IOMAP=all
+export MONO_IOMAP=all LANG=ru_RU.UTF-8
 export XDG_DATA_HOME="$work/home"
 export MONO_EVENTLOG_TYPE="local:$work/eventlog"
 dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll 1433 "$work/sqldata" > "$work/sqlserver.log" 2>&1 &
 sqlserver=$!
-trap 'kill $sqlserver 2>/dev/null' EXIT
-for i in $(seq 50); do grep -q "stand-in on" "$work/sqlserver.log" && break; sleep 0.2; done
+export GOLDENRECORD_DIR="$work/goldenrecord"
+dotnet stubs/GoldenRecord/bin/Debug/net10.0/GoldenRecord.dll 8399 "$GOLDENRECORD_DIR" > "$work/goldenrecord.log" 2>&1 &
+goldenrecord=$!
+trap 'kill $sqlserver $goldenrecord 2>/dev/null' EXIT
+for i in $(seq 50); do grep -q "stand-in on" "$work/sqlserver.log" && grep -q "stand-in on" "$work/goldenrecord.log" && break; sleep 0.2; done
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe"
 set +e
 (cd "$work" && mono "$runner" "$repo/tests/GTNExpertService.Tests/bin/Debug/net48/GTNExpertService.Tests.dll" -parallel none -noshadow) | tee "$work/xunit.log"

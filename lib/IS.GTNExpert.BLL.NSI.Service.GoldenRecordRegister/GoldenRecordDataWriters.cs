@@ -12,6 +12,11 @@ namespace IS.GTNExpert.BLL.NSI.Service.GoldenRecordRegister
     {
         protected const string Separator = ";";
 
+        /// <summary>
+        /// The cars (CarSet) that were registered to an owner.
+        /// </summary>
+        protected const string RegisteredToOwner = "[Person_Id] IS NOT NULL AND [RegistrationDate] IS NOT NULL";
+
         protected readonly UnitOfWork _unitOfWork;
 
         protected AbstractGoldenRecordDataWriter(UnitOfWork unitOfWork)
@@ -58,7 +63,7 @@ namespace IS.GTNExpert.BLL.NSI.Service.GoldenRecordRegister
             }
             else if (value is DateTime)
             {
-                text = ((DateTime)value).ToString("dd.MM.yyyy", CultureInfo.InvariantCulture);
+                text = ((DateTime)value).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             }
             else
             {
@@ -81,17 +86,19 @@ namespace IS.GTNExpert.BLL.NSI.Service.GoldenRecordRegister
 
         protected override string[] Header
         {
-            get { return new[] { "Owner_Id", "Vehicle_Id" }; }
+            get { return new[] { "Owner_Id", "Vehicle_Id", "DateFrom", "DateTo" }; }
         }
 
         protected override IEnumerable<RelationGoldenRecord> GetData()
         {
-            throw new NotImplementedException();
+            return _unitOfWork.ExecuteQuery<RelationGoldenRecord>(
+                "SELECT [Person_Id] AS [Owner_Id], [Id] AS [Vehicle_Id], [RegistrationDate] AS [DateFrom], [DeregistrationDate] AS [DateTo] " +
+                "FROM [dbo].[CarSet] WHERE " + RegisteredToOwner + " ORDER BY [Id]");
         }
 
         protected override object[] GetValues(RelationGoldenRecord item)
         {
-            return new object[] { item.Owner_Id, item.Vehicle_Id };
+            return new object[] { item.Owner_Id, item.Vehicle_Id, item.DateFrom, item.DateTo };
         }
     }
 
@@ -110,17 +117,19 @@ namespace IS.GTNExpert.BLL.NSI.Service.GoldenRecordRegister
 
         protected override string[] Header
         {
-            get { return new[] { "Id", "Owner_Id" }; }
+            get { return new[] { "Id", "Mark", "Name", "WorkNumber", "Grz", "RegistrationDate", "Owner_Id" }; }
         }
 
         protected override IEnumerable<VehicleGoldenRecord> GetData()
         {
-            throw new NotImplementedException();
+            return _unitOfWork.ExecuteQuery<VehicleGoldenRecord>(
+                "SELECT [Id], [Mark], [CarName], [WorkNumber], [IssuedGrz] AS [Grz], [RegistrationDate], [Person_Id] AS [Owner_Id] " +
+                "FROM [dbo].[CarSet] WHERE [RegistrationDate] IS NOT NULL AND [DeregistrationDate] IS NULL ORDER BY [Id]");
         }
 
         protected override object[] GetValues(VehicleGoldenRecord item)
         {
-            return new object[] { item.Id, item.Owner_Id };
+            return new object[] { item.Id, item.Mark, item.CarName, item.WorkNumber, item.Grz, item.RegistrationDate, item.Owner_Id };
         }
 
         protected override void OnWritten(VehicleGoldenRecord item)
@@ -147,17 +156,19 @@ namespace IS.GTNExpert.BLL.NSI.Service.GoldenRecordRegister
 
         protected override string[] Header
         {
-            get { return new[] { "Id", "Owner_Id" }; }
+            get { return new[] { "Id", "Serie", "Number", "Categories", "IssueDate", "EndDate", "Owner_Id" }; }
         }
 
         protected override IEnumerable<LicenseGoldenRecord> GetData()
         {
-            throw new NotImplementedException();
+            return _unitOfWork.ExecuteQuery<LicenseGoldenRecord>(
+                "SELECT [Id], [Serie], [Number], [Categories], [IssueDate], [EndDate], [Person_Id] AS [Owner_Id] " +
+                "FROM [dbo].[vwRegisterCertificate] ORDER BY [Id]");
         }
 
         protected override object[] GetValues(LicenseGoldenRecord item)
         {
-            return new object[] { item.Id, item.Owner_Id };
+            return new object[] { item.Id, item.Serie, item.Number, item.Categories, item.IssueDate, item.EndDate, item.Owner_Id };
         }
 
         protected override void OnWritten(LicenseGoldenRecord item)
@@ -179,22 +190,37 @@ namespace IS.GTNExpert.BLL.NSI.Service.GoldenRecordRegister
 
         protected override string[] Header
         {
-            get { return new[] { "Id" }; }
+            get { return new[] { "Id", "Name", "BirthDate", "Snils" }; }
         }
 
+        /// <summary>
+        /// The owners of the relations.
+        /// </summary>
         protected override IEnumerable<PersonGoldenRecord> GetData()
         {
-            throw new NotImplementedException();
+            return _unitOfWork.ExecuteQuery<PersonGoldenRecord>(
+                "SELECT [Id], [Name], [BirthDate], [Snils] FROM [dbo].[PersonSet] WHERE [Id] IN " +
+                "(SELECT [Person_Id] FROM [dbo].[CarSet] WHERE " + RegisteredToOwner + ") ORDER BY [Id]");
         }
 
         protected IEnumerable<PersonGoldenRecord> GetByIds(IEnumerable<long> ids)
         {
-            throw new NotImplementedException();
+            var all = ids.ToList();
+            for (var i = 0; i < all.Count; i += 500)
+            {
+                var part = all.Skip(i).Take(500).Cast<object>().ToArray();
+                foreach (var person in _unitOfWork.ExecuteQuery<PersonGoldenRecord>(
+                    "SELECT [Id], [Name], [BirthDate], [Snils] FROM [dbo].[PersonSet] WHERE [Id] IN (" +
+                    string.Join(", ", part.Select((x, n) => "{" + n + "}")) + ") ORDER BY [Id]", part))
+                {
+                    yield return person;
+                }
+            }
         }
 
         protected override object[] GetValues(PersonGoldenRecord item)
         {
-            return new object[] { item.Id };
+            return new object[] { item.Id, item.Name, item.BirthDate, item.Snils };
         }
 
         protected override void OnWritten(PersonGoldenRecord item)

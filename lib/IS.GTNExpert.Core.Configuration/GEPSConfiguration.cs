@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Linq;
 
 namespace IS.GTNExpert.Core.Configuration
@@ -18,6 +19,10 @@ namespace IS.GTNExpert.Core.Configuration
         SMS
     }
 
+    /// <summary>
+    /// The GEPS notices a region sends and the adapters it uses: appSettings key "GEPS.&lt;member&gt;"
+    /// (a member of either enum) lists the region codes, comma-separated.
+    /// </summary>
     public class GEPSConfiguration
     {
         public List<GEPSNotificationTypesEnum> Groups { get; set; }
@@ -28,9 +33,16 @@ namespace IS.GTNExpert.Core.Configuration
         {
             return new GEPSConfiguration
             {
-                Groups = Enum.GetValues(typeof(GEPSNotificationTypesEnum)).Cast<GEPSNotificationTypesEnum>().ToList(),
-                Adapters = Enum.GetValues(typeof(GEPSAdapterTypeEnum)).Cast<GEPSAdapterTypeEnum>().ToList()
+                Groups = ForRegion<GEPSNotificationTypesEnum>(regionCode),
+                Adapters = ForRegion<GEPSAdapterTypeEnum>(regionCode)
             };
+        }
+
+        private static List<T> ForRegion<T>(int regionCode)
+        {
+            return Enum.GetValues(typeof(T)).Cast<T>()
+                .Where(x => (ConfigurationManager.AppSettings["GEPS." + x] ?? string.Empty).Split(',').Any(r => r.Trim() == regionCode.ToString()))
+                .ToList();
         }
     }
 }

@@ -10,6 +10,9 @@ namespace IS.GTNExpert.Core.Data.Consts
 
         /// <summary>Address of the PGU service; the same option GetStatusRPGURegionMoscow reads as 107.</summary>
         public const long UrlConnectEPGU = 107;
+
+        /// <summary>Time the statements were last sent to the ELK; SendStatementsTask reads it as 387.</summary>
+        public const long LastSendStatementsDate = 387;
     }
 
     /// <summary>

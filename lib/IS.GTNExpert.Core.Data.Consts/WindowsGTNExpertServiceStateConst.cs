@@ -36,5 +36,6 @@ namespace IS.GTNExpert.Core.Data.Consts
         public const int Odopm = 27;
         public const int CarRegistrationEndCheck = 28;
         public const int GoldenRecordUnloading = 29;
+        public const int SendStatements = 30;
     }
 }

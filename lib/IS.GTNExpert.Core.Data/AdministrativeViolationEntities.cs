@@ -5,6 +5,7 @@ namespace IS.GTNExpert.Core.Data
     public class AdministrativeViolationView
     {
         public long Id { get; set; }
+        public long? Person_Id { get; set; }
         public string PersonName { get; set; }
         public string ResolutionSerieNumber { get; set; }
         public decimal? FineSum { get; set; }

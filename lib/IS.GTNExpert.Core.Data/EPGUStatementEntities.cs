@@ -122,6 +122,8 @@ namespace IS.GTNExpert.Core.Data
     public class EPGUStatementStatus
     {
         public long Id { get; set; }
+        public string PguId { get; set; }
+        public int? Status { get; set; }
         public string PackageId { get; set; }
         public DateTime? StatusChangeDate { get; set; }
     }

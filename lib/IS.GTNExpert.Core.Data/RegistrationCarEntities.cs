@@ -16,6 +16,7 @@ namespace IS.GTNExpert.Core.Data
         public DateTime? RegistrationDate { get; set; }
         public DateTime? RegistrationEndDate { get; set; }
         public DateTime? DeregistrationDate { get; set; }
+        public DateTime? TechnicalEndCheckupDate { get; set; }
         public string WorkNumber { get; set; }
         public string EngineNumber { get; set; }
         public string TransmissionNumber { get; set; }
@@ -54,7 +55,16 @@ namespace IS.GTNExpert.Core.Data
         public string Note { get; set; }
     }
 
+    /// <summary>
+    /// An issued certificate (vwRegisterCertificate).
+    /// </summary>
     public class RegisterCertificateView
     {
+        public long Id { get; set; }
+        public long? Person_Id { get; set; }
+        public string Fullname { get; set; }
+        public string Serie { get; set; }
+        public string Number { get; set; }
+        public DateTime? EndDate { get; set; }
     }
 }

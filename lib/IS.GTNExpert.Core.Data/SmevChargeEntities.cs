@@ -46,6 +46,18 @@ namespace IS.GTNExpert.Core.Data
         public bool IsGotResult { get; set; }
         public string ResultText { get; set; }
         public string ShortResultText { get; set; }
+        public long? Inspector_Id { get; set; }
+        /// <summary>The inspector has been told of the answer.</summary>
+        public bool IsNotified { get; set; }
+    }
+
+    /// <summary>
+    /// A record of the SMEV journal (SMEVLogSet): what went through SMEV and when.
+    /// </summary>
+    public class SMEVLog
+    {
+        public long Id { get; set; }
+        public DateTime Date { get; set; }
     }
 
     /// <summary>
@@ -57,10 +69,13 @@ namespace IS.GTNExpert.Core.Data
     }
 
     /// <summary>
-    /// A person; named by an alias in Service1.5.cs, no member is used.
+    /// A person (PersonSet); the SNILS names the addressee of a GEPS notice.
     /// </summary>
     public class Person
     {
+        public long Id { get; set; }
+        public string Name { get; set; }
+        public string Snils { get; set; }
     }
 
     /// <summary>

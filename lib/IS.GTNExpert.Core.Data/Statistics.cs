@@ -24,6 +24,7 @@ namespace IS.GTNExpert.Core.Data
         public int CertificateBeforeExpireMessageCount { get; set; }
         public int CertificateExpiredMessageCount { get; set; }
         public int PenaltyNotPaidMessageCount { get; set; }
+        public int PenaltyPaidMessageCount { get; set; }
     }
 
     public class OdopmStatistics : Statistica

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using IS.GTNExpert.Core.Data;
+using IS.GTNExpert.Core.Data.Consts;
 using IS.GTNExpert.DAL.Common;
 
 namespace IS.GTNExpert.DAL.AdministrativeViolation
@@ -17,17 +18,34 @@ namespace IS.GTNExpert.DAL.AdministrativeViolation
 
         public List<AdministrativeViolationView> GetNotPaidAdmViolation(long inspectorateId, DateTime from, DateTime to)
         {
-            throw new NotImplementedException();
+            return _unitOfWork.ExecuteQuery<AdministrativeViolationView>(
+                "SELECT * FROM [dbo].[AdministrativeViolationViewSet] WHERE [Inspectorate_Id] = {0} AND [IsPaid] = 0 " +
+                "AND [MaxPerfomanceDate] >= {1} AND [MaxPerfomanceDate] <= {2} ORDER BY [MaxPerfomanceDate]",
+                inspectorateId, from, to).ToList();
         }
 
+        /// <summary>
+        /// Fines not paid whose term has not passed, each until its GEPS notice went.
+        /// </summary>
         public List<AdministrativeViolationView> GetNotPaidAdmViolationForGEPS()
         {
-            throw new NotImplementedException();
+            return GetForGEPS(GEPSMessageTypeConsts.PenaltyNotPaid, "[IsPaid] = 0 AND [MaxPerfomanceDate] >= {1}");
         }
 
+        /// <summary>
+        /// Paid fines, each until its GEPS notice went.
+        /// </summary>
         public List<AdministrativeViolationView> GetPaidAdmViolationForGEPS()
         {
-            throw new NotImplementedException();
+            return GetForGEPS(GEPSMessageTypeConsts.PenaltyPaid, "[IsPaid] = 1");
+        }
+
+        private List<AdministrativeViolationView> GetForGEPS(string messageType, string condition)
+        {
+            return _unitOfWork.ExecuteQuery<AdministrativeViolationView>(
+                "SELECT v.* FROM [dbo].[AdministrativeViolationViewSet] v WHERE v.[Person_Id] IS NOT NULL AND " + condition +
+                " AND NOT EXISTS (SELECT 1 FROM [dbo].[GEPSMessageSet] m WHERE m.[Type] = {0} AND m.[Object_Id] = v.[Id]) ORDER BY v.[Id]",
+                messageType, DateTime.Today).ToList();
         }
     }
 

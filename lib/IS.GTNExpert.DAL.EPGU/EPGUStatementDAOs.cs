@@ -31,10 +31,19 @@ namespace IS.GTNExpert.DAL.EPGU
             throw new NotImplementedException();
         }
 
+        /// <summary>
+        /// Заявления инспекции, до окончания срока оказания услуги по которым осталось не больше
+        /// ExpiringPeriodDays дней.
+        /// </summary>
         public List<EPGUStatementView> GetAllForInspectorate(Inspectorate inspectorate)
         {
-            throw new NotImplementedException();
+            return _unitOfWork.ExecuteQuery<EPGUStatementView>(
+                "SELECT * FROM [dbo].[EPGUStatementViewSet] WHERE [Inspectorate] = {0} " +
+                "AND [LeftImplementationPeriod] >= 0 AND [LeftImplementationPeriod] <= {1} ORDER BY [LeftImplementationPeriod]",
+                inspectorate.Code, ExpiringPeriodDays).ToList();
         }
+
+        public const int ExpiringPeriodDays = 3;
     }
 
     public class EPGUCarRegistrationStatementViewDAO

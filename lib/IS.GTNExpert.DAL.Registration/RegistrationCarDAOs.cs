@@ -2,12 +2,18 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using IS.GTNExpert.Core.Data;
+using IS.GTNExpert.Core.Data.Consts;
 using IS.GTNExpert.DAL.Common;
 
 namespace IS.GTNExpert.DAL.Registration
 {
     public class CarViewDAO
     {
+        /// <summary>
+        /// Days before and after the end of the technical checkup in which the GEPS notices go.
+        /// </summary>
+        public const int GEPSNotificationPeriod = 30;
+
         private readonly UnitOfWork _unitOfWork;
 
         public CarViewDAO(UnitOfWork unitOfWork)
@@ -15,24 +21,56 @@ namespace IS.GTNExpert.DAL.Registration
             _unitOfWork = unitOfWork;
         }
 
+        /// <summary>
+        /// Registered cars whose registration ends on the date or earlier; deregistered ones instead
+        /// when isDeregistered.
+        /// </summary>
         public IEnumerable<CarView> GetByRegistrationEndDate(DateTime registrationEndDate, bool isDeregistered)
         {
-            throw new NotImplementedException();
+            return _unitOfWork.ExecuteQuery<CarView>(
+                "SELECT * FROM [dbo].[CarViewSet] WHERE [RegistrationEndDate] < {0} AND " +
+                (isDeregistered ? "[DeregistrationDate] IS NOT NULL" : "[DeregistrationDate] IS NULL") +
+                " ORDER BY [RegistrationEndDate]", registrationEndDate.Date.AddDays(1)).ToList();
         }
 
+        /// <summary>
+        /// Registered cars whose checkup ends within GEPSNotificationPeriod days from today.
+        /// </summary>
         public List<CarView> GetForGEPSCheckupNotification()
         {
-            throw new NotImplementedException();
+            return GetForGEPS(GEPSMessageTypeConsts.Checkup, DateTime.Today, DateTime.Today.AddDays(GEPSNotificationPeriod + 1));
         }
 
+        /// <summary>
+        /// Registered cars whose checkup ended within the last GEPSNotificationPeriod days.
+        /// </summary>
         public List<CarView> GetForGEPSCheckupExpiredNotification()
         {
-            throw new NotImplementedException();
+            return GetForGEPS(GEPSMessageTypeConsts.CheckupExpired, DateTime.Today.AddDays(-GEPSNotificationPeriod), DateTime.Today);
         }
 
+        /// <summary>
+        /// Registered cars whose checkup ends after daysFrom and no later than daysTo days from
+        /// today (the first notice for (period 2, period 1], the second for (0, period 2]), but for
+        /// those given a notice by days while already in this window.
+        /// </summary>
         public List<CarView> GetForGEPSCheckupNotificationByDays(int daysFrom, int daysTo)
         {
-            throw new NotImplementedException();
+            DateTime from = DateTime.Today.AddDays(daysFrom + 1), to = DateTime.Today.AddDays(daysTo + 1);
+            var sent = new GEPSMessageDAO(_unitOfWork).GetSentWithin(daysTo, from, to,
+                GEPSMessageTypeConsts.CheckupNotification1, GEPSMessageTypeConsts.CheckupNotification2);
+            return GetForGEPS(null, from, to)
+                .Where(x => !sent.Any(m => m.Object_Id == x.Car_Id && m.EventDate == x.TechnicalEndCheckupDate)).ToList();
+        }
+
+        private List<CarView> GetForGEPS(string messageType, DateTime from, DateTime to)
+        {
+            return _unitOfWork.ExecuteQuery<CarView>(
+                "SELECT v.* FROM [dbo].[CarViewSet] v WHERE v.[DeregistrationDate] IS NULL AND v.[Person_Id] IS NOT NULL " +
+                "AND v.[TechnicalEndCheckupDate] >= {0} AND v.[TechnicalEndCheckupDate] < {1} " +
+                "AND NOT EXISTS (SELECT 1 FROM [dbo].[GEPSMessageSet] m WHERE m.[Type] = {2} AND m.[Object_Id] = v.[Car_Id] " +
+                "AND m.[EventDate] = v.[TechnicalEndCheckupDate]) ORDER BY v.[TechnicalEndCheckupDate]",
+                from, to, messageType).ToList();
         }
     }
 
@@ -90,9 +128,34 @@ namespace IS.GTNExpert.DAL.Registration
             return new CarDeregistrationOperation();
         }
 
-        public void SaveWithoutPayment(CarDeregistrationOperation operation, long inspectorId, bool withCheck, out string errMessage, long personId)
+        /// <summary>
+        /// Saves the operation without a payment and ends the car's registration on its date. With
+        /// checkRegistration a car already deregistered is refused; errMessage tells why nothing was
+        /// saved.
+        /// </summary>
+        public void SaveWithoutPayment(CarDeregistrationOperation operation, long inspectorId, bool checkRegistration, out string errMessage, long personId)
         {
-            throw new NotImplementedException();
+            errMessage = null;
+            if (operation.Car == null)
+            {
+                errMessage = "Не найдено ТС.";
+                return;
+            }
+            if (checkRegistration && _unitOfWork.ExecuteQuery<CarView>(
+                    "SELECT [Id] FROM [dbo].[CarViewSet] WHERE [Id] = {0} AND [DeregistrationDate] IS NOT NULL", operation.Car.Id).Any())
+            {
+                errMessage = "ТС уже снято с регистрации.";
+                return;
+            }
+            operation.Inspector_Id = inspectorId;
+            operation.Person_Id = personId;
+            _unitOfWork.ExecuteCommand(
+                "INSERT INTO [dbo].[CarDeregistrationOperationSet] ([Car_Id], [DeregistrationReason_Id], [Inspector_Id], [OperationDate], " +
+                "[Person_Id], [OperationType_Id], [Note]) VALUES ({0}, {1}, {2}, {3}, {4}, {5}, {6})",
+                operation.Car.Id, operation.DeregistrationReason?.Id, inspectorId, operation.OperationDate, personId,
+                operation.OperationType_Id, operation.Note);
+            _unitOfWork.ExecuteCommand("UPDATE [dbo].[CarSet] SET [DeregistrationDate] = {0} WHERE [Id] = {1}",
+                operation.OperationDate, operation.Car.Id);
         }
     }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using IS.GTNExpert.Core.Data;
+using IS.GTNExpert.Core.Data.Consts;
 using IS.GTNExpert.DAL.Common;
 using IS.GTNExpert.Platform.DAL.Common;
 
@@ -31,10 +32,31 @@ namespace IS.GTNExpert.DAL.SMEV
             throw new NotImplementedException();
         }
 
+        /// <summary>
+        /// Answers not yet shown to the inspector, for questions sent in the last hours; they are then
+        /// marked as shown. Questions on payments for administrative violations count only with
+        /// isAdmViolation.
+        /// </summary>
         public static bool RefreshResult(long inspectorId, ref List<string> answers, int hours, bool isAdmViolation,
             ref int questionsCounter)
         {
-            throw new NotImplementedException();
+            using (var unitOfWork = new UnitOfWork(false))
+            {
+                var questions = unitOfWork.ExecuteQuery<SMEVQuestion>(
+                        "SELECT * FROM [dbo].[SMEVQuestionSet] WHERE [Inspector_Id] = {0} AND [IsGotResult] = 1 AND [IsNotified] = 0 " +
+                        "AND [QueryDate] >= {1} ORDER BY [QueryDate]", inspectorId, DateTime.Now.AddHours(-hours))
+                    .Where(x => isAdmViolation || (x.Type != SMEVQuestionTypeConsts.GISGMPPaymentsAdministrativeSmev3 &&
+                                                   x.Type != SMEVQuestionTypeConsts.GISGMPReceiptAdministrativeSmev3))
+                    .ToList();
+                foreach (var question in questions)
+                {
+                    answers.Add(!string.IsNullOrEmpty(question.ShortResultText) ? question.ShortResultText
+                        : question.ResultText ?? question.Type ?? string.Empty);
+                    unitOfWork.ExecuteCommand("UPDATE [dbo].[SMEVQuestionSet] SET [IsNotified] = 1 WHERE [Id] = {0}", question.Id);
+                }
+                questionsCounter += questions.Count;
+                return questions.Count > 0;
+            }
         }
     }
 
@@ -49,12 +71,12 @@ namespace IS.GTNExpert.DAL.SMEV
 
         public long GetCount()
         {
-            throw new NotImplementedException();
+            return _unitOfWork.DbSet<SMEVLog>().LongCount();
         }
 
         public long DeleteOutdatedEntities(long age)
         {
-            throw new NotImplementedException();
+            return _unitOfWork.ExecuteCommand("DELETE FROM [dbo].[SMEVLogSet] WHERE [Date] < {0}", DateTime.Now.AddDays(-age));
         }
     }
 }

@@ -27,5 +27,11 @@ namespace IS.GTNExpert.Platform.Core.Data.Consts
     public static class USMTNameLastUploadConst
     {
         public const string DeleteRecords = "DeleteRecords";
+        public const string Car = "Car";
+        public const string TempRegistration = "TempRegistration";
+        public const string AdmPractice = "AdmPractice";
+        public const string Certificate = "Certificate";
+        public const string TempCertificate = "TempCertificate";
+        public const string SpecialDocument = "SpecialDocument";
     }
 }

@@ -230,7 +230,7 @@ namespace GTNExpertService.Tasks
             saveState(string.Format("Получено {0} УТМ. Отправка сообщений о УТМ для уведомления 1", carsNotification1.Count));
             var agent = new SMEVAgent(isEmulation: false);
             totalCount += agent.GEPSSendCertificateMessageNotification1(carsNotification1);
-            statistics.CheckupMessageCount += totalCount;
+            statistics.CertificateBeforeExpireMessageCount += totalCount;
 
             saveState(string.Format("Отправлено {0} сообщений о УТМ для уведомления 1", totalCount));            
           }
@@ -245,7 +245,7 @@ namespace GTNExpertService.Tasks
             var agent = new SMEVAgent(isEmulation: false);
             var count = agent.GEPSSendCertificateMessageNotification2(carsNotification2);
             totalCount += count;
-            statistics.CheckupMessageCount += count;
+            statistics.CertificateBeforeExpireMessageCount += count;
 
             saveState(string.Format("Отправлено {0} сообщений о УТМ для уведомления 2", count));            
           }
@@ -388,7 +388,7 @@ namespace GTNExpertService.Tasks
           saveState(string.Format("Получено {0} штрафов. Отправка сообщений", views.Count));
 
           var count = new SMEVAgent(isEmulation: false).GEPSSendPenaltyPaidMessage(views);
-          statistics.PenaltyNotPaidMessageCount += count;
+          statistics.PenaltyPaidMessageCount += count;
 
           saveState(string.Format("Отправлено {0} сообщений о штрафах", count));
           return count;
@@ -537,7 +537,7 @@ namespace GTNExpertService.Tasks
         var gepsCheckHour = regionOption.GetTimeOptionHour(360);
         var gepsCheckMinute = regionOption.GetTimeOptionMinute(360);
 
-        return gepsCheckTimeActive ? Hangfire.Cron.Daily(hourToUTC(gepsCheckHour), gepsCheckMinute) : CronBuilder.MinuteInterval(hours);
+        return gepsCheckTimeActive ? Hangfire.Cron.Daily(hourToUTC(gepsCheckHour), gepsCheckMinute) : CronBuilder.HourInterval(hours);
       }
     }
     

@@ -261,8 +261,8 @@ namespace GTNExpertService.Tasks
             client.DefaultRequestHeaders.Add("DataRelevance", $"{ DateTime.Now:yyyy-MM-dd}");
 
             var requestPost = client.PostAsync(url, messageContent);
-            // Result blocks until the response arrives. Error statuses are only logged, so the
-            // archive is still renamed afterwards; only an unlisted status throws.
+            // Result blocks until the response arrives. Any status but 200 and 202 throws, so the
+            // archive is not renamed.
             switch (requestPost.Result.StatusCode)
             {
                 case HttpStatusCode.OK: // 200
@@ -321,6 +321,9 @@ namespace GTNExpertService.Tasks
                 default:
                     throw new Exception("Неизвестный HTTP статус.");
             }
+
+            if (requestPost.Result.StatusCode != HttpStatusCode.OK && requestPost.Result.StatusCode != HttpStatusCode.Accepted)
+                throw new Exception(statistics.State);
         }
 
         /// <summary>

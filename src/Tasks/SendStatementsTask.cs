@@ -45,8 +45,7 @@ namespace GTNExpertService.Tasks
         {
             get
             {
-                // This task reports under the same task type as OdopmTask.
-                return (int)WindowsGTNExpertServiceStateConst.Odopm;
+                return (int)WindowsGTNExpertServiceStateConst.SendStatements;
             }
         }
 

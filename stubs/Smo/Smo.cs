@@ -17,10 +17,19 @@ namespace Microsoft.SqlServer.Management.Common
 
         internal object ExecuteScalar(string sql, params SqlParameter[] parameters)
         {
+            return ExecuteScalar(null, sql, parameters);
+        }
+
+        internal object ExecuteScalar(SqlInfoMessageEventHandler infoMessage, string sql, params SqlParameter[] parameters)
+        {
             using (var connection = new SqlConnection(ConnectionString))
             using (var command = new SqlCommand(sql, connection) { CommandTimeout = 0 })
             {
                 command.Parameters.AddRange(parameters);
+                if (infoMessage != null)
+                {
+                    connection.InfoMessage += infoMessage;
+                }
                 connection.Open();
                 return command.ExecuteScalar();
             }
@@ -129,15 +138,28 @@ namespace Microsoft.SqlServer.Management.Smo
 
         public void SqlBackup(Server server)
         {
+            var sql = "BACKUP DATABASE @database TO DISK = @disk";
+            if (PercentCompleteNotification > 0 && PercentCompleteNotification <= 100)
+            {
+                sql += " WITH STATS = " + PercentCompleteNotification;
+            }
             foreach (var device in Devices)
             {
-                server.ConnectionContext.ExecuteScalar("BACKUP DATABASE @database TO DISK = @disk",
+                server.ConnectionContext.ExecuteScalar(OnInfoMessage, sql,
                     new SqlParameter("@database", Database), new SqlParameter("@disk", device.Name));
             }
-            var step = PercentCompleteNotification > 0 ? PercentCompleteNotification : 100;
-            for (var percent = step; percent <= 100; percent += step)
+        }
+
+        // The server reports its progress as message 3211 "n percent processed.", which SMO turns into PercentComplete.
+        private void OnInfoMessage(object sender, SqlInfoMessageEventArgs e)
+        {
+            foreach (SqlError error in e.Errors)
             {
-                PercentComplete?.Invoke(this, new PercentCompleteEventArgs(percent));
+                int percent;
+                if (error.Number == 3211 && int.TryParse(error.Message.Split(' ')[0], out percent))
+                {
+                    PercentComplete?.Invoke(this, new PercentCompleteEventArgs(percent));
+                }
             }
         }
     }

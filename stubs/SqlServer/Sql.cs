@@ -276,11 +276,18 @@ sealed class Engine : IDisposable
                     w.EnvChange(1, Name, old);
                     w.Done(done, 1, 0, 0);
                 }
-                else if ((m = Regex.Match(stmt, @"^\s*BACKUP\s+DATABASE\s+\[?([^\]\s]+)\]?\s+TO\s+DISK\s*=\s*\x01(\d+)\x02", I)).Success)
+                else if ((m = Regex.Match(stmt, @"^\s*BACKUP\s+DATABASE\s+(@\w+|\[?[^\]\s]+\]?)\s+TO\s+DISK\s*=\s*(@\w+|\x01\d+\x02)(?:\s+WITH\s+(.*))?$", I | RegexOptions.Singleline)).Success)
                 {
-                    Backup(m.Groups[1].Value, Literal(lits[int.Parse(m.Groups[2].Value)]));
-                    w.Message(0xAB, 3211, 0, "100 percent processed.");
-                    w.Message(0xAB, 3014, 0, $"BACKUP DATABASE successfully processed pages for database '{m.Groups[1].Value}'.");
+                    string Operand(string s) => s[0] == '@' ? Convert.ToString(ps?.FirstOrDefault(p => p.name.TrimStart('@').Equals(s[1..], StringComparison.OrdinalIgnoreCase)).value
+                        ?? throw new Exception($"Must declare the scalar variable \"{s}\"."), Inv)
+                        : s[0] == '\x01' ? Literal(lits[int.Parse(s[1..^1])]) : s.Trim('[', ']');
+                    string db = Operand(m.Groups[1].Value);
+                    Backup(db, Operand(m.Groups[2].Value));
+                    var stats = Regex.Match(m.Groups[3].Value, @"\bSTATS\b(?:\s*=\s*(\d+))?", I);
+                    int step = stats.Groups[1].Success ? Math.Max(1, int.Parse(stats.Groups[1].Value)) : 10;
+                    for (int percent = step; stats.Success && percent < 100 + step; percent += step)
+                        w.Message(0xAB, 3211, 0, $"{Math.Min(percent, 100)} percent processed.");
+                    w.Message(0xAB, 3014, 0, $"BACKUP DATABASE successfully processed pages for database '{db}'.");
                     w.Done(done, 1, 0, 0);
                 }
                 else Execute(Unmask(stmt, lits), piece, ps, w, done);

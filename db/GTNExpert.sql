@@ -272,3 +272,21 @@ CREATE TABLE [dbo].[EPGUCertificateIssueStatementSet] (
     [RequestResultUSMT] NVARCHAR(MAX) NULL,
     [RequestStatusCodeUSMT] INT NULL
 );
+
+-- The SMEV service stand-in (stubs/SmevService): the answers put in for it, and the calls it got.
+CREATE TABLE [dbo].[SmevServiceAnswerSet] (
+    [Id] BIGINT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [Operation] NVARCHAR(100) NOT NULL,
+    [Name] NVARCHAR(255) NULL,
+    [Text] NVARCHAR(MAX) NULL,
+    [Question_Id] BIGINT NULL,
+    [Fault] BIT NOT NULL DEFAULT 0,
+    [IsSent] BIT NOT NULL DEFAULT 0
+);
+
+CREATE TABLE [dbo].[SmevServiceCallSet] (
+    [Id] BIGINT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [Operation] NVARCHAR(100) NOT NULL,
+    [Arguments] NVARCHAR(MAX) NULL,
+    [CallDate] DATETIME NOT NULL
+);

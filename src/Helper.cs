@@ -266,6 +266,7 @@ namespace GTNExpertService
         private string status;
 
         private SMEV3Statistica smev3Statistics;
+        private SMEV3StatusRequestStatistics smev3StatusRequestStatistics;
         private EPGUStatistics epguStatistics;
         private GISGPMStatistica gisGmpStatistics;
         private PaymentByChargesStatistics paymentByChargesStatistics;
@@ -299,6 +300,10 @@ namespace GTNExpertService
             if (statistics is SMEV3Statistica)
             {
                 smev3Statistics = statistics as SMEV3Statistica;
+            }
+            else if (statistics is SMEV3StatusRequestStatistics)
+            {
+                smev3StatusRequestStatistics = statistics as SMEV3StatusRequestStatistics;
             }
             else if (statistics is EPGUStatistics)
             {
@@ -366,6 +371,10 @@ namespace GTNExpertService
                 if (smev3Statistics != null)
                 {
                     StatusSmev3(str, error);
+                }
+                else if (smev3StatusRequestStatistics != null)
+                {
+                    StatusSmev3StatusRequest(str, error);
                 }
                 else if (epguStatistics != null)
                 {
@@ -457,6 +466,22 @@ namespace GTNExpertService
         }
 
         #endregion //StatusSmev3
+
+        #region StatusSmev3StatusRequest
+
+        public void StatusSmev3StatusRequest(string statusRequest, string error)
+        {
+            smev3StatusRequestStatistics.State = statusRequest;
+            string str = Helper.Serialize(smev3StatusRequestStatistics);
+            if (!string.IsNullOrEmpty(error))
+                smev3StatusRequestStatistics.Error = error.Length > maxLenght - str.Length
+                    ? error.Substring(0, maxLenght - str.Length)
+                    : error;
+            Helper.WriteTextToBase(Helper.Serialize(smev3StatusRequestStatistics),
+                (int) IS.GTNExpert.Core.Data.Consts.WindowsGTNExpertServiceStateConst.StatusRequest, eventLog1, error);
+        }
+
+        #endregion //StatusSmev3StatusRequest
 
         #region StatusEPGU
 

@@ -529,7 +529,7 @@ namespace GTNExpertService
                                     // Status polling has its own start flag in the database,
                                     // separate from the answer polling.
                                     isStartAutoQuerySMEV3StatusRequest = Helper.LoadIsStartFromBase((int)WindowsGTNExpertServiceStateConst.StatusRequest);
-                                    Helper.CheckStatusQuery(smev3, isStartAutoQuerySMEV3StatusRequest);
+                                    Helper.CheckStatusQuery(statusRequest, isStartAutoQuerySMEV3StatusRequest);
 
                                     if (isStartAutoQuerySMEV3StatusRequest)
                                     {
@@ -592,7 +592,7 @@ namespace GTNExpertService
                 sMEV3StatusRequestStatistics.LastDate = DateTime.Now;
                 sMEV3StatusRequestStatistics.Error = null;
                 
-                Helper.WriteTextToBase(Helper.Serialize(smev3Statistics), (int)WindowsGTNExpertServiceStateConst.SMEV3, eventLog1);
+                Helper.WriteTextToBase(Helper.Serialize(sMEV3StatusRequestStatistics), (int)WindowsGTNExpertServiceStateConst.StatusRequest, eventLog1);
                 
                 var regionOptionDAO = new RegionOptionDAO(uow);
 

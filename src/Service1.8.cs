@@ -250,7 +250,7 @@ namespace GTNExpertService
                                     // A new statistics object plus begin = true makes the next
                                     // enabled run perform the startup connectivity probe and start
                                     // counting from zero again.
-                                    smev3EPGUStatistics = new SMEV3EPGUStatistics();
+                                    smev3EPGUStatistics = new SMEV3EPGUStatistics { PeriodQueryEpguSmev3 = smev3EPGUStatistics.PeriodQueryEpguSmev3, PeriodEmpty = smev3EPGUStatistics.PeriodEmpty, PeriodError = smev3EPGUStatistics.PeriodError };
                                     begin = true;
                                 }
                             }
@@ -289,7 +289,7 @@ namespace GTNExpertService
                 if (begin)
                 {
                     begin = false;
-                    smev3EPGUStatistics = new SMEV3EPGUStatistics();
+                    smev3EPGUStatistics = new SMEV3EPGUStatistics { PeriodQueryEpguSmev3 = smev3EPGUStatistics.PeriodQueryEpguSmev3, PeriodEmpty = smev3EPGUStatistics.PeriodEmpty, PeriodError = smev3EPGUStatistics.PeriodError };
                     try
                     {
                         var client = new SMEVServiceClient();

@@ -943,6 +943,7 @@ namespace GTNExpertService
                 StartSendGisGmpCharges();
                 StartSendMailRPGU();
                 StartGetResponseISUNPSMEV3();
+                StartGetStatusRequestSMEV3();
                 StartClearBackup();
 
                 // FNS and GASU exchange start only for regions listed in the license tables. Every

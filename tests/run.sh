@@ -13,8 +13,10 @@ sqlserver=$!
 export GOLDENRECORD_DIR="$work/goldenrecord"
 dotnet stubs/GoldenRecord/bin/Debug/net10.0/GoldenRecord.dll 8399 "$GOLDENRECORD_DIR" > "$work/goldenrecord.log" 2>&1 &
 goldenrecord=$!
-trap 'kill $sqlserver $goldenrecord 2>/dev/null' EXIT
-for i in $(seq 50); do grep -q "stand-in on" "$work/sqlserver.log" && grep -q "stand-in on" "$work/goldenrecord.log" && break; sleep 0.2; done
+mono stubs/SmevService/bin/Debug/net48/SmevService.exe > "$work/smevservice.log" 2>&1 &
+smevservice=$!
+trap 'kill $sqlserver $goldenrecord $smevservice 2>/dev/null' EXIT
+for i in $(seq 50); do grep -q "stand-in on" "$work/sqlserver.log" && grep -q "stand-in on" "$work/goldenrecord.log" && grep -q "stand-in on" "$work/smevservice.log" && break; sleep 0.2; done
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe"
 set +e
 (cd "$work" && mono "$runner" "$repo/tests/GTNExpertService.Tests/bin/Debug/net48/GTNExpertService.Tests.dll" -parallel none -noshadow) | tee "$work/xunit.log"

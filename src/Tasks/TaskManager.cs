@@ -84,6 +84,17 @@ namespace GTNExpertService.Tasks
                 // The server starts processing as soon as it is created, before ClearJobs and
                 // before CheckStatus is registered.
                 _server = new BackgroundJobServer(serverOptions);
+                // Under Mono, Hangfire's ASP.NET shutdown detector (on its own thread) starts System.Web's HttpRuntime,
+                // which swaps the configuration system for the web one: App.config (appSettings, WCF client endpoints) is
+                // no longer read. HttpRuntime is started here and the client configuration system put back.
+                if (Type.GetType("Mono.Runtime") != null)
+                {
+                    System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(
+                        Type.GetType("System.Web.HttpRuntime, System.Web, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a").TypeHandle);
+                    var configurationManager = typeof(System.Configuration.ConfigurationManager);
+                    configurationManager.GetMethod("ChangeConfigurationSystem", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
+                        .Invoke(null, new[] { Activator.CreateInstance(configurationManager.Assembly.GetType("System.Configuration.ClientConfigurationSystem"), true) });
+                }
 
             }
             catch (Exception exception)

@@ -205,5 +205,35 @@ namespace GTNExpertService.Tests
             Assert.StartsWith("Через месяц истекает срок действия ТО аттракционов у владельца Сидоров:", texts[1]);
             Assert.DoesNotContain("W-4", string.Join("", texts));
         }
+
+        [Fact]
+        public void CertificateDateFromTheSmevServiceWarnsTheZeroInspectorateOncePerWindow()
+        {
+            Database.SetRegion(50, null);
+            var zero = Convert.ToInt64(Database.Scalar("SELECT Id FROM InspectorateSet WHERE Code = 0"));
+            Database.Execute("INSERT INTO InspectorSet (Surname, Inspectorate_Id) VALUES (@p0, @p1)", "Сертификатов", zero);
+            var inspectors = Convert.ToInt32(Database.Scalar("SELECT COUNT(*) FROM InspectorSet WHERE Inspectorate_Id = @p0", zero));
+            Database.SetOption(68, "http://127.0.0.1:8731/SMEVService");
+            var certDate = DateTime.Now.AddDays(13).AddHours(1);
+            const string answer = "INSERT INTO SmevServiceAnswerSet (Operation, Text) VALUES ('GetGisGmpInfo', @p0)";
+            const string calls = "SELECT COUNT(*) FROM SmevServiceCallSet WHERE Operation = 'GetGisGmpInfo'";
+            Database.Execute(answer, certDate.ToString("s"));
+            OptionManager.LastDateCheckCertDate = new DateTime(1900, 1, 1);
+            OptionManager.Save();
+            const string where = "Inspectorate_Id = @p0 AND NotificationType_Id = 3 AND Text = @p1";
+            var text = $"Истекает срок действия ЭЦП через 13 дней. Дата окончания {certDate.ToShortDateString()}";
+            var logger = NewLogger();
+
+            Run(logger, "StartCheckCertDate");
+            WaitFor(() => Texts(where, zero, text).Length == inspectors && OptionManager.LastDateCheckCertDate.Value.Date == DateTime.Today);
+            WaitIdle(logger, "checkCertDateInProgress");
+
+            Database.Execute(answer, certDate.ToString("s"));
+            var called = Convert.ToInt32(Database.Scalar(calls));
+            Run(logger, "StartCheckCertDate");
+            WaitFor(() => Convert.ToInt32(Database.Scalar(calls)) == called + 1);
+            WaitIdle(logger, "checkCertDateInProgress");
+            Assert.Equal(inspectors, Texts(where, zero, text).Length);
+        }
     }
 }

@@ -50,6 +50,7 @@ namespace GTNExpertService.Tests
             finally
             {
                 typeof(Service1).GetMethod("OnStop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, null);
+                Timers.Stop(typeof(Service1).GetField("logger", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(service));
             }
         }
 

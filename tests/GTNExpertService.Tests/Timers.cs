@@ -1,0 +1,40 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+
+namespace GTNExpertService.Tests
+{
+    /// <summary>
+    /// Ends the MyTimer threads and the timers of a Logger, so that none of its jobs runs on into the next test. A thread is
+    /// aborted only while it sleeps or waits: aborted in the middle of loading the configuration, it leaves System.Configuration
+    /// broken for the rest of the run (seen under Mono).
+    /// </summary>
+    public static class Timers
+    {
+        public static void Stop(object logger)
+        {
+            if (logger == null)
+            {
+                return;
+            }
+            foreach (var field in logger.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance))
+            {
+                (field.GetValue(logger) as Timer)?.Dispose();
+            }
+            var threads = ((List<Thread>)logger.GetType().GetField("threadList", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(logger)).ToList();
+            var until = DateTime.Now.AddSeconds(30);
+            while (threads.Count > 0 && DateTime.Now < until)
+            {
+                foreach (var thread in threads.Where(x => (x.ThreadState & ThreadState.WaitSleepJoin) != 0).ToList())
+                {
+                    thread.Abort();
+                    thread.Join(10000);
+                }
+                threads.RemoveAll(x => !x.IsAlive);
+                Thread.Sleep(20);
+            }
+        }
+    }
+}

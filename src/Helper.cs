@@ -278,6 +278,7 @@ namespace GTNExpertService
         private NotificationsCleanStatistics notificationsCleanStatistics;
         private SmevLogsCleanStatistics smevCleanStatistics;
         private GEPSStatistics gepsStatistics;
+        private Smev29Statistics smev29Statistics;
 
         /// <summary>
         /// Upper limit on the length of the serialized statistics plus the error text. The error is
@@ -348,6 +349,10 @@ namespace GTNExpertService
             else if(statistics is GEPSStatistics)
             {
                 gepsStatistics = statistics as GEPSStatistics;
+            }
+            else if (statistics is Smev29Statistics)
+            {
+                smev29Statistics = statistics as Smev29Statistics;
             }
 
             status = statusText + (" Запрос через ");
@@ -424,6 +429,10 @@ namespace GTNExpertService
                 {
                     GEPSClean(str, error);
 
+                }
+                else if (smev29Statistics != null)
+                {
+                    StatusSmev29(str, error);
                 }
 
                 // Advances by the 10-second timer interval.
@@ -610,6 +619,22 @@ namespace GTNExpertService
         }
 
         #endregion //GEPSClean
+
+        #region StatusSmev29
+
+        public void StatusSmev29(string statusSmev29, string error)
+        {
+            smev29Statistics.State = statusSmev29;
+            string str = Helper.Serialize(smev29Statistics);
+            if (!string.IsNullOrEmpty(error))
+                smev29Statistics.Error = error.Length > maxLenght - str.Length
+                    ? error.Substring(0, maxLenght - str.Length)
+                    : error;
+            Helper.WriteTextToBase(Helper.Serialize(smev29Statistics),
+                (int)IS.GTNExpert.Core.Data.Consts.WindowsGTNExpertServiceStateConst.Smev29, eventLog1, error);
+        }
+
+        #endregion //StatusSmev29
 
         #region StatusInformationMessage
 

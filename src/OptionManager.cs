@@ -1448,6 +1448,7 @@ namespace GTNExpertService
                 SMTPUserRPGU = TryRead(doc, _SMTPUserRPGU, string.Empty);
                 SMTPPortRPGU = TryRead(doc, _SMTPPortRPGU, 587);
                 SMTPHostRPGU = TryRead(doc, _SMTPHostRPGU, string.Empty);
+                IsStartSendMail = TryRead(doc, _isStartSendMail, false);
             }
             catch (Exception ex)
             {

@@ -229,7 +229,7 @@ namespace GTNExpertService
 
                                 using (UnitOfWork uow = new UnitOfWork(ConnectionConsts.ConnectionStringServer))
                                 {
-                                    Helper.CheckStatusQuery(gisgmpCharge, isStartQuerySmev29.ValueData == "1");
+                                    Helper.CheckStatusQuery(smev29, isStartQuerySmev29.ValueData == "1");
 
                                     smev29.IsQuery = true;
                                     RequestSmev29(uow, urlQuerySmev29.ValueData, out resultText);

@@ -148,12 +148,6 @@ namespace GTNExpertService
                                                 if (new IS.GTNExpert.DAL.EPGU.EPGUStatementViewDAO(unitOfWork).SetSlotByPguId(statementView.PguId, data.slot.start))
                                                     count++;
                                         }
-                                        // count is cumulative for the whole call and is not reset
-                                        // per statement. Adding it here on every statement counts
-                                        // earlier slots again. With three statements yielding 1, 0
-                                        // and 2 slots, CountRecordSlots grows by 1, then 1, then
-                                        // 3, for a total of 5.
-                                        slotsStatistics.CountRecordSlots = slotsStatistics.CountRecordSlots + count;
                                     }
                                 }
                         }
@@ -177,6 +171,7 @@ namespace GTNExpertService
                     new Thread(() => Helper.WriteStatusToBase("Ошибка при проверке доступности!)", OptionManager.PeriodQuerySlots, slotsStatistics, eventLog1, str1)).Start();
                 }
 
+                slotsStatistics.CountRecordSlots = slotsStatistics.CountRecordSlots + count;
                 return count;
             }
             #endregion

@@ -147,12 +147,10 @@ namespace GTNExpertService
                     // else about the vehicle.
                     var carView = new CarView();
                     int qqq;
-                    // TryParse sets qqq to 0 when SvrNumber is null or not an integer.
                     if (int.TryParse(car.SvrNumber, out qqq))
                     {
                         carView.DiscardSvrNumber = qqq;
                     }
-                    carView.DiscardSvrNumber = qqq;
 
                     carView.DiscardSvrSerie = car.SvrSerie;
 
@@ -192,32 +190,21 @@ namespace GTNExpertService
                             {
                                 if (car.PguId != null)
                                 {
-                                    // The write is skipped when the car object already holds the
-                                    // same text and code. The comparison uses the values passed
-                                    // in, not the reloaded row.
-                                    if (car.RequestResultStealingSvr != "СВР найден в реестре похищенной спецпродукции#" +
-                                        id.ToString() || (car.RequestStatusCodeStealingSvr != 3))
-                                    {
-                                        var s = new EPGUCarRegistrationStatementDAO(uow).GetByPguId(car.PguId);
-                                        s.RequestResultStealingSvr = "СВР найден в реестре похищенной спецпродукции#" +
-                                                                     id.ToString();
-                                        s.RequestStatusCodeStealingSvr = 3;
-                                        uow.SaveChangesWithoutCheck();
-                                    }
+                                    var s = new EPGUCarRegistrationStatementDAO(uow).GetByPguId(car.PguId);
+                                    s.RequestResultStealingSvr = "СВР найден в реестре похищенной спецпродукции#" +
+                                                                 id.ToString();
+                                    s.RequestStatusCodeStealingSvr = 3;
+                                    uow.SaveChangesWithoutCheck();
                                 }
                             }
                             else
                             {
                                 if (car.PguId != null)
                                 {
-                                    if (car.RequestResultStealingSvr !=
-                                        "СВР отсутствует в реестре похищенной спецпродукции" || (car.RequestStatusCodeStealingSvr != 2))
-                                    {
-                                        var s = new EPGUCarRegistrationStatementDAO(uow).GetByPguId(car.PguId);
-                                        s.RequestResultStealingSvr = "СВР отсутствует в реестре похищенной спецпродукции";
-                                        s.RequestStatusCodeStealingSvr = 2;
-                                        uow.SaveChangesWithoutCheck();
-                                    }
+                                    var s = new EPGUCarRegistrationStatementDAO(uow).GetByPguId(car.PguId);
+                                    s.RequestResultStealingSvr = "СВР отсутствует в реестре похищенной спецпродукции";
+                                    s.RequestStatusCodeStealingSvr = 2;
+                                    uow.SaveChangesWithoutCheck();
                                 }
                             }
                         }
@@ -444,33 +431,20 @@ namespace GTNExpertService
                                 {
                                     if (car.PguId != null)
                                     {
-                                        // The write is skipped when the passed-in car already
-                                        // holds this exact text and code.
-                                        if (car.RequestResultRegistration != "Машина не найдена на учете" ||
-                                            (car.RequestStatusCodeRegistration != 2))
-                                        {
-                                            var s = new EPGUCarRegistrationStatementDAO(uow).GetByPguId(car.PguId);
-                                            s.RequestResultRegistration = "Машина не найдена на учете";
-                                            s.RequestStatusCodeRegistration = 2;
-                                            uow.SaveChangesWithoutCheck();
-                                        }
+                                        var s = new EPGUCarRegistrationStatementDAO(uow).GetByPguId(car.PguId);
+                                        s.RequestResultRegistration = "Машина не найдена на учете";
+                                        s.RequestStatusCodeRegistration = 2;
+                                        uow.SaveChangesWithoutCheck();
                                     }
                                 }
                                 else
                                 {
                                     if (car.PguId != null)
                                     {
-                                        // "#" + id identifies the matching registration record.
-                                        // The id is always set here, because isRegistration
-                                        // becomes true only together with id.
-                                        if (car.RequestResultRegistration != "Машина найдена на учете#" + id.ToString() ||
-                                            (car.RequestStatusCodeRegistration != 3))
-                                        {
-                                            var s = new EPGUCarRegistrationStatementDAO(uow).GetByPguId(car.PguId);
-                                            s.RequestResultRegistration = "Машина найдена на учете#" + id.ToString();
-                                            s.RequestStatusCodeRegistration = 3;
-                                            uow.SaveChangesWithoutCheck();
-                                        }
+                                        var s = new EPGUCarRegistrationStatementDAO(uow).GetByPguId(car.PguId);
+                                        s.RequestResultRegistration = "Машина найдена на учете#" + id.ToString();
+                                        s.RequestStatusCodeRegistration = 3;
+                                        uow.SaveChangesWithoutCheck();
                                     }
                                 }
                             }
@@ -480,28 +454,20 @@ namespace GTNExpertService
                                 {
                                     if (car.PguId != null)
                                     {
-                                        if (car.RequestResultRegistration != "Машина не найдена на учете" ||
-                                            (car.RequestStatusCodeRegistration != 3))
-                                        {
-                                            var s = new EPGUCarRegistrationStatementDAO(uow).GetByPguId(car.PguId);
-                                            s.RequestResultRegistration = "Машина не найдена на учете";
-                                            s.RequestStatusCodeRegistration = 3;
-                                            uow.SaveChangesWithoutCheck();
-                                        }
+                                        var s = new EPGUCarRegistrationStatementDAO(uow).GetByPguId(car.PguId);
+                                        s.RequestResultRegistration = "Машина не найдена на учете";
+                                        s.RequestStatusCodeRegistration = 3;
+                                        uow.SaveChangesWithoutCheck();
                                     }
                                 }
                                 else
                                 {
                                     if (car.PguId != null)
                                     {
-                                        if (car.RequestResultRegistration != "Машина найдена на учете#" + id.ToString() ||
-                                            (car.RequestStatusCodeRegistration != 2))
-                                        {
-                                            var s = new EPGUCarRegistrationStatementDAO(uow).GetByPguId(car.PguId);
-                                            s.RequestResultRegistration = "Машина найдена на учете#" + id.ToString();
-                                            s.RequestStatusCodeRegistration = 2;
-                                            uow.SaveChangesWithoutCheck();
-                                        }
+                                        var s = new EPGUCarRegistrationStatementDAO(uow).GetByPguId(car.PguId);
+                                        s.RequestResultRegistration = "Машина найдена на учете#" + id.ToString();
+                                        s.RequestStatusCodeRegistration = 2;
+                                        uow.SaveChangesWithoutCheck();
                                     }
                                 }
                             }

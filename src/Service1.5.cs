@@ -299,6 +299,7 @@ namespace GTNExpertService
                                     di.RequestResultCertificate = "Запрос принят в обработку";
                                     di.RequestStatusCodeCertificate = 1;
                                     uow.SaveChangesWithoutCheck();
+                                    certificate = di;
                                 }
 
                                     string cat = "";
@@ -309,7 +310,7 @@ namespace GTNExpertService
                                     // chain and the SQL REPLACE chain below must strip the same
                                     // characters or matches are lost. A null surname gives a null
                                     // key.
-                                    string newName = certificate.PhysicalSurname==null?null:(certificate.PhysicalSurname+" "+certificate.PhysicalFirstname+" "+certificate.PhysicalMiddlename).Replace(@"""","").Replace(@"''","").Replace(@"*","").Replace(@"(","").Replace(@")","").Replace(@"-","").Replace(@"_","").Replace(@"#","").Replace(@" ","").ToUpper();
+                                    string newName = certificate.PhysicalSurname==null?null:(certificate.PhysicalSurname+" "+certificate.PhysicalFirstname+" "+certificate.PhysicalMiddlename).Replace(@"""","").Replace(@"'","").Replace(@"*","").Replace(@"(","").Replace(@")","").Replace(@"-","").Replace(@"_","").Replace(@"#","").Replace(@" ","").ToUpper();
                                     // Parameter {1} is passed as null, so ISNULL makes the
                                     // inspectorate filter compare each row with itself and the
                                     // search covers all inspectorates. SQL matches names only; the
@@ -423,10 +424,8 @@ namespace GTNExpertService
                                     {
                                         if (certificate.PguId != null)
                                         {
-                                            // The status is written only when it changes, so
-                                            // running the check again on the same application does
-                                            // not save anything. The check reads the values passed
-                                            // in, not a freshly loaded row.
+                                            // The status is written only when it differs from
+                                            // the row as saved above.
                                             if (!(certificate.RequestResultCertificate == "Удостоверений с данными категориями не найдено" &&
                                                   certificate.RequestStatusCodeCertificate ==2))
                                             {

@@ -78,13 +78,14 @@ namespace GTNExpertService {
                                 certificateStatement.RequestResultAdministration = "Запрос принят в обработку";
                                 certificateStatement.RequestStatusCodeAdministration = 1;
                                 dc.SaveChangesWithoutCheck();
+                                certificate = certificateStatement;
                             }
 
                             string newName = null;
 
                             if (certificate.PhysicalSurname != null)
                                 newName = (certificate.PhysicalSurname + " " + certificate.PhysicalFirstname + " " + certificate.PhysicalMiddlename)
-                                    .Replace("\"", "").Replace("''", "").Replace("*", "").Replace("(", "").Replace(")", "").Replace("-", "").Replace("_", "")
+                                    .Replace("\"", "").Replace("'", "").Replace("*", "").Replace("(", "").Replace(")", "").Replace("-", "").Replace("_", "")
                                     .Replace("#", "").Replace(" ", "").ToUpper();
 
                             // The name is compared with every space and the characters " ' * ( ) -
@@ -134,11 +135,6 @@ namespace GTNExpertService {
                             {
                                 if (certificate.PguId != null)
                                 {
-                                    // Compares against the incoming object's values, not the
-                                    // reloaded row. The row was just set to "accepted" with code
-                                    // 1, but the compare uses what was true before this run. So an
-                                    // unchanged final status is not rewritten, and the row keeps
-                                    // the "accepted" text and code 1 set above.
                                     if (certificate.RequestResultAdministration != "Отсутствуют лишения по адм. практике" || certificate.RequestStatusCodeAdministration != 2)
                                     {
                                         var certificateStatement = new EPGUCertificateIssueStatementDAO(dc).GetByPguId(certificate.PguId);
@@ -154,8 +150,7 @@ namespace GTNExpertService {
                                 {
                                     // The found record's Id goes after '#' so the status text
                                     // points at the violation itself. The write is skipped when
-                                    // text and code already match, so a repeated run writes
-                                    // nothing.
+                                    // text and code already match.
                                     if (certificate.RequestResultAdministration != "Есть лишение по адм. практике#" + lastStealingId || certificate.RequestStatusCodeAdministration != 3)
                                     {
                                         var certificateStatement = new EPGUCertificateIssueStatementDAO(dc).GetByPguId(certificate.PguId);
@@ -182,7 +177,7 @@ namespace GTNExpertService {
                 {
                     // The source name in each log entry tells which of the three checks failed.
                     // All three use the EPGU event id.
-                    eventLog1.WriteEntry("CertificateRequest: " + Helper.GetFullMessage(ex), EventLogEntryType.Error, (int)Consts.WindowsGTNExpertServiceStateConst.EPGU);
+                    eventLog1.WriteEntry("AdministrationRequest: " + Helper.GetFullMessage(ex), EventLogEntryType.Error, (int)Consts.WindowsGTNExpertServiceStateConst.EPGU);
                 }
             }
 
@@ -229,6 +224,7 @@ namespace GTNExpertService {
                                 certificateStatement.RequestResultGibdd = "Запрос принят в обработку";
                                 certificateStatement.RequestStatusCodeGibdd = 1;
                                 dc.SaveChangesWithoutCheck();
+                                certificate = certificateStatement;
                             }
 
                             var exUser = false;

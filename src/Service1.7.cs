@@ -407,6 +407,7 @@ namespace GTNExpertService
                                                 isLastQueryWithError = true;
                                             }
                                         }
+                                        Thread.Sleep(OptionManager.PeriodQueryErrorGISGMP * 1000);
                                     }
 
                                     // The running total of payments in this run is saved to option

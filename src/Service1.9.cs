@@ -93,10 +93,10 @@ namespace GTNExpertService
                             }
                             else if (!charge.ChangeStatusText.Contains("в обработке"))
                             {
-                                agent.AddCharge(charge, view ? null : new CreateEpguStatus8WithSend(IS.GTNExpert.DAL.GISGMP.GISGMPChargeDAO.SetStatusWaitForPayment));
+                                nullable = new bool?(agent.AddCharge(charge, view ? null : new CreateEpguStatus8WithSend(IS.GTNExpert.DAL.GISGMP.GISGMPChargeDAO.SetStatusWaitForPayment)));
                             }
                             // Counters and the progress state are updated only when nullable holds
-                            // true. In this method only the first branch above assigns it.
+                            // true.
                             if ((nullable.HasValue && nullable.Value))
                             {
                                 num2++;

@@ -180,9 +180,6 @@ namespace GTNExpertService
                     string error = null;
                     foreach (var type in types)
                     {
-                        // count adds up the results of all types so far, and the full running
-                        // total is added to ProceduraOneEPGU after each type. For example, results
-                        // of 3 and then 2 add 3 and then 5.
                         count += serviceSoap.FindClaim(ref countError, ref error, ref list, type, false);
 
                         if (!string.IsNullOrWhiteSpace(error))
@@ -201,7 +198,6 @@ namespace GTNExpertService
                             }
                         }
 
-                        epguStatistics.ProceduraOneEPGU += count;
                         epguStatistics.EPGUError += countError;
 
                         // Certificate issue and certificate change types go to the certificate
@@ -217,6 +213,8 @@ namespace GTNExpertService
                             CheckRegistrationEPGU(list);
                         }
                     }
+
+                    epguStatistics.ProceduraOneEPGU += count;
 
                     // The final status is written on its own thread, so the query method can
                     // return without waiting for it.
@@ -313,12 +311,12 @@ namespace GTNExpertService
                                 // Throwing here leaves the loop, so the remaining applications in
                                 // the list are not checked in this run; the outer catch only logs
                                 // the error.
-                                throw new ApplicationException($"Не найден авто-инспектор с ID: {InspectorateAutoId}.");
+                                throw new ApplicationException($"Не найден авто-инспектор с ID: {InspectorateAutoId.ValueData}.");
                             }
                             Current.Inspectorate = Current.Inspector.Inspectorate;
                             if (Current.Inspectorate == null)
                             {
-                                throw new ApplicationException($"Не найдена авто-инспекция с ID: {InspectorateAutoId}.");
+                                throw new ApplicationException($"Не найдена авто-инспекция с ID: {InspectorateAutoId.ValueData}.");
                             }
                             // The stealing checks run before the registry requests; each check
                             // saves its own status and catches its own errors, so one failure does
@@ -417,24 +415,20 @@ namespace GTNExpertService
                     if (Int32.TryParse(car.PsmNumber, out int txtDiscardPsmNumber)) wrapper.DiscardPsmNumber = txtDiscardPsmNumber;
                     wrapper.DiscardSvrSerie = car.SvrSerie;
                     if (Int32.TryParse(car.SvrNumber, out int txtDiscardSvrNumber)) wrapper.DiscardSvrNumber = txtDiscardSvrNumber;
-                    wrapper.DiscardSvrNumber = txtDiscardSvrNumber;
 
                     string txtGrz = car.Grz;
 
-                    // Only a plate written without spaces is split here, and only when it is 8
-                    // characters long: characters 0–3 as a number, 4–5 as the series, and the rest
-                    // as a number.
+                    // Only a plate written without spaces is split here, and only when it is 8 or 9
+                    // characters long: characters 0–3 as the number and 4–5 as the series; the
+                    // region code after them is not searched.
                     if (txtGrz != null && txtGrz.IndexOf(" ") == -1)
                     {
                         ///Если все-таки регистрационный знак записан вместе
                         if (txtGrz.Length == 8 ||
-                            txtGrz.Length == 8)
+                            txtGrz.Length == 9)
                         {
                             if (Int32.TryParse(txtGrz.Substring(0, 4), out int grzNumber)) wrapper.GrzNumber = grzNumber;
                             wrapper.GrzSerie = txtGrz.Substring(4, 2);
-                            // This assigns the same GrzNumber field as the first parse, so when
-                            // the trailing digits parse they replace the leading ones.
-                            if (Int32.TryParse(txtGrz.Substring(6), out int grzNumber2)) wrapper.GrzNumber = grzNumber2;
                         }
                     }
 
@@ -475,12 +469,7 @@ namespace GTNExpertService
                             // including true, is written as status 2, "not found".
                             if (isFound == false)
                             {
-                                // The record is written only when its stored text or code differs,
-                                // so repeated checks with the same result do not cause extra
-                                // saves.
-                                if (car.PguId != null && (car.RequestResultStealing !=
-                                                          "Машина найдена в реестре угона#" + stealingId.ToString() ||
-                                                          car.RequestStatusCodeStealing != 3))
+                                if (car.PguId != null)
                                 {
                                     EPGUCarRegistrationStatement recordCarRegistration =
                                         new EPGUCarRegistrationStatementDAO(unitOfWork).GetByPguId(car.PguId);
@@ -492,8 +481,7 @@ namespace GTNExpertService
                             }
                             else
                             {
-                                if (car.PguId != null && (car.RequestResultStealing != "Машина отсутствует в реестре угона" ||
-                                                          car.RequestStatusCodeStealing != 2))
+                                if (car.PguId != null)
                                 {
                                     EPGUCarRegistrationStatement recordCarRegistration =
                                         new EPGUCarRegistrationStatementDAO(unitOfWork).GetByPguId(car.PguId);
@@ -568,9 +556,7 @@ namespace GTNExpertService
                             // (status 2).
                             if (isFound == false)
                             {
-                                if (car.PguId != null && (car.RequestResultStealingPsm !=
-                                                          "ПСМ найден в реестре похищенной спецпродукции#" + stealingId.ToString() ||
-                                                          car.RequestStatusCodeStealingPsm != 3))
+                                if (car.PguId != null)
                                 {
                                     EPGUCarRegistrationStatement recordCarRegistration =
                                         new EPGUCarRegistrationStatementDAO(unitOfWork).GetByPguId(car.PguId);
@@ -582,8 +568,7 @@ namespace GTNExpertService
                             }
                             else
                             {
-                                if (car.PguId != null && (car.RequestResultStealingPsm != "ПСМ отсутствует в реестре похищенной спецпродукции" ||
-                                                          car.RequestStatusCodeStealingPsm != 2))
+                                if (car.PguId != null)
                                 {
                                     EPGUCarRegistrationStatement recordCarRegistration =
                                         new EPGUCarRegistrationStatementDAO(unitOfWork).GetByPguId(car.PguId);

@@ -101,6 +101,7 @@ namespace GTNExpertService
                                     Type = "MFC",
                                     SendDate = DateTime.Now
                                 };
+                                unitOfWork.Add(sms);
                                 unitOfWork.SaveChangesWithoutCheck();
                             }
                         }
@@ -166,6 +167,7 @@ namespace GTNExpertService
                                     Type = "Checkup",
                                     SendDate = DateTime.Now
                                 };
+                                unitOfWork.Add(sms);
                                 unitOfWork.SaveChangesWithoutCheck();
                             }
                         }
@@ -202,13 +204,11 @@ namespace GTNExpertService
                         {
                             try
                             {
-                                var slotDateTime = new DateTime?();
                                 var statement = new EPGUCarRegistrationStatementDAO(uow).GetByPguId(pguId);
+                                var slotDateTime = statement.SlotDatetime;
                                 var text = (!string.IsNullOrEmpty(textMail) && textMail != "0")
                                     ? textMail
                                     : $"Вам назначен экзамен на {slotDateTime:dd.MM.yyyy} в {slotDateTime:HH} часов {slotDateTime:mm} минут. Подробнее смотрите в личном кабинете на портале.";
-                                // The "{ДАТА}" replacement uses the statement's slot time, not the
-                                // local slotDateTime.
                                 text = text.Contains("{ДАТА}")
                                     ? text.Replace("{ДАТА}",
                                         $"{statement.SlotDatetime:dd.MM.yyyy} в {statement.SlotDatetime:HH} часов {statement.SlotDatetime:mm} минут")
@@ -239,6 +239,7 @@ namespace GTNExpertService
                                         Type = "Exam",
                                         SendDate = DateTime.Now
                                     };
+                                    unitOfWork.Add(sms);
                                     unitOfWork.SaveChangesWithoutCheck();
                                 }
                             }

@@ -953,6 +953,7 @@ namespace GTNExpertService
                 if (AllowUseSMEV.ListGASU.Contains(Current.RegionCode))
                     StartGasu();
 
+                ERPSendStart();
                 StartSmev29();
 
                 // The status-query check runs on its own unnamed thread that is not added to

@@ -1,21 +1,28 @@
 using System;
+using System.Globalization;
 
 namespace IS.Core.Data
 {
     public static class GISGMPHelper
     {
         /// <summary>
-        /// Tells whether the GIS GMP exchange version stored in region option 221 belongs to one of
-        /// the families named by the flags. The callers read the first flag as "a request may go out
-        /// at once" and the second as "a request waits for the answers to the earlier SMEV
-        /// questions" (Service1.7.cs QueryGisGmp, Service1.9.cs SendGisGmpCharges). Which version
-        /// strings make up each family is not known here.
+        /// Tells whether the GIS GMP exchange version stored in region option 221 belongs to one of the families named by the
+        /// flags: the first is format 1.x through SMEV 2, where the answer comes in the call itself; the second is format 2.0
+        /// through SMEV 3, where the answer comes later to the questions sent; the third is format 2.1 and later. An empty or
+        /// unreadable version belongs to none.
         /// </summary>
         public static bool CheckVersionGisGmpFromVersionSmev(string versionSmev, bool isFirstVersion,
             bool isSecondVersion, bool isThirdVersion = false)
         {
-            throw new NotImplementedException(
-                "ГИС ГМП: неизвестно, какие значения версии (опция 221) относятся к каждому признаку.");
+            var parts = (versionSmev ?? string.Empty).Trim().Split('.');
+            if (parts.Length < 2 || !int.TryParse(parts[0], NumberStyles.None, CultureInfo.InvariantCulture, out var major)
+                || !int.TryParse(parts[1], NumberStyles.None, CultureInfo.InvariantCulture, out var minor))
+            {
+                return false;
+            }
+            return (isFirstVersion && major == 1)
+                   || (isSecondVersion && major == 2 && minor == 0)
+                   || (isThirdVersion && (major > 2 || (major == 2 && minor > 0)));
         }
     }
 }

@@ -30,11 +30,31 @@ namespace IS.GTNExpert.Core.Data
         public long Id { get; set; }
         public long? Institution_Id { get; set; }
         public Guid? Institution_Guid { get; set; }
+        public DateTime ExamDate { get; set; }
     }
 
     public class SendFileImns
     {
         public long Id { get; set; }
         public string FileName { get; set; }
+        public DateTime CreateDate { get; set; }
+        public long? Inspector_Id { get; set; }
+        public string Xml { get; set; }
+    }
+
+    public class EPGUServiceType
+    {
+        public long Id { get; set; }
+        public string Code { get; set; }
+        public string Name { get; set; }
+        public int ServiceGroup { get; set; }
+    }
+
+    public class SendItemImns
+    {
+        public long Id { get; set; }
+        public long SendFileImns_Id { get; set; }
+        public long Car_Id { get; set; }
+        public int? Status { get; set; }
     }
 }

@@ -119,6 +119,13 @@ namespace IS.GTNExpert.Core.Data
         public string JuridicalName { get; set; }
     }
 
+    public class EPGUCertificateIssueStatementView
+    {
+        public long Id { get; set; }
+        public string PguId { get; set; }
+        public int? Status { get; set; }
+    }
+
     public class EPGUStatementStatus
     {
         public long Id { get; set; }

@@ -19,6 +19,7 @@ namespace IS.GTNExpert.Core.Data
         public string FullName { get; set; }
         /// <summary>Days left to carry out the application.</summary>
         public int? LeftImplementationPeriod { get; set; }
+        public DateTime? StatementDate { get; set; }
     }
 
     /// <summary>
@@ -32,6 +33,11 @@ namespace IS.GTNExpert.Core.Data
         public string BillSupplierBillID { get; set; }
         public string ChangeStatusText { get; set; }
         public bool? IsFromPgu { get; set; }
+        public DateTime BillDate { get; set; }
+        public decimal TotalAmount { get; set; }
+        public bool IsSended { get; set; }
+        public DateTime? SendDate { get; set; }
+        public bool IsPaid { get; set; }
     }
 
     /// <summary>

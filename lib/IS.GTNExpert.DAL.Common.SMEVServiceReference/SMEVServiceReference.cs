@@ -55,6 +55,9 @@ namespace IS.GTNExpert.DAL.Common.SMEVServiceReference
 
         [OperationContract]
         GisGmpInfo GetGisGmpInfo();
+
+        [OperationContract]
+        string SendCharge(long chargeId, string supplierBillId, string pguId, decimal totalAmount, long? inspectorId);
     }
 
     public class SMEVServiceClient : ClientBase<ISMEVService>, ISMEVService
@@ -134,6 +137,11 @@ namespace IS.GTNExpert.DAL.Common.SMEVServiceReference
         public GisGmpInfo GetGisGmpInfo()
         {
             return Channel.GetGisGmpInfo();
+        }
+
+        public string SendCharge(long chargeId, string supplierBillId, string pguId, decimal totalAmount, long? inspectorId)
+        {
+            return Channel.SendCharge(chargeId, supplierBillId, pguId, totalAmount, inspectorId);
         }
     }
 }

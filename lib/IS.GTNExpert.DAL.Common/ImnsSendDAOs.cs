@@ -1,4 +1,3 @@
-using System;
 using System.Linq;
 using IS.GTNExpert.Core.Data;
 
@@ -28,9 +27,12 @@ namespace IS.GTNExpert.DAL.Common
             _unitOfWork = unitOfWork;
         }
 
+        /// <summary>
+        /// Sets the status of every car of the file.
+        /// </summary>
         public void UpdateStatusSendItemImnsByFileName(long sendFileImnsId, int status, string fileName)
         {
-            throw new NotImplementedException();
+            _unitOfWork.ExecuteCommand("UPDATE [dbo].[SendItemImnsSet] SET [Status] = {0} WHERE [SendFileImns_Id] = {1}", status, sendFileImnsId);
         }
     }
 }

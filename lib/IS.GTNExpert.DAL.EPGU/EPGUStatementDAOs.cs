@@ -21,14 +21,24 @@ namespace IS.GTNExpert.DAL.EPGU
             return _unitOfWork.DbSet<EPGUStatementView>().FirstOrDefault(x => x.PguId == pguId);
         }
 
+        /// <summary>
+        /// Заявления, поданные за последние days дней.
+        /// </summary>
         public IEnumerable<EPGUStatementView> GetForRequestSlots(int days)
         {
-            throw new NotImplementedException();
+            return _unitOfWork.ExecuteQuery<EPGUStatementView>(
+                "SELECT * FROM [dbo].[EPGUStatementViewSet] WHERE [StatementDate] >= {0} ORDER BY [StatementDate]", DateTime.Now.AddDays(-days)).ToList();
         }
 
+        /// <summary>
+        /// Записывает в заявление начало слота (Unix-время в секундах, UTC) как местное время; true, если слот новый или другой.
+        /// </summary>
         public bool SetSlotByPguId(string pguId, long unixStart)
         {
-            throw new NotImplementedException();
+            var slot = DateTimeOffset.FromUnixTimeSeconds(unixStart).LocalDateTime;
+            return _unitOfWork.ExecuteCommand(
+                "UPDATE [dbo].[EPGUCarRegistrationStatementSet] SET [SlotDatetime] = {1} WHERE [PguId] = {0} AND ([SlotDatetime] IS NULL OR [SlotDatetime] <> {1})",
+                pguId, slot) > 0;
         }
 
         /// <summary>
@@ -55,9 +65,16 @@ namespace IS.GTNExpert.DAL.EPGU
             _unitOfWork = unitOfWork;
         }
 
+        /// <summary>
+        /// The PGU ids of the region's registration statements in one of the statuses (comma-separated codes); the
+        /// database holds one region's statements.
+        /// </summary>
         public List<string> GetByStatus(string statuses, byte regionCode)
         {
-            throw new NotImplementedException();
+            var codes = StatusCodes.Parse(statuses);
+            return _unitOfWork.DbSet<EPGUCarRegistrationStatementView>()
+                .Where(x => x.Status.HasValue && codes.Contains(x.Status.Value) && x.PguId != null)
+                .Select(x => x.PguId).ToList();
         }
 
         public List<EPGUCarRegistrationStatementView> GetEPGUCarRegistrationStatementByStatus(string statuses)
@@ -78,9 +95,15 @@ namespace IS.GTNExpert.DAL.EPGU
             _unitOfWork = unitOfWork;
         }
 
+        /// <summary>
+        /// The PGU ids of the region's certificate statements in one of the statuses (comma-separated codes).
+        /// </summary>
         public List<string> GetByStatus(string statuses, byte regionCode)
         {
-            throw new NotImplementedException();
+            var codes = StatusCodes.Parse(statuses);
+            return _unitOfWork.DbSet<EPGUCertificateIssueStatementView>()
+                .Where(x => x.Status.HasValue && codes.Contains(x.Status.Value) && x.PguId != null)
+                .Select(x => x.PguId).ToList();
         }
     }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using IS.GTNExpert.Core.Data;
 using IS.GTNExpert.DAL.Common;
 
@@ -14,9 +15,12 @@ namespace IS.GTNExpert.DAL.Exam
             _unitOfWork = unitOfWork;
         }
 
+        /// <summary>
+        /// Экзамены с сегодняшнего дня.
+        /// </summary>
         public List<ExamMailView> GetListExamMail()
         {
-            throw new NotImplementedException();
+            return _unitOfWork.ExecuteQuery<ExamMailView>("SELECT * FROM [dbo].[ExamSet] WHERE [ExamDate] >= {0} ORDER BY [ExamDate]", DateTime.Today).ToList();
         }
     }
 }

@@ -4,6 +4,7 @@ using System.Linq;
 using IS.GTNExpert.Core.Data;
 using IS.GTNExpert.Core.Data.Consts;
 using IS.GTNExpert.DAL.Common;
+using IS.GTNExpert.Platform.DAL.Common;
 
 namespace IS.GTNExpert.DAL.Registration
 {
@@ -88,9 +89,44 @@ namespace IS.GTNExpert.DAL.Registration
             return _unitOfWork.DbSet<Car>().FirstOrDefault(x => x.Id == id);
         }
 
+        /// <summary>
+        /// The car holding the VIN or the PSM of the given car (fieldName VIN, DiscardPsmSerie or DiscardPsmNumber; a PSM
+        /// is matched by serie and number together), a registered one first; value is the number searched for.
+        /// </summary>
         public CarView CheckNumbers(Car car, string fieldName, out string value)
         {
-            throw new NotImplementedException();
+            if (fieldName == "VIN")
+            {
+                value = car.VIN;
+                return string.IsNullOrWhiteSpace(value) ? null : CarNumbers.Find(_unitOfWork, "UPPER([VIN]) = UPPER({0})", value.Trim());
+            }
+            if (fieldName != "DiscardPsmSerie" && fieldName != "DiscardPsmNumber")
+            {
+                throw new ArgumentException("Нет такого номера ТС: " + fieldName, nameof(fieldName));
+            }
+            value = fieldName == "DiscardPsmSerie" ? car.DiscardPsmSerie : car.DiscardPsmNumber?.ToString();
+            if (!car.DiscardPsmNumber.HasValue)
+            {
+                return null;
+            }
+            return string.IsNullOrWhiteSpace(car.DiscardPsmSerie)
+                ? CarNumbers.Find(_unitOfWork, "[DiscardPsmNumber] = {0}", car.DiscardPsmNumber.Value)
+                : CarNumbers.Find(_unitOfWork, "[DiscardPsmNumber] = {0} AND UPPER([DiscardPsmSerie]) = UPPER({1})",
+                    car.DiscardPsmNumber.Value, car.DiscardPsmSerie.Trim());
+        }
+    }
+
+    internal static class CarNumbers
+    {
+        public static readonly string[] Parts = { "WorkNumber", "EngineNumber", "TransmissionNumber", "MainAxleNumber", "OtherAxleNumbers" };
+
+        /// <summary>
+        /// The first car of CarViewSet meeting the condition, a registered one (no DeregistrationDate) before the others.
+        /// </summary>
+        public static CarView Find(UnitOfWork unitOfWork, string condition, params object[] values)
+        {
+            return unitOfWork.ExecuteQuery<CarView>(
+                "SELECT TOP 1 * FROM [dbo].[CarViewSet] WHERE " + condition + " ORDER BY [DeregistrationDate], [Id] DESC", values).FirstOrDefault();
         }
     }
 
@@ -103,14 +139,38 @@ namespace IS.GTNExpert.DAL.Registration
             _unitOfWork = unitOfWork;
         }
 
+        /// <summary>
+        /// The car whose part number fieldName (WorkNumber, EngineNumber, TransmissionNumber, MainAxleNumber or
+        /// OtherAxleNumbers) is that of the statement, a registered one first; without allInspectorates only the cars of
+        /// the current inspectorate. value is the number searched for.
+        /// </summary>
         public CarView CheckNumbers(EPGUCarRegistrationStatement statement, string fieldName, out string value, bool allInspectorates)
         {
-            throw new NotImplementedException();
+            if (!CarNumbers.Parts.Contains(fieldName))
+            {
+                throw new ArgumentException("Нет такого номера ТС: " + fieldName, nameof(fieldName));
+            }
+            value = (string)typeof(EPGUCarRegistrationStatement).GetProperty(fieldName).GetValue(statement);
+            if (string.IsNullOrWhiteSpace(value))
+            {
+                return null;
+            }
+            return allInspectorates || Current.Inspectorate == null
+                ? CarNumbers.Find(_unitOfWork, "UPPER([" + fieldName + "]) = UPPER({0})", value.Trim())
+                : CarNumbers.Find(_unitOfWork, "UPPER([" + fieldName + "]) = UPPER({0}) AND [Inspectorate_Id] = {1}", value.Trim(), Current.Inspectorate.Id);
         }
 
+        /// <summary>
+        /// The car of any inspectorate issued the plate, written as grz or as originalGrz, a registered one first.
+        /// </summary>
         public CarView GetCarIdByGrzAllInspectorate(string grz, string originalGrz)
         {
-            throw new NotImplementedException();
+            if (string.IsNullOrWhiteSpace(grz) && string.IsNullOrWhiteSpace(originalGrz))
+            {
+                return null;
+            }
+            return CarNumbers.Find(_unitOfWork, "(UPPER([IssuedGrz]) = UPPER({0}) OR UPPER([IssuedGrz]) = UPPER({1}))",
+                (grz ?? originalGrz).Trim(), (originalGrz ?? grz).Trim());
         }
     }
 

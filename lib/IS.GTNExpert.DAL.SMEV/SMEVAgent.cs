@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Xml.Linq;
 using IS.GTNExpert.Core.Data;
 using IS.GTNExpert.Core.Data.Consts;
 using IS.GTNExpert.DAL.Common;
+using IS.GTNExpert.DAL.Common.SMEVServiceReference;
 using IS.GTNExpert.Platform.Common.Delegates;
 
 namespace IS.GTNExpert.DAL.SMEV
@@ -240,24 +242,112 @@ namespace IS.GTNExpert.DAL.SMEV
                 DateTime.Now, type, message.ToString(SaveOptions.DisableFormatting));
         }
 
+        /// <summary>
+        /// Takes the statements waiting in the regional SMEV queue at url and keeps each in the SMEV log; returns how many.
+        /// </summary>
         public int Smev29Request(string url)
         {
-            throw new NotImplementedException();
+            var request = (HttpWebRequest)WebRequest.Create(url);
+            request.Method = "GET";
+            XDocument queue;
+            using (var response = (HttpWebResponse)request.GetResponse())
+            using (var stream = response.GetResponseStream())
+            {
+                queue = XDocument.Load(stream);
+            }
+            var statements = queue.Root.Elements().ToList();
+            if (!_isEmulation)
+            {
+                using (var unitOfWork = new UnitOfWork(false))
+                {
+                    foreach (var statement in statements)
+                    {
+                        WriteLog(unitOfWork, "Smev29", statement);
+                    }
+                }
+            }
+            return statements.Count;
         }
 
+        /// <summary>
+        /// Hands the publication of the service type's indicators for the last quarter to the SMEV traffic for GAS
+        /// "Upravlenie".
+        /// </summary>
         public void SendGasu(long serviceTypeId)
         {
-            throw new NotImplementedException();
+            using (var unitOfWork = new UnitOfWork(false))
+            {
+                var serviceType = unitOfWork.ExecuteQuery<EPGUServiceType>("SELECT * FROM [dbo].[EPGUServiceTypeSet] WHERE [Id] = {0}", serviceTypeId)
+                    .FirstOrDefault() ?? throw new Exception($"Не найден вид услуги {serviceTypeId}");
+                var periodEnd = new DateTime(DateTime.Today.Year, (DateTime.Today.Month - 1) / 3 * 3 + 1, 1);
+                if (!_isEmulation)
+                {
+                    WriteLog(unitOfWork, "Gasu", new XElement("ПубликацияПоказателей",
+                        new XElement("Услуга", new XAttribute("Ид", serviceType.Id), new XAttribute("Код", serviceType.Code ?? ""),
+                            new XAttribute("Наименование", serviceType.Name ?? "")),
+                        new XElement("Период", new XAttribute("Начало", periodEnd.AddMonths(-3).ToString("dd.MM.yyyy")),
+                            new XAttribute("Конец", periodEnd.AddDays(-1).ToString("dd.MM.yyyy")))));
+                }
+            }
         }
 
+        /// <summary>
+        /// Asks the SMEV service (option 68) for its version: false, with the reason in answer.ResultText, when it does not
+        /// answer with one.
+        /// </summary>
         public bool CheckServiceVersion(ref SMEVQuestion answer)
         {
-            throw new NotImplementedException();
+            try
+            {
+                using (var unitOfWork = new UnitOfWork(false))
+                {
+                    var client = new SMEVServiceClient("BasicHttpBinding_ISMEVService", new RegionOptionDAO(unitOfWork).Get(68).ValueData);
+                    var version = client.GetVersion();
+                    client.Close();
+                    answer.ResultText = string.IsNullOrWhiteSpace(version) ? "Сервис СМЭВ не сообщил свою версию." : version;
+                    return !string.IsNullOrWhiteSpace(version);
+                }
+            }
+            catch (Exception ex)
+            {
+                answer.ResultText = "Сервис СМЭВ недоступен: " + ex.Message;
+                return false;
+            }
         }
 
+        /// <summary>
+        /// Sends the charge to GIS GMP through the SMEV service and marks it sent with the service's answer; then the
+        /// application of the charge gets its status through setStatusWaitForPayment, when given. A refusal of the service
+        /// comes as an exception.
+        /// </summary>
         public bool AddCharge(GISGMPCharge charge, CreateEpguStatus8WithSend setStatusWaitForPayment)
         {
-            throw new NotImplementedException();
+            if (_isEmulation)
+            {
+                return false;
+            }
+            using (var unitOfWork = new UnitOfWork(false))
+            {
+                var client = new SMEVServiceClient("BasicHttpBinding_ISMEVService", new RegionOptionDAO(unitOfWork).Get(68).ValueData);
+                string result;
+                try
+                {
+                    result = client.SendCharge(charge.Id, charge.BillSupplierBillID, charge.PguId, charge.TotalAmount, null);
+                    client.Close();
+                }
+                catch
+                {
+                    client.Abort();
+                    throw;
+                }
+                charge.IsSended = true;
+                charge.SendDate = DateTime.Now;
+                charge.ChangeStatusText = result ?? string.Empty;
+                unitOfWork.ExecuteCommand("UPDATE [dbo].[GISGMPChargeSet] SET [IsSended] = 1, [SendDate] = {0}, [ChangeStatusText] = {1} WHERE [Id] = {2}",
+                    charge.SendDate, charge.ChangeStatusText, charge.Id);
+            }
+            setStatusWaitForPayment?.Invoke(charge.PguId);
+            return true;
         }
     }
 }

@@ -22,14 +22,22 @@ namespace IS.GTNExpert.DAL.SMEV
             return _unitOfWork.DbSet<SMEVQuestion>().FirstOrDefault(x => x.Id == id);
         }
 
+        /// <summary>
+        /// The automatic GIS GMP requests (payments and quittances) whose results the service has not yet taken, answered or
+        /// not.
+        /// </summary>
         public List<SMEVQuestion> GetListIsNotGotResult()
         {
-            return _unitOfWork.DbSet<SMEVQuestion>().Where(x => !x.IsGotResult).ToList();
+            return _unitOfWork.ExecuteQuery<SMEVQuestion>("SELECT * FROM [dbo].[SMEVQuestionSet] WHERE [Type] IN ({0}, {1}) ORDER BY [QueryDate]",
+                SMEVQuestionTypeConsts.GISGMPPaymentsAutoSmev3, SMEVQuestionTypeConsts.GISGMPReceiptAutoSmev3).ToList();
         }
 
+        /// <summary>
+        /// Deletes the automatic requests of the type that have (isGotResult) or have not got their answer.
+        /// </summary>
         public void DeleteAutoGisGmpRequest(string type, bool isGotResult = false)
         {
-            throw new NotImplementedException();
+            _unitOfWork.ExecuteCommand("DELETE FROM [dbo].[SMEVQuestionSet] WHERE [Type] = {0} AND [IsGotResult] = {1}", type, isGotResult);
         }
 
         /// <summary>

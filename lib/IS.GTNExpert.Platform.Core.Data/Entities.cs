@@ -30,6 +30,8 @@ namespace IS.GTNExpert.Platform.Core.Data
         public string Middlename { get; set; }
         public long? Inspectorate_Id { get; set; }
         public Inspectorate Inspectorate { get; set; }
+        public bool IsPguAdmin { get; set; }
+        public bool IsAdmin { get; set; }
     }
 
     public class UserRights

@@ -66,9 +66,12 @@ namespace IS.GTNExpert.Platform.DAL.Common
             return _unitOfWork.DbSet<Inspector>().Where(x => x.Inspectorate_Id == inspectorateId).ToList();
         }
 
+        /// <summary>
+        /// The administrators of the PGU exchange (IsPguAdmin).
+        /// </summary>
         public IEnumerable<Inspector> GetPguAdmin()
         {
-            throw new NotImplementedException();
+            return _unitOfWork.DbSet<Inspector>().Where(x => x.IsPguAdmin).ToList();
         }
     }
 
@@ -81,9 +84,17 @@ namespace IS.GTNExpert.Platform.DAL.Common
             _unitOfWork = unitOfWork;
         }
 
+        /// <summary>
+        /// With checkDuplicate nothing is added when the inspectorate already has a notification with this text.
+        /// </summary>
         public void AddNotificationForInspectorate(long inspectorateId, string text, int notificationType,
             int notificationTypeForGrouping, bool saveChanges = true, int priority = 0, bool checkDuplicate = false)
         {
+            if (checkDuplicate && _unitOfWork.ExecuteQuery<Notification>(
+                    "SELECT TOP 1 [Id] FROM [dbo].[NotificationSet] WHERE [Inspectorate_Id] = {0} AND [Text] = {1}", inspectorateId, text).Any())
+            {
+                return;
+            }
             Add(inspectorateId, null, text, notificationType, notificationTypeForGrouping, DateTime.Now, saveChanges);
         }
 
@@ -93,10 +104,20 @@ namespace IS.GTNExpert.Platform.DAL.Common
             Add(inspectorateId, inspectorId, text, notificationType, notificationTypeForGrouping, creationDate, true);
         }
 
+        /// <summary>
+        /// One notification to each administrator.
+        /// </summary>
         public void AddNotificationForAdmins(string text, int notificationTypeForGrouping, bool saveChanges,
             int priority, int notificationType)
         {
-            throw new NotImplementedException();
+            foreach (var admin in _unitOfWork.ExecuteQuery<Inspector>("SELECT * FROM [dbo].[InspectorSet] WHERE [IsAdmin] = 1 ORDER BY [Id]").ToList())
+            {
+                Add(admin.Inspectorate_Id, admin.Id, text, notificationType, notificationTypeForGrouping, DateTime.Now, false);
+            }
+            if (saveChanges)
+            {
+                _unitOfWork.SaveChanges();
+            }
         }
 
         private void Add(long? inspectorateId, long? inspectorId, string text, int notificationType,

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Xml.Linq;
 using IS.GTNExpert.DAL.Common;
 using IS.GTNExpert.Platform.Core.Data;
 
@@ -15,9 +16,25 @@ namespace IS.GTNExpert.Platform.DAL.Common
             _unitOfWork = unitOfWork;
         }
 
+        public const long QueryPsmEventType = 12;
+
+        /// <summary>
+        /// Queues a query to USMT about the PSM (docNumber: serie, number, the serie's first part or null): an unsent
+        /// message, answered to the statement with pguId.
+        /// </summary>
         public USMTInformationMessage CreateQueryPSM(List<string> docNumber, DateTime issueDate, long? inspectorId, string pguId)
         {
-            throw new NotImplementedException();
+            var content = new XElement("QueryPSM",
+                new XElement("Serie", docNumber.ElementAtOrDefault(0)),
+                new XElement("Number", docNumber.ElementAtOrDefault(1)),
+                docNumber.ElementAtOrDefault(2) == null ? null : new XElement("Series", docNumber[2]),
+                new XElement("IssueDate", issueDate.ToString("yyyy-MM-dd")),
+                inspectorId == null ? null : new XElement("Inspector_Id", inspectorId),
+                new XElement("PguId", pguId));
+            var message = new USMTInformationMessage { EventType_Id = QueryPsmEventType, Content = content.ToString(), PguId = pguId };
+            _unitOfWork.Add(message);
+            _unitOfWork.SaveChanges();
+            return message;
         }
     }
 

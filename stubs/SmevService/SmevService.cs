@@ -1,8 +1,9 @@
-// Stand-in for the SMEV service: answers each operation from [SmevServiceAnswerSet] and keeps every call in [SmevServiceCallSet].
+// Stand-in for the SMEV service: answers each operation from [SmevServiceAnswerSet] (GIS GMP payments and quittances from [SmevServicePaymentSet], [SmevServiceQuittanceSet]) and keeps every call in [SmevServiceCallSet].
 using System;
 using System.Linq;
 using System.ServiceModel;
 using IS.GTNExpert.Core.Data;
+using IS.GTNExpert.Core.Data.Consts;
 using IS.GTNExpert.DAL.Common;
 using IS.GTNExpert.DAL.Common.SMEVServiceReference;
 
@@ -118,38 +119,101 @@ namespace SmevServiceStandIn
         public long? FNSRequestSmev3(bool isJuridical, long? inspectorId, long? userId, string pguId, string inn, string ogrn, string kpp)
         {
             Take(nameof(FNSRequestSmev3), $"isJuridical={isJuridical}; pguId={pguId}; inn={inn}; ogrn={ogrn}; kpp={kpp}");
-            return null;
+            return FnsQuestion(isJuridical, inspectorId);
         }
 
         public long? FNSRequest(bool isJuridical, long? inspectorId, long? userId, string pguId, string inn, string ogrn, string ogrnip)
         {
             Take(nameof(FNSRequest), $"isJuridical={isJuridical}; pguId={pguId}; inn={inn}; ogrn={ogrn}; ogrnip={ogrnip}");
-            return null;
+            return FnsQuestion(isJuridical, inspectorId);
         }
 
+        /// <summary>
+        /// The request to the FNS register (EGRUL or EGRIP) becomes a question waiting for its answer; its id goes back. A
+        /// Fault answer fails the call instead.
+        /// </summary>
+        private long FnsQuestion(bool isJuridical, long? inspectorId)
+        {
+            var question = new SMEVQuestion
+            {
+                Type = isJuridical ? SMEVQuestionTypeConsts.FNSULQuarySmev3 : SMEVQuestionTypeConsts.FNSIPQuarySmev3,
+                QueryDate = DateTime.Now,
+                Inspector_Id = inspectorId,
+                ShortResultText = "Запрос отправлен"
+            };
+            using (var uow = new UnitOfWork(_connectionString))
+            {
+                uow.Add(question);
+                uow.SaveChanges();
+            }
+            return question.Id;
+        }
+
+        /// <summary>
+        /// The request becomes an MVD question whose id goes back: an answer's Text is its result, a Fault answer an error kept
+        /// without a result; with none the question waits for its answer.
+        /// </summary>
         public long RequestAdministrativeViolation(bool incoming, long? inspectorId, long? userId, long? certificateIssueId, string pguId,
             DateTime? birthDate, string tc, string surName, string firstName, string middleName, string docSeria, string regNumber,
             string docType)
         {
-            Take(nameof(RequestAdministrativeViolation), $"pguId={pguId}; surName={surName}; firstName={firstName}; middleName={middleName}");
-            return 0;
+            SmevServiceAnswer answer = null;
+            string error = null;
+            try
+            {
+                answer = Take(nameof(RequestAdministrativeViolation), $"inspectorId={inspectorId}; pguId={pguId}; birthDate={birthDate:yyyy-MM-dd}; " +
+                    $"tc={tc}; surName={surName}; firstName={firstName}; middleName={middleName}; docSeria={docSeria}");
+            }
+            catch (FaultException e)
+            {
+                error = e.Message;
+            }
+            var question = new SMEVQuestion
+            {
+                Type = SMEVQuestionTypeConsts.MVDQuarySmev3,
+                QueryDate = DateTime.Now,
+                Inspector_Id = inspectorId,
+                IsGotResult = answer != null,
+                ResultText = error ?? answer?.Text,
+                ShortResultText = error != null ? "Ошибка: " + error : answer?.Text ?? "Запрос отправлен"
+            };
+            using (var uow = new UnitOfWork(_connectionString))
+            {
+                uow.Add(question);
+                uow.SaveChanges();
+            }
+            return question.Id;
         }
 
         public GISGMPPayment[] RequestPaymentsByPeriod(DateTime? dateFrom, DateTime dateTo, long? inspectorId, bool isAuto)
         {
             Take(nameof(RequestPaymentsByPeriod), $"dateFrom={dateFrom:s}; dateTo={dateTo:s}; isAuto={isAuto}");
-            return new GISGMPPayment[0];
+            using (var uow = new UnitOfWork(_connectionString))
+            {
+                return uow.ExecuteQuery<GISGMPPayment>("SELECT * FROM [dbo].[SmevServicePaymentSet] WHERE PaymentDate >= {0} AND PaymentDate < {1} ORDER BY Id",
+                    dateFrom ?? DateTime.MinValue, dateTo).ToArray();
+            }
         }
 
         public GISGMPQuittance[] RequestQuittancesByPeriod(DateTime? dateFrom, DateTime dateTo, long? inspectorId, bool isAuto)
         {
             Take(nameof(RequestQuittancesByPeriod), $"dateFrom={dateFrom:s}; dateTo={dateTo:s}; isAuto={isAuto}");
-            return new GISGMPQuittance[0];
+            using (var uow = new UnitOfWork(_connectionString))
+            {
+                return uow.ExecuteQuery<GISGMPQuittance>("SELECT * FROM [dbo].[SmevServiceQuittanceSet] WHERE CreationDate >= {0} AND CreationDate < {1} ORDER BY Id",
+                    dateFrom ?? DateTime.MinValue, dateTo).ToArray();
+            }
         }
 
         public GisGmpInfo GetGisGmpInfo()
         {
             return new GisGmpInfo { CertDate = Take(nameof(GetGisGmpInfo), null)?.Text };
+        }
+
+        public string SendCharge(long chargeId, string supplierBillId, string pguId, decimal totalAmount, long? inspectorId)
+        {
+            return Take(nameof(SendCharge), $"chargeId={chargeId}; supplierBillId={supplierBillId}; pguId={pguId}; totalAmount={totalAmount.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)}")?.Text
+                   ?? "Начисление принято";
         }
     }
 }

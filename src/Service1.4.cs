@@ -166,6 +166,7 @@ namespace GTNExpertService
                             s.RequestResultStealingSvr = "Запрос принят в обработку";
                             s.RequestStatusCodeStealingSvr = 1;
                             uow.SaveChangesWithoutCheck();
+                            car = s;
                         }
 
                         bool? isStealing = null;
@@ -190,21 +191,31 @@ namespace GTNExpertService
                             {
                                 if (car.PguId != null)
                                 {
-                                    var s = new EPGUCarRegistrationStatementDAO(uow).GetByPguId(car.PguId);
-                                    s.RequestResultStealingSvr = "СВР найден в реестре похищенной спецпродукции#" +
-                                                                 id.ToString();
-                                    s.RequestStatusCodeStealingSvr = 3;
-                                    uow.SaveChangesWithoutCheck();
+                                    // The write is skipped when the row as saved above already
+                                    // holds the same text and code.
+                                    if (car.RequestResultStealingSvr != "СВР найден в реестре похищенной спецпродукции#" +
+                                        id.ToString() || (car.RequestStatusCodeStealingSvr != 3))
+                                    {
+                                        var s = new EPGUCarRegistrationStatementDAO(uow).GetByPguId(car.PguId);
+                                        s.RequestResultStealingSvr = "СВР найден в реестре похищенной спецпродукции#" +
+                                                                     id.ToString();
+                                        s.RequestStatusCodeStealingSvr = 3;
+                                        uow.SaveChangesWithoutCheck();
+                                    }
                                 }
                             }
                             else
                             {
                                 if (car.PguId != null)
                                 {
-                                    var s = new EPGUCarRegistrationStatementDAO(uow).GetByPguId(car.PguId);
-                                    s.RequestResultStealingSvr = "СВР отсутствует в реестре похищенной спецпродукции";
-                                    s.RequestStatusCodeStealingSvr = 2;
-                                    uow.SaveChangesWithoutCheck();
+                                    if (car.RequestResultStealingSvr !=
+                                        "СВР отсутствует в реестре похищенной спецпродукции" || (car.RequestStatusCodeStealingSvr != 2))
+                                    {
+                                        var s = new EPGUCarRegistrationStatementDAO(uow).GetByPguId(car.PguId);
+                                        s.RequestResultStealingSvr = "СВР отсутствует в реестре похищенной спецпродукции";
+                                        s.RequestStatusCodeStealingSvr = 2;
+                                        uow.SaveChangesWithoutCheck();
+                                    }
                                 }
                             }
                         }
@@ -244,6 +255,7 @@ namespace GTNExpertService
                             s.RequestResultRegistration = "Запрос принят в обработку";
                             s.RequestStatusCodeRegistration = 1;
                             uow.SaveChangesWithoutCheck();
+                            car = s;
                         }
 
                         // This is an exact, case-sensitive match on the service code. A null
@@ -431,20 +443,33 @@ namespace GTNExpertService
                                 {
                                     if (car.PguId != null)
                                     {
-                                        var s = new EPGUCarRegistrationStatementDAO(uow).GetByPguId(car.PguId);
-                                        s.RequestResultRegistration = "Машина не найдена на учете";
-                                        s.RequestStatusCodeRegistration = 2;
-                                        uow.SaveChangesWithoutCheck();
+                                        // The write is skipped when the row as saved above
+                                        // already holds this exact text and code.
+                                        if (car.RequestResultRegistration != "Машина не найдена на учете" ||
+                                            (car.RequestStatusCodeRegistration != 2))
+                                        {
+                                            var s = new EPGUCarRegistrationStatementDAO(uow).GetByPguId(car.PguId);
+                                            s.RequestResultRegistration = "Машина не найдена на учете";
+                                            s.RequestStatusCodeRegistration = 2;
+                                            uow.SaveChangesWithoutCheck();
+                                        }
                                     }
                                 }
                                 else
                                 {
                                     if (car.PguId != null)
                                     {
-                                        var s = new EPGUCarRegistrationStatementDAO(uow).GetByPguId(car.PguId);
-                                        s.RequestResultRegistration = "Машина найдена на учете#" + id.ToString();
-                                        s.RequestStatusCodeRegistration = 3;
-                                        uow.SaveChangesWithoutCheck();
+                                        // "#" + id identifies the matching registration record.
+                                        // The id is always set here, because isRegistration
+                                        // becomes true only together with id.
+                                        if (car.RequestResultRegistration != "Машина найдена на учете#" + id.ToString() ||
+                                            (car.RequestStatusCodeRegistration != 3))
+                                        {
+                                            var s = new EPGUCarRegistrationStatementDAO(uow).GetByPguId(car.PguId);
+                                            s.RequestResultRegistration = "Машина найдена на учете#" + id.ToString();
+                                            s.RequestStatusCodeRegistration = 3;
+                                            uow.SaveChangesWithoutCheck();
+                                        }
                                     }
                                 }
                             }
@@ -454,20 +479,28 @@ namespace GTNExpertService
                                 {
                                     if (car.PguId != null)
                                     {
-                                        var s = new EPGUCarRegistrationStatementDAO(uow).GetByPguId(car.PguId);
-                                        s.RequestResultRegistration = "Машина не найдена на учете";
-                                        s.RequestStatusCodeRegistration = 3;
-                                        uow.SaveChangesWithoutCheck();
+                                        if (car.RequestResultRegistration != "Машина не найдена на учете" ||
+                                            (car.RequestStatusCodeRegistration != 3))
+                                        {
+                                            var s = new EPGUCarRegistrationStatementDAO(uow).GetByPguId(car.PguId);
+                                            s.RequestResultRegistration = "Машина не найдена на учете";
+                                            s.RequestStatusCodeRegistration = 3;
+                                            uow.SaveChangesWithoutCheck();
+                                        }
                                     }
                                 }
                                 else
                                 {
                                     if (car.PguId != null)
                                     {
-                                        var s = new EPGUCarRegistrationStatementDAO(uow).GetByPguId(car.PguId);
-                                        s.RequestResultRegistration = "Машина найдена на учете#" + id.ToString();
-                                        s.RequestStatusCodeRegistration = 2;
-                                        uow.SaveChangesWithoutCheck();
+                                        if (car.RequestResultRegistration != "Машина найдена на учете#" + id.ToString() ||
+                                            (car.RequestStatusCodeRegistration != 2))
+                                        {
+                                            var s = new EPGUCarRegistrationStatementDAO(uow).GetByPguId(car.PguId);
+                                            s.RequestResultRegistration = "Машина найдена на учете#" + id.ToString();
+                                            s.RequestStatusCodeRegistration = 2;
+                                            uow.SaveChangesWithoutCheck();
+                                        }
                                     }
                                 }
                             }

@@ -444,6 +444,7 @@ namespace GTNExpertService
                             recordCarRegistration.RequestResultStealing = "Запрос принят в обработку";
                             recordCarRegistration.RequestStatusCodeStealing = 1;
                             unitOfWork.SaveChangesWithoutCheck();
+                            car = recordCarRegistration;
                         }
 
                         bool? isFound = null;
@@ -469,7 +470,11 @@ namespace GTNExpertService
                             // including true, is written as status 2, "not found".
                             if (isFound == false)
                             {
-                                if (car.PguId != null)
+                                // The record is written only when the row as saved above holds
+                                // another text or code.
+                                if (car.PguId != null && (car.RequestResultStealing !=
+                                                          "Машина найдена в реестре угона#" + stealingId.ToString() ||
+                                                          car.RequestStatusCodeStealing != 3))
                                 {
                                     EPGUCarRegistrationStatement recordCarRegistration =
                                         new EPGUCarRegistrationStatementDAO(unitOfWork).GetByPguId(car.PguId);
@@ -481,7 +486,8 @@ namespace GTNExpertService
                             }
                             else
                             {
-                                if (car.PguId != null)
+                                if (car.PguId != null && (car.RequestResultStealing != "Машина отсутствует в реестре угона" ||
+                                                          car.RequestStatusCodeStealing != 2))
                                 {
                                     EPGUCarRegistrationStatement recordCarRegistration =
                                         new EPGUCarRegistrationStatementDAO(unitOfWork).GetByPguId(car.PguId);
@@ -535,6 +541,7 @@ namespace GTNExpertService
                             recordCarRegistration.RequestResultStealingPsm = "Запрос принят в обработку";
                             recordCarRegistration.RequestStatusCodeStealingPsm = 1;
                             unitOfWork.SaveChangesWithoutCheck();
+                            car = recordCarRegistration;
                         }
 
                         bool? isFound = null;
@@ -556,7 +563,9 @@ namespace GTNExpertService
                             // (status 2).
                             if (isFound == false)
                             {
-                                if (car.PguId != null)
+                                if (car.PguId != null && (car.RequestResultStealingPsm !=
+                                                          "ПСМ найден в реестре похищенной спецпродукции#" + stealingId.ToString() ||
+                                                          car.RequestStatusCodeStealingPsm != 3))
                                 {
                                     EPGUCarRegistrationStatement recordCarRegistration =
                                         new EPGUCarRegistrationStatementDAO(unitOfWork).GetByPguId(car.PguId);
@@ -568,7 +577,8 @@ namespace GTNExpertService
                             }
                             else
                             {
-                                if (car.PguId != null)
+                                if (car.PguId != null && (car.RequestResultStealingPsm != "ПСМ отсутствует в реестре похищенной спецпродукции" ||
+                                                          car.RequestStatusCodeStealingPsm != 2))
                                 {
                                     EPGUCarRegistrationStatement recordCarRegistration =
                                         new EPGUCarRegistrationStatementDAO(unitOfWork).GetByPguId(car.PguId);

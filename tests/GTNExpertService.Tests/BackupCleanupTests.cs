@@ -21,16 +21,6 @@ namespace GTNExpertService.Tests
             job.Invoke(logger, job.GetParameters().Length == 0 ? null : new object[] { null });
         }
 
-        private static void WaitFor(Func<bool> condition)
-        {
-            var until = DateTime.Now.AddSeconds(60);
-            while (!condition() && DateTime.Now < until)
-            {
-                Thread.Sleep(200);
-            }
-            Assert.True(condition());
-        }
-
         private static string State(int id)
         {
             return Convert.ToString(Database.Scalar("SELECT XML FROM WindowsGTNExpertServiceState WHERE Id = @p0", id));
@@ -68,7 +58,7 @@ namespace GTNExpertService.Tests
 
         private static void ReloadBackupResult()
         {
-            WaitFor(() => Saved("BackupDate") != null);
+            Timers.WaitFor(() => Saved("BackupDate") != null);
             OptionManager.BackupResult.BackupSuccess = !OptionManager.BackupResult.BackupSuccess;
             OptionManager.BackupResult.BackupMessage = null;
             OptionManager.BackupResult.BackupDate = null;
@@ -85,7 +75,7 @@ namespace GTNExpertService.Tests
 
             Run("BackupStart");
 
-            WaitFor(() => State(14).Contains("<Состояние>Резервирование успешно выполнено</Состояние>"));
+            Timers.WaitFor(() => State(14).Contains("<Состояние>Резервирование успешно выполнено</Состояние>"));
             var backup = Directory.GetFiles(folder, "Archive_GTNExpert_date_*.bak").Single();
             Assert.True(new FileInfo(backup).Length > 0);
             Assert.Empty(Directory.GetFiles(serverFolder, "*.bak"));
@@ -132,7 +122,7 @@ namespace GTNExpertService.Tests
             Run("BackupClearStart");
 
             string state = null;
-            WaitFor(() => (state = State(15)).Contains("<BackupsDeletedCount>1</BackupsDeletedCount>"));
+            Timers.WaitFor(() => (state = State(15)).Contains("<BackupsDeletedCount>1</BackupsDeletedCount>"));
             Assert.Contains("<State>Выполнено</State>", state);
             Assert.False(File.Exists(oldest));
             Assert.All(kept, x => Assert.True(File.Exists(x)));
@@ -173,11 +163,11 @@ namespace GTNExpertService.Tests
             Run("StartNotificationsAutoclean");
 
             string state = null;
-            WaitFor(() => (state = State(8)).Contains("<CountNotificationsDeleted>2</CountNotificationsDeleted>"));
+            Timers.WaitFor(() => (state = State(8)).Contains("<CountNotificationsDeleted>2</CountNotificationsDeleted>"));
             Assert.Contains("Удалено устаревших уведомлений: 2", state);
             Assert.Equal(1L, Convert.ToInt64(Database.Scalar("SELECT COUNT(*) FROM NotificationSet WHERE Text LIKE @p0", "Уведомление %")));
             Assert.Equal("Уведомление 29", Database.Scalar("SELECT Text FROM NotificationSet WHERE Text LIKE @p0", "Уведомление %"));
-            WaitFor(() => Saved("NextNotificationsAutocleanDate") != null);
+            Timers.WaitFor(() => Saved("NextNotificationsAutocleanDate") != null);
             AssertDaysAhead(2, Saved("NextNotificationsAutocleanDate"));
         }
 
@@ -200,11 +190,11 @@ namespace GTNExpertService.Tests
             Run("StartSmevAutoclean");
 
             string state = null;
-            WaitFor(() => (state = State(9)).Contains("<CountSmevLogsDeleted>2</CountSmevLogsDeleted>"));
+            Timers.WaitFor(() => (state = State(9)).Contains("<CountSmevLogsDeleted>2</CountSmevLogsDeleted>"));
             Assert.Contains("Удалено устаревших логов: 2", state);
             Assert.Equal(1L, Convert.ToInt64(Database.Scalar("SELECT COUNT(*) FROM SMEVLogSet WHERE Type LIKE @p0", "Журнал %")));
             Assert.Equal("Журнал 9", Database.Scalar("SELECT Type FROM SMEVLogSet WHERE Type LIKE @p0", "Журнал %"));
-            WaitFor(() => Saved("NextSmevAutocleanDate") != null);
+            Timers.WaitFor(() => Saved("NextSmevAutocleanDate") != null);
             AssertDaysAhead(3, Saved("NextSmevAutocleanDate"));
         }
     }

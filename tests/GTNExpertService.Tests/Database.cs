@@ -37,6 +37,33 @@ namespace GTNExpertService.Tests
             }
         }
 
+        public static System.Collections.Generic.List<string> Rows(string sql, params object[] values)
+        {
+            var rows = new System.Collections.Generic.List<string>();
+            using (var connection = new SqlConnection(ConnectionString))
+            using (var command = new SqlCommand(sql, connection))
+            {
+                for (var i = 0; i < values.Length; i++)
+                {
+                    command.Parameters.AddWithValue("@p" + i, values[i]);
+                }
+                connection.Open();
+                using (var reader = command.ExecuteReader())
+                {
+                    while (reader.Read())
+                    {
+                        var fields = new string[reader.FieldCount];
+                        for (var i = 0; i < fields.Length; i++)
+                        {
+                            fields[i] = System.Convert.ToString(reader.GetValue(i));
+                        }
+                        rows.Add(string.Join("|", fields));
+                    }
+                }
+            }
+            return rows;
+        }
+
         public static void SetOption(long id, string value)
         {
             Execute("DELETE FROM RegionOptionSet WHERE Id = @p0", id);

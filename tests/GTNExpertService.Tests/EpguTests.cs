@@ -78,37 +78,6 @@ namespace GTNExpertService.Tests
                    Database.Scalar($"SELECT RequestStatusCode{check} FROM EPGUCarRegistrationStatementSet WHERE Id = @p0", statementId);
         }
 
-        private static List<string> Rows(string sql, params object[] values)
-        {
-            var rows = new List<string>();
-            using (var connection = new SqlConnection(Database.ConnectionString))
-            using (var command = new SqlCommand(sql, connection))
-            {
-                for (var i = 0; i < values.Length; i++)
-                {
-                    command.Parameters.AddWithValue("@p" + i, values[i]);
-                }
-                connection.Open();
-                using (var reader = command.ExecuteReader())
-                {
-                    while (reader.Read())
-                    {
-                        rows.Add(string.Join("|", Enumerable.Range(0, reader.FieldCount).Select(reader.GetValue)));
-                    }
-                }
-            }
-            return rows;
-        }
-
-        private static void WaitFor(Func<bool> condition)
-        {
-            var until = DateTime.Now.AddSeconds(30);
-            while (!condition() && DateTime.Now < until)
-            {
-                Thread.Sleep(200);
-            }
-            Assert.True(condition());
-        }
 
         [Fact]
         public void ClaimsOfEachTypeAreFetchedCountedAndCheckedAgainstTheRegistersUsmtAndFns()
@@ -134,14 +103,14 @@ namespace GTNExpertService.Tests
             }
 
             Assert.Equal(new[] { $"FindClaim|type={Registration}; isTest=False", $"FindClaim|type={Deregistration}; isTest=False" },
-                Rows("SELECT Operation, Arguments FROM PguServiceCallSet ORDER BY Id"));
-            WaitFor(() => Convert.ToString(Database.Scalar("SELECT XML FROM WindowsGTNExpertServiceState WHERE Id = 202")).Contains("Получено 3 заявлений."));
+                Database.Rows("SELECT Operation, Arguments FROM PguServiceCallSet ORDER BY Id"));
+            Timers.WaitFor(() => Convert.ToString(Database.Scalar("SELECT XML FROM WindowsGTNExpertServiceState WHERE Id = 202")).Contains("Получено 3 заявлений."));
             Assert.Contains("<ProceduraOneEPGU>3</ProceduraOneEPGU>", Convert.ToString(Database.Scalar("SELECT XML FROM WindowsGTNExpertServiceState WHERE Id = 202")));
-            Assert.Equal(new[] { "Заявление 555 не принято" }, Rows("SELECT Text FROM NotificationSet WHERE Inspectorate_Id = (SELECT Id FROM InspectorateSet WHERE Code = 0)"));
+            Assert.Equal(new[] { "Заявление 555 не принято" }, Database.Rows("SELECT Text FROM NotificationSet WHERE Inspectorate_Id = (SELECT Id FROM InspectorateSet WHERE Code = 0)"));
 
-            var fns = Rows("SELECT Id, Type, IsGotResult FROM SMEVQuestionSet").Single().Split('|');
+            var fns = Database.Rows("SELECT Id, Type, IsGotResult FROM SMEVQuestionSet").Single().Split('|');
             Assert.Equal(new[] { SMEVQuestionTypeConsts.FNSULQuarySmev3, "False" }, fns.Skip(1));
-            var usmt = Rows("SELECT Id, EventType_Id, IsSent FROM USMTInformationMessageSet WHERE PguId = 'pgu-a'").Single().Split('|');
+            var usmt = Database.Rows("SELECT Id, EventType_Id, IsSent FROM USMTInformationMessageSet WHERE PguId = 'pgu-a'").Single().Split('|');
             Assert.Equal(new[] { "12", "False" }, usmt.Skip(1));
             Assert.Equal(new[]
             {
@@ -150,7 +119,7 @@ namespace GTNExpertService.Tests
                 "Запрос принят в обработку#" + usmt[0] + "|1", "Запрос принят в обработку#" + fns[0] + "|1"
             }, new[] { "Stealing", "StealingPsm", "StealingSvr", "Registration", "USMT", "FNS" }.Select(x => Result(a, x)));
             Assert.Contains("isJuridical=True; pguId=pgu-a; inn=5001234567; ogrn=1025000000001; kpp=",
-                Rows("SELECT Arguments FROM SmevServiceCallSet WHERE Operation = 'FNSRequestSmev3'"));
+                Database.Rows("SELECT Arguments FROM SmevServiceCallSet WHERE Operation = 'FNSRequestSmev3'"));
             Assert.Equal("Машина найдена в реестре угона#" + stolenPlate + "|3", Result(b, "Stealing"));
             Assert.Equal("Машина найдена на учете#" + carByPlate + "|2", Result(b, "Registration"));
             Assert.Equal("Машина отсутствует в реестре угона|2", Result(c, "Stealing"));
@@ -188,8 +157,8 @@ namespace GTNExpertService.Tests
                 Run(logger, "QueryEPGU", uow);
             }
 
-            Assert.Equal(2, Rows("SELECT Id FROM PguServiceCallSet").Count);
-            var notifications = Rows("SELECT Inspector_Id, Text FROM NotificationSet ORDER BY Inspector_Id");
+            Assert.Equal(2, Database.Rows("SELECT Id FROM PguServiceCallSet").Count);
+            var notifications = Database.Rows("SELECT Inspector_Id, Text FROM NotificationSet ORDER BY Inspector_Id");
             Assert.Equal(admins.Select(x => x.ToString()), notifications.Select(x => x.Split('|')[0]));
             Assert.All(notifications, x => Assert.Contains("Ошибка при запросе заявлений с ЕПГУ: StartGetResponseEPGU_autoEPGUStatus: Сервис ПГУ недоступен", x));
         }
@@ -210,8 +179,8 @@ namespace GTNExpertService.Tests
 
             Run(logger, "GetStatusRPGURegionMoscow");
 
-            Assert.Equal(new[] { "GetStatus|r-4", "GetStatus|c-41" }, Rows("SELECT Operation, Arguments FROM PguServiceCallSet ORDER BY Id"));
-            var texts = Rows("SELECT Text FROM NotificationSet WHERE Inspectorate_Id = (SELECT Id FROM InspectorateSet WHERE Code = 7) ORDER BY Id");
+            Assert.Equal(new[] { "GetStatus|r-4", "GetStatus|c-41" }, Database.Rows("SELECT Operation, Arguments FROM PguServiceCallSet ORDER BY Id"));
+            var texts = Database.Rows("SELECT Text FROM NotificationSet WHERE Inspectorate_Id = (SELECT Id FROM InspectorateSet WHERE Code = 7) ORDER BY Id");
             Assert.Equal(2, texts.Count);
             Assert.StartsWith("По заявлению с номером №r-17. Заявитель:Иванов Иван . ", texts[0]);
             Assert.Contains("Оплата не поступила в течение 3 дней.", texts[0]);

@@ -62,37 +62,6 @@ namespace GTNExpertService.Tests
             return Convert.ToString(Database.Scalar("SELECT XML FROM WindowsGTNExpertServiceState WHERE Id = @p0", id));
         }
 
-        private static List<string> Column(string sql, params object[] values)
-        {
-            using (var connection = new SqlConnection(Database.ConnectionString))
-            using (var command = new SqlCommand(sql, connection))
-            {
-                for (var i = 0; i < values.Length; i++)
-                {
-                    command.Parameters.AddWithValue("@p" + i, values[i]);
-                }
-                connection.Open();
-                using (var reader = command.ExecuteReader())
-                {
-                    var list = new List<string>();
-                    while (reader.Read())
-                    {
-                        list.Add(Convert.ToString(reader.GetValue(0)));
-                    }
-                    return list;
-                }
-            }
-        }
-
-        private static void WaitFor(Func<bool> condition)
-        {
-            var until = DateTime.Now.AddSeconds(30);
-            while (!condition() && DateTime.Now < until)
-            {
-                Thread.Sleep(200);
-            }
-            Assert.True(condition());
-        }
 
         private static void SetNextDateSendFns(DateTime date)
         {
@@ -124,10 +93,10 @@ namespace GTNExpertService.Tests
 
             Tick(logger, "SendFNSStart");
 
-            var file = Assert.Single(Column("SELECT Message FROM SMEVLogSet WHERE Type = 'Imns'"));
+            var file = Assert.Single(Database.Rows("SELECT Message FROM SMEVLogSet WHERE Type = 'Imns'"));
             Assert.Contains("ГРЗ=\"29АВ1234\" ИденНом=\"ОТСУТСТВУЕТ\"", file);
             Assert.DoesNotContain("5678", file);
-            Assert.Equal(new[] { registered + ":1" }, Column("SELECT Car_Id || ':' || Status FROM SendItemImnsSet"));
+            Assert.Equal(new[] { registered + ":1" }, Database.Rows("SELECT Car_Id || ':' || Status FROM SendItemImnsSet"));
             OptionManager.LoadDateSendFNS();
             Assert.True(OptionManager.NextDateSendFNS > DateTime.Now.AddHours(23));
             Assert.Contains("Выполнено! Передано файлов: 1", State(WindowsGTNExpertServiceStateConst.SendImns));
@@ -142,13 +111,13 @@ namespace GTNExpertService.Tests
 
             SetNextDateSendFns(DateTime.Now.AddHours(-23));
             Tick(logger, "SendFNSStart");
-            Assert.Empty(Column("SELECT Text FROM NotificationSet"));
+            Assert.Empty(Database.Rows("SELECT Text FROM NotificationSet"));
 
             SetNextDateSendFns(DateTime.Now.AddDays(-2).AddHours(-1));
             Tick(logger, "SendFNSStart");
             Assert.Equal(new[] { admin + ": Передача в ФНС СМЭВ 3 выключена. С последней выгрузке прошло: 2 дней" },
-                Column("SELECT Inspector_Id || ': ' || Text FROM NotificationSet"));
-            Assert.Empty(Column("SELECT Id FROM SendFileImnsSet"));
+                Database.Rows("SELECT Inspector_Id || ': ' || Text FROM NotificationSet"));
+            Assert.Empty(Database.Rows("SELECT Id FROM SendFileImnsSet"));
         }
 
         [Fact]
@@ -160,12 +129,12 @@ namespace GTNExpertService.Tests
             Database.SetOption((long)RegionOptionConstEnum.DataTimeSendToGASU, DateTime.Today.ToString());
 
             Tick(logger, "StartGasu");
-            Assert.Empty(Column("SELECT Id FROM SMEVLogSet"));
+            Assert.Empty(Database.Rows("SELECT Id FROM SMEVLogSet"));
 
             Database.SetOption((long)RegionOptionConstEnum.DataTimeSendToGASU, new DateTime(2026, 2, 10).ToString());
             Tick(logger, "StartGasu");
 
-            var sent = Column("SELECT Message FROM SMEVLogSet WHERE Type = 'Gasu' ORDER BY Id");
+            var sent = Database.Rows("SELECT Message FROM SMEVLogSet WHERE Type = 'Gasu' ORDER BY Id");
             Assert.Equal(2, sent.Count);
             Assert.Contains("Код=\"10001\"", sent[0]);
             Assert.Contains("Код=\"10002\"", sent[1]);
@@ -209,7 +178,7 @@ namespace GTNExpertService.Tests
             try
             {
                 LoggerType.GetMethod("StartSmev29").Invoke(logger, null);
-                WaitFor(() => State(WindowsGTNExpertServiceStateConst.Smev29).Contains("Принято 2 заявлений"));
+                Timers.WaitFor(() => State(WindowsGTNExpertServiceStateConst.Smev29).Contains("Принято 2 заявлений"));
             }
             finally
             {
@@ -217,7 +186,7 @@ namespace GTNExpertService.Tests
                 Database.SetOption((long)RegionOptionConstEnum.IsStartQuerySmev29, "0");
             }
 
-            Assert.Equal(new[] { "<Заявление Номер=\"29-1\" />", "<Заявление Номер=\"29-2\" />" }, Column("SELECT Message FROM SMEVLogSet WHERE Type = 'Smev29' ORDER BY Id"));
+            Assert.Equal(new[] { "<Заявление Номер=\"29-1\" />", "<Заявление Номер=\"29-2\" />" }, Database.Rows("SELECT Message FROM SMEVLogSet WHERE Type = 'Smev29' ORDER BY Id"));
             Assert.Contains("GET /queue", File.ReadAllText(Path.Combine(Smev29Dir, "requests.txt")));
             Assert.True(((StatusQuery)Field(logger, "smev29")).Status);
             Assert.False(((StatusQuery)Field(logger, "gisgmpCharge")).Status);
@@ -233,7 +202,7 @@ namespace GTNExpertService.Tests
             try
             {
                 LoggerType.GetMethod("StartSmev29").Invoke(logger, null);
-                WaitFor(() => State(WindowsGTNExpertServiceStateConst.Smev29).Contains("Ошибка при опросе очереди СМЭВ Архангельска"));
+                Timers.WaitFor(() => State(WindowsGTNExpertServiceStateConst.Smev29).Contains("Ошибка при опросе очереди СМЭВ Архангельска"));
             }
             finally
             {

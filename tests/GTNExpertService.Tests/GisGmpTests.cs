@@ -50,16 +50,6 @@ namespace GTNExpertService.Tests
                 new object[] { new EventLog { Source = EventLogConsts.Source, Log = EventLogConsts.Log }, new BackgroundWorker() }, null);
         }
 
-        private static void WaitFor(Func<bool> condition, int seconds = 40)
-        {
-            var until = DateTime.Now.AddSeconds(seconds);
-            while (!condition() && DateTime.Now < until)
-            {
-                Thread.Sleep(200);
-            }
-            Assert.True(condition());
-        }
-
         private static long Insert(string sql, params object[] values)
         {
             return Convert.ToInt64(Database.Scalar(sql + "; SELECT SCOPE_IDENTITY()", values));
@@ -76,31 +66,9 @@ namespace GTNExpertService.Tests
             Database.Execute("INSERT INTO SmevServicePaymentSet (PaymentId, PaymentTypeSupplierBillID, Amount, PaymentDate) VALUES (@p0, @p1, @p2, @p3)", paymentId, uin, amount, date);
         }
 
-        private static List<string> Rows(string sql, params object[] values)
-        {
-            var rows = new List<string>();
-            using (var connection = new SqlConnection(Database.ConnectionString))
-            using (var command = new SqlCommand(sql, connection))
-            {
-                for (var i = 0; i < values.Length; i++)
-                {
-                    command.Parameters.AddWithValue("@p" + i, values[i]);
-                }
-                connection.Open();
-                using (var reader = command.ExecuteReader())
-                {
-                    while (reader.Read())
-                    {
-                        rows.Add(string.Join("|", Enumerable.Range(0, reader.FieldCount).Select(i => Convert.ToString(reader.GetValue(i)))));
-                    }
-                }
-            }
-            return rows;
-        }
-
         private static List<string> Calls(string operation)
         {
-            return Rows("SELECT Arguments FROM SmevServiceCallSet WHERE Operation = @p0 ORDER BY Id", operation);
+            return Database.Rows("SELECT Arguments FROM SmevServiceCallSet WHERE Operation = @p0 ORDER BY Id", operation);
         }
 
         private static string State(int id)
@@ -130,7 +98,7 @@ namespace GTNExpertService.Tests
             try
             {
                 LoggerType.GetMethod("GetPaymentDocumentGISGMP", Members).Invoke(logger, null);
-                WaitFor(() => Calls("RequestQuittancesByPeriod").Count >= 2 && Option(104) != "");
+                Timers.WaitFor(() => Calls("RequestQuittancesByPeriod").Count >= 2 && Option(104) != "");
             }
             finally
             {
@@ -142,9 +110,9 @@ namespace GTNExpertService.Tests
             var payments = Calls("RequestPaymentsByPeriod");
             Assert.Equal($"dateFrom={now.AddMinutes(-90):s}; dateTo={now.AddMinutes(-30):s}; isAuto=True", payments[0]);
             Assert.StartsWith($"dateFrom={now.AddMinutes(-30):s}; ", payments[1]);
-            Assert.Equal(new[] { "P-1|" + charge, "P-2|" }, Rows("SELECT PaymentId, GISGMPCharge_Id FROM GISGMPPaymentSet ORDER BY PaymentId"));
-            Assert.Equal(new[] { "True" }, Rows("SELECT IsPaid FROM GISGMPChargeSet"));
-            Assert.Equal(new[] { "UIN-1|P-1|1" }, Rows("SELECT SupplierBillID, PaymentId, Status FROM GISGMPQuittanceSet"));
+            Assert.Equal(new[] { "P-1|" + charge, "P-2|" }, Database.Rows("SELECT PaymentId, GISGMPCharge_Id FROM GISGMPPaymentSet ORDER BY PaymentId"));
+            Assert.Equal(new[] { "True" }, Database.Rows("SELECT IsPaid FROM GISGMPChargeSet"));
+            Assert.Equal(new[] { "UIN-1|P-1|1" }, Database.Rows("SELECT SupplierBillID, PaymentId, Status FROM GISGMPQuittanceSet"));
             Assert.InRange(DateTime.Parse(Option(79)), now.AddHours(-1).AddSeconds(-1), DateTime.Now.AddHours(-1));
             Assert.Contains("<PaymentCountQueries>", State(WindowsGTNExpertServiceStateConst.GisGmp));
         }
@@ -173,7 +141,7 @@ namespace GTNExpertService.Tests
             Database.Execute("UPDATE SMEVQuestionSet SET IsGotResult = 1, ResultText = 'Платежи получены' WHERE Id = @p0", question);
             Assert.True(run.Join(20000));
             Assert.Single(Calls("RequestPaymentsByPeriod"));
-            Assert.Empty(Rows("SELECT Id FROM SMEVQuestionSet"));
+            Assert.Empty(Database.Rows("SELECT Id FROM SMEVQuestionSet"));
         }
 
         [Fact]
@@ -191,7 +159,7 @@ namespace GTNExpertService.Tests
             try
             {
                 LoggerType.GetMethod("LoadSettingBase").Invoke(logger, null);
-                WaitFor(() => State(WindowsGTNExpertServiceStateConst.PaymentForCharges).Contains("Получено платежей: 1."));
+                Timers.WaitFor(() => State(WindowsGTNExpertServiceStateConst.PaymentForCharges).Contains("Получено платежей: 1."));
             }
             finally
             {
@@ -199,8 +167,8 @@ namespace GTNExpertService.Tests
             }
 
             Assert.Contains("isAuto=False", Calls("RequestPaymentsByPeriod")[0]);
-            Assert.Equal(new[] { "P-3|" + charge }, Rows("SELECT PaymentId, GISGMPCharge_Id FROM GISGMPPaymentSet"));
-            Assert.Equal(new[] { "UIN-2|True", "UIN-3|False" }, Rows("SELECT BillSupplierBillID, IsPaid FROM GISGMPChargeSet ORDER BY Id"));
+            Assert.Equal(new[] { "P-3|" + charge }, Database.Rows("SELECT PaymentId, GISGMPCharge_Id FROM GISGMPPaymentSet"));
+            Assert.Equal(new[] { "UIN-2|True", "UIN-3|False" }, Database.Rows("SELECT BillSupplierBillID, IsPaid FROM GISGMPChargeSet ORDER BY Id"));
         }
 
         [Fact]
@@ -211,7 +179,7 @@ namespace GTNExpertService.Tests
             try
             {
                 LoggerType.GetMethod("CheckStatusQuery", Members).Invoke(logger, null);
-                WaitFor(() => State(WindowsGTNExpertServiceStateConst.PaymentForCharges).Contains("Нет неоплаченных начислений."));
+                Timers.WaitFor(() => State(WindowsGTNExpertServiceStateConst.PaymentForCharges).Contains("Нет неоплаченных начислений."));
             }
             finally
             {
@@ -238,7 +206,7 @@ namespace GTNExpertService.Tests
                 LoggerType.GetMethod("StartSendGisGmpCharges").Invoke(logger, null);
                 OptionManager.PeriodQueryGisGmpCharges = 0;
                 OptionManager.Save();
-                WaitFor(() => State(WindowsGTNExpertServiceStateConst.GisGmpCharges).Contains("Отправлено 2 из 2."));
+                Timers.WaitFor(() => State(WindowsGTNExpertServiceStateConst.GisGmpCharges).Contains("Отправлено 2 из 2."));
                 state = State(WindowsGTNExpertServiceStateConst.GisGmpCharges);
             }
             finally
@@ -250,8 +218,8 @@ namespace GTNExpertService.Tests
 
             Assert.Equal($"chargeId={a}; supplierBillId=UIN-A; pguId=pgu-a; totalAmount=500.00", Calls("SendCharge")[0]);
             Assert.Equal(new[] { "UIN-A|True|Начисление принято", "UIN-B|True|Начисление принято", "UIN-OLD|False|" },
-                Rows("SELECT BillSupplierBillID, IsSended, ChangeStatusText FROM GISGMPChargeSet ORDER BY Id"));
-            Assert.Equal(new[] { "pgu-a|8" }, Rows("SELECT PguId, Status FROM EPGUStatementStatusSet WHERE Status = 8"));
+                Database.Rows("SELECT BillSupplierBillID, IsSended, ChangeStatusText FROM GISGMPChargeSet ORDER BY Id"));
+            Assert.Equal(new[] { "pgu-a|8" }, Database.Rows("SELECT PguId, Status FROM EPGUStatementStatusSet WHERE Status = 8"));
             Assert.Contains("<TotalCount>2</TotalCount><TotalErrorCount>0</TotalErrorCount><CountCharge>1</CountCharge><CountChargeFromEPGU>1</CountChargeFromEPGU>", state);
         }
 
@@ -273,7 +241,7 @@ namespace GTNExpertService.Tests
             Assert.Single(Calls("SendCharge"));
             Assert.Contains("<TotalCount>0</TotalCount><TotalErrorCount>1</TotalErrorCount><CountCharge>0</CountCharge><CountChargeFromEPGU>0</CountChargeFromEPGU><ErrorCountCharge>1</ErrorCountCharge>", state);
             Assert.Contains("Начисление с таким УИН уже есть", state);
-            Assert.Equal(new[] { "False", "False" }, Rows("SELECT IsSended FROM GISGMPChargeSet"));
+            Assert.Equal(new[] { "False", "False" }, Database.Rows("SELECT IsSended FROM GISGMPChargeSet"));
         }
     }
 }

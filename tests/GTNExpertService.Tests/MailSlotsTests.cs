@@ -74,16 +74,6 @@ namespace GTNExpertService.Tests
             return Convert.ToString(Database.Scalar("SELECT XML FROM WindowsGTNExpertServiceState WHERE Id = @p0", id));
         }
 
-        private static void WaitFor(Func<bool> condition)
-        {
-            var until = DateTime.Now.AddSeconds(30);
-            while (!condition() && DateTime.Now < until)
-            {
-                Thread.Sleep(200);
-            }
-            Assert.True(condition());
-        }
-
         private static long Mails(string pguId, string type)
         {
             return Convert.ToInt64(Database.Scalar("SELECT COUNT(*) FROM EPGUMailSet WHERE PguId = @p0 AND Type = @p1", pguId, type));
@@ -126,7 +116,7 @@ namespace GTNExpertService.Tests
                 Assert.Single(Letters("exam@mail.test")));
             Assert.Empty(Letters("mfc-done@mail.test").Concat(Letters("checkup-past@mail.test")).Concat(Letters("exam-other@mail.test")));
             Assert.Equal(new[] { 1L, 1L, 1L }, new[] { Mails("mail-mfc", "MFC"), Mails("mail-checkup", "Checkup"), Mails("mail-exam", "Exam") });
-            WaitFor(() => State(WindowsGTNExpertServiceStateConst.SendMailRPGU).Contains("<State>Выполнено. Запрос через ") &&
+            Timers.WaitFor(() => State(WindowsGTNExpertServiceStateConst.SendMailRPGU).Contains("<State>Выполнено. Запрос через ") &&
                           State(WindowsGTNExpertServiceStateConst.SendMailRPGU).Contains("<TotalCount>1</TotalCount>"));
 
             SendMail(logger);
@@ -179,7 +169,7 @@ namespace GTNExpertService.Tests
             try
             {
                 LoggerType.GetMethod("StartGetSlots").Invoke(logger, null);
-                WaitFor(() => statistics().TotalCount >= 2);
+                Timers.WaitFor(() => statistics().TotalCount >= 2);
             }
             finally
             {

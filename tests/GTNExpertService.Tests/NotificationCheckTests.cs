@@ -30,16 +30,6 @@ namespace GTNExpertService.Tests
             LoggerType.GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(logger, new object[] { null });
         }
 
-        private static void WaitFor(Func<bool> condition)
-        {
-            var until = DateTime.Now.AddSeconds(30);
-            while (!condition() && DateTime.Now < until)
-            {
-                Thread.Sleep(200);
-            }
-            Assert.True(condition());
-        }
-
         private static long Id(string sql, params object[] values)
         {
             return Convert.ToInt64(Database.Scalar(sql + "; SELECT SCOPE_IDENTITY()", values));
@@ -81,7 +71,7 @@ namespace GTNExpertService.Tests
         private static void WaitIdle(object logger, string flag)
         {
             Thread.Sleep(500);
-            WaitFor(() => !(bool)LoggerType.GetField(flag, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(logger));
+            Timers.WaitFor(() => !(bool)LoggerType.GetField(flag, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(logger));
         }
 
         [Fact]
@@ -97,7 +87,7 @@ namespace GTNExpertService.Tests
             var logger = NewLogger();
 
             Run(logger, "StartCheckUnpaidViolations");
-            WaitFor(() => OptionManager.LastDateCheckNotPaidAdmViolation.HasValue);
+            Timers.WaitFor(() => OptionManager.LastDateCheckNotPaidAdmViolation.HasValue);
             var text = Assert.Single(Texts("Inspectorate_Id = @p0", inspectorate));
             Assert.Contains($"Владелец Иванов Иван, постановление АБ 0001, сумма штрафа {1500.00m}, максимальная дата оплаты {now.AddDays(-10):dd.MM.yyyy}", text);
             Assert.DoesNotContain("АБ 0002", text);
@@ -120,7 +110,7 @@ namespace GTNExpertService.Tests
             var logger = NewLogger();
 
             Run(logger, "StartCheckExpiringRpguApplication");
-            WaitFor(() => Texts("Inspectorate_Id = @p0", inspectorate).Length == 2 && OptionManager.LastDateCheckExpiringRpguApplications.HasValue);
+            Timers.WaitFor(() => Texts("Inspectorate_Id = @p0", inspectorate).Length == 2 && OptionManager.LastDateCheckExpiringRpguApplications.HasValue);
             Assert.Equal(2, Convert.ToInt32(Database.Scalar("SELECT COUNT(DISTINCT Inspector_Id) FROM NotificationSet WHERE Inspectorate_Id = @p0", inspectorate)));
             var text = Texts("Inspectorate_Id = @p0", inspectorate)[0];
             Assert.Contains("№ заявления на ПГУ: 7200001. Запрашиваемая услуга: Регистрация машины. Заявитель: Кузнецов Кузьма. Исполнить до: " +
@@ -156,7 +146,7 @@ namespace GTNExpertService.Tests
 
             Database.SetOption(161, "0");
             Run(logger, "StartCheckNewEpguAnswers");
-            WaitFor(() => Texts("Inspector_Id = @p0", inspector).Length == 1);
+            Timers.WaitFor(() => Texts("Inspector_Id = @p0", inspector).Length == 1);
             Assert.Equal("Получены 2 новых(ое) ответ(ов) из СМЭВ: Сведения о регистрации найдены,Сведения о юридическом лице.",
                 Texts("Inspector_Id = @p0", inspector)[0]);
             Assert.Equal(2, Convert.ToInt32(Database.Scalar("SELECT COUNT(*) FROM SMEVQuestionSet WHERE Inspector_Id = @p0 AND IsNotified = 1", inspector)));
@@ -186,7 +176,7 @@ namespace GTNExpertService.Tests
             var logger = NewLogger();
 
             Run(logger, "StartCheckAttraction");
-            WaitFor(() => File.Exists(log) && new FileInfo(log).Length > logged);
+            Timers.WaitFor(() => File.Exists(log) && new FileInfo(log).Length > logged);
             WaitIdle(logger, "_checkAttractionInProcess");
             Assert.Empty(Texts("Inspectorate_Id = @p0", inspectorate));
 
@@ -197,7 +187,7 @@ namespace GTNExpertService.Tests
             Database.SetOption(320, "1");
             Database.SetOption(391, "1");
             Run(logger, "StartCheckAttraction");
-            WaitFor(() => Texts("Inspectorate_Id = @p0", inspectorate).Length == 2);
+            Timers.WaitFor(() => Texts("Inspectorate_Id = @p0", inspectorate).Length == 2);
             var texts = Texts("Inspectorate_Id = @p0", inspectorate);
             Assert.StartsWith("Истёк срок действия ТО аттракционов у владельца Петров:", texts[0]);
             Assert.Contains($"Тип Карусель, название Ромашка, заводской номер W-1, ГРЗ 1111 АА 74, дата следующего ТО {DateTime.Today.AddDays(-3):dd.MM.yyyy}", texts[0]);
@@ -225,13 +215,13 @@ namespace GTNExpertService.Tests
             var logger = NewLogger();
 
             Run(logger, "StartCheckCertDate");
-            WaitFor(() => Texts(where, zero, text).Length == inspectors && OptionManager.LastDateCheckCertDate.Value.Date == DateTime.Today);
+            Timers.WaitFor(() => Texts(where, zero, text).Length == inspectors && OptionManager.LastDateCheckCertDate.Value.Date == DateTime.Today);
             WaitIdle(logger, "checkCertDateInProgress");
 
             Database.Execute(answer, certDate.ToString("s"));
             var called = Convert.ToInt32(Database.Scalar(calls));
             Run(logger, "StartCheckCertDate");
-            WaitFor(() => Convert.ToInt32(Database.Scalar(calls)) == called + 1);
+            Timers.WaitFor(() => Convert.ToInt32(Database.Scalar(calls)) == called + 1);
             WaitIdle(logger, "checkCertDateInProgress");
             Assert.Equal(inspectors, Texts(where, zero, text).Length);
         }

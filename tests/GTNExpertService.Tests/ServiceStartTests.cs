@@ -12,15 +12,6 @@ namespace GTNExpertService.Tests
 {
     public class ServiceStartTests
     {
-        private static void WaitFor(Func<bool> condition)
-        {
-            var until = DateTime.Now.AddSeconds(60);
-            while (!condition() && DateTime.Now < until)
-            {
-                Thread.Sleep(500);
-            }
-            Assert.True(condition());
-        }
 
         [Fact]
         public void OnStartRegistersThisMachineWritesStateRowsAndSchedulesTheEnabledTasks()
@@ -36,16 +27,16 @@ namespace GTNExpertService.Tests
             onStart.Invoke(service, new object[] { new string[0] });
             try
             {
-                WaitFor(() => Environment.MachineName.Equals(Database.Scalar("SELECT ComputerService FROM DbVersionSet")));
-                WaitFor(() => Convert.ToInt64(Database.Scalar("SELECT COUNT(*) FROM NetMachineSet WHERE NetNumber = 100 AND MachineName = @p0", Environment.MachineName)) == 1);
-                WaitFor(() => JobStorage.Current.GetConnection().GetRecurringJobs().Any(x => x.Id == "CarRegistrationEndCheck"));
+                Timers.WaitFor(() => Environment.MachineName.Equals(Database.Scalar("SELECT ComputerService FROM DbVersionSet")));
+                Timers.WaitFor(() => Convert.ToInt64(Database.Scalar("SELECT COUNT(*) FROM NetMachineSet WHERE NetNumber = 100 AND MachineName = @p0", Environment.MachineName)) == 1);
+                Timers.WaitFor(() => JobStorage.Current.GetConnection().GetRecurringJobs().Any(x => x.Id == "CarRegistrationEndCheck"));
                 var jobs = JobStorage.Current.GetConnection().GetRecurringJobs();
                 Assert.Equal(Cron.Daily(), jobs.Single(x => x.Id == "CarRegistrationEndCheck").Cron);
                 Assert.DoesNotContain(jobs, x => x.Id == "GoldenRecordUnloading");
-                WaitFor(() => Convert.ToString(Database.Scalar("SELECT XML FROM WindowsGTNExpertServiceState WHERE Id = 28")).Contains("<CarRegistrationEndCheckStatistics>"));
+                Timers.WaitFor(() => Convert.ToString(Database.Scalar("SELECT XML FROM WindowsGTNExpertServiceState WHERE Id = 28")).Contains("<CarRegistrationEndCheckStatistics>"));
 
                 Database.SetOption(390, "0");
-                WaitFor(() => !JobStorage.Current.GetConnection().GetRecurringJobs().Any(x => x.Id == "CarRegistrationEndCheck"));
+                Timers.WaitFor(() => !JobStorage.Current.GetConnection().GetRecurringJobs().Any(x => x.Id == "CarRegistrationEndCheck"));
             }
             finally
             {

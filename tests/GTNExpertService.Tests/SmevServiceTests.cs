@@ -60,16 +60,6 @@ namespace GTNExpertService.Tests
             return new UnitOfWork(ConnectionConsts.ConnectionStringServer);
         }
 
-        private static void WaitFor(Func<bool> condition, int seconds = 30)
-        {
-            var until = DateTime.Now.AddSeconds(seconds);
-            while (!condition() && DateTime.Now < until)
-            {
-                Thread.Sleep(200);
-            }
-            Assert.True(condition());
-        }
-
         private static long Question(string type, DateTime queryDate)
         {
             return Convert.ToInt64(Database.Scalar("INSERT INTO SMEVQuestionSet (Type, QueryDate, IsGotResult) VALUES (@p0, @p1, 0); SELECT SCOPE_IDENTITY()", type, queryDate));
@@ -128,7 +118,7 @@ namespace GTNExpertService.Tests
 
             Assert.Equal(new[] { "GetResponseSmev3(incoming=False; inspectorId=; userId=; isISUNP=False)" }, Calls());
             Assert.True(IsGotResult(question));
-            WaitFor(() => State(WindowsGTNExpertServiceStateConst.SMEV3).Contains("Получен ответ."));
+            Timers.WaitFor(() => State(WindowsGTNExpertServiceStateConst.SMEV3).Contains("Получен ответ."));
             Assert.Contains("<MVDCountQueries>1</MVDCountQueries>", State(WindowsGTNExpertServiceStateConst.SMEV3));
             Assert.Contains("<NoAnswewrSmev3>0</NoAnswewrSmev3>", State(WindowsGTNExpertServiceStateConst.SMEV3));
         }
@@ -143,7 +133,7 @@ namespace GTNExpertService.Tests
 
             Run(logger, "QuerySmev3", Uow());
             Assert.Empty(Calls());
-            WaitFor(() => State(WindowsGTNExpertServiceStateConst.SMEV3).Contains("Нет ответа."));
+            Timers.WaitFor(() => State(WindowsGTNExpertServiceStateConst.SMEV3).Contains("Нет ответа."));
             Assert.Contains("<NoAnswewrSmev3>1</NoAnswewrSmev3>", State(WindowsGTNExpertServiceStateConst.SMEV3));
 
             Question(SMEVQuestionTypeConsts.GISGMPPaymentsAdministrativeSmev3, DateTime.Now.AddDays(-2));
@@ -153,7 +143,7 @@ namespace GTNExpertService.Tests
             Run(logger, "QuerySmev3", Uow());
 
             Assert.Equal(2, Calls().Count);
-            WaitFor(() => State(WindowsGTNExpertServiceStateConst.SMEV3).Contains("<NoAnswewrSmev3>3</NoAnswewrSmev3>"));
+            Timers.WaitFor(() => State(WindowsGTNExpertServiceStateConst.SMEV3).Contains("<NoAnswewrSmev3>3</NoAnswewrSmev3>"));
         }
 
         [Fact]
@@ -178,7 +168,7 @@ namespace GTNExpertService.Tests
             try
             {
                 Run(logger, "StartGetStatusRequestSMEV3");
-                WaitFor(() => State(WindowsGTNExpertServiceStateConst.StatusRequest).Contains("Получен ответ."));
+                Timers.WaitFor(() => State(WindowsGTNExpertServiceStateConst.StatusRequest).Contains("Получен ответ."));
             }
             finally
             {
@@ -206,7 +196,7 @@ namespace GTNExpertService.Tests
             try
             {
                 Run(logger, "StartGetEpguSmev3");
-                WaitFor(() => State(WindowsGTNExpertServiceStateConst.EpguSmev3).Contains("<CreatedStatements>1</CreatedStatements>"));
+                Timers.WaitFor(() => State(WindowsGTNExpertServiceStateConst.EpguSmev3).Contains("<CreatedStatements>1</CreatedStatements>"));
             }
             finally
             {
@@ -273,7 +263,7 @@ namespace GTNExpertService.Tests
             try
             {
                 Run(logger, "CheckStatusQuery");
-                WaitFor(() => ((SMEV3EPGUStatistics)Field(logger, "smev3EPGUStatistics")).CanceledStatements == 1);
+                Timers.WaitFor(() => ((SMEV3EPGUStatistics)Field(logger, "smev3EPGUStatistics")).CanceledStatements == 1);
             }
             finally
             {
@@ -282,7 +272,7 @@ namespace GTNExpertService.Tests
             }
 
             Assert.True(IsGotResult(question));
-            WaitFor(() => State(WindowsGTNExpertServiceStateConst.SMEV3).Contains("<FNSULCountQueries>1</FNSULCountQueries>"));
+            Timers.WaitFor(() => State(WindowsGTNExpertServiceStateConst.SMEV3).Contains("<FNSULCountQueries>1</FNSULCountQueries>"));
             Assert.Contains("GetRequestSmev3(inspectorId=)", Calls());
         }
     }

@@ -13,6 +13,16 @@ namespace GTNExpertService.Tests
     /// </summary>
     public static class Timers
     {
+        public static void WaitFor(Func<bool> condition, int seconds = 60)
+        {
+            var until = DateTime.Now.AddSeconds(seconds);
+            while (!condition() && DateTime.Now < until)
+            {
+                Thread.Sleep(200);
+            }
+            Xunit.Assert.True(condition());
+        }
+
         public static void Stop(object logger)
         {
             if (logger == null)

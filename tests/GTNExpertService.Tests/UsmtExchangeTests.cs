@@ -37,16 +37,6 @@ namespace GTNExpertService.Tests
             return Long(sql + "; SELECT SCOPE_IDENTITY()", values);
         }
 
-        private static void WaitFor(Func<bool> condition)
-        {
-            var until = DateTime.Now.AddSeconds(60);
-            while (!condition() && DateTime.Now < until)
-            {
-                Thread.Sleep(500);
-            }
-            Assert.True(condition());
-        }
-
         private static Service1 NewService()
         {
             Database.SetRegion(50, null);
@@ -125,7 +115,7 @@ namespace GTNExpertService.Tests
             Assert.Equal("ПСМ найден#" + query, Database.Scalar("SELECT RequestResultUSMT FROM EPGUCarRegistrationStatementSet WHERE PguId = @p0", pguId));
             Assert.Equal(3L, Long("SELECT RequestStatusCodeUSMT FROM EPGUCarRegistrationStatementSet WHERE PguId = @p0", pguId));
             Assert.Equal(0L, Convert.ToInt64(Usmt("SELECT COUNT(*) FROM InformationMessageAnswer WHERE IsRead = 0")));
-            WaitFor(() => State(11).Contains(string.Format("<State>{0} запрос(ов). 1 ответ(ов).", night ? 3 : 2)));
+            Timers.WaitFor(() => State(11).Contains(string.Format("<State>{0} запрос(ов). 1 ответ(ов).", night ? 3 : 2)));
             Assert.Contains(string.Format("<SendMessage>2</SendMessage><ReaddMessage>1</ReaddMessage><SendDeleteMessage>{0}</SendDeleteMessage>", night ? 1 : 0), State(11));
         }
 
@@ -142,7 +132,7 @@ namespace GTNExpertService.Tests
             Assert.Equal(0L, Long("SELECT IsSent FROM USMTInformationMessageSet WHERE Id = @p0", broken));
             Assert.Equal(1L, Long("SELECT IsSent FROM USMTInformationMessageSet WHERE Id = @p0", good));
             Assert.Equal(1L, Long("SELECT Status FROM USMTWrittenOrStealingSpecialDocumentSet WHERE Id = @p0", document));
-            WaitFor(() => State(11).Contains("<Error>SendInformationMessage: "));
+            Timers.WaitFor(() => State(11).Contains("<Error>SendInformationMessage: "));
         }
 
         [Fact]
@@ -161,17 +151,17 @@ namespace GTNExpertService.Tests
             var worker = (BackgroundWorker)typeof(Service1).GetField("usmtByScheduleWorker", Any).GetValue(service);
             try
             {
-                WaitFor(() => Convert.ToInt64(Usmt("SELECT COUNT(DISTINCT Data) FROM UploadedRecord WHERE RegionCode = 50")) == 3);
+                Timers.WaitFor(() => Convert.ToInt64(Usmt("SELECT COUNT(DISTINCT Data) FROM UploadedRecord WHERE RegionCode = 50")) == 3);
                 Assert.Contains("Запущен график обмена с ФГИС УСМТ", File.ReadAllText(UsmtLog));
                 Assert.Contains("<WorkNumber>ЗН-1</WorkNumber>", Convert.ToString(Usmt("SELECT Data FROM UploadedRecord WHERE ObjectType = 'Car' ORDER BY Object_Id")));
-                WaitFor(() => OptionManager.UsmtStartDate > DateTime.Now);
+                Timers.WaitFor(() => OptionManager.UsmtStartDate > DateTime.Now);
                 Assert.Equal(0L, Long("SELECT COUNT(*) FROM USMTUploadSet WHERE IsConfirmed = 0"));
-                WaitFor(() => State(1).Contains("<progressBar>100</progressBar>"));
-                WaitFor(() => Long("SELECT COUNT(*) FROM USMTInformationMessageSet m JOIN USMTDeletedRecordsSet d ON d.Id = m.USMTDeletedRecords_Id WHERE m.EventType_Id = 11 AND d.ObjectType = 'Car' AND d.Object_Id = 999999") > 0);
+                Timers.WaitFor(() => State(1).Contains("<progressBar>100</progressBar>"));
+                Timers.WaitFor(() => Long("SELECT COUNT(*) FROM USMTInformationMessageSet m JOIN USMTDeletedRecordsSet d ON d.Id = m.USMTDeletedRecords_Id WHERE m.EventType_Id = 11 AND d.ObjectType = 'Car' AND d.Object_Id = 999999") > 0);
 
                 Database.Execute("UPDATE RegionOptionSet SET ValueData = '0' WHERE Id = 137");
-                WaitFor(() => !worker.IsBusy);
-                WaitFor(() => State(1).Contains("<lbProgress>Передача данных в базу УСМТ завершено</lbProgress>"));
+                Timers.WaitFor(() => !worker.IsBusy);
+                Timers.WaitFor(() => State(1).Contains("<lbProgress>Передача данных в базу УСМТ завершено</lbProgress>"));
                 Assert.Contains("Передача данных в базу УСМТ завершено", File.ReadAllText(UsmtLog));
             }
             finally
@@ -187,8 +177,8 @@ namespace GTNExpertService.Tests
             var logger = StartCheckUsmt(service, "127.0.0.1,1");
             try
             {
-                WaitFor(() => State(1).Contains("<lbProgress>Ошибка!</lbProgress><lbUsmtError>True</lbUsmtError>"));
-                WaitFor(() => "0".Equals(Database.Scalar("SELECT ValueData FROM RegionOptionSet WHERE Id = 137")));
+                Timers.WaitFor(() => State(1).Contains("<lbProgress>Ошибка!</lbProgress><lbUsmtError>True</lbUsmtError>"));
+                Timers.WaitFor(() => "0".Equals(Database.Scalar("SELECT ValueData FROM RegionOptionSet WHERE Id = 137")));
             }
             finally
             {

@@ -182,7 +182,6 @@ CREATE TABLE [dbo].[CertificateIssueOperationSet] (
     [EndDate] DATETIME NULL
 );
 
--- Categories as the certificate checks read them: each one followed by a comma ("B,C,").
 CREATE VIEW [dbo].[vwRegisterCertificate] AS
 SELECT o.[Id], o.[Person_Id], p.[Name] AS [Fullname], p.[BirthDate], o.[Inspectorate_Id], o.[Serie], o.[Number], o.[Categories],
     o.[IssueDate], o.[EndDate]

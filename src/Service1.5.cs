@@ -407,13 +407,12 @@ namespace GTNExpertService
                                     }
 
                                     // The id is taken from the last matching row, not the first.
-                                    // When cat2 is null, cat2 + "," is just ",", so any row whose
-                                    // Categories contains a comma gives an id even though find
-                                    // stays false.
+                                    // When cat2 is null, cat2 + "," is just ",", so any row gives
+                                    // an id even though find stays false.
                                     long? id = null;
                                     foreach (var item in drReader)
                                     {
-                                        if (item.Categories.Contains(cat2 + ","))
+                                        if ((item.Categories + ",").Contains(cat2 + ","))
                                         {
                                             id = item.Id;
                                         }

@@ -85,7 +85,7 @@ namespace GTNExpertService.Tests
         {
             var logger = NewLogger();
             var person = Person("Иванов Иван Иванович", Birth);
-            var certificate = Insert("INSERT INTO CertificateIssueOperationSet (Person_Id, Inspectorate_Id, Categories) VALUES (@p0, 1, 'C,D,')", person);
+            var certificate = Insert("INSERT INTO CertificateIssueOperationSet (Person_Id, Inspectorate_Id, Categories) VALUES (@p0, 1, 'C,D')", person);
             Application("c-1", "ИВАНОВ", "Иван", "Иванович", Birth, "TheoryBOperationOfCar = 1, PracticeC = 1");
             Application("c-2", "Иванов", "Иван", "Иванович", Birth, "PracticeE = 1");
             Application("c-3", "Иванов", "Иван", "Иванович", Birth.AddDays(1), "PracticeC = 1");
@@ -202,7 +202,7 @@ namespace GTNExpertService.Tests
         {
             var logger = NewLogger();
             var person = Person("О'Нил Шон", Birth, true);
-            var certificate = Insert("INSERT INTO CertificateIssueOperationSet (Person_Id, Inspectorate_Id, Categories) VALUES (@p0, 1, 'B,')", person);
+            var certificate = Insert("INSERT INTO CertificateIssueOperationSet (Person_Id, Inspectorate_Id, Categories) VALUES (@p0, 1, 'B')", person);
             var violation = Insert("INSERT INTO AdministrationViolationSet (Person_Id, CertificateIsConfiscation, CertificateSerie, CertificateNumber) VALUES (@p0, 1, '77', '1')", person);
             Application("o-1", "О'Нил", "Шон", null, Birth, "PracticeB = 1");
 

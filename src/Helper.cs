@@ -631,7 +631,7 @@ namespace GTNExpertService
                     ? error.Substring(0, maxLenght - str.Length)
                     : error;
             Helper.WriteTextToBase(Helper.Serialize(smev29Statistics),
-                (int)IS.GTNExpert.Core.Data.Consts.WindowsGTNExpertServiceStateConst.Smev29, eventLog1, error);
+                (int) IS.GTNExpert.Core.Data.Consts.WindowsGTNExpertServiceStateConst.Smev29, eventLog1, error);
         }
 
         #endregion //StatusSmev29

@@ -1,11 +1,11 @@
 using System;
 using System.Collections.Generic;
-using System.ServiceProcess;
-using IS.GTNExpert.DAL.Common;
 using System.Diagnostics;
 using System.Linq;
+using System.ServiceProcess;
 using IS.GTNExpert.Core.Data;
 using IS.GTNExpert.Core.Data.Consts;
+using IS.GTNExpert.DAL.Common;
 using IS.GTNExpert.DAL.Common.SMEVServiceReference;
 using IS.GTNExpert.DAL.GISGMP;
 using IS.GTNExpert.DAL.SMEV;

@@ -8,8 +8,7 @@ namespace IS.Core.Data
         /// <summary>
         /// Tells whether the GIS GMP exchange version stored in region option 221 belongs to one of the families named by the
         /// flags: the first is format 1.x through SMEV 2, where the answer comes in the call itself; the second is format 2.0
-        /// through SMEV 3, where the answer comes later to the questions sent; the third is format 2.1 and later. An empty or
-        /// unreadable version belongs to none.
+        /// through SMEV 3, where the answer comes later to the questions sent. An empty or unreadable version belongs to none.
         /// </summary>
         public static bool CheckVersionGisGmpFromVersionSmev(string versionSmev, bool isFirstVersion,
             bool isSecondVersion, bool isThirdVersion = false)
@@ -20,9 +19,7 @@ namespace IS.Core.Data
             {
                 return false;
             }
-            return (isFirstVersion && major == 1)
-                   || (isSecondVersion && major == 2 && minor == 0)
-                   || (isThirdVersion && (major > 2 || (major == 2 && minor > 0)));
+            return (isFirstVersion && major == 1) || (isSecondVersion && major == 2 && minor == 0);
         }
     }
 }

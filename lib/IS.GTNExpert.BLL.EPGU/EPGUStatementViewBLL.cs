@@ -15,12 +15,10 @@ namespace IS.GTNExpert.BLL.EPGU
         /// </summary>
         public static readonly int[] EndStatuses = { 3, 4, 10 };
 
-        private readonly List<UserRights> _userRights;
         private readonly UnitOfWork _unitOfWork;
 
         public EPGUStatementViewBLL(List<UserRights> userRights, UnitOfWork unitOfWork)
         {
-            _userRights = userRights;
             _unitOfWork = unitOfWork;
         }
 

@@ -38,10 +38,6 @@ namespace IS.GTNExpert.Core.Data
     public class GibddDeprivation
     {
         public long Id { get; set; }
-        public string Surname { get; set; }
-        public string Firstname { get; set; }
-        public string Middlename { get; set; }
-        public DateTime? BirthDate { get; set; }
     }
 
     public class FoundPerson

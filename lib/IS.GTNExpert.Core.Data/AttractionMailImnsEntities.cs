@@ -47,7 +47,6 @@ namespace IS.GTNExpert.Core.Data
         public long Id { get; set; }
         public string Code { get; set; }
         public string Name { get; set; }
-        public int ServiceGroup { get; set; }
     }
 
     public class SendItemImns
@@ -55,6 +54,5 @@ namespace IS.GTNExpert.Core.Data
         public long Id { get; set; }
         public long SendFileImns_Id { get; set; }
         public long Car_Id { get; set; }
-        public int? Status { get; set; }
     }
 }

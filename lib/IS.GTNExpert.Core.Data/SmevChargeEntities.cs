@@ -19,7 +19,6 @@ namespace IS.GTNExpert.Core.Data
         public string FullName { get; set; }
         /// <summary>Days left to carry out the application.</summary>
         public int? LeftImplementationPeriod { get; set; }
-        public DateTime? StatementDate { get; set; }
     }
 
     /// <summary>
@@ -33,7 +32,6 @@ namespace IS.GTNExpert.Core.Data
         public string BillSupplierBillID { get; set; }
         public string ChangeStatusText { get; set; }
         public bool? IsFromPgu { get; set; }
-        public DateTime BillDate { get; set; }
         public decimal TotalAmount { get; set; }
         public bool IsSended { get; set; }
         public DateTime? SendDate { get; set; }
@@ -53,8 +51,6 @@ namespace IS.GTNExpert.Core.Data
         public string ResultText { get; set; }
         public string ShortResultText { get; set; }
         public long? Inspector_Id { get; set; }
-        /// <summary>The inspector has been told of the answer.</summary>
-        public bool IsNotified { get; set; }
     }
 
     /// <summary>
@@ -63,7 +59,6 @@ namespace IS.GTNExpert.Core.Data
     public class SMEVLog
     {
         public long Id { get; set; }
-        public DateTime Date { get; set; }
     }
 
     /// <summary>
@@ -80,7 +75,6 @@ namespace IS.GTNExpert.Core.Data
     public class Person
     {
         public long Id { get; set; }
-        public string Name { get; set; }
         public string Snils { get; set; }
     }
 

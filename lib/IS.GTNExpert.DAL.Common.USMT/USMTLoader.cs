@@ -205,13 +205,7 @@ namespace IS.GTNExpert.DAL.Common.USMT
 
         private static int Count(UnitOfWork unitOfWork, USMTObjectType type)
         {
-            using (var connection = new SqlConnection(unitOfWork.ConnectionString))
-            using (var command = new SqlCommand("SELECT COUNT(*) FROM " + type.Table + " s WHERE" + NotConfirmed, connection))
-            {
-                command.Parameters.AddWithValue("@p0", type.Name);
-                connection.Open();
-                return Convert.ToInt32(command.ExecuteScalar());
-            }
+            return unitOfWork.ExecuteQuery<CountResult>("SELECT COUNT(*) AS [Value] FROM " + type.Table + " s WHERE" + NotConfirmed, type.Name).Single().Value;
         }
 
         /// <summary>

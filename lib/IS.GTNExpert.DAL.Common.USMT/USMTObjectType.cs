@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using IS.GTNExpert.Platform.Core.Data.Consts;
 
 namespace IS.GTNExpert.DAL.Common.USMT
@@ -19,8 +18,6 @@ namespace IS.GTNExpert.DAL.Common.USMT
         public static readonly USMTObjectType Certificate = new USMTObjectType { Name = USMTNameLastUploadConst.Certificate, Caption = "Удостоверения", Table = "[dbo].[CertificateIssueOperationSet]" };
         public static readonly USMTObjectType TempCertificate = new USMTObjectType { Name = USMTNameLastUploadConst.TempCertificate, Caption = "Времен. удостоверения", Table = "[dbo].[TempCertificateSet]" };
         public static readonly USMTObjectType SpecialDocument = new USMTObjectType { Name = USMTNameLastUploadConst.SpecialDocument, Caption = "Спецпродукция", Table = "[dbo].[SpecialDocumentSet]" };
-
-        public static readonly List<USMTObjectType> All = new List<USMTObjectType> { Car, TempRegistration, AdmPractice, Certificate, TempCertificate, SpecialDocument };
     }
 
     internal class CountResult

@@ -94,8 +94,8 @@ namespace IS.GTNExpert.DAL.Common.USMT
         }
 
         /// <summary>
-        /// Uploaded records of the chosen kinds whose rows are gone, uploaded between dateFrom and
-        /// dateTo; with onlyNotMarked, those not yet marked for deletion.
+        /// Uploaded records of the chosen kinds whose rows are gone and that are not yet marked for
+        /// deletion.
         /// </summary>
         public List<USMTDeletedRecordsView> GetWithFilter(DateTime? dateFrom, bool car, bool tempRegistration,
             bool admPractice, bool certificate, bool tempCertificate, bool specialDocument, bool carRestriction,
@@ -114,14 +114,9 @@ namespace IS.GTNExpert.DAL.Common.USMT
             foreach (var type in types)
             {
                 var sql = "SELECT l.[Id], l.[ObjectType], l.[Object_Id] FROM [dbo].[USMTUploadSet] l WHERE l.[ObjectType] = {0}" +
-                          " AND NOT EXISTS (SELECT 1 FROM " + type.Table + " s WHERE s.[Id] = l.[Object_Id])";
-                if (dateFrom.HasValue)
-                    sql += " AND l.[UploadDate] >= {1}";
-                if (dateTo.HasValue)
-                    sql += " AND l.[UploadDate] <= {2}";
-                if (onlyNotMarked)
-                    sql += " AND NOT EXISTS (SELECT 1 FROM [dbo].[USMTDeletedRecordsSet] d WHERE d.[ObjectType] = l.[ObjectType] AND d.[Object_Id] = l.[Object_Id])";
-                result.AddRange(_unitOfWork.ExecuteQuery<USMTDeletedRecordsView>(sql + " ORDER BY l.[Id]", type.Name, dateFrom, dateTo));
+                          " AND NOT EXISTS (SELECT 1 FROM " + type.Table + " s WHERE s.[Id] = l.[Object_Id])" +
+                          " AND NOT EXISTS (SELECT 1 FROM [dbo].[USMTDeletedRecordsSet] d WHERE d.[ObjectType] = l.[ObjectType] AND d.[Object_Id] = l.[Object_Id])";
+                result.AddRange(_unitOfWork.ExecuteQuery<USMTDeletedRecordsView>(sql + " ORDER BY l.[Id]", type.Name));
             }
             return result;
         }

@@ -22,7 +22,7 @@ namespace IS.GTNExpert.DAL.Common
         public List<USMTInformationMessage> GetAllNotSent(long exceptEventTypeId)
         {
             return _unitOfWork.DbSet<USMTInformationMessage>()
-                .Where(x => !x.IsSent && (x.EventType_Id == null || x.EventType_Id != exceptEventTypeId))
+                .Where(x => !x.IsSent && x.EventType_Id != exceptEventTypeId)
                 .ToList();
         }
 

@@ -12,7 +12,6 @@ namespace IS.GTNExpert.DAL.Common
     {
         private readonly List<Tracked> _tracked = new List<Tracked>();
         private readonly List<object> _added = new List<object>();
-        private readonly List<object> _removed = new List<object>();
 
         private class Tracked
         {
@@ -55,7 +54,7 @@ namespace IS.GTNExpert.DAL.Common
         {
         }
 
-        public static string TableName(Type type)
+        private static string TableName(Type type)
         {
             return "[" + type.Name + "Set]";
         }
@@ -83,11 +82,6 @@ namespace IS.GTNExpert.DAL.Common
         public void Add(object entity)
         {
             _added.Add(entity);
-        }
-
-        public void Remove(object entity)
-        {
-            _removed.Add(entity);
         }
 
         public int SaveChanges()
@@ -120,17 +114,8 @@ namespace IS.GTNExpert.DAL.Common
                 {
                     count += Insert(connection, entity);
                 }
-                foreach (var entity in _removed)
-                {
-                    using (var command = CreateCommand(connection, "DELETE FROM [dbo]." + TableName(entity.GetType()) + " WHERE [Id] = {0}",
-                        Property(entity.GetType(), "Id").GetValue(entity)))
-                    {
-                        count += command.ExecuteNonQuery();
-                    }
-                }
             }
             _added.Clear();
-            _removed.Clear();
             return count;
         }
 
@@ -143,7 +128,6 @@ namespace IS.GTNExpert.DAL.Common
         {
             _tracked.Clear();
             _added.Clear();
-            _removed.Clear();
         }
 
         private int Insert(SqlConnection connection, object entity)

@@ -15,10 +15,6 @@ namespace IS.GTNExpert.DAL.EPGU.PguServiceReference
 
     public class PguSendService50Client : ClientBase<IPguSendService50>, IPguSendService50
     {
-        public PguSendService50Client()
-        {
-        }
-
         public PguSendService50Client(string endpointConfigurationName, string remoteAddress)
             : base(endpointConfigurationName, remoteAddress)
         {

@@ -71,10 +71,7 @@ namespace IS.GTNExpert.DAL.EPGU
         /// </summary>
         public List<string> GetByStatus(string statuses, byte regionCode)
         {
-            var codes = StatusCodes.Parse(statuses);
-            return _unitOfWork.DbSet<EPGUCarRegistrationStatementView>()
-                .Where(x => x.Status.HasValue && codes.Contains(x.Status.Value) && x.PguId != null)
-                .Select(x => x.PguId).ToList();
+            return GetEPGUCarRegistrationStatementByStatus(statuses).Where(x => x.PguId != null).Select(x => x.PguId).ToList();
         }
 
         public List<EPGUCarRegistrationStatementView> GetEPGUCarRegistrationStatementByStatus(string statuses)

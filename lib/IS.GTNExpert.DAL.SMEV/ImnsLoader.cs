@@ -91,7 +91,7 @@ namespace IS.GTNExpert.DAL.SMEV
         public int Send(string fileName, UnitOfWork unitOfWork)
         {
             var file = new SendFileImnsDAO(unitOfWork).GetByFileName(fileName);
-            unitOfWork.ExecuteCommand("INSERT INTO [dbo].[SMEVLogSet] ([Date], [Type], [Message]) VALUES ({0}, {1}, {2})", DateTime.Now, "Imns", file.Xml);
+            SMEVAgent.WriteLog(unitOfWork, "Imns", XElement.Parse(file.Xml));
             return StatusSent;
         }
 

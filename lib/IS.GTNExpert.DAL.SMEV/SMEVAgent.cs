@@ -236,7 +236,7 @@ namespace IS.GTNExpert.DAL.SMEV
             }
         }
 
-        private static void WriteLog(UnitOfWork unitOfWork, string type, XElement message)
+        internal static void WriteLog(UnitOfWork unitOfWork, string type, XElement message)
         {
             unitOfWork.ExecuteCommand("INSERT INTO [dbo].[SMEVLogSet] ([Date], [Type], [Message]) VALUES ({0}, {1}, {2})",
                 DateTime.Now, type, message.ToString(SaveOptions.DisableFormatting));

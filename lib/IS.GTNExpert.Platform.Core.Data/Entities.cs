@@ -31,7 +31,6 @@ namespace IS.GTNExpert.Platform.Core.Data
         public long? Inspectorate_Id { get; set; }
         public Inspectorate Inspectorate { get; set; }
         public bool IsPguAdmin { get; set; }
-        public bool IsAdmin { get; set; }
     }
 
     public class UserRights
@@ -44,7 +43,6 @@ namespace IS.GTNExpert.Platform.Core.Data
     {
         public long Id { get; set; }
         public int? RegionCode { get; set; }
-        public string ComputerService { get; set; }
     }
 }
 

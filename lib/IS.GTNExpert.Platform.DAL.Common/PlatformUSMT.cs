@@ -45,7 +45,7 @@ namespace IS.GTNExpert.Platform.DAL.Common
             using (var unitOfWork = new UnitOfWork(false))
             {
                 var inspectorate = new InspectorateDAO(unitOfWork).GetByCode(inspectorateCode);
-                var inspector = inspectorate == null ? null : unitOfWork.DbSet<Inspector>().FirstOrDefault(x => x.Inspectorate_Id == inspectorate.Id);
+                var inspector = inspectorate == null ? null : new InspectorDAO(unitOfWork).GetByInspectorateId(inspectorate.Id).FirstOrDefault();
                 return inspector?.Id ?? 0;
             }
         }

@@ -8,8 +8,6 @@ namespace IS.GTNExpert.UI.Stealing.Infrastructure
 {
     public class StealingCarCheckResult
     {
-        public CarView Car { get; set; }
-
         public List<IS.GTNExpert.Core.Data.Stealing> StealingList { get; set; } = new List<IS.GTNExpert.Core.Data.Stealing>();
     }
 
@@ -48,7 +46,7 @@ namespace IS.GTNExpert.UI.Stealing.Infrastructure
             AddDocument(conditions, equal, "DiscardSvrSerie", car.DiscardSvrSerie, "DiscardSvrNumber", car.DiscardSvrNumber);
             AddDocument(conditions, equal, "GrzSerie", car.GrzSerie, "GrzNumber", car.GrzNumber);
 
-            var result = new StealingCarCheckResult { Car = car };
+            var result = new StealingCarCheckResult();
             if (conditions.Count > 0)
             {
                 using (var unitOfWork = new UnitOfWork(false))

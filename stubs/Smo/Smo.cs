@@ -15,11 +15,6 @@ namespace Microsoft.SqlServer.Management.Common
 
         public string ConnectionString { get; private set; }
 
-        internal object ExecuteScalar(string sql, params SqlParameter[] parameters)
-        {
-            return ExecuteScalar(null, sql, parameters);
-        }
-
         internal object ExecuteScalar(SqlInfoMessageEventHandler infoMessage, string sql, params SqlParameter[] parameters)
         {
             using (var connection = new SqlConnection(ConnectionString))
@@ -41,11 +36,11 @@ namespace Microsoft.SqlServer.Management.Smo
 {
     using Microsoft.SqlServer.Management.Common;
 
-    public enum BackupActionType { Database, Files, Log }
+    public enum BackupActionType { Files }
 
-    public enum BackupTruncateLogType { TruncateOnly, NoTruncate, Truncate }
+    public enum BackupTruncateLogType { TruncateOnly }
 
-    public enum DeviceType { LogicalDevice, Tape, File, Pipe, VirtualDevice, Url }
+    public enum DeviceType { File }
 
     public class PercentCompleteEventArgs : EventArgs
     {
@@ -61,7 +56,6 @@ namespace Microsoft.SqlServer.Management.Smo
 
     public class Database
     {
-        public string Name { get; set; }
     }
 
     public class ServerActiveDirectory
@@ -72,7 +66,7 @@ namespace Microsoft.SqlServer.Management.Smo
     {
         public Database this[string name]
         {
-            get { return new Database { Name = name }; }
+            get { return new Database(); }
         }
     }
 
@@ -87,7 +81,7 @@ namespace Microsoft.SqlServer.Management.Smo
 
         public string BackupDirectory
         {
-            get { return Convert.ToString(ConnectionContext.ExecuteScalar("SELECT SERVERPROPERTY('InstanceDefaultBackupPath')")); }
+            get { return Convert.ToString(ConnectionContext.ExecuteScalar(null, "SELECT SERVERPROPERTY('InstanceDefaultBackupPath')")); }
         }
 
         public DatabaseCollection Databases
@@ -138,11 +132,7 @@ namespace Microsoft.SqlServer.Management.Smo
 
         public void SqlBackup(Server server)
         {
-            var sql = "BACKUP DATABASE @database TO DISK = @disk";
-            if (PercentCompleteNotification > 0 && PercentCompleteNotification <= 100)
-            {
-                sql += " WITH STATS = " + PercentCompleteNotification;
-            }
+            var sql = "BACKUP DATABASE @database TO DISK = @disk WITH STATS = " + PercentCompleteNotification;
             foreach (var device in Devices)
             {
                 server.ConnectionContext.ExecuteScalar(OnInfoMessage, sql,

@@ -1,4 +1,4 @@
-// Stand-in for the SMTP server of the RPGU letters: ESMTP with STARTTLS and AUTH LOGIN/PLAIN on 127.0.0.1, keeping each letter it receives.
+// Stand-in for the SMTP server of the RPGU letters: ESMTP with STARTTLS and AUTH LOGIN on 127.0.0.1, keeping each letter it receives.
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
@@ -55,11 +55,8 @@ async Task Session(TcpClient client)
             {
                 case "EHLO":
                     await writer.WriteLineAsync("250-127.0.0.1");
-                    await writer.WriteLineAsync(stream is SslStream ? "250-AUTH LOGIN PLAIN" : "250-STARTTLS");
+                    await writer.WriteLineAsync(stream is SslStream ? "250-AUTH LOGIN" : "250-STARTTLS");
                     await writer.WriteLineAsync("250 8BITMIME");
-                    break;
-                case "HELO":
-                    await writer.WriteLineAsync("250 127.0.0.1");
                     break;
                 case "STARTTLS":
                     await writer.WriteLineAsync("220 Ready to start TLS");
@@ -70,30 +67,11 @@ async Task Session(TcpClient client)
                     stream = ssl;
                     (reader, writer) = Open(stream);
                     break;
-                case "AUTH" when stream is SslStream:
-                    var parts = rest.Split(' ');
-                    string user, password;
-                    if (parts[0].Equals("PLAIN", StringComparison.OrdinalIgnoreCase))
-                    {
-                        if (parts.Length < 2)
-                        {
-                            await writer.WriteLineAsync("334 ");
-                            parts = new[] { "PLAIN", await reader.ReadLineAsync() };
-                        }
-                        var plain = Decode(parts[1]).Split('\0');
-                        (user, password) = (plain.ElementAtOrDefault(1), plain.ElementAtOrDefault(2));
-                    }
-                    else
-                    {
-                        if (parts.Length < 2)
-                        {
-                            await writer.WriteLineAsync("334 VXNlcm5hbWU6");
-                            parts = new[] { "LOGIN", await reader.ReadLineAsync() };
-                        }
-                        user = Decode(parts[1]);
-                        await writer.WriteLineAsync("334 UGFzc3dvcmQ6");
-                        password = Decode(await reader.ReadLineAsync());
-                    }
+                case "AUTH" when stream is SslStream && rest.Equals("LOGIN", StringComparison.OrdinalIgnoreCase):
+                    await writer.WriteLineAsync("334 VXNlcm5hbWU6");
+                    string user = Decode(await reader.ReadLineAsync());
+                    await writer.WriteLineAsync("334 UGFzc3dvcmQ6");
+                    string password = Decode(await reader.ReadLineAsync());
                     string accounts = Path.Combine(dir, "accounts.txt");
                     if (File.Exists(accounts) && File.ReadAllLines(accounts).Contains(user + ":" + password))
                     {
@@ -138,9 +116,6 @@ async Task Session(TcpClient client)
                 case "RSET":
                     from = null;
                     to.Clear();
-                    await writer.WriteLineAsync("250 OK");
-                    break;
-                case "NOOP":
                     await writer.WriteLineAsync("250 OK");
                     break;
                 case "QUIT":

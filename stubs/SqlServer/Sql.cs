@@ -19,7 +19,6 @@ sealed class Engine : IDisposable
     readonly int spid;
     SqliteConnection conn;
     bool inTransaction;
-    HashSet<string> intIdentity;
     public string Name;
 
     public Engine(int spid) { this.spid = spid; }
@@ -33,7 +32,6 @@ sealed class Engine : IDisposable
         conn = c;
         Name = name;
         inTransaction = false;
-        intIdentity = null;
     }
 
     public void Reset(string loginDb, bool rollback)
@@ -59,11 +57,8 @@ sealed class Engine : IDisposable
         var c = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = path, Pooling = false, DefaultTimeout = 60 }.ToString());
         c.Open();
         c.CreateFunction("upper", (string s) => s?.ToUpperInvariant(), true);
-        c.CreateFunction("lower", (string s) => s?.ToLowerInvariant(), true);
         c.CreateFunction("like", (string pattern, string value) => pattern == null || value == null ? (object)null : Like(pattern, value) ? 1L : 0L, true);
-        c.CreateFunction("newid", () => Guid.NewGuid().ToString());
         c.CreateFunction("serverproperty", (string p) => ServerProperty(p));
-        c.CreateFunction("db_name", () => Path.GetFileNameWithoutExtension(path));
         using var cmd = c.CreateCommand();
         cmd.CommandText = "PRAGMA busy_timeout=60000";
         cmd.ExecuteNonQuery();
@@ -108,21 +103,10 @@ sealed class Engine : IDisposable
 
     static object ServerProperty(string p)
     {
-        switch (p?.ToLowerInvariant())
-        {
-            case "instancedefaultbackuppath":
-                string dir = Path.Combine(Program.DataDir, "backup");
-                Directory.CreateDirectory(dir);
-                return dir + Path.DirectorySeparatorChar;
-            case "instancedefaultdatapath": case "instancedefaultlogpath": return Program.DataDir + Path.DirectorySeparatorChar;
-            case "productversion": return "15.0.2000.5";
-            case "productlevel": return "RTM";
-            case "edition": return "Developer Edition (64-bit)";
-            case "engineedition": return 3L;
-            case "machinename": case "servername": return Environment.MachineName;
-            case "collation": return "SQL_Latin1_General_CP1_CI_AS";
-            default: return null;
-        }
+        if (!string.Equals(p, "InstanceDefaultBackupPath", StringComparison.OrdinalIgnoreCase)) return null;
+        string dir = Path.Combine(Program.DataDir, "backup");
+        Directory.CreateDirectory(dir);
+        return dir + Path.DirectorySeparatorChar;
     }
 
     static bool Like(string pattern, string value)
@@ -176,47 +160,22 @@ sealed class Engine : IDisposable
 
     static string Unmask(string s, List<string> lits) => Regex.Replace(s, "\x01(\\d+)\x02", m => lits[int.Parse(m.Groups[1].Value)]);
 
-    static string Literal(string lit) => lit.Length >= 2 ? lit[1..^1].Replace("''", "'") : lit;
-
     static IEnumerable<string> Split(string masked) =>
         Regex.Replace(masked, @"^\s*GO\s*$", ";", RegexOptions.Multiline | I).Split(';').Where(s => !string.IsNullOrWhiteSpace(s));
 
     static readonly (Regex re, string to)[] Rules = new (string, string)[]
     {
-        (@"\bSET\s+(NOCOUNT|ANSI_\w+|ARITHABORT|QUOTED_IDENTIFIER|CONCAT_NULL_YIELDS_NULL|XACT_ABORT|IMPLICIT_TRANSACTIONS|NUMERIC_ROUNDABORT|CURSOR_CLOSE_ON_COMMIT|FMTONLY|NO_BROWSETABLE|STATISTICS\s+\w+|IDENTITY_INSERT\s+\S+)\s+(ON|OFF)\b", " "),
-        (@"\bSET\s+(TEXTSIZE|LOCK_TIMEOUT|DATEFIRST|ROWCOUNT)\s+-?\d+", " "),
-        (@"\bSET\s+(LANGUAGE|DATEFORMAT|DEADLOCK_PRIORITY)\s+\w+", " "),
-        (@"\bSET\s+TRANSACTION\s+ISOLATION\s+LEVEL\s+(READ\s+UNCOMMITTED|READ\s+COMMITTED|REPEATABLE\s+READ|SNAPSHOT|SERIALIZABLE)", " "),
         (@"(?<![\w@#$])N(?=\x01)", ""),
-        (@"(\[[^\]]+\]|\w+)\s*\.\s*(\[dbo\]|dbo)\s*\.\s*", ""),
         (@"(\[dbo\]|\bdbo)\s*\.\s*", ""),
         (@"\bISNULL\s*\(", "IFNULL("),
-        (@"\bLEN\s*\(", "LENGTH("),
-        (@"\bCOUNT_BIG\s*\(", "COUNT("),
-        (@"\b(GETDATE|SYSDATETIME|CURRENT_TIMESTAMP)\s*\(\s*\)", "strftime('%Y-%m-%d %H:%M:%f','now','localtime')"),
-        (@"\b(GETUTCDATE|SYSUTCDATETIME)\s*\(\s*\)", "strftime('%Y-%m-%d %H:%M:%f','now')"),
-        (@"\bSCOPE_IDENTITY\s*\(\s*\)|@@IDENTITY\b", "last_insert_rowid()"),
-        (@"@@ROWCOUNT\b", "changes()"),
-        (@"@@VERSION\b", "'Microsoft SQL Server 2019 (RTM) - 15.0.2000.5 (SQLite stand-in)'"),
-        (@"@@SERVERNAME\b", "'" + Environment.MachineName.Replace("'", "''") + "'"),
-        (@"@@TRANCOUNT\b", "0"),
-        (@"\bWITH\s*\(\s*NOLOCK\s*\)", ""),
-        (@"\b(NON)?CLUSTERED\b", ""),
-        (@"\bROWGUIDCOL\b", ""),
+        (@"\bGETDATE\s*\(\s*\)", "strftime('%Y-%m-%d %H:%M:%f','now','localtime')"),
+        (@"\bSCOPE_IDENTITY\s*\(\s*\)", "last_insert_rowid()"),
         (@"\(\s*MAX\s*\)", "(2147483647)"),
-        // An identity column must be declared INTEGER to be SQLite's rowid; the case keeps INT ("integer") apart from BIGINT ("INTEGER").
+        // An identity column must be declared INTEGER to be SQLite's rowid.
         (@"\bBIGINT\s+IDENTITY\s*(\(\s*-?\d+\s*,\s*-?\d+\s*\))?", "INTEGER"),
-        (@"\bINT\s+IDENTITY\s*(\(\s*-?\d+\s*,\s*-?\d+\s*\))?", "integer"),
-        (@"\bIDENTITY\s*\(\s*-?\d+\s*,\s*-?\d+\s*\)", ""),
-        (@"\bWITH\s*\((\s*\w+\s*=\s*\w+\s*,?)+\)", ""),
-        (@"\)\s*ON\s+\[?PRIMARY\]?(\s*TEXTIMAGE_ON\s+\[?PRIMARY\]?)?", ")"),
-        (@"\bOFFSET\s+(\S+)\s+ROWS?\s+FETCH\s+(NEXT|FIRST)\s+(\S+)\s+ROWS?\s+ONLY\b", "LIMIT $3 OFFSET $1"),
-        (@"^\s*INSERT\s+(?!INTO\b)", "INSERT INTO "),
-        (@"^\s*DELETE\s+(?!FROM\b)", "DELETE FROM "),
-        (@"^\s*(BEGIN|COMMIT|ROLLBACK)\s+TRAN\b", "$1 TRANSACTION"),
     }.Select(r => (new Regex(r.Item1, I), r.Item2)).ToArray();
 
-    static readonly Regex Top = new(@"\bSELECT\s+(DISTINCT\s+)?TOP\s*(\(\s*([^()]+?)\s*\)|(\d+))(\s+PERCENT)?", I);
+    static readonly Regex Top = new(@"\bSELECT\s+(DISTINCT\s+)?TOP\s*(\(\s*([^()]+?)\s*\)|(\d+))", I);
 
     static string Translate(string s, ICollection<string> paramNames)
     {
@@ -268,24 +227,15 @@ sealed class Engine : IDisposable
             if (string.IsNullOrWhiteSpace(stmt)) continue;
             try
             {
-                Match m;
-                if ((m = Regex.Match(stmt, @"^\s*USE\s+\[?([^\]\s]+)\]?\s*$", I)).Success)
+                Match m = Regex.Match(stmt, @"^\s*BACKUP\s+DATABASE\s+@(\w+)\s+TO\s+DISK\s*=\s*@(\w+)\s+WITH\s+STATS\s*=\s*(\d+)\s*$", I);
+                if (m.Success)
                 {
-                    string old = Name;
-                    Use(m.Groups[1].Value);
-                    w.EnvChange(1, Name, old);
-                    w.Done(done, 1, 0, 0);
-                }
-                else if ((m = Regex.Match(stmt, @"^\s*BACKUP\s+DATABASE\s+(@\w+|\[?[^\]\s]+\]?)\s+TO\s+DISK\s*=\s*(@\w+|\x01\d+\x02)(?:\s+WITH\s+(.*))?$", I | RegexOptions.Singleline)).Success)
-                {
-                    string Operand(string s) => s[0] == '@' ? Convert.ToString(ps?.FirstOrDefault(p => p.name.TrimStart('@').Equals(s[1..], StringComparison.OrdinalIgnoreCase)).value
-                        ?? throw new Exception($"Must declare the scalar variable \"{s}\"."), Inv)
-                        : s[0] == '\x01' ? Literal(lits[int.Parse(s[1..^1])]) : s.Trim('[', ']');
+                    string Operand(string name) => Convert.ToString(ps?.FirstOrDefault(p => p.name.TrimStart('@').Equals(name, StringComparison.OrdinalIgnoreCase)).value
+                        ?? throw new Exception($"Must declare the scalar variable \"@{name}\"."), Inv);
                     string db = Operand(m.Groups[1].Value);
                     Backup(db, Operand(m.Groups[2].Value));
-                    var stats = Regex.Match(m.Groups[3].Value, @"\bSTATS\b(?:\s*=\s*(\d+))?", I);
-                    int step = stats.Groups[1].Success ? Math.Max(1, int.Parse(stats.Groups[1].Value)) : 10;
-                    for (int percent = step; stats.Success && percent < 100 + step; percent += step)
+                    int step = Math.Max(1, int.Parse(m.Groups[3].Value));
+                    for (int percent = step; percent < 100 + step; percent += step)
                         w.Message(0xAB, 3211, 0, $"{Math.Min(percent, 100)} percent processed.");
                     w.Message(0xAB, 3014, 0, $"BACKUP DATABASE successfully processed pages for database '{db}'.");
                     w.Done(done, 1, 0, 0);
@@ -312,7 +262,6 @@ sealed class Engine : IDisposable
 
     void Execute(string sql, string original, List<(string name, object value)> ps, W w, byte done)
     {
-        if (Regex.IsMatch(sql, @"^\s*(CREATE|ALTER|DROP)\b", I)) intIdentity = null;
         using var cmd = conn.CreateCommand();
         cmd.CommandText = sql;
         foreach (var (name, value) in ps ?? new())
@@ -363,7 +312,6 @@ sealed class Engine : IDisposable
         {
             string name = rd.GetName(i);
             string d = decl[i] ?? "";
-            if (d == "INTEGER" && IntIdentity().Count > 0 && Origin(rd, i, ref schema) is var (t, col) && intIdentity.Contains(t + "." + col)) d = "INT";
             Kind kind;
             int size = 0, prec = 18, scale = 0;
             switch (d)
@@ -440,19 +388,6 @@ sealed class Engine : IDisposable
     {
         schema ??= rd.GetSchemaTable();
         return (schema.Rows[i]["BaseTableName"] as string, schema.Rows[i]["BaseColumnName"] as string);
-    }
-
-    // "table.column" of the INT IDENTITY columns: stored as "integer" in the CREATE TABLE text (BIGINT IDENTITY as "INTEGER").
-    HashSet<string> IntIdentity()
-    {
-        if (intIdentity != null) return intIdentity;
-        var set = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        using var c = conn.CreateCommand();
-        c.CommandText = "SELECT name, sql FROM sqlite_master WHERE type = 'table' AND sql IS NOT NULL";
-        using var r = c.ExecuteReader();
-        while (r.Read())
-            foreach (Match m in Regex.Matches(r.GetString(1), @"[\[""]?(\w+)[\]""]?\s+integer\b")) set.Add(r.GetString(0) + "." + m.Groups[1].Value);
-        return intIdentity = set;
     }
 
     static void Value(W w, Col c, object v)

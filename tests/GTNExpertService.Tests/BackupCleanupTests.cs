@@ -1,6 +1,4 @@
 using System;
-using System.ComponentModel;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -15,15 +13,9 @@ namespace GTNExpertService.Tests
         private static void Run(string method)
         {
             var loggerType = typeof(Service1).GetNestedType("Logger", BindingFlags.NonPublic);
-            var logger = Activator.CreateInstance(loggerType, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null,
-                new object[] { new EventLog { Source = EventLogConsts.Source, Log = EventLogConsts.Log }, new BackgroundWorker() }, null);
+            var logger = Timers.NewLogger();
             var job = loggerType.GetMethod(method, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
             job.Invoke(logger, job.GetParameters().Length == 0 ? null : new object[] { null });
-        }
-
-        private static string State(int id)
-        {
-            return Convert.ToString(Database.Scalar("SELECT XML FROM WindowsGTNExpertServiceState WHERE Id = @p0", id));
         }
 
         private static DateTime? Saved(string key)
@@ -75,7 +67,7 @@ namespace GTNExpertService.Tests
 
             Run("BackupStart");
 
-            Timers.WaitFor(() => State(14).Contains("<Состояние>Резервирование успешно выполнено</Состояние>"));
+            Timers.WaitFor(() => Database.State(14).Contains("<Состояние>Резервирование успешно выполнено</Состояние>"));
             var backup = Directory.GetFiles(folder, "Archive_GTNExpert_date_*.bak").Single();
             Assert.True(new FileInfo(backup).Length > 0);
             Assert.Empty(Directory.GetFiles(serverFolder, "*.bak"));
@@ -94,7 +86,7 @@ namespace GTNExpertService.Tests
             ReloadBackupResult();
             Assert.False(OptionManager.BackupResult.BackupSuccess);
             Assert.Equal("Не выбрана папка.", OptionManager.BackupResult.BackupMessage);
-            Assert.Contains("<Состояние>Не выбрана папка</Состояние>", State(14));
+            Assert.Contains("<Состояние>Не выбрана папка</Состояние>", Database.State(14));
         }
 
         [Fact]
@@ -122,7 +114,7 @@ namespace GTNExpertService.Tests
             Run("BackupClearStart");
 
             string state = null;
-            Timers.WaitFor(() => (state = State(15)).Contains("<BackupsDeletedCount>1</BackupsDeletedCount>"));
+            Timers.WaitFor(() => (state = Database.State(15)).Contains("<BackupsDeletedCount>1</BackupsDeletedCount>"));
             Assert.Contains("<State>Выполнено</State>", state);
             Assert.False(File.Exists(oldest));
             Assert.All(kept, x => Assert.True(File.Exists(x)));
@@ -139,8 +131,8 @@ namespace GTNExpertService.Tests
 
             Run("LoadClearBackup");
 
-            Assert.Contains("<State>Данные отсутствуют</State>", State(15));
-            Assert.Contains("<NextClearDate>2031-01-02T03:04:05</NextClearDate>", State(15));
+            Assert.Contains("<State>Данные отсутствуют</State>", Database.State(15));
+            Assert.Contains("<NextClearDate>2031-01-02T03:04:05</NextClearDate>", Database.State(15));
         }
 
         [Fact]
@@ -163,7 +155,7 @@ namespace GTNExpertService.Tests
             Run("StartNotificationsAutoclean");
 
             string state = null;
-            Timers.WaitFor(() => (state = State(8)).Contains("<CountNotificationsDeleted>2</CountNotificationsDeleted>"));
+            Timers.WaitFor(() => (state = Database.State(8)).Contains("<CountNotificationsDeleted>2</CountNotificationsDeleted>"));
             Assert.Contains("Удалено устаревших уведомлений: 2", state);
             Assert.Equal(1L, Convert.ToInt64(Database.Scalar("SELECT COUNT(*) FROM NotificationSet WHERE Text LIKE @p0", "Уведомление %")));
             Assert.Equal("Уведомление 29", Database.Scalar("SELECT Text FROM NotificationSet WHERE Text LIKE @p0", "Уведомление %"));
@@ -190,7 +182,7 @@ namespace GTNExpertService.Tests
             Run("StartSmevAutoclean");
 
             string state = null;
-            Timers.WaitFor(() => (state = State(9)).Contains("<CountSmevLogsDeleted>2</CountSmevLogsDeleted>"));
+            Timers.WaitFor(() => (state = Database.State(9)).Contains("<CountSmevLogsDeleted>2</CountSmevLogsDeleted>"));
             Assert.Contains("Удалено устаревших логов: 2", state);
             Assert.Equal(1L, Convert.ToInt64(Database.Scalar("SELECT COUNT(*) FROM SMEVLogSet WHERE Type LIKE @p0", "Журнал %")));
             Assert.Equal("Журнал 9", Database.Scalar("SELECT Type FROM SMEVLogSet WHERE Type LIKE @p0", "Журнал %"));

@@ -1,5 +1,4 @@
 using System;
-using System.ComponentModel;
 using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
@@ -30,8 +29,7 @@ namespace GTNExpertService.Tests
             Database.SetOption(68, "http://127.0.0.1:8731/SMEVService");
             Database.SetOption(201, Convert.ToString(Database.Scalar("SELECT MIN(Id) FROM InspectorSet WHERE Inspectorate_Id = (SELECT Id FROM InspectorateSet WHERE Code = 0)")));
             typeof(Service1).GetMethod("FillStaticOptions", Members).Invoke(new Service1(), null);
-            var logger = Activator.CreateInstance(LoggerType, Members, null,
-                new object[] { new EventLog { Source = EventLogConsts.Source, Log = EventLogConsts.Log }, new BackgroundWorker() }, null);
+            var logger = Timers.NewLogger();
             Run(logger, "DownloadConfig");
             return logger;
         }
@@ -43,9 +41,9 @@ namespace GTNExpertService.Tests
 
         private static void Application(string pguId, string surname, string firstname, string middlename, DateTime? birthDate, string set = null)
         {
-            var id = Convert.ToInt64(Database.Scalar("INSERT INTO EPGUCertificateIssueStatementSet (PguId, ServiceCode, PhysicalSurname, PhysicalFirstname, " +
-                "PhysicalMiddlename, PhysicalBirthDate) VALUES (@p0, 'CertificateIssue', @p1, @p2, @p3, @p4); SELECT SCOPE_IDENTITY()",
-                pguId, (object)surname ?? DBNull.Value, firstname, (object)middlename ?? DBNull.Value, (object)birthDate ?? DBNull.Value));
+            var id = Database.Insert("INSERT INTO EPGUCertificateIssueStatementSet (PguId, ServiceCode, PhysicalSurname, PhysicalFirstname, " +
+                "PhysicalMiddlename, PhysicalBirthDate) VALUES (@p0, 'CertificateIssue', @p1, @p2, @p3, @p4)",
+                pguId, (object)surname ?? DBNull.Value, firstname, (object)middlename ?? DBNull.Value, (object)birthDate ?? DBNull.Value);
             if (set != null)
             {
                 Database.Execute("UPDATE EPGUCertificateIssueStatementSet SET " + set + " WHERE Id = @p0", id);
@@ -55,13 +53,8 @@ namespace GTNExpertService.Tests
 
         private static long Person(string name, DateTime birthDate, bool isDeprivation = false)
         {
-            return Convert.ToInt64(Database.Scalar("INSERT INTO PersonSet (Name, BirthDate, Snils, Inspectorate_Id, IsDeprivation) VALUES (@p0, @p1, @p2, 1, @p3); SELECT SCOPE_IDENTITY()",
-                name, birthDate, Marker, isDeprivation));
-        }
-
-        private static long Insert(string sql, params object[] values)
-        {
-            return Convert.ToInt64(Database.Scalar(sql + "; SELECT SCOPE_IDENTITY()", values));
+            return Database.Insert("INSERT INTO PersonSet (Name, BirthDate, Snils, Inspectorate_Id, IsDeprivation) VALUES (@p0, @p1, @p2, 1, @p3)",
+                name, birthDate, Marker, isDeprivation);
         }
 
         private static void Feed(string text, bool fault = false)
@@ -85,7 +78,7 @@ namespace GTNExpertService.Tests
         {
             var logger = NewLogger();
             var person = Person("Иванов Иван Иванович", Birth);
-            var certificate = Insert("INSERT INTO CertificateIssueOperationSet (Person_Id, Inspectorate_Id, Categories) VALUES (@p0, 1, 'C,D')", person);
+            var certificate = Database.Insert("INSERT INTO CertificateIssueOperationSet (Person_Id, Inspectorate_Id, Categories) VALUES (@p0, 1, 'C,D')", person);
             Application("c-1", "ИВАНОВ", "Иван", "Иванович", Birth, "TheoryBOperationOfCar = 1, PracticeC = 1");
             Application("c-2", "Иванов", "Иван", "Иванович", Birth, "PracticeE = 1");
             Application("c-3", "Иванов", "Иван", "Иванович", Birth.AddDays(1), "PracticeC = 1");
@@ -108,8 +101,8 @@ namespace GTNExpertService.Tests
             var logger = NewLogger();
             var deprived = Person("Петров Пётр Петрович", Birth, true);
             var returned = Person("Сидоров Сидор", Birth, true);
-            var violation = Insert("INSERT INTO AdministrationViolationSet (Person_Id, CertificateIsConfiscation, CertificateSerie, CertificateNumber) VALUES (@p0, 1, '77', '123456')", deprived);
-            var decision = Insert("INSERT INTO AdministrationViolationDecisionSet (ReturnDate) VALUES (@p0)", DateTime.Today.AddDays(-1));
+            var violation = Database.Insert("INSERT INTO AdministrationViolationSet (Person_Id, CertificateIsConfiscation, CertificateSerie, CertificateNumber) VALUES (@p0, 1, '77', '123456')", deprived);
+            var decision = Database.Insert("INSERT INTO AdministrationViolationDecisionSet (ReturnDate) VALUES (@p0)", DateTime.Today.AddDays(-1));
             Database.Execute("INSERT INTO AdministrationViolationSet (Person_Id, CertificateIsConfiscation, CertificateSerie, CertificateNumber, AdministrationViolationDecision_Id) " +
                              "VALUES (@p0, 1, '77', '654321', @p1)", returned, decision);
             Application("a-1", "Петров", "Пётр", "Петрович", Birth);
@@ -126,7 +119,7 @@ namespace GTNExpertService.Tests
         public void GibddCheckFindsADeprivationByNameAndBirthDate()
         {
             var logger = NewLogger();
-            var deprivation = Insert("INSERT INTO GibddDeprivationSet (Surname, Firstname, Middlename, BirthDate) VALUES ('Козлов', 'Андрей', 'Сергеевич', @p0)", Birth);
+            var deprivation = Database.Insert("INSERT INTO GibddDeprivationSet (Surname, Firstname, Middlename, BirthDate) VALUES ('Козлов', 'Андрей', 'Сергеевич', @p0)", Birth);
             Application("g-1", "КОЗЛОВ", "андрей", null, Birth);
             Application("g-2", "Козлов", "Андрей", "Сергеевич", Birth.AddYears(1));
 
@@ -202,8 +195,8 @@ namespace GTNExpertService.Tests
         {
             var logger = NewLogger();
             var person = Person("О'Нил Шон", Birth, true);
-            var certificate = Insert("INSERT INTO CertificateIssueOperationSet (Person_Id, Inspectorate_Id, Categories) VALUES (@p0, 1, 'B')", person);
-            var violation = Insert("INSERT INTO AdministrationViolationSet (Person_Id, CertificateIsConfiscation, CertificateSerie, CertificateNumber) VALUES (@p0, 1, '77', '1')", person);
+            var certificate = Database.Insert("INSERT INTO CertificateIssueOperationSet (Person_Id, Inspectorate_Id, Categories) VALUES (@p0, 1, 'B')", person);
+            var violation = Database.Insert("INSERT INTO AdministrationViolationSet (Person_Id, CertificateIsConfiscation, CertificateSerie, CertificateNumber) VALUES (@p0, 1, '77', '1')", person);
             Application("o-1", "О'Нил", "Шон", null, Birth, "PracticeB = 1");
 
             Run(logger, "StrtAutoCheck", "o-1");

@@ -64,6 +64,16 @@ namespace GTNExpertService.Tests
             return rows;
         }
 
+        public static long Insert(string sql, params object[] values)
+        {
+            return System.Convert.ToInt64(Scalar(sql + "; SELECT SCOPE_IDENTITY()", values));
+        }
+
+        public static string State(int id)
+        {
+            return System.Convert.ToString(Scalar("SELECT XML FROM WindowsGTNExpertServiceState WHERE Id = @p0", id));
+        }
+
         public static void SetOption(long id, string value)
         {
             Execute("DELETE FROM RegionOptionSet WHERE Id = @p0", id);

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Data.SqlClient;
 using System.Diagnostics;
 using System.Linq;
@@ -46,8 +45,7 @@ namespace GTNExpertService.Tests
             OptionManager.PeriodQueryEPGU = OptionManager.PeriodQueryStatusEPGU = 1;
             OptionManager.Save();
             typeof(Service1).GetMethod("FillStaticOptions", Members).Invoke(new Service1(), null);
-            return Activator.CreateInstance(LoggerType, Members, null,
-                new object[] { new EventLog { Source = EventLogConsts.Source, Log = EventLogConsts.Log }, new BackgroundWorker() }, null);
+            return Timers.NewLogger();
         }
 
         private static void Run(object logger, string method, params object[] args)
@@ -55,14 +53,9 @@ namespace GTNExpertService.Tests
             LoggerType.GetMethod(method, Members).Invoke(logger, args);
         }
 
-        private static long Insert(string sql, params object[] values)
-        {
-            return Convert.ToInt64(Database.Scalar(sql + "; SELECT SCOPE_IDENTITY()", values));
-        }
-
         private static long Statement(string pguId, string serviceCode, string columns = "", params object[] values)
         {
-            return Insert($"INSERT INTO EPGUCarRegistrationStatementSet (PguId, ServiceCode{columns}) VALUES (@p0, @p1" +
+            return Database.Insert($"INSERT INTO EPGUCarRegistrationStatementSet (PguId, ServiceCode{columns}) VALUES (@p0, @p1" +
                           string.Concat(values.Select((x, i) => ", @p" + (i + 2))) + ")", new object[] { pguId, serviceCode }.Concat(values).ToArray());
         }
 
@@ -87,11 +80,11 @@ namespace GTNExpertService.Tests
                 "5001234567", "1025000000001", "ДВ-100", "АА", "123456", new DateTime(2020, 1, 1), "ВВ", "654321", "X1");
             var b = Statement("pgu-b", "CarDeregistration", ", Grz", "1234АВ150");
             var c = Statement("pgu-c", "CarDeregistration", ", IsPhysical, PhysicalPersonGroup", true, 1);
-            var stolenCar = Insert("INSERT INTO StealingSet (EngineNumber) VALUES (@p0)", "ДВ-100");
-            var stolenPlate = Insert("INSERT INTO StealingSet (GrzSerie, GrzNumber) VALUES (@p0, @p1)", "АВ", 1234);
-            var stolenPsm = Insert("INSERT INTO StealingSpecialDocumentSet (Type, Serie, Number) VALUES ('PSM', @p0, @p1)", "АА", 123456);
-            var carByVin = Insert("INSERT INTO CarSet (VIN) VALUES (@p0)", "X1");
-            var carByPlate = Insert("INSERT INTO CarSet (IssuedGrz) VALUES (@p0)", "1234 АВ 150");
+            var stolenCar = Database.Insert("INSERT INTO StealingSet (EngineNumber) VALUES (@p0)", "ДВ-100");
+            var stolenPlate = Database.Insert("INSERT INTO StealingSet (GrzSerie, GrzNumber) VALUES (@p0, @p1)", "АВ", 1234);
+            var stolenPsm = Database.Insert("INSERT INTO StealingSpecialDocumentSet (Type, Serie, Number) VALUES ('PSM', @p0, @p1)", "АА", 123456);
+            var carByVin = Database.Insert("INSERT INTO CarSet (VIN) VALUES (@p0)", "X1");
+            var carByPlate = Database.Insert("INSERT INTO CarSet (IssuedGrz) VALUES (@p0)", "1234 АВ 150");
             Claim(Registration, a);
             Claim(Deregistration, b);
             Claim(Deregistration, c);
@@ -131,8 +124,8 @@ namespace GTNExpertService.Tests
         {
             var logger = NewLogger();
             var a = Statement("pgu-a", "CarRegistrationMain", ", EngineNumber, PsmSerie, PsmNumber, SvrSerie, SvrNumber, VIN", "ДВ-100", "АА", "123456", "ВВ", "654321", "X1");
-            Insert("INSERT INTO StealingSpecialDocumentSet (Type, Serie, Number) VALUES ('SVR', @p0, @p1)", "ВВ", 654321);
-            Insert("INSERT INTO CarSet (VIN) VALUES (@p0)", "X1");
+            Database.Insert("INSERT INTO StealingSpecialDocumentSet (Type, Serie, Number) VALUES ('SVR', @p0, @p1)", "ВВ", 654321);
+            Database.Insert("INSERT INTO CarSet (VIN) VALUES (@p0)", "X1");
             Run(logger, "DownloadConfig");
 
             Run(logger, "CheckRegistrationEPGU", new List<long> { a });
@@ -146,7 +139,7 @@ namespace GTNExpertService.Tests
         public void AFailingPguServiceNotifiesThePguAdministratorsOnceAnHour()
         {
             var logger = NewLogger();
-            var admins = new[] { "Первый", "Второй" }.Select(x => Insert(
+            var admins = new[] { "Первый", "Второй" }.Select(x => Database.Insert(
                 "INSERT INTO InspectorSet (Surname, Inspectorate_Id, IsPguAdmin) VALUES (@p0, (SELECT Id FROM InspectorateSet WHERE Code = 0), 1)", x)).ToList();
             Claim(Registration, null, "Сервис ПГУ недоступен", true);
             Claim(Registration, null, "Сервис ПГУ недоступен", true);

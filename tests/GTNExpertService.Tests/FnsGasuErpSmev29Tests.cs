@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
@@ -35,8 +34,7 @@ namespace GTNExpertService.Tests
             Database.Execute("DELETE FROM InspectorSet WHERE IsAdmin = 1");
             OptionManager.Load();
             typeof(Service1).GetMethod("FillStaticOptions", Members).Invoke(new Service1(), null);
-            return Activator.CreateInstance(LoggerType, Members, null,
-                new object[] { new EventLog { Source = EventLogConsts.Source, Log = EventLogConsts.Log }, new BackgroundWorker() }, null);
+            return Timers.NewLogger();
         }
 
         /// <summary>
@@ -52,16 +50,6 @@ namespace GTNExpertService.Tests
             return owner.GetType().GetField(name, Members).GetValue(owner);
         }
 
-        private static long Id(string sql, params object[] values)
-        {
-            return Convert.ToInt64(Database.Scalar(sql + "; SELECT SCOPE_IDENTITY()", values));
-        }
-
-        private static string State(int id)
-        {
-            return Convert.ToString(Database.Scalar("SELECT XML FROM WindowsGTNExpertServiceState WHERE Id = @p0", id));
-        }
-
 
         private static void SetNextDateSendFns(DateTime date)
         {
@@ -73,8 +61,8 @@ namespace GTNExpertService.Tests
         public void FnsGetsAFileOfTheCarsRegisteredByTodayAndTheNextDateMovesADay()
         {
             var logger = NewLogger();
-            var inspectorate = Id("INSERT INTO InspectorateSet (Code, Name, INN, KPP, LongPrintName, OGRN) VALUES (29, 'Инспекция', '2901000001', '290101001', 'Инспекция гостехнадзора', '1022900000001')");
-            var inspector = Id("INSERT INTO InspectorSet (Surname, Firstname, Middlename, Inspectorate_Id) VALUES ('Петров', 'Пётр', 'Петрович', @p0)", inspectorate);
+            var inspectorate = Database.Insert("INSERT INTO InspectorateSet (Code, Name, INN, KPP, LongPrintName, OGRN) VALUES (29, 'Инспекция', '2901000001', '290101001', 'Инспекция гостехнадзора', '1022900000001')");
+            var inspector = Database.Insert("INSERT INTO InspectorSet (Surname, Firstname, Middlename, Inspectorate_Id) VALUES ('Петров', 'Пётр', 'Петрович', @p0)", inspectorate);
             var options = new Dictionary<RegionOptionConstEnum, string>
             {
                 { RegionOptionConstEnum.IsAutorSmev3StartSendingFns, "1" }, { RegionOptionConstEnum.InspectorateIdSendingFns, inspectorate.ToString() },
@@ -87,7 +75,7 @@ namespace GTNExpertService.Tests
             {
                 Database.SetOption((long)option.Key, option.Value);
             }
-            var registered = Id("INSERT INTO CarSet (Mark, IssuedGrz, RegistrationDate) VALUES ('Беларус', '29 АВ 1234', @p0)", DateTime.Today.AddDays(-10));
+            var registered = Database.Insert("INSERT INTO CarSet (Mark, IssuedGrz, RegistrationDate) VALUES ('Беларус', '29 АВ 1234', @p0)", DateTime.Today.AddDays(-10));
             Database.Execute("INSERT INTO CarSet (Mark, IssuedGrz, RegistrationDate) VALUES ('МТЗ', '29 АВ 5678', @p0)", DateTime.Today.AddDays(1));
             SetNextDateSendFns(DateTime.Now.AddMinutes(-1));
 
@@ -99,7 +87,7 @@ namespace GTNExpertService.Tests
             Assert.Equal(new[] { registered + ":1" }, Database.Rows("SELECT Car_Id || ':' || Status FROM SendItemImnsSet"));
             OptionManager.LoadDateSendFNS();
             Assert.True(OptionManager.NextDateSendFNS > DateTime.Now.AddHours(23));
-            Assert.Contains("Выполнено! Передано файлов: 1", State(WindowsGTNExpertServiceStateConst.SendImns));
+            Assert.Contains("Выполнено! Передано файлов: 1", Database.State(WindowsGTNExpertServiceStateConst.SendImns));
         }
 
         [Fact]
@@ -107,7 +95,7 @@ namespace GTNExpertService.Tests
         {
             var logger = NewLogger();
             Database.SetOption((long)RegionOptionConstEnum.IsAutorSmev3StartSendingFns, "0");
-            var admin = Id("INSERT INTO InspectorSet (Surname, IsAdmin) VALUES ('Администратор', 1)");
+            var admin = Database.Insert("INSERT INTO InspectorSet (Surname, IsAdmin) VALUES ('Администратор', 1)");
 
             SetNextDateSendFns(DateTime.Now.AddHours(-23));
             Tick(logger, "SendFNSStart");
@@ -139,7 +127,7 @@ namespace GTNExpertService.Tests
             Assert.Contains("Код=\"10001\"", sent[0]);
             Assert.Contains("Код=\"10002\"", sent[1]);
             Assert.Equal(new DateTime(2026, 4, 1).ToString(), Database.Scalar("SELECT ValueData FROM RegionOptionSet WHERE Id = @p0", (long)RegionOptionConstEnum.DataTimeSendToGASU));
-            Assert.Contains("<State>Выполнено!</State>", State(WindowsGTNExpertServiceStateConst.Gasu));
+            Assert.Contains("<State>Выполнено!</State>", Database.State(WindowsGTNExpertServiceStateConst.Gasu));
         }
 
         [Fact]
@@ -178,7 +166,7 @@ namespace GTNExpertService.Tests
             try
             {
                 LoggerType.GetMethod("StartSmev29").Invoke(logger, null);
-                Timers.WaitFor(() => State(WindowsGTNExpertServiceStateConst.Smev29).Contains("Принято 2 заявлений"));
+                Timers.WaitFor(() => Database.State(WindowsGTNExpertServiceStateConst.Smev29).Contains("Принято 2 заявлений"));
             }
             finally
             {
@@ -202,7 +190,7 @@ namespace GTNExpertService.Tests
             try
             {
                 LoggerType.GetMethod("StartSmev29").Invoke(logger, null);
-                Timers.WaitFor(() => State(WindowsGTNExpertServiceStateConst.Smev29).Contains("Ошибка при опросе очереди СМЭВ Архангельска"));
+                Timers.WaitFor(() => Database.State(WindowsGTNExpertServiceStateConst.Smev29).Contains("Ошибка при опросе очереди СМЭВ Архангельска"));
             }
             finally
             {
@@ -212,8 +200,8 @@ namespace GTNExpertService.Tests
             Assert.True(((Smev29Statistics)Field(logger, "smev29Statistics")).TotalErrorCount > 0);
 
             Helper.WriteStatusToBase("Ошибка!", 10, new Smev29Statistics(), (EventLog)Field(logger, "eventLog1"), "StartSmev29: очередь недоступна");
-            Assert.Contains("<State>Ошибка! Запрос через 10 сек</State>", State(WindowsGTNExpertServiceStateConst.Smev29));
-            Assert.Contains("<Error>StartSmev29: очередь недоступна</Error>", State(WindowsGTNExpertServiceStateConst.Smev29));
+            Assert.Contains("<State>Ошибка! Запрос через 10 сек</State>", Database.State(WindowsGTNExpertServiceStateConst.Smev29));
+            Assert.Contains("<Error>StartSmev29: очередь недоступна</Error>", Database.State(WindowsGTNExpertServiceStateConst.Smev29));
         }
     }
 }

@@ -1,8 +1,6 @@
 using System;
-using System.ComponentModel;
 using System.Data.SqlClient;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -46,18 +44,12 @@ namespace GTNExpertService.Tests
             OptionManager.EpguSmev3 = OptionManager.UseSlots = false;
             OptionManager.Save();
             typeof(Service1).GetMethod("FillStaticOptions", Members).Invoke(new Service1(), null);
-            return Activator.CreateInstance(LoggerType, Members, null,
-                new object[] { new EventLog { Source = EventLogConsts.Source, Log = EventLogConsts.Log }, new BackgroundWorker() }, null);
-        }
-
-        private static long Insert(string sql, params object[] values)
-        {
-            return Convert.ToInt64(Database.Scalar(sql + "; SELECT SCOPE_IDENTITY()", values));
+            return Timers.NewLogger();
         }
 
         private static long Charge(string uin, string pguId, bool? isFromPgu, DateTime billDate, bool isSended = false, string changeStatusText = "")
         {
-            return Insert("INSERT INTO GISGMPChargeSet (PguId, BillSupplierBillID, BillDate, TotalAmount, ChangeStatusText, IsFromPgu, IsSended) VALUES (@p0, @p1, @p2, 500, @p3, @p4, @p5)",
+            return Database.Insert("INSERT INTO GISGMPChargeSet (PguId, BillSupplierBillID, BillDate, TotalAmount, ChangeStatusText, IsFromPgu, IsSended) VALUES (@p0, @p1, @p2, 500, @p3, @p4, @p5)",
                 pguId, uin, billDate, changeStatusText, (object)isFromPgu ?? DBNull.Value, isSended);
         }
 
@@ -69,11 +61,6 @@ namespace GTNExpertService.Tests
         private static List<string> Calls(string operation)
         {
             return Database.Rows("SELECT Arguments FROM SmevServiceCallSet WHERE Operation = @p0 ORDER BY Id", operation);
-        }
-
-        private static string State(int id)
-        {
-            return Convert.ToString(Database.Scalar("SELECT XML FROM WindowsGTNExpertServiceState WHERE Id = @p0", id));
         }
 
         private static string Option(long id)
@@ -114,7 +101,7 @@ namespace GTNExpertService.Tests
             Assert.Equal(new[] { "True" }, Database.Rows("SELECT IsPaid FROM GISGMPChargeSet"));
             Assert.Equal(new[] { "UIN-1|P-1|1" }, Database.Rows("SELECT SupplierBillID, PaymentId, Status FROM GISGMPQuittanceSet"));
             Assert.InRange(DateTime.Parse(Option(79)), now.AddHours(-1).AddSeconds(-1), DateTime.Now.AddHours(-1));
-            Assert.Contains("<PaymentCountQueries>", State(WindowsGTNExpertServiceStateConst.GisGmp));
+            Assert.Contains("<PaymentCountQueries>", Database.State(WindowsGTNExpertServiceStateConst.GisGmp));
         }
 
         [Fact]
@@ -124,7 +111,7 @@ namespace GTNExpertService.Tests
             Database.SetOption(79, DateTime.Now.AddMinutes(-30).ToString());
             Database.SetOption(80, "60");
             Database.SetOption(103, "");
-            var question = Insert("INSERT INTO SMEVQuestionSet (Type, QueryDate, IsGotResult) VALUES (@p0, @p1, 0)", SMEVQuestionTypeConsts.GISGMPPaymentsAutoSmev3, DateTime.Now);
+            var question = Database.Insert("INSERT INTO SMEVQuestionSet (Type, QueryDate, IsGotResult) VALUES (@p0, @p1, 0)", SMEVQuestionTypeConsts.GISGMPPaymentsAutoSmev3, DateTime.Now);
             var statistics = (GISGPMStatistica)LoggerType.GetField("_GISGPMQueryStatistic", Members).GetValue(logger);
             var run = new Thread(() => LoggerType.GetMethod("QueryGisGmp").Invoke(logger, null));
             run.Start();
@@ -159,7 +146,7 @@ namespace GTNExpertService.Tests
             try
             {
                 LoggerType.GetMethod("LoadSettingBase").Invoke(logger, null);
-                Timers.WaitFor(() => State(WindowsGTNExpertServiceStateConst.PaymentForCharges).Contains("Получено платежей: 1."));
+                Timers.WaitFor(() => Database.State(WindowsGTNExpertServiceStateConst.PaymentForCharges).Contains("Получено платежей: 1."));
             }
             finally
             {
@@ -179,7 +166,7 @@ namespace GTNExpertService.Tests
             try
             {
                 LoggerType.GetMethod("CheckStatusQuery", Members).Invoke(logger, null);
-                Timers.WaitFor(() => State(WindowsGTNExpertServiceStateConst.PaymentForCharges).Contains("Нет неоплаченных начислений."));
+                Timers.WaitFor(() => Database.State(WindowsGTNExpertServiceStateConst.PaymentForCharges).Contains("Нет неоплаченных начислений."));
             }
             finally
             {
@@ -206,8 +193,8 @@ namespace GTNExpertService.Tests
                 LoggerType.GetMethod("StartSendGisGmpCharges").Invoke(logger, null);
                 OptionManager.PeriodQueryGisGmpCharges = 0;
                 OptionManager.Save();
-                Timers.WaitFor(() => State(WindowsGTNExpertServiceStateConst.GisGmpCharges).Contains("Отправлено 2 из 2."));
-                state = State(WindowsGTNExpertServiceStateConst.GisGmpCharges);
+                Timers.WaitFor(() => Database.State(WindowsGTNExpertServiceStateConst.GisGmpCharges).Contains("Отправлено 2 из 2."));
+                state = Database.State(WindowsGTNExpertServiceStateConst.GisGmpCharges);
             }
             finally
             {
@@ -237,7 +224,7 @@ namespace GTNExpertService.Tests
             LoggerType.GetMethod("SendGisGmpCharges").Invoke(logger, args);
 
             Assert.StartsWith("Ошибка при отправке начисления UIN-E: ", (string)args[1]);
-            var state = State(WindowsGTNExpertServiceStateConst.GisGmpCharges);
+            var state = Database.State(WindowsGTNExpertServiceStateConst.GisGmpCharges);
             Assert.Single(Calls("SendCharge"));
             Assert.Contains("<TotalCount>0</TotalCount><TotalErrorCount>1</TotalErrorCount><CountCharge>0</CountCharge><CountChargeFromEPGU>0</CountChargeFromEPGU><ErrorCountCharge>1</ErrorCountCharge>", state);
             Assert.Contains("Начисление с таким УИН уже есть", state);

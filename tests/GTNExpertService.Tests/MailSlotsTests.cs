@@ -1,6 +1,4 @@
 using System;
-using System.ComponentModel;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -27,8 +25,7 @@ namespace GTNExpertService.Tests
         {
             Database.SetRegion(50, null);
             OptionManager.Load();
-            return Activator.CreateInstance(LoggerType, Members, null,
-                new object[] { new EventLog { Source = EventLogConsts.Source, Log = EventLogConsts.Log }, new BackgroundWorker() }, null);
+            return Timers.NewLogger();
         }
 
         private static void SetSmtp(string password)
@@ -67,11 +64,6 @@ namespace GTNExpertService.Tests
         {
             return Directory.GetFiles(Path.Combine(SmtpDir, "received"), "*.txt").OrderBy(x => x).Select(File.ReadAllText)
                 .Where(x => x.Contains("\nTo: " + address + "\n")).ToArray();
-        }
-
-        private static string State(int id)
-        {
-            return Convert.ToString(Database.Scalar("SELECT XML FROM WindowsGTNExpertServiceState WHERE Id = @p0", id));
         }
 
         private static long Mails(string pguId, string type)
@@ -116,8 +108,8 @@ namespace GTNExpertService.Tests
                 Assert.Single(Letters("exam@mail.test")));
             Assert.Empty(Letters("mfc-done@mail.test").Concat(Letters("checkup-past@mail.test")).Concat(Letters("exam-other@mail.test")));
             Assert.Equal(new[] { 1L, 1L, 1L }, new[] { Mails("mail-mfc", "MFC"), Mails("mail-checkup", "Checkup"), Mails("mail-exam", "Exam") });
-            Timers.WaitFor(() => State(WindowsGTNExpertServiceStateConst.SendMailRPGU).Contains("<State>Выполнено. Запрос через ") &&
-                          State(WindowsGTNExpertServiceStateConst.SendMailRPGU).Contains("<TotalCount>1</TotalCount>"));
+            Timers.WaitFor(() => Database.State(WindowsGTNExpertServiceStateConst.SendMailRPGU).Contains("<State>Выполнено. Запрос через ") &&
+                          Database.State(WindowsGTNExpertServiceStateConst.SendMailRPGU).Contains("<TotalCount>1</TotalCount>"));
 
             SendMail(logger);
             Assert.Single(Letters("mfc@mail.test"));
@@ -148,7 +140,7 @@ namespace GTNExpertService.Tests
         {
             var logger = NewLogger();
             File.WriteAllText(Path.Combine(SlotsDir, "accounts.txt"), "slots:очередь-2\n");
-            var inspectorate = Convert.ToInt64(Database.Scalar("INSERT INTO InspectorateSet (Code, Name) VALUES (81, 'Инспекция 81'); SELECT SCOPE_IDENTITY()"));
+            var inspectorate = Database.Insert("INSERT INTO InspectorateSet (Code, Name) VALUES (81, 'Инспекция 81')");
             Database.Execute("INSERT INTO OptionSet (Inspectorate_Id, OptionType_Id, ValueData) VALUES (@p0, 218, 'dep-81')", inspectorate);
             var start = new DateTimeOffset(DateTime.Today.AddDays(4).AddHours(11)).ToUnixTimeSeconds();
             foreach (var (pguId, days, department) in new[] { ("slot-booked", -3, "dep-81"), ("slot-other", -2, "dep-99"), ("slot-old", -40, "dep-81") })
@@ -187,7 +179,7 @@ namespace GTNExpertService.Tests
             Assert.Contains("GET /login?username=slots&password=", requests);
             Assert.Contains("GET /equeue/appointments?orderid=slot-booked Cookie: Set-Cookie=SESSION%3D", requests);
             Assert.DoesNotContain("orderid=slot-old", requests);
-            Assert.Contains("<CountRecordSlots>1</CountRecordSlots>", State(WindowsGTNExpertServiceStateConst.Slots));
+            Assert.Contains("<CountRecordSlots>1</CountRecordSlots>", Database.State(WindowsGTNExpertServiceStateConst.Slots));
         }
     }
 }

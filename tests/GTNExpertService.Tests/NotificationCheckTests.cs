@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Data.SqlClient;
-using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Threading;
@@ -21,8 +19,7 @@ namespace GTNExpertService.Tests
             Current.DatabaseName = "GTNExpert";
             Current.DbAdminLogin = "sa";
             Current.DbAdminPassword = "111";
-            return Activator.CreateInstance(LoggerType, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null,
-                new object[] { new EventLog { Source = EventLogConsts.Source, Log = EventLogConsts.Log }, new BackgroundWorker() }, null);
+            return Timers.NewLogger();
         }
 
         private static void Run(object logger, string method)
@@ -30,15 +27,10 @@ namespace GTNExpertService.Tests
             LoggerType.GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(logger, new object[] { null });
         }
 
-        private static long Id(string sql, params object[] values)
-        {
-            return Convert.ToInt64(Database.Scalar(sql + "; SELECT SCOPE_IDENTITY()", values));
-        }
-
         private static long NewInspectorate(int code, params string[] inspectors)
         {
             Database.SetRegion(50, null);
-            var id = Id("INSERT INTO InspectorateSet (Code, Name) VALUES (@p0, @p1)", code, "Инспекция " + code);
+            var id = Database.Insert("INSERT INTO InspectorateSet (Code, Name) VALUES (@p0, @p1)", code, "Инспекция " + code);
             foreach (var surname in inspectors)
             {
                 Database.Execute("INSERT INTO InspectorSet (Surname, Inspectorate_Id) VALUES (@p0, @p1)", surname, id);

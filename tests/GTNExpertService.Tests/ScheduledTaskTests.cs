@@ -36,11 +36,6 @@ namespace GTNExpertService.Tests
             }
         }
 
-        private static long Id(string insert, params object[] values)
-        {
-            return Convert.ToInt64(Database.Scalar(insert + "; SELECT SCOPE_IDENTITY()", values));
-        }
-
         private static long Count(string sql, params object[] values)
         {
             return Convert.ToInt64(Database.Scalar(sql, values));
@@ -53,7 +48,7 @@ namespace GTNExpertService.Tests
 
         private static long Person(string name, string snils = null)
         {
-            return Id("INSERT INTO PersonSet (Name, Snils) VALUES (@p0, @p1)", name, (object)snils ?? DBNull.Value);
+            return Database.Insert("INSERT INTO PersonSet (Name, Snils) VALUES (@p0, @p1)", name, (object)snils ?? DBNull.Value);
         }
 
         [Fact]
@@ -65,7 +60,7 @@ namespace GTNExpertService.Tests
             }
             Database.SetOption(380, "10");
             var person = Person("Петров Пётр Петрович", "112-233-445 95");
-            var car = Id("INSERT INTO CarSet (Mark, Person_Id, RegistrationDate, TechnicalEndCheckupDate) VALUES (@p0, @p1, @p2, @p3)",
+            var car = Database.Insert("INSERT INTO CarSet (Mark, Person_Id, RegistrationDate, TechnicalEndCheckupDate) VALUES (@p0, @p1, @p2, @p3)",
                 "Беларус", person, DateTime.Today.AddYears(-1), DateTime.Today.AddDays(10));
             Database.Execute("INSERT INTO CertificateIssueOperationSet (Person_Id, Number, EndDate) VALUES (@p0, @p1, @p2)", person, "GEPS-1", DateTime.Today.AddDays(-5));
             Database.Execute("INSERT INTO CertificateIssueOperationSet (Person_Id, Number, EndDate) VALUES (@p0, @p1, @p2)", person, "GEPS-2", DateTime.Today.AddDays(7));
@@ -108,7 +103,7 @@ namespace GTNExpertService.Tests
         public void OdopmSendsTheCarsRegisteredOrDeregisteredSinceTheyWereLastSent()
         {
             Database.Execute("UPDATE CarSet SET OdopmSendDate = @p0", DateTime.Now);
-            var car = Id("INSERT INTO CarSet (Mark, WorkNumber, RegistrationDate) VALUES (@p0, @p1, @p2)", "Кировец", "ODOPM-1", DateTime.Now);
+            var car = Database.Insert("INSERT INTO CarSet (Mark, WorkNumber, RegistrationDate) VALUES (@p0, @p1, @p2)", "Кировец", "ODOPM-1", DateTime.Now);
             OdopmTask.statistics = new OdopmStatistics();
 
             Run(new OdopmTask());
@@ -128,8 +123,8 @@ namespace GTNExpertService.Tests
         {
             Database.SetOption(387, DateTime.Now.AddDays(-100).ToString("yyyy-MM-dd HH:mm:ss"));
             Database.SetOption(389, "30");
-            var recent = Id("INSERT INTO EPGUStatementStatusSet (PguId, Status, StatusChangeDate) VALUES (@p0, 2, @p1)", "ELK-1", DateTime.Now.AddHours(-1));
-            var old = Id("INSERT INTO EPGUStatementStatusSet (PguId, Status, StatusChangeDate) VALUES (@p0, 2, @p1)", "ELK-2", DateTime.Now.AddDays(-40));
+            var recent = Database.Insert("INSERT INTO EPGUStatementStatusSet (PguId, Status, StatusChangeDate) VALUES (@p0, 2, @p1)", "ELK-1", DateTime.Now.AddHours(-1));
+            var old = Database.Insert("INSERT INTO EPGUStatementStatusSet (PguId, Status, StatusChangeDate) VALUES (@p0, 2, @p1)", "ELK-2", DateTime.Now.AddDays(-40));
             Database.Execute("DELETE FROM WindowsGTNExpertServiceState WHERE Id IN (27, 30)");
 
             Run(new SendStatementsTask());
@@ -148,10 +143,10 @@ namespace GTNExpertService.Tests
             Database.SetOption(390, "1");
             Database.Execute("DELETE FROM DeregistrationReasonSet WHERE Id = 1");
             Database.Execute("INSERT INTO DeregistrationReasonSet (Id, Name) VALUES (1, @p0)", "Окончание срока регистрации");
-            var inspectorate = Id("INSERT INTO InspectorateSet (Code, Name) VALUES (13, @p0)", "Инспекция 13");
-            var inspector = Id("INSERT INTO InspectorSet (Surname, Inspectorate_Id) VALUES (@p0, @p1)", "Сидоров", inspectorate);
+            var inspectorate = Database.Insert("INSERT INTO InspectorateSet (Code, Name) VALUES (13, @p0)", "Инспекция 13");
+            var inspector = Database.Insert("INSERT INTO InspectorSet (Surname, Inspectorate_Id) VALUES (@p0, @p1)", "Сидоров", inspectorate);
             var person = Person("Смирнов Семён");
-            Func<int, long> car = days => Id("INSERT INTO CarSet (Mark, IssuedGrz, Person_Id, Inspectorate_Id, RegistrationDate, RegistrationEndDate) " +
+            Func<int, long> car = days => Database.Insert("INSERT INTO CarSet (Mark, IssuedGrz, Person_Id, Inspectorate_Id, RegistrationDate, RegistrationEndDate) " +
                 "VALUES (@p0, @p1, @p2, @p3, @p4, @p5)", "ДТ-75", "13 ОК " + days, person, inspectorate, DateTime.Today.AddYears(-1), DateTime.Today.AddDays(days));
             long ended = car(-1), ending = car(3), later = car(30);
             CarRegistrationEndCheckTask.statistics = new CarRegistrationEndCheckStatistics();
@@ -188,7 +183,7 @@ namespace GTNExpertService.Tests
             SetUpUpload("пароль-1");
             var owner = Person("Кузнецов Кирилл", "200-300-400 50");
             var holder = Person("Орлов Олег");
-            var car = Id("INSERT INTO CarSet (Mark, WorkNumber, Person_Id, RegistrationDate) VALUES (@p0, @p1, @p2, @p3)", "К-700", "GR-1", owner, DateTime.Today);
+            var car = Database.Insert("INSERT INTO CarSet (Mark, WorkNumber, Person_Id, RegistrationDate) VALUES (@p0, @p1, @p2, @p3)", "К-700", "GR-1", owner, DateTime.Today);
             Database.Execute("INSERT INTO CertificateIssueOperationSet (Person_Id, Serie, Number, Categories) VALUES (@p0, @p1, @p2, @p3)", holder, "СА", "GR-100", "B, C");
             var before = Directory.GetFiles(Received, "*.zip").Length;
 

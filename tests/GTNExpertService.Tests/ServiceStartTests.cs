@@ -1,6 +1,4 @@
 using System;
-using System.ComponentModel;
-using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -50,8 +48,7 @@ namespace GTNExpertService.Tests
         {
             Database.SetRegion(50, "OTHER-MACHINE");
             var loggerType = typeof(Service1).GetNestedType("Logger", BindingFlags.NonPublic);
-            var logger = Activator.CreateInstance(loggerType, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null,
-                new object[] { new EventLog { Source = EventLogConsts.Source, Log = EventLogConsts.Log }, new BackgroundWorker() }, null);
+            var logger = Timers.NewLogger();
 
             Assert.False((bool)loggerType.GetMethod("RegistrationInTheDatabase").Invoke(logger, null));
             Assert.Equal("OTHER-MACHINE", Database.Scalar("SELECT ComputerService FROM DbVersionSet"));

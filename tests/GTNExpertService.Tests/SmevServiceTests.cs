@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Data.SqlClient;
 using System.Diagnostics;
 using System.Linq;
@@ -41,8 +40,7 @@ namespace GTNExpertService.Tests
             OptionManager.EpguSmev3 = OptionManager.UseSlots = OptionManager.IsStartAutoQueryGisGmp = false;
             OptionManager.Save();
             typeof(Service1).GetMethod("FillStaticOptions", Members).Invoke(new Service1(), null);
-            return Activator.CreateInstance(LoggerType, Members, null,
-                new object[] { new EventLog { Source = EventLogConsts.Source, Log = EventLogConsts.Log }, new BackgroundWorker() }, null);
+            return Timers.NewLogger();
         }
 
         private static object Run(object logger, string method, params object[] args)
@@ -62,7 +60,7 @@ namespace GTNExpertService.Tests
 
         private static long Question(string type, DateTime queryDate)
         {
-            return Convert.ToInt64(Database.Scalar("INSERT INTO SMEVQuestionSet (Type, QueryDate, IsGotResult) VALUES (@p0, @p1, 0); SELECT SCOPE_IDENTITY()", type, queryDate));
+            return Database.Insert("INSERT INTO SMEVQuestionSet (Type, QueryDate, IsGotResult) VALUES (@p0, @p1, 0)", type, queryDate);
         }
 
         private static bool IsGotResult(long questionId)
@@ -97,11 +95,6 @@ namespace GTNExpertService.Tests
             return calls;
         }
 
-        private static string State(int id)
-        {
-            return Convert.ToString(Database.Scalar("SELECT XML FROM WindowsGTNExpertServiceState WHERE Id = @p0", id));
-        }
-
         private static List<string> EventLogMessages()
         {
             return new EventLog(EventLogConsts.Log).Entries.Cast<EventLogEntry>().Select(x => x.Message).ToList();
@@ -118,9 +111,9 @@ namespace GTNExpertService.Tests
 
             Assert.Equal(new[] { "GetResponseSmev3(incoming=False; inspectorId=; userId=; isISUNP=False)" }, Calls());
             Assert.True(IsGotResult(question));
-            Timers.WaitFor(() => State(WindowsGTNExpertServiceStateConst.SMEV3).Contains("Получен ответ."));
-            Assert.Contains("<MVDCountQueries>1</MVDCountQueries>", State(WindowsGTNExpertServiceStateConst.SMEV3));
-            Assert.Contains("<NoAnswewrSmev3>0</NoAnswewrSmev3>", State(WindowsGTNExpertServiceStateConst.SMEV3));
+            Timers.WaitFor(() => Database.State(WindowsGTNExpertServiceStateConst.SMEV3).Contains("Получен ответ."));
+            Assert.Contains("<MVDCountQueries>1</MVDCountQueries>", Database.State(WindowsGTNExpertServiceStateConst.SMEV3));
+            Assert.Contains("<NoAnswewrSmev3>0</NoAnswewrSmev3>", Database.State(WindowsGTNExpertServiceStateConst.SMEV3));
         }
 
         [Fact]
@@ -133,8 +126,8 @@ namespace GTNExpertService.Tests
 
             Run(logger, "QuerySmev3", Uow());
             Assert.Empty(Calls());
-            Timers.WaitFor(() => State(WindowsGTNExpertServiceStateConst.SMEV3).Contains("Нет ответа."));
-            Assert.Contains("<NoAnswewrSmev3>1</NoAnswewrSmev3>", State(WindowsGTNExpertServiceStateConst.SMEV3));
+            Timers.WaitFor(() => Database.State(WindowsGTNExpertServiceStateConst.SMEV3).Contains("Нет ответа."));
+            Assert.Contains("<NoAnswewrSmev3>1</NoAnswewrSmev3>", Database.State(WindowsGTNExpertServiceStateConst.SMEV3));
 
             Question(SMEVQuestionTypeConsts.GISGMPPaymentsAdministrativeSmev3, DateTime.Now.AddDays(-2));
             Run(logger, "QuerySmev3", Uow());
@@ -143,7 +136,7 @@ namespace GTNExpertService.Tests
             Run(logger, "QuerySmev3", Uow());
 
             Assert.Equal(2, Calls().Count);
-            Timers.WaitFor(() => State(WindowsGTNExpertServiceStateConst.SMEV3).Contains("<NoAnswewrSmev3>3</NoAnswewrSmev3>"));
+            Timers.WaitFor(() => Database.State(WindowsGTNExpertServiceStateConst.SMEV3).Contains("<NoAnswewrSmev3>3</NoAnswewrSmev3>"));
         }
 
         [Fact]
@@ -168,7 +161,7 @@ namespace GTNExpertService.Tests
             try
             {
                 Run(logger, "StartGetStatusRequestSMEV3");
-                Timers.WaitFor(() => State(WindowsGTNExpertServiceStateConst.StatusRequest).Contains("Получен ответ."));
+                Timers.WaitFor(() => Database.State(WindowsGTNExpertServiceStateConst.StatusRequest).Contains("Получен ответ."));
             }
             finally
             {
@@ -176,8 +169,8 @@ namespace GTNExpertService.Tests
             }
 
             Assert.Equal("GetStatusRequestSmev3(incoming=False; inspectorId=; userId=)", Calls()[0]);
-            Assert.Contains("<CountStatuses>1</CountStatuses>", State(WindowsGTNExpertServiceStateConst.StatusRequest));
-            Assert.Equal("", State(WindowsGTNExpertServiceStateConst.SMEV3));
+            Assert.Contains("<CountStatuses>1</CountStatuses>", Database.State(WindowsGTNExpertServiceStateConst.StatusRequest));
+            Assert.Equal("", Database.State(WindowsGTNExpertServiceStateConst.SMEV3));
             Assert.True(((StatusQuery)Field(logger, "statusRequest")).Status);
             Assert.False(((StatusQuery)Field(logger, "smev3")).Status);
         }
@@ -196,7 +189,7 @@ namespace GTNExpertService.Tests
             try
             {
                 Run(logger, "StartGetEpguSmev3");
-                Timers.WaitFor(() => State(WindowsGTNExpertServiceStateConst.EpguSmev3).Contains("<CreatedStatements>1</CreatedStatements>"));
+                Timers.WaitFor(() => Database.State(WindowsGTNExpertServiceStateConst.EpguSmev3).Contains("<CreatedStatements>1</CreatedStatements>"));
             }
             finally
             {
@@ -205,7 +198,7 @@ namespace GTNExpertService.Tests
             }
 
             Assert.Equal(new[] { "GetVersion()", "GetRequestSmev3(inspectorId=)" }, Calls().Take(2));
-            var state = State(WindowsGTNExpertServiceStateConst.EpguSmev3);
+            var state = Database.State(WindowsGTNExpertServiceStateConst.EpguSmev3);
             Assert.Contains("<PeriodQueryEpguSmev3>1</PeriodQueryEpguSmev3><PeriodEmpty>2</PeriodEmpty><PeriodError>3</PeriodError>", state);
 
             LoggerType.GetProperty("InspectorateAutoId").SetValue(logger, new RegionOption { ValueData = "0" });
@@ -246,8 +239,8 @@ namespace GTNExpertService.Tests
 
             task.Execute();
             Assert.Equal(2, Calls().Count);
-            Assert.Contains("Ошибка в задаче RSmevRequest!", State(0));
-            Assert.Contains("Сервис R-СМЭВ недоступен", State(0));
+            Assert.Contains("Ошибка в задаче RSmevRequest!", Database.State(0));
+            Assert.Contains("Сервис R-СМЭВ недоступен", Database.State(0));
         }
 
         [Fact]
@@ -272,7 +265,7 @@ namespace GTNExpertService.Tests
             }
 
             Assert.True(IsGotResult(question));
-            Timers.WaitFor(() => State(WindowsGTNExpertServiceStateConst.SMEV3).Contains("<FNSULCountQueries>1</FNSULCountQueries>"));
+            Timers.WaitFor(() => Database.State(WindowsGTNExpertServiceStateConst.SMEV3).Contains("<FNSULCountQueries>1</FNSULCountQueries>"));
             Assert.Contains("GetRequestSmev3(inspectorId=)", Calls());
         }
     }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -13,6 +14,15 @@ namespace GTNExpertService.Tests
     /// </summary>
     public static class Timers
     {
+        /// <summary>
+        /// A Logger as OnStart builds it, with its own event log and worker.
+        /// </summary>
+        public static object NewLogger()
+        {
+            return Activator.CreateInstance(typeof(Service1).GetNestedType("Logger", BindingFlags.NonPublic), BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null,
+                new object[] { new System.Diagnostics.EventLog { Source = EventLogConsts.Source, Log = EventLogConsts.Log }, new BackgroundWorker() }, null);
+        }
+
         public static void WaitFor(Func<bool> condition, int seconds = 60)
         {
             var until = DateTime.Now.AddSeconds(seconds);

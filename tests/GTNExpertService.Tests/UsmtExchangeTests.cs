@@ -32,11 +32,6 @@ namespace GTNExpertService.Tests
             return Convert.ToInt64(Database.Scalar(sql, values));
         }
 
-        private static long Insert(string sql, params object[] values)
-        {
-            return Long(sql + "; SELECT SCOPE_IDENTITY()", values);
-        }
-
         private static Service1 NewService()
         {
             Database.SetRegion(50, null);
@@ -51,11 +46,6 @@ namespace GTNExpertService.Tests
         {
             return Activator.CreateInstance(LoggerType, Any, null,
                 new[] { typeof(Service1).GetField("eventLog1", Any).GetValue(service), typeof(Service1).GetField("usmtByScheduleWorker", Any).GetValue(service) }, null);
-        }
-
-        private static string State(int id)
-        {
-            return Convert.ToString(Database.Scalar("SELECT XML FROM WindowsGTNExpertServiceState WHERE Id = @p0", id));
         }
 
         private static string UsmtLog
@@ -94,12 +84,12 @@ namespace GTNExpertService.Tests
         public void InformationMessagesGoToUsmtAndAnswersReachTheStatement()
         {
             var logger = NewLogger(NewService());
-            var restriction = Insert("INSERT INTO USMTCarRestrictionAboutRegistrationSet (Status) VALUES (0)");
-            var deleted = Insert("INSERT INTO USMTDeletedRecordsSet (ObjectType, Object_Id, IsAutomatic, CreateDate, Status) VALUES ('Car', 7, 1, @p0, 0)", DateTime.Now);
-            var restrictionMessage = Insert("INSERT INTO USMTInformationMessageSet (EventType_Id, Content, IsSent, USMTObject_Id) VALUES (19, '<Restriction/>', 0, @p0)", restriction);
-            var deleteMessage = Insert("INSERT INTO USMTInformationMessageSet (EventType_Id, Content, IsSent, USMTDeletedRecords_Id) VALUES (11, '<DeletedRecord/>', 0, @p0)", deleted);
+            var restriction = Database.Insert("INSERT INTO USMTCarRestrictionAboutRegistrationSet (Status) VALUES (0)");
+            var deleted = Database.Insert("INSERT INTO USMTDeletedRecordsSet (ObjectType, Object_Id, IsAutomatic, CreateDate, Status) VALUES ('Car', 7, 1, @p0, 0)", DateTime.Now);
+            var restrictionMessage = Database.Insert("INSERT INTO USMTInformationMessageSet (EventType_Id, Content, IsSent, USMTObject_Id) VALUES (19, '<Restriction/>', 0, @p0)", restriction);
+            var deleteMessage = Database.Insert("INSERT INTO USMTInformationMessageSet (EventType_Id, Content, IsSent, USMTDeletedRecords_Id) VALUES (11, '<DeletedRecord/>', 0, @p0)", deleted);
             var pguId = "PGU-" + Guid.NewGuid();
-            var query = Insert("INSERT INTO USMTInformationMessageSet (EventType_Id, Content, IsSent, PguId) VALUES (1, '<QueryPSM/>', 0, @p0)", pguId);
+            var query = Database.Insert("INSERT INTO USMTInformationMessageSet (EventType_Id, Content, IsSent, PguId) VALUES (1, '<QueryPSM/>', 0, @p0)", pguId);
             Database.Execute("INSERT INTO EPGUCarRegistrationStatementSet (PguId, RequestResultUSMT, RequestStatusCodeUSMT) VALUES (@p0, @p1, 1)", pguId, "Запрос принят в обработку#" + query);
             Usmt("INSERT INTO InformationMessageAnswer (Id, RegionCode, RegionMessage_Id, Content, IsFound, IsRead) VALUES (@p0, 50, @p1, 'ПСМ найден', 1, 0)", Guid.NewGuid(), query);
             var night = DateTime.Now.Hour <= 6;
@@ -115,24 +105,24 @@ namespace GTNExpertService.Tests
             Assert.Equal("ПСМ найден#" + query, Database.Scalar("SELECT RequestResultUSMT FROM EPGUCarRegistrationStatementSet WHERE PguId = @p0", pguId));
             Assert.Equal(3L, Long("SELECT RequestStatusCodeUSMT FROM EPGUCarRegistrationStatementSet WHERE PguId = @p0", pguId));
             Assert.Equal(0L, Convert.ToInt64(Usmt("SELECT COUNT(*) FROM InformationMessageAnswer WHERE IsRead = 0")));
-            Timers.WaitFor(() => State(11).Contains(string.Format("<State>{0} запрос(ов). 1 ответ(ов).", night ? 3 : 2)));
-            Assert.Contains(string.Format("<SendMessage>2</SendMessage><ReaddMessage>1</ReaddMessage><SendDeleteMessage>{0}</SendDeleteMessage>", night ? 1 : 0), State(11));
+            Timers.WaitFor(() => Database.State(11).Contains(string.Format("<State>{0} запрос(ов). 1 ответ(ов).", night ? 3 : 2)));
+            Assert.Contains(string.Format("<SendMessage>2</SendMessage><ReaddMessage>1</ReaddMessage><SendDeleteMessage>{0}</SendDeleteMessage>", night ? 1 : 0), Database.State(11));
         }
 
         [Fact]
         public void AMessageThatFailsAfterSendingStaysQueuedWhenALaterOneIsSaved()
         {
             var logger = NewLogger(NewService());
-            var document = Insert("INSERT INTO USMTWrittenOrStealingSpecialDocumentSet (Status) VALUES (0)");
-            var broken = Insert("INSERT INTO USMTInformationMessageSet (EventType_Id, Content, IsSent, USMTObject_Id) VALUES (19, '<Restriction/>', 0, 987654)");
-            var good = Insert("INSERT INTO USMTInformationMessageSet (EventType_Id, Content, IsSent, USMTObject_Id) VALUES (20, '<Document/>', 0, @p0)", document);
+            var document = Database.Insert("INSERT INTO USMTWrittenOrStealingSpecialDocumentSet (Status) VALUES (0)");
+            var broken = Database.Insert("INSERT INTO USMTInformationMessageSet (EventType_Id, Content, IsSent, USMTObject_Id) VALUES (19, '<Restriction/>', 0, 987654)");
+            var good = Database.Insert("INSERT INTO USMTInformationMessageSet (EventType_Id, Content, IsSent, USMTObject_Id) VALUES (20, '<Document/>', 0, @p0)", document);
 
             LoggerType.GetMethod("StartInformationMessage").Invoke(logger, new object[] { null });
 
             Assert.Equal(0L, Long("SELECT IsSent FROM USMTInformationMessageSet WHERE Id = @p0", broken));
             Assert.Equal(1L, Long("SELECT IsSent FROM USMTInformationMessageSet WHERE Id = @p0", good));
             Assert.Equal(1L, Long("SELECT Status FROM USMTWrittenOrStealingSpecialDocumentSet WHERE Id = @p0", document));
-            Timers.WaitFor(() => State(11).Contains("<Error>SendInformationMessage: "));
+            Timers.WaitFor(() => Database.State(11).Contains("<Error>SendInformationMessage: "));
         }
 
         [Fact]
@@ -156,12 +146,12 @@ namespace GTNExpertService.Tests
                 Assert.Contains("<WorkNumber>ЗН-1</WorkNumber>", Convert.ToString(Usmt("SELECT Data FROM UploadedRecord WHERE ObjectType = 'Car' ORDER BY Object_Id")));
                 Timers.WaitFor(() => OptionManager.UsmtStartDate > DateTime.Now);
                 Assert.Equal(0L, Long("SELECT COUNT(*) FROM USMTUploadSet WHERE IsConfirmed = 0"));
-                Timers.WaitFor(() => State(1).Contains("<progressBar>100</progressBar>"));
+                Timers.WaitFor(() => Database.State(1).Contains("<progressBar>100</progressBar>"));
                 Timers.WaitFor(() => Long("SELECT COUNT(*) FROM USMTInformationMessageSet m JOIN USMTDeletedRecordsSet d ON d.Id = m.USMTDeletedRecords_Id WHERE m.EventType_Id = 11 AND d.ObjectType = 'Car' AND d.Object_Id = 999999") > 0);
 
                 Database.Execute("UPDATE RegionOptionSet SET ValueData = '0' WHERE Id = 137");
                 Timers.WaitFor(() => !worker.IsBusy);
-                Timers.WaitFor(() => State(1).Contains("<lbProgress>Передача данных в базу УСМТ завершено</lbProgress>"));
+                Timers.WaitFor(() => Database.State(1).Contains("<lbProgress>Передача данных в базу УСМТ завершено</lbProgress>"));
                 Assert.Contains("Передача данных в базу УСМТ завершено", File.ReadAllText(UsmtLog));
             }
             finally
@@ -177,7 +167,7 @@ namespace GTNExpertService.Tests
             var logger = StartCheckUsmt(service, "127.0.0.1,1");
             try
             {
-                Timers.WaitFor(() => State(1).Contains("<lbProgress>Ошибка!</lbProgress><lbUsmtError>True</lbUsmtError>"));
+                Timers.WaitFor(() => Database.State(1).Contains("<lbProgress>Ошибка!</lbProgress><lbUsmtError>True</lbUsmtError>"));
                 Timers.WaitFor(() => "0".Equals(Database.Scalar("SELECT ValueData FROM RegionOptionSet WHERE Id = 137")));
             }
             finally

@@ -145,9 +145,9 @@ namespace GTNExpertService
                                 name = "действия сертификата";
                                 break;
                             case 357:
-                                // The cutoff is moved a year ahead, so only suspensions that have
+                                // The cutoff is a year back, so only suspensions that have
                                 // lasted more than a year are selected, as the message text says.
-                                data = dao.GetByDateSuspension(inspectorate.Id, checkDate.AddYears(1)).GroupBy(x => new Tuple<object, object>(x.Person_Id, x.PersonName));
+                                data = dao.GetByDateSuspension(inspectorate.Id, checkDate.AddYears(-1)).GroupBy(x => new Tuple<object, object>(x.Person_Id, x.PersonName));
                                 name = "приостановки (приостановление более года)";
                                 break;
                         }

@@ -233,11 +233,11 @@ namespace GTNExpertService
                             
                             if (Current.Inspector == null)
                                 throw new ApplicationException(
-                                    $"Не найден авто-инспектор с ID: {InspectorateAutoId}.");
+                                    $"Не найден авто-инспектор с ID: {InspectorateAutoId.ValueData}.");
                             Current.Inspectorate = Current.Inspector.Inspectorate;
                             if (Current.Inspectorate == null)
                                 throw new ApplicationException(
-                                    $"Не найдена авто-инспекция с ID: {InspectorateAutoId}.");
+                                    $"Не найдена авто-инспекция с ID: {InspectorateAutoId.ValueData}.");
 
                             // Each request method catches and logs its own errors, so a failure in
                             // one does not stop the requests that follow for the same claim.

@@ -158,6 +158,9 @@ namespace GTNExpertService.Tests
             Database.Execute(insert, inspectorate, 1, "Петров", "Василёк", "W-2", "2222 АА 74", DateTime.Today.AddDays(-30));
             Database.Execute(insert, inspectorate, 2, "Сидоров", "Лютик", "W-3", "3333 АА 74", DateTime.Today.AddDays(10));
             Database.Execute(insert, inspectorate, 3, "Новиков", "Пион", "W-4", "4444 АА 74", DateTime.Today.AddMonths(3));
+            const string suspended = "INSERT INTO AttractionViewSet (Inspectorate_Id, Person_Id, PersonName, AttractionType, AttractionMark, WorkNumber, DateSuspension) VALUES (@p0, @p1, @p2, 'Качели', @p3, @p4, @p5)";
+            Database.Execute(suspended, inspectorate, 4, "Козлов", "Ирис", "W-5", DateTime.Today.AddDays(-400));
+            Database.Execute(suspended, inspectorate, 5, "Орлов", "Мак", "W-6", DateTime.Today.AddDays(-10));
             Database.SetOption(416, "1");
             foreach (var option in new[] { 320, 354, 355, 356, 357, 391, 392 })
             {
@@ -172,20 +175,26 @@ namespace GTNExpertService.Tests
             WaitIdle(logger, "_checkAttractionInProcess");
             Assert.Empty(Texts("Inspectorate_Id = @p0", inspectorate));
 
-            foreach (var option in new[] { 354, 355, 356, 357, 392 })
+            foreach (var option in new[] { 354, 355, 356, 392 })
             {
                 Database.SetOption(option, "0");
             }
             Database.SetOption(320, "1");
             Database.SetOption(391, "1");
+            Database.SetOption(357, "1");
             Run(logger, "StartCheckAttraction");
-            Timers.WaitFor(() => Texts("Inspectorate_Id = @p0", inspectorate).Length == 2);
+            Timers.WaitFor(() => Texts("Inspectorate_Id = @p0", inspectorate).Length >= 3);
+            WaitIdle(logger, "_checkAttractionInProcess");
             var texts = Texts("Inspectorate_Id = @p0", inspectorate);
+            Assert.Equal(3, texts.Length);
             Assert.StartsWith("Истёк срок действия ТО аттракционов у владельца Петров:", texts[0]);
             Assert.Contains($"Тип Карусель, название Ромашка, заводской номер W-1, ГРЗ 1111 АА 74, дата следующего ТО {DateTime.Today.AddDays(-3):dd.MM.yyyy}", texts[0]);
             Assert.Contains("заводской номер W-2", texts[0]);
             Assert.StartsWith("Через месяц истекает срок действия ТО аттракционов у владельца Сидоров:", texts[1]);
+            Assert.StartsWith("Истёк срок приостановки (приостановление более года) аттракционов у владельца Козлов:", texts[2]);
+            Assert.Contains($"заводской номер W-5, ГРЗ , дата приостановки {DateTime.Today.AddDays(-400):dd.MM.yyyy}", texts[2]);
             Assert.DoesNotContain("W-4", string.Join("", texts));
+            Assert.DoesNotContain("W-6", string.Join("", texts));
         }
 
         [Fact]

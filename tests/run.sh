@@ -32,7 +32,7 @@ export XDG_CONFIG_HOME="$work/config"
 cert-sync --quiet --user "$SMTP_DIR/cert.pem"
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe"
 set +e
-(cd "$work" && mono "$runner" "$repo/tests/GTNExpertService.Tests/bin/Debug/net48/GTNExpertService.Tests.dll" -parallel none -noshadow) | tee "$work/xunit.log"
+(cd "$work" && mono "$runner" "$repo/tests/GTNExpertService.Tests/bin/Debug/net48/GTNExpertService.Tests.dll" -parallel none -noshadow "$@") | tee "$work/xunit.log"
 code=${PIPESTATUS[0]}
 set -e
 python3 - "$work/xunit.log" <<'PY'

@@ -362,9 +362,9 @@ namespace GTNExpertService
 
         public void CheckStatus(Object stateInfo)
         {
+            var autoEvent = (AutoResetEvent) stateInfo;
             try
             {
-                var autoEvent = (AutoResetEvent) stateInfo;
                 // Time left is split into minutes and seconds. For example, 130 gives 2 min 10
                 // sec. A zero part is left out, so at 0 the text ends with " Запрос через ".
                 int sec = maxCount - invokeCount;
@@ -434,17 +434,6 @@ namespace GTNExpertService
                 {
                     StatusSmev29(str, error);
                 }
-
-                // Advances by the 10-second timer interval.
-                invokeCount += 10;
-
-                if (invokeCount >= maxCount)
-                {
-                    // Resets the count before signalling, so a tick that runs after the signal
-                    // starts the countdown again from the full period.
-                    invokeCount = 0;
-                    autoEvent.Set();
-                }
             }
             catch (Exception e)
             {
@@ -453,6 +442,17 @@ namespace GTNExpertService
                 eventLog1.WriteEntry(Helper.PrepareEventLogMessage("CheckStatus: " + Helper.GetFullMessage(e)),
                     EventLogEntryType.Error);
             }
+
+            // Advances by the 10-second timer interval, also after a failed write.
+            invokeCount += 10;
+
+            if (invokeCount >= maxCount)
+            {
+                // Resets the count before signalling, so a tick that runs after the signal
+                // starts the countdown again from the full period.
+                invokeCount = 0;
+                autoEvent.Set();
+            }
         }
 
         #region StatusSmev3
@@ -460,6 +460,8 @@ namespace GTNExpertService
         public void StatusSmev3(string statusSMEV3, string error)
         {
             smev3Statistics.State = statusSMEV3;
+            if (!string.IsNullOrEmpty(error))
+                smev3Statistics.Error = null;
             string str = Helper.Serialize(smev3Statistics);
             // The length is measured before Error is set, so it does not include the error itself.
             // If the serialized object alone is longer than 3890 characters, Substring gets a
@@ -481,6 +483,8 @@ namespace GTNExpertService
         public void StatusSmev3StatusRequest(string statusRequest, string error)
         {
             smev3StatusRequestStatistics.State = statusRequest;
+            if (!string.IsNullOrEmpty(error))
+                smev3StatusRequestStatistics.Error = null;
             string str = Helper.Serialize(smev3StatusRequestStatistics);
             if (!string.IsNullOrEmpty(error))
                 smev3StatusRequestStatistics.Error = error.Length > maxLenght - str.Length
@@ -497,6 +501,8 @@ namespace GTNExpertService
         public void StatusEPGU(string statusEPGUStatement, string error)
         {
             epguStatistics.State = statusEPGUStatement;
+            if (!string.IsNullOrEmpty(error))
+                epguStatistics.Error = null;
             string str = Helper.Serialize(epguStatistics);
             if (!string.IsNullOrEmpty(error))
                 epguStatistics.Error = error.Length > maxLenght - str.Length
@@ -513,6 +519,8 @@ namespace GTNExpertService
         public void StatusGisGmp(string statusGisGmp, string error)
         {
             gisGmpStatistics.State = statusGisGmp;
+            if (!string.IsNullOrEmpty(error))
+                gisGmpStatistics.Error = null;
             string str = Helper.Serialize(gisGmpStatistics);
             if (!string.IsNullOrEmpty(error))
                 gisGmpStatistics.Error = error.Length > maxLenght - str.Length
@@ -529,6 +537,8 @@ namespace GTNExpertService
         public void StatusPaymentByCharges(string statusPaymentByCharges, string error)
         {
             paymentByChargesStatistics.State = statusPaymentByCharges;
+            if (!string.IsNullOrEmpty(error))
+                paymentByChargesStatistics.Error = null;
             string str = Helper.Serialize(paymentByChargesStatistics);
             if (!string.IsNullOrEmpty(error))
                 paymentByChargesStatistics.Error = error.Length > maxLenght - str.Length
@@ -545,6 +555,8 @@ namespace GTNExpertService
         public void StatusEpguSmev3(string statusEpguSmev3, string error)
         {
             smev3EPGUStatistics.State = statusEpguSmev3;
+            if (!string.IsNullOrEmpty(error))
+                smev3EPGUStatistics.Error = null;
             string str = Helper.Serialize(smev3EPGUStatistics);
             if (!string.IsNullOrEmpty(error))
                 smev3EPGUStatistics.Error = error.Length > maxLenght - str.Length
@@ -561,6 +573,8 @@ namespace GTNExpertService
         public void StatusSlots(string statusSlots, string error)
         {
             slotsStatistics.State = statusSlots;
+            if (!string.IsNullOrEmpty(error))
+                slotsStatistics.Error = null;
             string str = Helper.Serialize(slotsStatistics);
             if (!string.IsNullOrEmpty(error))
                 slotsStatistics.Error = error.Length > maxLenght - str.Length
@@ -577,6 +591,8 @@ namespace GTNExpertService
         public void NotificationsClean(string notificationsClean, string error)
         {
             notificationsCleanStatistics.State = notificationsClean;
+            if (!string.IsNullOrEmpty(error))
+                notificationsCleanStatistics.Error = null;
             string str = Helper.Serialize(notificationsCleanStatistics);
             if (!string.IsNullOrEmpty(error))
                 notificationsCleanStatistics.Error = error.Length > maxLenght - str.Length
@@ -593,6 +609,8 @@ namespace GTNExpertService
         public void SmevClean(string smevClean, string error)
         {
             smevCleanStatistics.State = smevClean;
+            if (!string.IsNullOrEmpty(error))
+                smevCleanStatistics.Error = null;
             string str = Helper.Serialize(smevCleanStatistics);
             if (!string.IsNullOrEmpty(error))
                 smevCleanStatistics.Error = error.Length > maxLenght - str.Length
@@ -609,6 +627,8 @@ namespace GTNExpertService
         public void GEPSClean(string gepsClean, string error)
         {
             gepsStatistics.State = gepsClean;
+            if (!string.IsNullOrEmpty(error))
+                gepsStatistics.Error = null;
             string str = Helper.Serialize(gepsStatistics);
             if (!string.IsNullOrEmpty(error))
                 gepsStatistics.Error = error.Length > maxLenght - str.Length
@@ -625,6 +645,8 @@ namespace GTNExpertService
         public void StatusSmev29(string statusSmev29, string error)
         {
             smev29Statistics.State = statusSmev29;
+            if (!string.IsNullOrEmpty(error))
+                smev29Statistics.Error = null;
             string str = Helper.Serialize(smev29Statistics);
             if (!string.IsNullOrEmpty(error))
                 smev29Statistics.Error = error.Length > maxLenght - str.Length
@@ -641,6 +663,8 @@ namespace GTNExpertService
         public void InformationMessageStatus(string statusInformationMessage, string error)
         {
             usmtInformationStatistics.State = statusInformationMessage;
+            if (!string.IsNullOrEmpty(error))
+                usmtInformationStatistics.Error = null;
             string str = Helper.Serialize(usmtInformationStatistics);
             if (!string.IsNullOrEmpty(error))
                 usmtInformationStatistics.Error = error.Length > maxLenght - str.Length
@@ -657,6 +681,8 @@ namespace GTNExpertService
         public void StatusGisGmpCharges(string statusGisGmpCharges, string error)
         {
             gisgmpChargesStatistics.State = statusGisGmpCharges;
+            if (!string.IsNullOrEmpty(error))
+                gisgmpChargesStatistics.Error = null;
             string str = Helper.Serialize(gisgmpChargesStatistics);
             if (!string.IsNullOrEmpty(error))
                 gisgmpChargesStatistics.Error = error.Length > maxLenght - str.Length
@@ -673,6 +699,8 @@ namespace GTNExpertService
         public void StatusMailSend(string statusMail, string error)
         {
             mailStatistics.State = statusMail;
+            if (!string.IsNullOrEmpty(error))
+                mailStatistics.Error = null;
             string str = Helper.Serialize(mailStatistics);
             if (!string.IsNullOrEmpty(error))
                 mailStatistics.Error = error.Length > maxLenght - str.Length

@@ -2,6 +2,7 @@ using System;
 using System.Configuration;
 using System.IO;
 using System.Linq;
+using System.Security;
 using System.Xml;
 
 using IS.GTNExpert.Core.Configuration;
@@ -515,7 +516,7 @@ namespace GTNExpertService
                                      	    <BackupDate>{2}</BackupDate>
                                         </BackupResult>",
                                         OptionManager.BackupResult.BackupSuccess,
-                                        OptionManager.BackupResult.BackupMessage,
+                                        SecurityElement.Escape(OptionManager.BackupResult.BackupMessage),
                                         OptionManager.BackupResult.BackupDate.HasValue ? string.Format("{0:dd/MM/yy HH:mm:ss}", OptionManager.BackupResult.BackupDate) : "");
             // The lines array is kept in a static field because BackUpConfig writes the same array
             // to the backup path. CreateConfigFile must therefore run before BackUpConfig in the
@@ -528,30 +529,30 @@ namespace GTNExpertService
                         , "<appSettings>"
 
                         , string.Format("<{0}>{1}</{0}>", _backupResults, _bacRes)
-                        , string.Format("<{0}>{1}</{0}>", _serverNameKey, ServerName)
-                        , string.Format("<{0}>{1}</{0}>", _adminLoginKey, AdminLogin)
+                        , string.Format("<{0}>{1}</{0}>", _serverNameKey, SecurityElement.Escape(ServerName))
+                        , string.Format("<{0}>{1}</{0}>", _adminLoginKey, SecurityElement.Escape(AdminLogin))
                         , string.Format("<{0}>{1}</{0}>", _adminPasswordKey, IS.GTNExpert.Platform.Common.Encoder.DESEncrypt(AdminPassword))
-                        , string.Format("<{0}>{1}</{0}>", _loginServiceKey, LoginService)
+                        , string.Format("<{0}>{1}</{0}>", _loginServiceKey, SecurityElement.Escape(LoginService))
                         , string.Format("<{0}>{1}</{0}>", _passwordServiceKey, IS.GTNExpert.Platform.Common.Encoder.DESEncrypt(PasswordService))
-                        , string.Format("<{0}>{1}</{0}>", _databaseNameKey, DatabaseName)
-                        , string.Format("<{0}>{1}</{0}>", _serviceIPKey, ServiceIP)
-                        , string.Format("<{0}>{1}</{0}>", _servicePortKey, ServicePort)
-                        , string.Format("<{0}>{1}</{0}>", _usmtServerNameKey, OptionManager.UsmtServerName)
-                        , string.Format("<{0}>{1}</{0}>", _usmtDatabaseNameKey, OptionManager.UsmtDatabaseName)
-                        , string.Format("<{0}>{1}</{0}>", _usmtAdminLoginKey, OptionManager.UsmtAdminLogin)
-                        , string.Format("<{0}>{1}</{0}>", _usmtAdminPasswordKey, OptionManager.UsmtAdminPassword)
-                        , string.Format("<{0}>{1}</{0}>", _usmtInspectorKey, OptionManager.UsmtInspector)
+                        , string.Format("<{0}>{1}</{0}>", _databaseNameKey, SecurityElement.Escape(DatabaseName))
+                        , string.Format("<{0}>{1}</{0}>", _serviceIPKey, SecurityElement.Escape(ServiceIP))
+                        , string.Format("<{0}>{1}</{0}>", _servicePortKey, SecurityElement.Escape(ServicePort))
+                        , string.Format("<{0}>{1}</{0}>", _usmtServerNameKey, SecurityElement.Escape(OptionManager.UsmtServerName))
+                        , string.Format("<{0}>{1}</{0}>", _usmtDatabaseNameKey, SecurityElement.Escape(OptionManager.UsmtDatabaseName))
+                        , string.Format("<{0}>{1}</{0}>", _usmtAdminLoginKey, SecurityElement.Escape(OptionManager.UsmtAdminLogin))
+                        , string.Format("<{0}>{1}</{0}>", _usmtAdminPasswordKey, SecurityElement.Escape(OptionManager.UsmtAdminPassword))
+                        , string.Format("<{0}>{1}</{0}>", _usmtInspectorKey, SecurityElement.Escape(OptionManager.UsmtInspector))
                         , string.Format("<{0}>{1}</{0}>", _usmtExchangeStarted, OptionManager.UsmtExchangeStarted)
                         , string.Format("<{0}>{1}</{0}>", _usmtStartDate, OptionManager.UsmtStartDate.HasValue ? string.Format("{0:dd/MM/yy HH:mm:ss}", OptionManager.UsmtStartDate) : "")
                         , string.Format("<{0}>{1}</{0}>", _usmtPeriodKey, OptionManager.UsmtPeriod)
                         , string.Format("<{0}>{1}</{0}>", _usmtPackageSizeKey, OptionManager.UsmtPackageSize)
                         , string.Format("<{0}>{1}</{0}>", _usmtSelectSizeKey, OptionManager.UsmtSelectSize)
                         , string.Format("<{0}>{1}</{0}>", _usmtLoggingKey, OptionManager.UsmtLogging)
-                        , string.Format("<{0}>{1}</{0}>", _usmtSettingsReset, OptionManager.UsmtSettingsReset)
+                        , string.Format("<{0}>{1}</{0}>", _usmtSettingsReset, SecurityElement.Escape(OptionManager.UsmtSettingsReset))
 
                         , string.Format("<{0}>{1}</{0}>", _nextDateBackupKey, NextDateBackup.HasValue ? String.Format("{0:dd/MM/yy HH:mm:ss}", NextDateBackup) : "")
                         , string.Format("<{0}>{1}</{0}>", _periodBackupKey, PeriodBackup)
-                        , string.Format("<{0}>{1}</{0}>", _folderBackupKey, FolderBackup)
+                        , string.Format("<{0}>{1}</{0}>", _folderBackupKey, SecurityElement.Escape(FolderBackup))
 
                         , String.Format("<{0}>{1}</{0}>", _isAutoRebuildIndexesKey, OptionManager.IsAutoRebuildIndexes)
                          ,string.Format("<{0}>{1}</{0}>", _isBackupClearEnabled, IsBackupClearEnabled)
@@ -566,34 +567,34 @@ namespace GTNExpertService
 
                         , String.Format("<{0}>{1}</{0}>", _nextDateUploadKey, NextDateUpload.HasValue ? String.Format("{0:dd/MM/yy HH:mm:ss}", NextDateUpload) : "")
                         , String.Format("<{0}>{1}</{0}>", _periodUploadKey, PeriodUpload)
-                        , String.Format("<{0}>{1}</{0}>", _intervalTypeUploadKey, IntervalTypeUpload)
+                        , String.Format("<{0}>{1}</{0}>", _intervalTypeUploadKey, SecurityElement.Escape(IntervalTypeUpload))
                         , String.Format("<{0}>{1}</{0}>", _useUploadKey, UseUpload)
-                        , String.Format("<{0}>{1}</{0}>", _folderUploadKey, FolderUpload)
+                        , String.Format("<{0}>{1}</{0}>", _folderUploadKey, SecurityElement.Escape(FolderUpload))
 
                         , String.Format("<{0}>{1}</{0}>", _nextDateDownloadKey, NextDateDownload.HasValue ? String.Format("{0:dd/MM/yy HH:mm:ss}", NextDateDownload) : "")
                         , String.Format("<{0}>{1}</{0}>", _periodDownloadKey, PeriodDownload)
-                        , String.Format("<{0}>{1}</{0}>", _intervalTypeDownloadKey, IntervalTypeDownload)
+                        , String.Format("<{0}>{1}</{0}>", _intervalTypeDownloadKey, SecurityElement.Escape(IntervalTypeDownload))
                         , String.Format("<{0}>{1}</{0}>", _useDownloadKey, UseDownload)
-                        , String.Format("<{0}>{1}</{0}>", _folderDownloadKey, FolderDownload)
+                        , String.Format("<{0}>{1}</{0}>", _folderDownloadKey, SecurityElement.Escape(FolderDownload))
                         , String.Format("<{0}>{1}</{0}>", _optimizeDownloadKey, OptimizeDownload)
 
                         , String.Format("<{0}>{1}</{0}>", _ePGUNextDateUploadKey, EPGUNextDateUpload.HasValue ? String.Format("{0:dd/MM/yy HH:mm:ss}", EPGUNextDateUpload) : "")
                         , String.Format("<{0}>{1}</{0}>", _ePGUPeriodUploadKey, EPGUPeriodUpload)
-                        , String.Format("<{0}>{1}</{0}>", _ePGUIntervalTypeUploadKey, EPGUIntervalTypeUpload)
+                        , String.Format("<{0}>{1}</{0}>", _ePGUIntervalTypeUploadKey, SecurityElement.Escape(EPGUIntervalTypeUpload))
                         , String.Format("<{0}>{1}</{0}>", _ePGUUseGraphicKey, EPGUUseGraphic)
-                        , String.Format("<{0}>{1}</{0}>", _ePGUUrlKey, EPGUUrl)
+                        , String.Format("<{0}>{1}</{0}>", _ePGUUrlKey, SecurityElement.Escape(EPGUUrl))
 
                         , String.Format("<{0}>{1}</{0}>", _panelUseScheduleKey, PanelUseSchedule)
                         , String.Format("<{0}>{1}</{0}>", _panelNextDateDownloadKey, PanelNextDateDownload.HasValue ? String.Format("{0:dd/MM/yy HH:mm:ss}", PanelNextDateDownload) : "")
                         , String.Format("<{0}>{1}</{0}>", _panelPeriodDownloadKey, PanelPeriodDownload)
-                        , String.Format("<{0}>{1}</{0}>", _panelIntervalTypeDownloadKey, PanelIntervalTypeDownload)
+                        , String.Format("<{0}>{1}</{0}>", _panelIntervalTypeDownloadKey, SecurityElement.Escape(PanelIntervalTypeDownload))
 
                         , string.Format("<{0}>{1}</{0}>", _isScheduledReportsEnabled, IsScheduledReportsEnabled)
 
-                        , String.Format("<{0}>{1}</{0}>", _smtpServer, SMTPServer)
+                        , String.Format("<{0}>{1}</{0}>", _smtpServer, SecurityElement.Escape(SMTPServer))
                         , String.Format("<{0}>{1}</{0}>", _smtpPort, SMTPPort)
-                        , String.Format("<{0}>{1}</{0}>", _smtpEmail, SMTPEmail)
-                        , String.Format("<{0}>{1}</{0}>", _smtpPassword, SMTPPassword)
+                        , String.Format("<{0}>{1}</{0}>", _smtpEmail, SecurityElement.Escape(SMTPEmail))
+                        , String.Format("<{0}>{1}</{0}>", _smtpPassword, SecurityElement.Escape(SMTPPassword))
                         , String.Format("<{0}>{1}</{0}>", _smtpUseSSL, SMTPUseSSL)
 
                         , String.Format("<{0}>{1}</{0}>", _usmtTest, OptionManager.USMTTest)
@@ -606,23 +607,24 @@ namespace GTNExpertService
                         ,String.Format("<{0}>{1}</{0}>", _periodQueryErrorSMEV3StatusRequest, PeriodQueryErrorSMEV3StatusRequest)
                         ,String.Format("<{0}>{1}</{0}>", _periodQueryEmptySMEV3StatusRequest, PeriodQueryEmptySMEV3StatusRequest)
                         ,String.Format("<{0}>{1}</{0}>", _periodQueryGisGmpCharges, PeriodQueryGisGmpCharges)
+                        ,String.Format("<{0}>{1}</{0}>", _periodQueryErrorGisGmpCharges, PeriodQueryErrorGisGmpCharges)
                         ,String.Format("<{0}>{1}</{0}>", _useSlots, UseSlots)
                         ,String.Format("<{0}>{1}</{0}>", _periodQuerySlots, PeriodQuerySlots)
                         , String.Format("<{0}>{1}</{0}>", _periodNotificationsClean, PeriodNotificationsClean)
-                        ,String.Format("<{0}>{1}</{0}>", _urlSlots, UrlSlots)
-                        ,String.Format("<{0}>{1}</{0}>", _loginSlots, LoginSlots)
-                        ,String.Format("<{0}>{1}</{0}>", _passwordSlots, PasswordSlots)
-                        ,String.Format("<{0}>{1}</{0}>", _departmentSlots, DepartmentSlots)
-                        ,String.Format("<{0}>{1}</{0}>", _serviceCodeSlots, ServiceCodeSlots)
+                        ,String.Format("<{0}>{1}</{0}>", _urlSlots, SecurityElement.Escape(UrlSlots))
+                        ,String.Format("<{0}>{1}</{0}>", _loginSlots, SecurityElement.Escape(LoginSlots))
+                        ,String.Format("<{0}>{1}</{0}>", _passwordSlots, SecurityElement.Escape(PasswordSlots))
+                        ,String.Format("<{0}>{1}</{0}>", _departmentSlots, SecurityElement.Escape(DepartmentSlots))
+                        ,String.Format("<{0}>{1}</{0}>", _serviceCodeSlots, SecurityElement.Escape(ServiceCodeSlots))
                         ,String.Format("<{0}>{1}</{0}>", _periodDays, PeriodDays)
                         ,String.Format("<{0}>{1}</{0}>", _epguSmev3, EpguSmev3)
 
-                        ,String.Format("<{0}>{1}</{0}>", _SMTPServerRPGU, SMTPServerRPGU)
-                        ,String.Format("<{0}>{1}</{0}>", _SMTPEmailRPGU, SMTPEmailRPGU)
-                        ,String.Format("<{0}>{1}</{0}>", _SMTPPasswordRPGU, SMTPPasswordRPGU)
-                        ,String.Format("<{0}>{1}</{0}>", _SMTPUserRPGU, SMTPUserRPGU)
+                        ,String.Format("<{0}>{1}</{0}>", _SMTPServerRPGU, SecurityElement.Escape(SMTPServerRPGU))
+                        ,String.Format("<{0}>{1}</{0}>", _SMTPEmailRPGU, SecurityElement.Escape(SMTPEmailRPGU))
+                        ,String.Format("<{0}>{1}</{0}>", _SMTPPasswordRPGU, SecurityElement.Escape(SMTPPasswordRPGU))
+                        ,String.Format("<{0}>{1}</{0}>", _SMTPUserRPGU, SecurityElement.Escape(SMTPUserRPGU))
                         ,String.Format("<{0}>{1}</{0}>", _SMTPPortRPGU, SMTPPortRPGU)
-                        ,String.Format("<{0}>{1}</{0}>", _SMTPHostRPGU, SMTPHostRPGU)
+                        ,String.Format("<{0}>{1}</{0}>", _SMTPHostRPGU, SecurityElement.Escape(SMTPHostRPGU))
 
                         ,String.Format("<{0}>{1}</{0}>", _isStartSendMail, IsStartSendMail)
 
@@ -706,10 +708,10 @@ namespace GTNExpertService
                     //========================
                     NextDateBackup = DateTime.Now.AddDays(1);   //Следующее резервирование завтра
                     PeriodBackup = 1;                           //Раз в день
-                    // FolderBackup is built from the configured path, not from the application
-                    // data folder. When _pathConfig holds "D:\cfg", the result is
+                    // FolderBackup is built from the configured path, or from the application
+                    // data folder when none is set. When _pathConfig holds "D:\cfg", the result is
                     // "D:\cfg\backup\".
-                    FolderBackup = string.Format(@"{0}\{1}\", _pathConfig, "backup"); //В папке backup/
+                    FolderBackup = string.Format(@"{0}\{1}\", !string.IsNullOrEmpty(_pathConfig) ? _pathConfig : GetAppDataFolder(), "backup"); //В папке backup/
                     //========================
 
                     IsAutoRebuildIndexes = false;
@@ -982,7 +984,7 @@ namespace GTNExpertService
 
                 NextDateBackup = TryRead(doc, _nextDateBackupKey, DateTime.Now.AddDays(1));
                 PeriodBackup = TryRead(doc, _periodBackupKey, 1);
-                FolderBackup = TryRead(doc, _folderBackupKey, string.Format(@"{0}\{1}\", _pathConfig, "backup"));
+                FolderBackup = TryRead(doc, _folderBackupKey, string.Format(@"{0}\{1}\", !string.IsNullOrEmpty(_pathConfig) ? _pathConfig : GetAppDataFolder(), "backup"));
 
                 IsAutoRebuildIndexes = TryRead(doc, _isAutoRebuildIndexesKey, false);
                 IsBackupClearEnabled = TryRead(doc, _isBackupClearEnabled, false);
@@ -1045,12 +1047,13 @@ namespace GTNExpertService
                 PeriodQueryStatusEPGU = TryRead(doc, _periodQueryStatusEPGU, 1800);
 
                 PeriodQueryGisGmpCharges = TryRead(doc, _periodQueryGisGmpCharges, 20);
+                PeriodQueryErrorGisGmpCharges = TryRead(doc, _periodQueryErrorGisGmpCharges, 0);
 
                 PeriodQuerySMEV3 = TryRead(doc, _periodQuerySMEV3, 10);
                 PeriodQueryErrorSMEV3 = TryRead(doc, _periodQueryErrorSMEV3, 300);
                 PeriodQueryEmptySMEV3 = TryRead(doc, _periodQueryEmptySMEV3, 120);
 
-                PeriodQuerySMEV3StatusRequest = TryRead(doc, _periodQuerySMEV3StatusRequest, 10);
+                PeriodQuerySMEV3StatusRequest = TryRead(doc, _periodQuerySMEV3StatusRequest, 60);
                 PeriodQueryErrorSMEV3StatusRequest = TryRead(doc, _periodQueryErrorSMEV3StatusRequest, 300);
                 PeriodQueryEmptySMEV3StatusRequest = TryRead(doc, _periodQueryEmptySMEV3StatusRequest, 120);
 
@@ -1222,7 +1225,7 @@ namespace GTNExpertService
                     //Значения по умолчанию
                     NextDateBackup = DateTime.Now.AddDays(1);
                     PeriodBackup = 1;
-                    FolderBackup = string.Format(@"{0}\{1}\", _pathConfig, "backup");
+                    FolderBackup = string.Format(@"{0}\{1}\", !string.IsNullOrEmpty(_pathConfig) ? _pathConfig : GetAppDataFolder(), "backup");
                     return;
                 }
 
@@ -1231,7 +1234,7 @@ namespace GTNExpertService
 
                 NextDateBackup = TryRead(doc, _nextDateBackupKey, DateTime.Now.AddDays(1));
                 PeriodBackup = TryRead(doc, _periodBackupKey, 1);
-                FolderBackup = TryRead(doc, _folderBackupKey, string.Format(@"{0}\{1}\", _pathConfig, "backup"));
+                FolderBackup = TryRead(doc, _folderBackupKey, string.Format(@"{0}\{1}\", !string.IsNullOrEmpty(_pathConfig) ? _pathConfig : GetAppDataFolder(), "backup"));
             }
             catch (Exception ex)
             {

@@ -202,6 +202,16 @@ namespace GTNExpertService.Tests
             Helper.WriteStatusToBase("Ошибка!", 10, new Smev29Statistics(), (EventLog)Field(logger, "eventLog1"), "StartSmev29: очередь недоступна");
             Assert.Contains("<State>Ошибка! Запрос через 10 сек</State>", Database.State(WindowsGTNExpertServiceStateConst.Smev29));
             Assert.Contains("<Error>StartSmev29: очередь недоступна</Error>", Database.State(WindowsGTNExpertServiceStateConst.Smev29));
+
+            var eventLog = (EventLog)Field(logger, "eventLog1");
+            var writer = new Thread(() => Helper.WriteStatusToBase("Ошибка!", 30, new Smev29Statistics(), eventLog, new string('ж', 5000))) { IsBackground = true };
+            writer.Start();
+            Assert.True(writer.Join(60000));
+            Assert.Contains("<State>Ошибка! Запрос через 10 сек</State>", Database.State(WindowsGTNExpertServiceStateConst.Smev29));
+            Assert.Contains("<Error>ж", Database.State(WindowsGTNExpertServiceStateConst.Smev29));
+            writer = new Thread(() => Helper.WriteStatusToBase(new string('ж', 4000), 10, new Smev29Statistics(), eventLog, "ошибка")) { IsBackground = true };
+            writer.Start();
+            Assert.True(writer.Join(30000));
         }
     }
 }

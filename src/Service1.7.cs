@@ -74,10 +74,10 @@ namespace GTNExpertService
                             string dulNumber = null;
                             if (certificate.PhysicalIdentityDocumentType != null)
                             {
-                                // Only document type 21 gets series and number. The first five
-                                // characters with spaces removed become the series, and the six
-                                // characters after the first four, once spaces are removed, become
-                                // the number. For "1234 567890" that gives "1234" and "567890".
+                                // Only document type 21 gets series and number. With spaces
+                                // removed, the first four characters become the series and the
+                                // next six the number. For "1234 567890" and "1234567890" that
+                                // gives "1234" and "567890"; a shorter number gives what there is.
                                 if (certificate.PhysicalIdentityDocumentType == 21)
                                 {
                                     if (certificate.PhysicalIdentityDocumentIssueDate != null)
@@ -85,9 +85,9 @@ namespace GTNExpertService
                                         dulWithIssueDate = true;
                                     }
                                     if (!string.IsNullOrEmpty(certificate.PhysicalIdentityDocumentNumber))
-                                        dulSerial = certificate.PhysicalIdentityDocumentNumber.Substring(0, 5).Replace(" ", "");
+                                        dulSerial = new string(certificate.PhysicalIdentityDocumentNumber.Replace(" ", "").Take(4).ToArray());
                                     if (!string.IsNullOrEmpty(certificate.PhysicalIdentityDocumentNumber))
-                                        dulNumber = certificate.PhysicalIdentityDocumentNumber.Replace(" ", "").Substring(4, 6);
+                                        dulNumber = new string(certificate.PhysicalIdentityDocumentNumber.Replace(" ", "").Skip(4).Take(6).ToArray());
 
                                     // The order in this list is surname, first name, middle name
                                     // or null, a null slot, series, number. CreateQueryPerson

@@ -162,14 +162,20 @@ namespace GTNExpertService.Tests
             var logger = NewLogger();
             Application("u-1", "Смирнов", "Савва", null, Birth,
                 "PhysicalIdentityDocumentType = 21, PhysicalIdentityDocumentNumber = '4506 123456', PhysicalIdentityDocumentIssueDate = '2005-06-07 00:00:00.000'");
+            Application("u-2", "Смирнов", "Савва", null, Birth, "PhysicalIdentityDocumentType = 21, PhysicalIdentityDocumentNumber = '4506123456'");
+            Application("u-3", "Смирнов", "Савва", null, Birth, "PhysicalIdentityDocumentType = 21, PhysicalIdentityDocumentNumber = '4506 12345'");
 
             Run(logger, "StrtAutoCheck", "u-1");
+            Run(logger, "StrtAutoCheck", "u-2");
+            Run(logger, "StrtAutoCheck", "u-3");
 
             var message = Convert.ToInt64(Database.Scalar("SELECT Id FROM USMTInformationMessageSet WHERE PguId = 'u-1' AND IsSent = 0"));
             Assert.Equal("1 Запрос принят в обработку#" + message, Result("u-1", "USMT"));
             Assert.Equal("<QueryPerson><Surname>Смирнов</Surname><Firstname>Савва</Firstname><DocumentSerie>4506</DocumentSerie><DocumentNumber>123456</DocumentNumber>" +
                          "<BirthDate>1980-05-01</BirthDate><DocumentIssueDate>2005-06-07</DocumentIssueDate></QueryPerson>",
                 Database.Scalar("SELECT Content FROM USMTInformationMessageSet WHERE Id = @p0", message));
+            Assert.Contains("<DocumentSerie>4506</DocumentSerie><DocumentNumber>123456</DocumentNumber>", (string)Database.Scalar("SELECT Content FROM USMTInformationMessageSet WHERE PguId = 'u-2'"));
+            Assert.Contains("<DocumentSerie>4506</DocumentSerie><DocumentNumber>12345</DocumentNumber>", (string)Database.Scalar("SELECT Content FROM USMTInformationMessageSet WHERE PguId = 'u-3'"));
         }
 
         [Fact]
@@ -211,13 +217,18 @@ namespace GTNExpertService.Tests
             var logger = NewLogger();
             Person("Волков Ваня", Birth);
             Application("r-1", "Волков", "Ваня", null, Birth, "PracticeB = 1");
+            var found = Database.Insert("INSERT INTO CertificateIssueOperationSet (Person_Id, Inspectorate_Id, Categories) VALUES (@p0, 1, 'B')", Person("Зайцев Захар", Birth));
+            Application("r-2", "Зайцев", "Захар", null, Birth, "PracticeB = 1");
 
             Run(logger, "StrtAutoCheck", "r-1");
             Run(logger, "StrtAutoCheck", "r-1");
+            Run(logger, "StrtAutoCheck", "r-2");
+            Run(logger, "StrtAutoCheck", "r-2");
 
             Assert.Equal("2 Удостоверений с данными категориями не найдено", Result("r-1", "Certificate"));
             Assert.Equal("2 Отсутствуют лишения по адм. практике", Result("r-1", "Administration"));
             Assert.Equal("2 Отсутствуют лишения по матер. ГИБДД", Result("r-1", "Gibdd"));
+            Assert.Equal("3 Найдено удостоверение с данной категорией#" + found, Result("r-2", "Certificate"));
         }
 
         [Fact]

@@ -295,8 +295,7 @@ namespace GTNExpertService
                 {
                     smev29Statistics.TotalErrorCount++;
                     resultText = resultText + "Ошибка при опросе очереди СМЭВ Архангельска " + Helper.GetFullMessage(ex) + "." + Environment.NewLine;
-                    // Written to the event log under the GisGmpCharges event id, not Smev29.
-                    eventLog1.WriteEntry("Smev29Statistics: " + Helper.GetFullMessage(ex), EventLogEntryType.Error, (int)WindowsGTNExpertServiceStateConst.GisGmpCharges);
+                    eventLog1.WriteEntry("Smev29Statistics: " + Helper.GetFullMessage(ex), EventLogEntryType.Error, (int)WindowsGTNExpertServiceStateConst.Smev29);
 
                     var serialize = Helper.Serialize(smev29Statistics);
                     // Same truncation as elsewhere, applied to resultText so the statistics fit

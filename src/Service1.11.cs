@@ -207,8 +207,9 @@ namespace GTNExpertService
                 {
                     // A fresh unit of work is opened here to look up the option type's name for
                     // the message.
-                    string text2 =
-                        $"ОШИБКА {new OptionTypeDAO(new UnitOfWork(false)).GetById(optionType).Name}: {Helper.GetFullMessage(allExc)}";
+                    string text2;
+                    using (UnitOfWork unitOfWork = new UnitOfWork(false))
+                        text2 = $"ОШИБКА {new OptionTypeDAO(unitOfWork).GetById(optionType).Name}: {Helper.GetFullMessage(allExc)}";
                     while (!Helper.IsLocked(OptionManager.LogPath("CheckAttraction_LOGS"), text2));
                     eventLog1.WriteEntry(text2, EventLogEntryType.Error, (int) WindowsGTNExpertServiceStateConst.AttractionTO);
                 }

@@ -69,9 +69,10 @@ namespace GTNExpertService
                                         id = ws.FNSRequestSmev3(false, Current.Inspector_Id, null, car.PguId, inn, ogrn, null);
                                     else
                                         id = ws.FNSRequest(false, Current.Inspector_Id, null, car.PguId, inn, ogrn, ogrn);
+                                ws.Close();
 
-                                // A failure while recording status 1 is swallowed, so the request
-                                // has already been sent even if the status was never saved.
+                                // A failure while recording status 1 is logged; the request has
+                                // already been sent even if the status was never saved.
                                 try
                                 {
                                     if (car.PguId != null)
@@ -82,8 +83,10 @@ namespace GTNExpertService
                                         uow.SaveChangesWithoutCheck();
                                     }
                                 }
-                                catch
+                                catch (Exception ex)
                                 {
+                                    eventLog1.WriteEntry($"FNSRequest: {ex.GetFullMessage()}", EventLogEntryType.Error,
+                                        (int) Consts.WindowsGTNExpertServiceStateConst.EPGU);
                                 }
                             }
                             else
@@ -149,6 +152,7 @@ namespace GTNExpertService
                                         id = ws.FNSRequestSmev3(true, Current.Inspector_Id, null, car.PguId, inn, ogrn, null);
                                     else
                                         id = ws.FNSRequest(true, Current.Inspector_Id, null, car.PguId, inn, ogrn, "");
+                                ws.Close();
 
                                 try
                                 {
@@ -160,8 +164,10 @@ namespace GTNExpertService
                                         uow.SaveChangesWithoutCheck();
                                     }
                                 }
-                                catch
+                                catch (Exception ex)
                                 {
+                                    eventLog1.WriteEntry($"FNSRequest: {ex.GetFullMessage()}", EventLogEntryType.Error,
+                                        (int) Consts.WindowsGTNExpertServiceStateConst.EPGU);
                                 }
                             }
                             else

@@ -255,6 +255,7 @@ namespace GTNExpertService
                                     if (IS.Core.Data.GISGMPHelper.CheckVersionGisGmpFromVersionSmev(gisGmpVersionSMEV, true, false) || (IS.Core.Data.GISGMPHelper.CheckVersionGisGmpFromVersionSmev(gisGmpVersionSMEV, false, true) && (smevQuestions == null || smevQuestions.Where(x => x.IsGotResult == false).ToList().Count == 0)))
                                     {
                                         bool isLoadingPayment = true;
+                                        IS.GTNExpert.DAL.Common.SMEVServiceReference.SMEVServiceClient proxyClient = null;
                                         try
                                         {
                                             // Leftover answered auto-requests are removed before
@@ -289,7 +290,7 @@ namespace GTNExpertService
                                             }
 
                                             var regionOptionSMEV3 = new RegionOptionDAO(unitOfWork).Get(68);
-                                            IS.GTNExpert.DAL.Common.SMEVServiceReference.SMEVServiceClient proxyClient = new IS.GTNExpert.DAL.Common.SMEVServiceReference.SMEVServiceClient($@"{_nameEndPoint}", regionOptionSMEV3.ValueData);
+                                            proxyClient = new IS.GTNExpert.DAL.Common.SMEVServiceReference.SMEVServiceClient($@"{_nameEndPoint}", regionOptionSMEV3.ValueData);
 
                                             // Payments are requested before receipts, and
                                             // isLoadingPayment stays true until every payment has
@@ -353,7 +354,7 @@ namespace GTNExpertService
 
                                             try
                                             {
-                                                _GISGPMQueryStatistic.State = $"Выполнен запрос за период {fromDateQuery:dd.MM.yyyy HH:mm} - {currentDT:dd.MM.yyyy HH:mm}";
+                                                _GISGPMQueryStatistic.State = $"Выполнен запрос за период {fromDateQuery:dd.MM.yyyy HH:mm} - {toDateQuery:dd.MM.yyyy HH:mm}";
                                                 Helper.WriteTextToBase(Helper.Serialize(_GISGPMQueryStatistic), (int)Consts.WindowsGTNExpertServiceStateConst.GisGmp, eventLog1);
                                             }
                                             catch (Exception ex)
@@ -367,6 +368,7 @@ namespace GTNExpertService
                                         {
                                             string errorResultString1 = $@"Не удалось загрузить за период с {fromDateQuery:dd.MM.yyyy HH-mm} по {toDateQuery:dd.MM.yyyy HH-mm}.{Environment.NewLine}";
                                             error = $@"GetPaymentDocumentGISGMPwhile: {Helper.GetFullMessage(ex)}";
+                                            proxyClient?.Abort();
 
                                             eventLog1.WriteEntry(error, EventLogEntryType.Error, (int)Consts.WindowsGTNExpertServiceStateConst.GisGmp);
                                             int periodQueryError = OptionManager.PeriodQueryErrorGISGMP;

@@ -294,6 +294,7 @@ namespace GTNExpertService
                     {
                         var client = new SMEVServiceClient();
                         client.GetVersion();
+                        client.Close();
                     }
                     catch
                     {
@@ -303,6 +304,7 @@ namespace GTNExpertService
                         {
                             var client = new SMEVServiceClient();
                             client.GetVersion();
+                            client.Close();
                         }
                         catch
                         {
@@ -312,6 +314,7 @@ namespace GTNExpertService
                             {
                                 var client = new SMEVServiceClient();
                                 client.GetVersion();
+                                client.Close();
                             }
                             catch { }
                         }
@@ -321,7 +324,9 @@ namespace GTNExpertService
                 string pguId;
                 // The pguId comes back through the out parameter and is then used to auto-check
                 // the statement.
-                string responseText = new SMEVServiceClient().GetRequestSmev3(out pguId, null);
+                var smevClient = new SMEVServiceClient();
+                string responseText = smevClient.GetRequestSmev3(out pguId, null);
+                smevClient.Close();
 
                 // The automatic check only runs for regions listed in the license module checks.
                 if (SMEVServiceLicense.EPGUModule.ListModuleChecks.Contains((int)Current.RegionCode))

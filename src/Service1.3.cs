@@ -109,14 +109,12 @@ namespace GTNExpertService
                                             httpWebRequest.CookieContainer = new CookieContainer();
                                         }
 
-                                        // The raw Set-Cookie header from the login call is sent as
-                                        // one cookie literally named "Set-Cookie". Commas are
-                                        // replaced with "%2C" first, and the whole value is then
-                                        // URI-escaped, so the "%" itself becomes "%25". A null
-                                        // header would make Regex.Replace throw, and the catch at
-                                        // line 136 then aborts the remaining statements.
-                                        httpWebRequest.CookieContainer.Add(new Uri(OptionManager.UrlSlots + "/equeue/appointments?orderid=" + statementView.PguId),
-                                                                            new Cookie("Set-Cookie", Uri.EscapeDataString(Regex.Replace(cookiesresponse, ",", "%2C"))));
+                                        // The cookies that the login call set are sent back under
+                                        // their own names and values. A null header would make
+                                        // SetCookies throw, and the catch below then aborts the
+                                        // remaining statements.
+                                        httpWebRequest.CookieContainer.SetCookies(new Uri(OptionManager.UrlSlots + "/equeue/appointments?orderid=" + statementView.PguId),
+                                                                                  cookiesresponse);
 
                                         #endregion
 

@@ -30,8 +30,7 @@ app.MapGet("/login", (HttpRequest request, HttpResponse response) =>
 app.MapGet("/equeue/appointments", (HttpRequest request) =>
 {
     Record(request);
-    string cookie = request.Headers.Cookie.ToString();
-    if (!sessions.Keys.Any(cookie.Contains)) return Results.StatusCode(401);
+    if (!sessions.ContainsKey(request.Cookies["SESSION"] ?? "")) return Results.StatusCode(401);
     string file = Path.Combine(appointments, Path.GetFileName(request.Query["orderid"].ToString()) + ".json");
     return Results.Text(File.Exists(file) ? File.ReadAllText(file) : "[]", "application/json");
 });

@@ -177,7 +177,7 @@ namespace GTNExpertService.Tests
             Assert.Equal(DBNull.Value, Database.Scalar("SELECT SlotDatetime FROM EPGUCarRegistrationStatementSet WHERE PguId = 'slot-old'"));
             var requests = File.ReadAllText(Path.Combine(SlotsDir, "requests.txt"));
             Assert.Contains("GET /login?username=slots&password=", requests);
-            Assert.Contains("GET /equeue/appointments?orderid=slot-booked Cookie: Set-Cookie=SESSION%3D", requests);
+            Assert.Contains("GET /equeue/appointments?orderid=slot-booked Cookie: SESSION=", requests);
             Assert.DoesNotContain("orderid=slot-old", requests);
             Assert.Contains("<CountRecordSlots>1</CountRecordSlots>", Database.State(WindowsGTNExpertServiceStateConst.Slots));
         }

@@ -225,16 +225,13 @@ namespace GTNExpertService
 
                 using (SqlConnection sqlConnection = new SqlConnection(ConnectionConsts.ConnectionStringServer))
                 {
-                    // If Open or the UnitOfWork constructor throws, it happens outside the try.
-                    // The finally never runs, the flag stays true, and every later call returns
-                    // immediately at line 187.
-                    sqlConnection.Open();
                     using (UnitOfWork unitOfWork = new UnitOfWork(ConnectionConsts.ConnectionStringServer))
                     {
                         SMEVLogDAO smevLogDAO = new SMEVLogDAO(unitOfWork);
 
                         try
                         {
+                            sqlConnection.Open();
                             smevCleaner = new OutdatedEntitiesCleaner(smevLogDAO);
                             smevCleanStatistics.LastDate = DateTime.Now;
                             long deletedSmevCount = smevCleaner.ClearOutdatedEntities(OptionManager.SmevAutocleanAge);
@@ -313,10 +310,6 @@ namespace GTNExpertService
                 
                 using (SqlConnection sqlConnection = new SqlConnection(ConnectionConsts.ConnectionStringServer))
                 {
-                    // An exception here escapes before the try. The flag set at line 268 then
-                    // stays true, and notification cleaning never runs again until the flag is
-                    // reset elsewhere.
-                    sqlConnection.Open();
                     using (UnitOfWork unitOfWork = new UnitOfWork(ConnectionConsts.ConnectionStringServer))
                     {
                         NotificationDAO notificationDAO = new NotificationDAO(unitOfWork);
@@ -324,6 +317,7 @@ namespace GTNExpertService
 
                         try
                         {
+                            sqlConnection.Open();
                             notificationsCleaner = new OutdatedEntitiesCleaner(notificationDAO);
                             notificationsCleanStatistics.LastDate = DateTime.Now;
                             long deletedNotificationsCount = notificationsCleaner.ClearOutdatedEntities(OptionManager.NotificationsAutocleanAge);

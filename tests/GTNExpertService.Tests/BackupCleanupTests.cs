@@ -18,6 +18,20 @@ namespace GTNExpertService.Tests
             job.Invoke(logger, job.GetParameters().Length == 0 ? null : new object[] { null });
         }
 
+        private static void RunWithoutDatabase(string method)
+        {
+            var connection = ConnectionConsts.ConnectionStringServer;
+            ConnectionConsts.ConnectionStringServer = "Data Source=127.0.0.1,1;Initial Catalog=GTNExpert;User Id=sa;Password=111";
+            try
+            {
+                Run(method);
+            }
+            finally
+            {
+                ConnectionConsts.ConnectionStringServer = connection;
+            }
+        }
+
         private static DateTime? Saved(string key)
         {
             var doc = new XmlDocument();
@@ -136,7 +150,7 @@ namespace GTNExpertService.Tests
         }
 
         [Fact]
-        public void NotificationsAutocleanDeletesNotificationsOlderThanTheAge()
+        public void NotificationsAutocleanDeletesNotificationsOlderThanTheAgeAlsoAfterARunWithoutTheDatabase()
         {
             Database.Execute("DELETE FROM NotificationSet");
             foreach (var days in new[] { 100, 31, 29 })
@@ -144,6 +158,7 @@ namespace GTNExpertService.Tests
                 Database.Execute("INSERT INTO NotificationSet (Text, NotificationType_Id, NotificationTypeForGrouping_Id, CreationDate) VALUES (@p0, 1, 1, @p1)",
                     "Уведомление " + days, DateTime.Now.AddDays(-days));
             }
+            RunWithoutDatabase("CleanOutdatedNotifications");
             OptionManager.Load();
             OptionManager.IsNotificationsAutocleanEnabled = true;
             OptionManager.NotificationsAutocleanAge = 30;
@@ -164,13 +179,14 @@ namespace GTNExpertService.Tests
         }
 
         [Fact]
-        public void SmevAutocleanDeletesSmevLogRecordsOlderThanTheAge()
+        public void SmevAutocleanDeletesSmevLogRecordsOlderThanTheAgeAlsoAfterARunWithoutTheDatabase()
         {
             Database.Execute("DELETE FROM SMEVLogSet");
             foreach (var days in new[] { 100, 11, 9 })
             {
                 Database.Execute("INSERT INTO SMEVLogSet ([Date], Type) VALUES (@p0, @p1)", DateTime.Now.AddDays(-days), "Журнал " + days);
             }
+            RunWithoutDatabase("CleanOutdatedSmevLogs");
             OptionManager.Load();
             OptionManager.IsSmevAutocleanEnabled = true;
             OptionManager.SmevAutocleanAge = 10;

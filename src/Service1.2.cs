@@ -262,6 +262,7 @@ namespace GTNExpertService
                 // The result and the returned response name are ignored here. This path only
                 // triggers retrieval and does not update counters.
                 client.GetResponseSmev3(ref nameResponse, false, null, null, true);
+                client.Close();
             }
 
             public void StartGetResponseSMEV3()

@@ -450,7 +450,7 @@ namespace GTNExpertService
                     string text = server.BackupDirectory + "\\" + str;
                     Backup backup = new Backup
                     {
-                        Action = BackupActionType.Files,
+                        Action = BackupActionType.Database,
                         BackupSetDescription = "ArchiveDataBase:" + DateTime.Now.ToShortDateString(),
                         BackupSetName = "Archive",
                         Database = databaseName

@@ -106,6 +106,7 @@ namespace GTNExpertService
                 var message = "Ошибка при запуске службы!" + Environment.NewLine + ExceptionHelper.GetFullMessageWithStackTrace(ex);
                 Log.Error(ex, message);
                 eventLog1.WriteEntry(message, EventLogEntryType.Error);
+                throw;
             }
 
             eventLog1.WriteEntry("GTNExpertService successfully started");
@@ -139,8 +140,9 @@ namespace GTNExpertService
         protected override void OnStop()
         {
             taskManager?.Dispose();
-            // The fixed 10-second pause after disposing gives background threads time to wind down
-            // before stop is reported. Threads in threadList are never aborted here.
+            logger?.Stop();
+            // The fixed 10-second pause after stopping gives the jobs' threads time to end their
+            // current run before stop is reported.
             Thread.Sleep(10000);
             eventLog1.WriteEntry("GTNExpertService stopped");
         }
@@ -214,8 +216,8 @@ namespace GTNExpertService
             using (UnitOfWork db = new UnitOfWork(ConnectionConsts.ConnectionStringServer))
             {
                 DbVersionDAO dbVersionDAO = new DbVersionDAO(db);
-                // Throws when RegionCode is NULL. OnStart then only logs the failure and no tasks
-                // are added.
+                // Throws when RegionCode is NULL. OnStart then logs the failure and the start
+                // fails.
                 Current.RegionCode = (byte)dbVersionDAO.Get().RegionCode.Value;
             }
             // The scheduler database name is fixed. Only the server and credentials come from
@@ -379,7 +381,7 @@ namespace GTNExpertService
         protected override void Dispose(bool disposing)
         {
             // Only designer components are released here. Timers and threads are released through
-            // taskManager in OnStop.
+            // taskManager and the logger in OnStop.
             if (disposing && components != null)
             {
                 components.Dispose();
@@ -418,6 +420,7 @@ namespace GTNExpertService
             private Thread _autoBackupCleaner;
             private Thread _autoSMEV3StatusRequest;
             private List<Thread> threadList = new List<Thread>();
+            private ManualResetEvent stopped = new ManualResetEvent(false);
             private Thread _autoGisGmpCharge;
             private Thread _autoSendMail;
             private Thread _autoERP;
@@ -802,7 +805,7 @@ namespace GTNExpertService
             
             public bool isSendImnsSmev3 { get; set; }
             /// <summary>
-            /// Each call starts a foreground thread that loops forever: it sleeps first and then
+            /// Each call starts a foreground thread that loops until Stop: it waits first and then
             /// runs the method, so the first run comes one period after start. For example, seconds
             /// = 30 gives runs at 30 s, 60 s, 90 s and so on.
             /// </summary>
@@ -815,9 +818,8 @@ namespace GTNExpertService
                     // logs it.
                     var thread = new Thread(() =>
                     {
-                        while (true)
+                        while (!stopped.WaitOne(1000 * seconds))
                         {
-                            Thread.Sleep(1000 * seconds);
                             method();
                         }
                     });
@@ -833,6 +835,14 @@ namespace GTNExpertService
                     // an exception and has to handle a missing thread.
                     return null;
                 }
+            }
+
+            public void Stop()
+            {
+                stopped.Set();
+                foreach (var timer in new[] { _timerInformationMessage, _timerBackup, _timerBackupClear, _notificationsClean, _smevLogClean,
+                             _unpaidViolationsCheck, _expiredEpguApplicationsCheck, _newEpguAnswersCheck, _certDateCheck, _attractionCheck })
+                    timer?.Dispose();
             }
 
             public void Load()

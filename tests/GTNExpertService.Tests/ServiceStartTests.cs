@@ -12,8 +12,11 @@ namespace GTNExpertService.Tests
     {
 
         [Fact]
-        public void OnStartRegistersThisMachineWritesStateRowsAndSchedulesTheEnabledTasks()
+        public void OnStartFailsWithoutTheRegionElseRegistersThisMachineAndSchedulesTheEnabledTasksWhoseThreadsOnStopEnds()
         {
+            var onStart = typeof(Service1).GetMethod("OnStart", BindingFlags.NonPublic | BindingFlags.Instance);
+            Database.Execute("UPDATE DbVersionSet SET RegionCode = NULL");
+            Assert.Throws<TargetInvocationException>(() => onStart.Invoke(new Service1(), new object[] { new string[0] }));
             Database.SetRegion(50, null);
             Database.SetOption(137, "0");
             Database.SetOption(390, "1");
@@ -21,7 +24,6 @@ namespace GTNExpertService.Tests
             Database.Execute("DELETE FROM WindowsGTNExpertServiceState");
 
             var service = new Service1();
-            var onStart = typeof(Service1).GetMethod("OnStart", BindingFlags.NonPublic | BindingFlags.Instance);
             onStart.Invoke(service, new object[] { new string[0] });
             try
             {
@@ -35,6 +37,12 @@ namespace GTNExpertService.Tests
 
                 Database.SetOption(390, "0");
                 Timers.WaitFor(() => !JobStorage.Current.GetConnection().GetRecurringJobs().Any(x => x.Id == "CarRegistrationEndCheck"));
+
+                var logger = typeof(Service1).GetField("logger", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(service);
+                var threads = ((System.Collections.Generic.List<Thread>)logger.GetType().GetField("threadList", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(logger)).ToList();
+                Assert.NotEmpty(threads);
+                typeof(Service1).GetMethod("OnStop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, null);
+                Timers.WaitFor(() => threads.All(x => !x.IsAlive), 15);
             }
             finally
             {

@@ -541,6 +541,7 @@ namespace GTNExpertService
                         {
                             throw new Exception(messageError);
                         }
+                        client.Close();
                     }
                 }
                 catch (Exception e)

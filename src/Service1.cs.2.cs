@@ -286,6 +286,8 @@ namespace GTNExpertService
                     mail.Subject = subject;
                     mail.Body = body;
                     client.Send(mail);
+                    client.Dispose();
+                    mail.Dispose();
                     // Only a successful send updates the last-mail date.
                     mailStatistics.DateMailLast = DateTime.Now;
                 }

@@ -152,7 +152,7 @@ namespace GTNExpertService
                     {
                         using (UnitOfWork uow = new UnitOfWork(ConnectionConsts.ConnectionStringServer))
                         {
-                            string isERP = new RegionOptionDAO(uow).Get(243).ValueData;
+                            string isERP = new RegionOptionDAO(uow).Get(243)?.ValueData;
 
                             // Only the string "1" enables sending; any other value, including
                             // null, leaves it off.

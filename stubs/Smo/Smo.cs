@@ -36,7 +36,7 @@ namespace Microsoft.SqlServer.Management.Smo
 {
     using Microsoft.SqlServer.Management.Common;
 
-    public enum BackupActionType { Database, Files, Log }
+    public enum BackupActionType { Database }
 
     public enum BackupTruncateLogType { TruncateOnly }
 

@@ -134,6 +134,8 @@ namespace GTNExpertService.Tests
         public void ErpMovesItsDateADayOnOption243AndCountsTheRun()
         {
             var logger = NewLogger();
+            Database.Execute("DELETE FROM RegionOptionSet WHERE Id = 243");
+            Tick(logger, "ERPSendStart");
             Database.SetOption(243, "1");
             Database.SetOption(68, "http://127.0.0.1:8731/SMEVService");
             OptionManager.NextDateSendERP = DateTime.Now.AddMinutes(-1);

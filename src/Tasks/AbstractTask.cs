@@ -221,7 +221,11 @@ namespace GTNExpertService.Tasks
           {
             // Finds the Hangfire recurring job by id, which is TaskName. When no job is
             // registered, nothing is saved.
-            var curJob = JobStorage.Current.GetConnection().GetRecurringJobs().FirstOrDefault(x => x.Id == TaskName);
+            RecurringJobDto curJob;
+            using (var connection = JobStorage.Current.GetConnection())
+            {
+              curJob = connection.GetRecurringJobs().FirstOrDefault(x => x.Id == TaskName);
+            }
 
             if (curJob != null)
             {

@@ -112,9 +112,12 @@ namespace GTNExpertService.Tasks
                                 {
                                     long inspectorId = new PlatformUSMTQueryInfo().GetUser(car.InspectorateCode);
                                     string errMessage;
-                                    // errMessage is not checked, so the notification below is
-                                    // created even if the save reported an error.
                                     DeregisterCar(carDAO, deregistrationOperationDAO, deregistationReasonDAO, inspectorId, car, out errMessage);
+                                    if (!string.IsNullOrEmpty(errMessage))
+                                    {
+                                        statistics.Error = errMessage;
+                                        continue;
+                                    }
                                     notificationText = "В связи с окончанием " +
                                         car.RegistrationEndDate?.ToShortDateString() +
                                         " срока регистрации, была произведена операция автоматического снятия с регистрации ТС у владельца " + car.PersonName + ".\n";
@@ -186,9 +189,12 @@ namespace GTNExpertService.Tasks
             operation.OperationType_Id = 14;
             operation.Note = "Автоматическая операция снятия ТС с регистрации";
             // Person_Id.Value throws when the owner is missing; the counter below is incremented
-            // only after a save call that returns.
+            // only after a save call that returns without an error.
             deregDAO.SaveWithoutPayment(operation, inspectorId, false, out errMessage, car.Person_Id.Value);
-            statistics.DeregisteredCarCount += 1;
+            if (string.IsNullOrEmpty(errMessage))
+            {
+                statistics.DeregisteredCarCount += 1;
+            }
         }
     }
 }

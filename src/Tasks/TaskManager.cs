@@ -180,24 +180,33 @@ namespace GTNExpertService.Tasks
                 // AddTask and this check.
                 Serilog.Log.Information($"TaskManager. Проверка состояния задач. Всего: {taskList.Count} задач.");
 
-                foreach (ITask task in taskList)
+                lock (taskList)
                 {
-                    Serilog.Log.Information($"TaskManager. Получение состояния для задачи {task.TaskName}.");
-                    // A job is added only when the state turns true and it is not yet scheduled,
-                    // and removed only on the opposite change, so a steady state leaves the
-                    // scheduler untouched.
-                    var result = task.UpdateExecutingState();
-                    Serilog.Log.Information($"TaskManager. Получено состояния {result} для задачи {task.TaskName}. IsInSheduler = {task.IsInSheduler}");
-
-                    if (result && !task.IsInSheduler)
+                    foreach (ITask task in taskList)
                     {
-                        StartTask(task.TaskName);
-                    }
-                    else if (!result && task.IsInSheduler)
-                    {
-                        StopTask(task.TaskName);
-                    }
+                        try
+                        {
+                            Serilog.Log.Information($"TaskManager. Получение состояния для задачи {task.TaskName}.");
+                            // A job is added only when the state turns true and it is not yet scheduled,
+                            // and removed only on the opposite change, so a steady state leaves the
+                            // scheduler untouched.
+                            var result = task.UpdateExecutingState();
+                            Serilog.Log.Information($"TaskManager. Получено состояния {result} для задачи {task.TaskName}. IsInSheduler = {task.IsInSheduler}");
 
+                            if (result && !task.IsInSheduler)
+                            {
+                                StartTask(task.TaskName);
+                            }
+                            else if (!result && task.IsInSheduler)
+                            {
+                                StopTask(task.TaskName);
+                            }
+                        }
+                        catch (Exception exception)
+                        {
+                            Serilog.Log.Error(exception, "Ошибка в методе CheckRunningStatus!");
+                        }
+                    }
                 }
             }
             catch (Exception exception)
@@ -221,9 +230,13 @@ namespace GTNExpertService.Tasks
                 Serilog.Log.Information($"TaskManager. Выполнение задачи {taskName}.");
                 // Looks the task up by name at run time, so the recurring job stores only the
                 // name, never the task object.
-                var task = taskList
-                .Where((ITask x) => x.TaskName == taskName)
-                .FirstOrDefault();
+                ITask task;
+                lock (taskList)
+                {
+                    task = taskList
+                    .Where((ITask x) => x.TaskName == taskName)
+                    .FirstOrDefault();
+                }
 
                 if (task == null)
                 {
@@ -257,7 +270,10 @@ namespace GTNExpertService.Tasks
                 {
                     throw new ApplicationException($"Задача {task.TaskName} уже присутствуеи в списке задач!");
                 }
-                taskList.Add(task);
+                lock (taskList)
+                {
+                    taskList.Add(task);
+                }
             }
             catch (Exception exception)
             {

@@ -1,7 +1,10 @@
 using System;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Runtime.Serialization;
 using System.Threading;
+using GTNExpertService.Tasks;
 using Hangfire;
 using Hangfire.Storage;
 using Xunit;
@@ -10,6 +13,15 @@ namespace GTNExpertService.Tests
 {
     public class ServiceStartTests
     {
+        [DllImport("libc")]
+        private static extern int readlink(string path, byte[] buffer, int size);
+
+        // The open files of this process on the scheduler's database.
+        private static int HangfireFiles()
+        {
+            var buffer = new byte[4096];
+            return System.IO.Directory.GetFiles("/proc/self/fd").Count(x => System.Text.Encoding.UTF8.GetString(buffer, 0, Math.Max(0, readlink(x, buffer, buffer.Length))).Contains("Hangfire.db"));
+        }
 
         [Fact]
         public void OnStartFailsWithoutTheRegionElseRegistersThisMachineAndSchedulesTheEnabledTasksWhoseThreadsOnStopEnds()
@@ -21,6 +33,9 @@ namespace GTNExpertService.Tests
             Database.SetOption(137, "0");
             Database.SetOption(390, "1");
             Database.SetOption(398, "0");
+            // RSmevRequest, ahead of CarRegistrationEndCheck in the list, is on without its period, so its start fails at each check.
+            Database.SetOption(396, "0");
+            Database.SetOption(397, "1");
             Database.Execute("DELETE FROM WindowsGTNExpertServiceState");
 
             var service = new Service1();
@@ -32,8 +47,16 @@ namespace GTNExpertService.Tests
                 Timers.WaitFor(() => JobStorage.Current.GetConnection().GetRecurringJobs().Any(x => x.Id == "CarRegistrationEndCheck"));
                 var jobs = JobStorage.Current.GetConnection().GetRecurringJobs();
                 Assert.Equal(Cron.Daily(), jobs.Single(x => x.Id == "CarRegistrationEndCheck").Cron);
-                Assert.DoesNotContain(jobs, x => x.Id == "GoldenRecordUnloading");
+                Assert.DoesNotContain(jobs, x => x.Id == "GoldenRecordUnloading" || x.Id == "RSmevRequest");
                 Timers.WaitFor(() => Convert.ToString(Database.Scalar("SELECT XML FROM WindowsGTNExpertServiceState WHERE Id = 28")).Contains("<CarRegistrationEndCheckStatistics>"));
+                // The state update that the check makes every ten seconds leaves no connection to the scheduler's database open.
+                var files = HangfireFiles();
+                var task = TaskManager.taskList.Single(x => x.TaskName == "CarRegistrationEndCheck");
+                for (var i = 0; i < 200; i++)
+                {
+                    task.UpdateExecutingState();
+                }
+                Assert.InRange(HangfireFiles(), 0, files + 10);
 
                 Database.SetOption(390, "0");
                 Timers.WaitFor(() => !JobStorage.Current.GetConnection().GetRecurringJobs().Any(x => x.Id == "CarRegistrationEndCheck"));
@@ -60,6 +83,38 @@ namespace GTNExpertService.Tests
 
             Assert.False((bool)loggerType.GetMethod("RegistrationInTheDatabase").Invoke(logger, null));
             Assert.Equal("OTHER-MACHINE", Database.Scalar("SELECT ComputerService FROM DbVersionSet"));
+        }
+
+        private class ListTask : ITask
+        {
+            public string TaskName { get; set; }
+            public bool IsInSheduler { get; set; }
+            public Action Check = () => { };
+            public void Execute() { }
+            public string GetCronInterval() { return Cron.Daily(); }
+            public bool UpdateExecutingState() { Check(); return false; }
+        }
+
+        [Fact]
+        public void CheckStatusGoesThroughTheWholeListWhileATaskIsAdded()
+        {
+            // As OnStart's AddTasks may while the recurring CheckStatus runs: a task is added from another thread during the check.
+            var manager = (TaskManager)FormatterServices.GetUninitializedObject(typeof(TaskManager));
+            var adding = new Thread(() => manager.AddTask(new ListTask { TaskName = "Added" }));
+            var lastChecked = false;
+            manager.AddTask(new ListTask { TaskName = "Adding", Check = () => { adding.Start(); adding.Join(500); } });
+            manager.AddTask(new ListTask { TaskName = "Last", Check = () => lastChecked = true });
+            try
+            {
+                TaskManager.CheckRunningStatus();
+                adding.Join();
+                Assert.True(lastChecked);
+                Assert.Contains(TaskManager.taskList, x => x.TaskName == "Added");
+            }
+            finally
+            {
+                TaskManager.taskList.RemoveAll(x => x is ListTask);
+            }
         }
     }
 }

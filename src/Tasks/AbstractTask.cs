@@ -43,10 +43,10 @@ namespace GTNExpertService.Tasks
     /// </summary>
     public bool IsInSheduler { get { return _isInSheduler; } set {
       if (value) {
-        saveState("Инициализация задачи...");  
+        saveState("Инициализация задачи");  
       }
       else {
-        saveState("Выполнение остановлено...");
+        saveState("Выполнение остановлено");
       }
       _isInSheduler = value;
     } }

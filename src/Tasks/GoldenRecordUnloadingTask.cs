@@ -248,8 +248,8 @@ namespace GTNExpertService.Tasks
             // Basic authentication: "login:pass" in UTF-8, then Base64.
             byte[] authData = Encoding.UTF8.GetBytes(login + ":" + pass);
 
-            HttpClient client = new HttpClient();
-            var messageContent = new MultipartFormDataContent();
+            using HttpClient client = new HttpClient();
+            using var messageContent = new MultipartFormDataContent();
 
             var fileContent = new ByteArrayContent(File.ReadAllBytes(path + @"\registry.zip"));
             fileContent.Headers.ContentType = new MediaTypeHeaderValue("application/zip");

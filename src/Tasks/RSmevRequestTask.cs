@@ -77,6 +77,7 @@ namespace GTNExpertService.Tasks
                 SMEVServiceClient oSMEVServiceClient = new SMEVServiceClient(_nameEndPoint, regionOption.ValueData);
                 // The returned transaction id is not used and no statistics are updated here.
                 oSMEVServiceClient.GetRequestRSmev3(out transactionId, null);
+                oSMEVServiceClient.Close();
             }
         }
 

@@ -119,7 +119,7 @@ namespace GTNExpertService
                         using (UnitOfWork uow = new UnitOfWork(ConnectionConsts.ConnectionStringServer))
                         {
                             string isUsmt =
-                                (new RegionOptionDAO(uow).Get((long)RegionOptionId.UsmtStart).ValueData);
+                                (new RegionOptionDAO(uow).Get((long)RegionOptionId.UsmtStart)?.ValueData);
                             bool usmt = isUsmt == "1";
 
                             // The flag reacts only to changes: the exchange starts when the option

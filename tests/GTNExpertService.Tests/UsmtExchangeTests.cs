@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Data.SqlClient;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using Xunit;
@@ -137,6 +138,8 @@ namespace GTNExpertService.Tests
             }
             Database.Execute("INSERT INTO CarSet (WorkNumber) VALUES ('ЗН-1'); INSERT INTO CarSet (WorkNumber) VALUES ('ЗН-2'); INSERT INTO CertificateIssueOperationSet (Serie, Number) VALUES ('АА', '123456')");
             Database.Execute("INSERT INTO USMTUploadSet (ObjectType, Object_Id, UploadDate, IsConfirmed) VALUES ('Car', 999999, @p0, 1)", DateTime.Now.AddDays(-1));
+            Database.Execute("DELETE FROM RegionOptionSet WHERE Id = 137");
+            LoggerType.GetMethods(Any).Single(x => x.Name.StartsWith("<CheckUsmt>b__")).Invoke(NewLogger(service), null);
             var logger = StartCheckUsmt(service, "(local)");
             var worker = (BackgroundWorker)typeof(Service1).GetField("usmtByScheduleWorker", Any).GetValue(service);
             try

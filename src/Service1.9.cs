@@ -48,7 +48,7 @@ namespace GTNExpertService
                 // in the run leaves that state visible.
                 Helper.WriteTextToBase(Helper.Serialize(this.gisgmpChargesStatistics), (int)WindowsGTNExpertServiceStateConst.GisGmpCharges, this.eventLog1, null, null);
                 IS.GTNExpert.DAL.Common.RegionOptionDAO dao = new IS.GTNExpert.DAL.Common.RegionOptionDAO(uow);
-                string valueData = dao.Get(371L).ValueData;
+                string valueData = dao.Get(371L)?.ValueData;
                 IS.GTNExpert.DAL.GISGMP.GISGMPChargeDAO dao2 = new IS.GTNExpert.DAL.GISGMP.GISGMPChargeDAO(uow);
                 int days;
                 // A missing or non-numeric option value falls back to a 7-day window for selecting

@@ -47,7 +47,7 @@ namespace GTNExpertService
                     mailStatistics.LastDate = DateTime.Now;
                     Helper.WriteTextToBase(Helper.Serialize(mailStatistics), (int)WindowsGTNExpertServiceStateConst.SendMailRPGU, eventLog1, null, null);
                     var listMfc = new EPGUMailDAO(uow).GetPguIdMailMfc();
-                    var textMail = new RegionOptionDAO(uow).Get(232).ValueData;
+                    var textMail = new RegionOptionDAO(uow).Get(232)?.ValueData;
                     printLogSendMail("Отправка уведомлений по МФЦ:" + Environment.NewLine +
                                      (listMfc != null && listMfc.Count > 0
                                          ? "Текст письма: " + textMail + Environment.NewLine
@@ -121,7 +121,7 @@ namespace GTNExpertService
                 try
                 {
                     var listMfc = new EPGUMailDAO(uow).GetPguIdMailCheckup();
-                    var textMail = new RegionOptionDAO(uow).Get(233).ValueData;
+                    var textMail = new RegionOptionDAO(uow).Get(233)?.ValueData;
                     printLogSendMail("Отправка уведомлений по осмотру машины:" + Environment.NewLine +
                                      (listMfc != null && listMfc.Count > 0
                                          ? "Текст письма: " + textMail + Environment.NewLine
@@ -195,7 +195,7 @@ namespace GTNExpertService
                             exam.Institution_Guid);
                         // Option 234 is read again for every exam. An exception outside the inner
                         // try ends the whole exam block, including the exams not yet processed.
-                        var textMail = new RegionOptionDAO(uow).Get(234).ValueData;
+                        var textMail = new RegionOptionDAO(uow).Get(234)?.ValueData;
                         printLogSendMail("Отправка уведомлений по экзаменам:" + Environment.NewLine +
                                          (listMfc != null && listMfc.Count > 0
                                              ? "Текст письма: " + textMail + Environment.NewLine

@@ -214,7 +214,7 @@ namespace GTNExpertService.Tests
         public void ARefusedChargeIsCountedAsAnErrorAndAChargeInProcessingIsNotSent()
         {
             var logger = NewLogger("2.0");
-            Database.SetOption(371, "7");
+            Database.Execute("DELETE FROM RegionOptionSet WHERE Id = 371");
             Charge("UIN-E", "pgu-e", false, DateTime.Now);
             Charge("UIN-P", "pgu-p", true, DateTime.Now, false, "Изменение в обработке");
             Database.Execute("INSERT INTO SmevServiceAnswerSet (Operation, Text, Fault) VALUES ('SendCharge', 'Начисление с таким УИН уже есть', 1)");

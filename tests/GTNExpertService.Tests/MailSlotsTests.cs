@@ -77,7 +77,7 @@ namespace GTNExpertService.Tests
             var logger = NewLogger();
             Database.SetOption(232, "0");
             Database.SetOption(233, "Ждём Вас на осмотр {ДАТА}.");
-            Database.SetOption(234, "");
+            Database.Execute("DELETE FROM RegionOptionSet WHERE Id = 234");
             var checkup = DateTime.Today.AddDays(2).AddHours(9).AddMinutes(5);
             var exam = DateTime.Today.AddDays(3);
             var institution = Guid.NewGuid();

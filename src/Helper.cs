@@ -113,7 +113,7 @@ namespace GTNExpertService
 
             using (var unitOfWork = new UnitOfWork(ConnectionConsts.ConnectionStringServer))
             {
-                RegionOption regionOption = ((PlatformRegionOptionDAO) new RegionOptionDAO(unitOfWork)).Get(optionTypeId);
+                RegionOption regionOption = new RegionOptionDAO(unitOfWork).Get(optionTypeId);
                 // Only the exact string "1" counts as started; a missing option or any other value
                 // gives false.
                 result = regionOption != null && regionOption.ValueData == "1";
@@ -211,7 +211,7 @@ namespace GTNExpertService
             catch (Exception ex)
             {
                 eventLog1.WriteEntry(PrepareEventLogMessage(GetFullMessage(ex)), EventLogEntryType.Error,
-                    (int) IS.GTNExpert.Core.Data.Consts.WindowsGTNExpertServiceStateConst.USMT);
+                    WindowsGTNExpertServiceStateConst.USMT);
             }
         }
 
@@ -284,7 +284,7 @@ namespace GTNExpertService
         /// Upper limit on the length of the serialized statistics plus the error text. The error is
         /// shortened to the space left after the serialized object.
         /// </summary>
-        private int maxLenght = 3890;
+        private int maxLength = 3890;
         private EventLog eventLog1;
 
         private string error = string.Empty;
@@ -293,7 +293,7 @@ namespace GTNExpertService
         /// count is the countdown length in seconds. If statistics matches none of the listed
         /// types, all fields stay null and ticks only advance the count.
         /// </summary>
-        public StatusChecker(int count, string statusText, object statistics, EventLog el, string er = null)
+        public StatusChecker(int count, string statusText, object statistics, EventLog eventLog, string error = null)
         {
             invokeCount = 0;
             maxCount = count;
@@ -355,9 +355,9 @@ namespace GTNExpertService
                 smev29Statistics = statistics as Smev29Statistics;
             }
 
-            status = statusText + (" Запрос через ");
-            eventLog1 = el;
-            error = er;
+            status = statusText + " Запрос через ";
+            eventLog1 = eventLog;
+            this.error = error;
         }
 
         public void CheckStatus(Object stateInfo)
@@ -427,7 +427,7 @@ namespace GTNExpertService
                 }
                 else if (gepsStatistics != null)
                 {
-                    GEPSClean(str, error);
+                    StatusGEPS(str, error);
 
                 }
                 else if (smev29Statistics != null)
@@ -467,13 +467,13 @@ namespace GTNExpertService
             // If the serialized object alone is longer than 3890 characters, Substring gets a
             // negative length and throws, and CheckStatus logs that.
             if (!string.IsNullOrEmpty(error))
-                smev3Statistics.Error = error.Length > maxLenght - str.Length
-                    ? error.Substring(0, maxLenght - str.Length)
+                smev3Statistics.Error = error.Length > maxLength - str.Length
+                    ? error.Substring(0, maxLength - str.Length)
                     : error;
             // The full untruncated error is passed on for Serilog and the event log. Only the copy
             // stored in the statistics is shortened.
             Helper.WriteTextToBase(Helper.Serialize(smev3Statistics),
-                (int) IS.GTNExpert.Core.Data.Consts.WindowsGTNExpertServiceStateConst.SMEV3, eventLog1, error);
+                WindowsGTNExpertServiceStateConst.SMEV3, eventLog1, error);
         }
 
         #endregion //StatusSmev3
@@ -487,11 +487,11 @@ namespace GTNExpertService
                 smev3StatusRequestStatistics.Error = null;
             string str = Helper.Serialize(smev3StatusRequestStatistics);
             if (!string.IsNullOrEmpty(error))
-                smev3StatusRequestStatistics.Error = error.Length > maxLenght - str.Length
-                    ? error.Substring(0, maxLenght - str.Length)
+                smev3StatusRequestStatistics.Error = error.Length > maxLength - str.Length
+                    ? error.Substring(0, maxLength - str.Length)
                     : error;
             Helper.WriteTextToBase(Helper.Serialize(smev3StatusRequestStatistics),
-                (int) IS.GTNExpert.Core.Data.Consts.WindowsGTNExpertServiceStateConst.StatusRequest, eventLog1, error);
+                WindowsGTNExpertServiceStateConst.StatusRequest, eventLog1, error);
         }
 
         #endregion //StatusSmev3StatusRequest
@@ -505,11 +505,11 @@ namespace GTNExpertService
                 epguStatistics.Error = null;
             string str = Helper.Serialize(epguStatistics);
             if (!string.IsNullOrEmpty(error))
-                epguStatistics.Error = error.Length > maxLenght - str.Length
-                    ? error.Substring(0, maxLenght - str.Length)
+                epguStatistics.Error = error.Length > maxLength - str.Length
+                    ? error.Substring(0, maxLength - str.Length)
                     : error;
             Helper.WriteTextToBase(Helper.Serialize(epguStatistics),
-                (int) IS.GTNExpert.Core.Data.Consts.WindowsGTNExpertServiceStateConst.EPGU, eventLog1, error);
+                WindowsGTNExpertServiceStateConst.EPGU, eventLog1, error);
         }
 
         #endregion //StatusEpgu
@@ -523,11 +523,11 @@ namespace GTNExpertService
                 gisGmpStatistics.Error = null;
             string str = Helper.Serialize(gisGmpStatistics);
             if (!string.IsNullOrEmpty(error))
-                gisGmpStatistics.Error = error.Length > maxLenght - str.Length
-                    ? error.Substring(0, maxLenght - str.Length)
+                gisGmpStatistics.Error = error.Length > maxLength - str.Length
+                    ? error.Substring(0, maxLength - str.Length)
                     : error;
             Helper.WriteTextToBase(Helper.Serialize(gisGmpStatistics),
-                (int) IS.GTNExpert.Core.Data.Consts.WindowsGTNExpertServiceStateConst.GisGmp, eventLog1, error);
+                WindowsGTNExpertServiceStateConst.GisGmp, eventLog1, error);
         }
 
         #endregion //StatusGisGmp
@@ -541,11 +541,11 @@ namespace GTNExpertService
                 paymentByChargesStatistics.Error = null;
             string str = Helper.Serialize(paymentByChargesStatistics);
             if (!string.IsNullOrEmpty(error))
-                paymentByChargesStatistics.Error = error.Length > maxLenght - str.Length
-                    ? error.Substring(0, maxLenght - str.Length)
+                paymentByChargesStatistics.Error = error.Length > maxLength - str.Length
+                    ? error.Substring(0, maxLength - str.Length)
                     : error;
             Helper.WriteTextToBase(Helper.Serialize(paymentByChargesStatistics),
-                (int) IS.GTNExpert.Core.Data.Consts.WindowsGTNExpertServiceStateConst.PaymentForCharges, eventLog1, error);
+                WindowsGTNExpertServiceStateConst.PaymentForCharges, eventLog1, error);
         }
 
         #endregion //StatusPaymentByCharges
@@ -559,11 +559,11 @@ namespace GTNExpertService
                 smev3EPGUStatistics.Error = null;
             string str = Helper.Serialize(smev3EPGUStatistics);
             if (!string.IsNullOrEmpty(error))
-                smev3EPGUStatistics.Error = error.Length > maxLenght - str.Length
-                    ? error.Substring(0, maxLenght - str.Length)
+                smev3EPGUStatistics.Error = error.Length > maxLength - str.Length
+                    ? error.Substring(0, maxLength - str.Length)
                     : error;
             Helper.WriteTextToBase(Helper.Serialize(smev3EPGUStatistics),
-                (int) IS.GTNExpert.Core.Data.Consts.WindowsGTNExpertServiceStateConst.EpguSmev3, eventLog1, error);
+                WindowsGTNExpertServiceStateConst.EpguSmev3, eventLog1, error);
         }
 
         #endregion //StatusEPGUSmev3
@@ -577,11 +577,11 @@ namespace GTNExpertService
                 slotsStatistics.Error = null;
             string str = Helper.Serialize(slotsStatistics);
             if (!string.IsNullOrEmpty(error))
-                slotsStatistics.Error = error.Length > maxLenght - str.Length
-                    ? error.Substring(0, maxLenght - str.Length)
+                slotsStatistics.Error = error.Length > maxLength - str.Length
+                    ? error.Substring(0, maxLength - str.Length)
                     : error;
             Helper.WriteTextToBase(Helper.Serialize(slotsStatistics),
-                (int) IS.GTNExpert.Core.Data.Consts.WindowsGTNExpertServiceStateConst.Slots, eventLog1, error);
+                WindowsGTNExpertServiceStateConst.Slots, eventLog1, error);
         }
 
         #endregion //StatusSlots
@@ -595,11 +595,11 @@ namespace GTNExpertService
                 notificationsCleanStatistics.Error = null;
             string str = Helper.Serialize(notificationsCleanStatistics);
             if (!string.IsNullOrEmpty(error))
-                notificationsCleanStatistics.Error = error.Length > maxLenght - str.Length
-                    ? error.Substring(0, maxLenght - str.Length)
+                notificationsCleanStatistics.Error = error.Length > maxLength - str.Length
+                    ? error.Substring(0, maxLength - str.Length)
                     : error;
             Helper.WriteTextToBase(Helper.Serialize(notificationsCleanStatistics),
-                (int) IS.GTNExpert.Core.Data.Consts.WindowsGTNExpertServiceStateConst.NotificationsClean, eventLog1, error);
+                WindowsGTNExpertServiceStateConst.NotificationsClean, eventLog1, error);
         }
 
         #endregion //NotificationsClean
@@ -613,32 +613,32 @@ namespace GTNExpertService
                 smevCleanStatistics.Error = null;
             string str = Helper.Serialize(smevCleanStatistics);
             if (!string.IsNullOrEmpty(error))
-                smevCleanStatistics.Error = error.Length > maxLenght - str.Length
-                    ? error.Substring(0, maxLenght - str.Length)
+                smevCleanStatistics.Error = error.Length > maxLength - str.Length
+                    ? error.Substring(0, maxLength - str.Length)
                     : error;
             Helper.WriteTextToBase(Helper.Serialize(smevCleanStatistics),
-                (int) IS.GTNExpert.Core.Data.Consts.WindowsGTNExpertServiceStateConst.SmevClean, eventLog1, error);
+                WindowsGTNExpertServiceStateConst.SmevClean, eventLog1, error);
         }
 
         #endregion //SmevClean
 
-        #region GEPSClean
+        #region StatusGEPS
 
-        public void GEPSClean(string gepsClean, string error)
+        public void StatusGEPS(string statusGEPS, string error)
         {
-            gepsStatistics.State = gepsClean;
+            gepsStatistics.State = statusGEPS;
             if (!string.IsNullOrEmpty(error))
                 gepsStatistics.Error = null;
             string str = Helper.Serialize(gepsStatistics);
             if (!string.IsNullOrEmpty(error))
-                gepsStatistics.Error = error.Length > maxLenght - str.Length
-                    ? error.Substring(0, maxLenght - str.Length)
+                gepsStatistics.Error = error.Length > maxLength - str.Length
+                    ? error.Substring(0, maxLength - str.Length)
                     : error;
             Helper.WriteTextToBase(Helper.Serialize(gepsStatistics),
-                (int)IS.GTNExpert.Core.Data.Consts.WindowsGTNExpertServiceStateConst.GEPS, eventLog1, error);
+                WindowsGTNExpertServiceStateConst.GEPS, eventLog1, error);
         }
 
-        #endregion //GEPSClean
+        #endregion //StatusGEPS
 
         #region StatusSmev29
 
@@ -649,11 +649,11 @@ namespace GTNExpertService
                 smev29Statistics.Error = null;
             string str = Helper.Serialize(smev29Statistics);
             if (!string.IsNullOrEmpty(error))
-                smev29Statistics.Error = error.Length > maxLenght - str.Length
-                    ? error.Substring(0, maxLenght - str.Length)
+                smev29Statistics.Error = error.Length > maxLength - str.Length
+                    ? error.Substring(0, maxLength - str.Length)
                     : error;
             Helper.WriteTextToBase(Helper.Serialize(smev29Statistics),
-                (int) IS.GTNExpert.Core.Data.Consts.WindowsGTNExpertServiceStateConst.Smev29, eventLog1, error);
+                WindowsGTNExpertServiceStateConst.Smev29, eventLog1, error);
         }
 
         #endregion //StatusSmev29
@@ -667,11 +667,11 @@ namespace GTNExpertService
                 usmtInformationStatistics.Error = null;
             string str = Helper.Serialize(usmtInformationStatistics);
             if (!string.IsNullOrEmpty(error))
-                usmtInformationStatistics.Error = error.Length > maxLenght - str.Length
-                    ? error.Substring(0, maxLenght - str.Length)
+                usmtInformationStatistics.Error = error.Length > maxLength - str.Length
+                    ? error.Substring(0, maxLength - str.Length)
                     : error;
             Helper.WriteTextToBase(Helper.Serialize(usmtInformationStatistics),
-                (int)IS.GTNExpert.Core.Data.Consts.WindowsGTNExpertServiceStateConst.ReadInformationMessage, eventLog1, error);
+                WindowsGTNExpertServiceStateConst.ReadInformationMessage, eventLog1, error);
         }
 
         #endregion //StatusInformationMessage
@@ -685,11 +685,11 @@ namespace GTNExpertService
                 gisgmpChargesStatistics.Error = null;
             string str = Helper.Serialize(gisgmpChargesStatistics);
             if (!string.IsNullOrEmpty(error))
-                gisgmpChargesStatistics.Error = error.Length > maxLenght - str.Length
-                    ? error.Substring(0, maxLenght - str.Length)
+                gisgmpChargesStatistics.Error = error.Length > maxLength - str.Length
+                    ? error.Substring(0, maxLength - str.Length)
                     : error;
             Helper.WriteTextToBase(Helper.Serialize(gisgmpChargesStatistics),
-                (int) IS.GTNExpert.Core.Data.Consts.WindowsGTNExpertServiceStateConst.GisGmpCharges, eventLog1, error);
+                WindowsGTNExpertServiceStateConst.GisGmpCharges, eventLog1, error);
         }
 
         #endregion //StatusGisGmpCharges
@@ -703,11 +703,11 @@ namespace GTNExpertService
                 mailStatistics.Error = null;
             string str = Helper.Serialize(mailStatistics);
             if (!string.IsNullOrEmpty(error))
-                mailStatistics.Error = error.Length > maxLenght - str.Length
-                    ? error.Substring(0, maxLenght - str.Length)
+                mailStatistics.Error = error.Length > maxLength - str.Length
+                    ? error.Substring(0, maxLength - str.Length)
                     : error;
             Helper.WriteTextToBase(Helper.Serialize(mailStatistics),
-                (int) IS.GTNExpert.Core.Data.Consts.WindowsGTNExpertServiceStateConst.SendMailRPGU, eventLog1, error);
+                WindowsGTNExpertServiceStateConst.SendMailRPGU, eventLog1, error);
         }
 
         #endregion //StatusMailSend

@@ -506,11 +506,10 @@ namespace GTNExpertService
         /// <param name="appFile"></param>
         public static void CreateConfigFile(string appFile)
         {
-            string _bacRes = "";
             // The backup result block is nested as raw markup inside the BackupResults element.
             // GetBackupResults later finds its children by their own tag names, not through this
             // wrapper.
-            _bacRes += string.Format(@"<BackupResult>
+            string backupResult = string.Format(@"<BackupResult>
                                             <BackupSuccess>{0}</BackupSuccess>
                                             <BackupMessage>{1}</BackupMessage>
                                      	    <BackupDate>{2}</BackupDate>
@@ -528,7 +527,7 @@ namespace GTNExpertService
                         , "<configuration>"
                         , "<appSettings>"
 
-                        , string.Format("<{0}>{1}</{0}>", _backupResults, _bacRes)
+                        , string.Format("<{0}>{1}</{0}>", _backupResults, backupResult)
                         , string.Format("<{0}>{1}</{0}>", _serverNameKey, SecurityElement.Escape(ServerName))
                         , string.Format("<{0}>{1}</{0}>", _adminLoginKey, SecurityElement.Escape(AdminLogin))
                         , string.Format("<{0}>{1}</{0}>", _adminPasswordKey, IS.GTNExpert.Platform.Common.Encoder.DESEncrypt(AdminPassword))

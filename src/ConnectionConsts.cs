@@ -9,7 +9,7 @@ namespace GTNExpertService
         /// <summary>
         /// Параметры строки подключений БД системы планирования
         /// </summary>
-        public static SqlConnectionParameters ShedulerConnectionParams { get; set; }
+        public static SqlConnectionParameters SchedulerConnectionParams { get; set; }
 
         /// <summary>
         /// Параметры строки подключений БД

@@ -204,7 +204,7 @@ namespace GTNExpertService
 
                 // Keeps retrying until the write succeeds or fails for some reason other than the
                 // file being locked. There is no delay between tries.
-                while (IsLocked(filePath, text) == false)
+                while (TryAppendLine(filePath, text) == false)
                 {
                 }
             }
@@ -222,7 +222,7 @@ namespace GTNExpertService
         /// another process". In every other case it returns true, including other errors, which are
         /// dropped.
         /// </summary>
-        public static bool IsLocked(string fileName, string text)
+        public static bool TryAppendLine(string fileName, string text)
         {
             try
             {

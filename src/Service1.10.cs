@@ -127,7 +127,7 @@ namespace GTNExpertService
                     string message = Helper.GetFullMessage(ex);
                     // Spins until the log file write succeeds; it blocks this thread for as long
                     // as the file stays locked.
-                    while (!Helper.IsLocked(OptionManager.LogPath("CheckCertDate_LOGS"), message)) { }
+                    while (!Helper.TryAppendLine(OptionManager.LogPath("CheckCertDate_LOGS"), message)) { }
                     eventLog1.WriteEntry(message, EventLogEntryType.Error, (int)WindowsGTNExpertServiceStateConst.CertificateExpiringCheck);
                 }
                 finally

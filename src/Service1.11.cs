@@ -86,7 +86,7 @@ namespace GTNExpertService
                 catch (Exception ex)
                 {
                     string text = Helper.GetFullMessage(ex);
-                    while (!Helper.IsLocked(OptionManager.LogPath("CheckAttraction_LOGS"), text));
+                    while (!Helper.TryAppendLine(OptionManager.LogPath("CheckAttraction_LOGS"), text));
                     eventLog1.WriteEntry(text, EventLogEntryType.Error, (int) WindowsGTNExpertServiceStateConst.AttractionTO);
                 }
                 finally
@@ -197,7 +197,7 @@ namespace GTNExpertService
                         string data2 =
                             string.Format("Для инспекции {0} найдено {1} владельцев аттракционов {3} {2}", inspectorate.Name,
                                 data.Count(), name, (string)eventInfoStr);
-                        while (!Helper.IsLocked(OptionManager.LogPath("CheckAttraction_LOGS"), data2));
+                        while (!Helper.TryAppendLine(OptionManager.LogPath("CheckAttraction_LOGS"), data2));
                         // The event id is AttractionTO for every check type, so entries differ
                         // only in their text.
                         eventLog1.WriteEntry(data2, EventLogEntryType.Information, (int) WindowsGTNExpertServiceStateConst.AttractionTO);
@@ -210,7 +210,7 @@ namespace GTNExpertService
                     string text2;
                     using (UnitOfWork unitOfWork = new UnitOfWork(false))
                         text2 = $"ОШИБКА {new OptionTypeDAO(unitOfWork).GetById(optionType).Name}: {Helper.GetFullMessage(allExc)}";
-                    while (!Helper.IsLocked(OptionManager.LogPath("CheckAttraction_LOGS"), text2));
+                    while (!Helper.TryAppendLine(OptionManager.LogPath("CheckAttraction_LOGS"), text2));
                     eventLog1.WriteEntry(text2, EventLogEntryType.Error, (int) WindowsGTNExpertServiceStateConst.AttractionTO);
                 }
             }

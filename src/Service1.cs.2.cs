@@ -308,9 +308,9 @@ namespace GTNExpertService
             {
                 try
                 {
-                    // Retries with no delay until Helper.IsLocked reports the write done, so this
+                    // Retries with no delay until Helper.TryAppendLine reports the write done, so this
                     // blocks the thread until the log file can be written.
-                    while (!Helper.IsLocked(OptionManager.LogPath("Send_Mail"), text))
+                    while (!Helper.TryAppendLine(OptionManager.LogPath("Send_Mail"), text))
                     {
                     }
                 }
@@ -377,7 +377,7 @@ namespace GTNExpertService
                 catch (Exception ex)
                 {
                     var text = Helper.GetFullMessage(ex);
-                    while (!Helper.IsLocked(OptionManager.LogPath("UnpaidViolations_LOGS"), text))
+                    while (!Helper.TryAppendLine(OptionManager.LogPath("UnpaidViolations_LOGS"), text))
                     {
                     }
 
@@ -467,7 +467,7 @@ namespace GTNExpertService
                 catch (Exception ex)
                 {
                     var text = Helper.GetFullMessage(ex);
-                    while (!Helper.IsLocked(OptionManager.LogPath("ExpiringRpguApps_LOGS"), text))
+                    while (!Helper.TryAppendLine(OptionManager.LogPath("ExpiringRpguApps_LOGS"), text))
                     {
                     }
 
@@ -605,7 +605,7 @@ namespace GTNExpertService
             private void LogRpguNewAnswersCheckEroor(Exception e)
             {
                 var errortext = Helper.GetFullMessage(e);
-                while (!Helper.IsLocked(OptionManager.LogPath("RpguNewAnswers_LOGS"), errortext))
+                while (!Helper.TryAppendLine(OptionManager.LogPath("RpguNewAnswers_LOGS"), errortext))
                 {
                 }
 

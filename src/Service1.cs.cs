@@ -222,7 +222,7 @@ namespace GTNExpertService
             }
             // The scheduler database name is fixed. Only the server and credentials come from
             // options.
-            ConnectionConsts.ShedulerConnectionParams = new SqlConnectionParameters
+            ConnectionConsts.SchedulerConnectionParams = new SqlConnectionParameters
             {
                 ServerName = OptionManager.ServerName,
                 DatabaseName = "GTNExpertSheduler",

@@ -38,7 +38,7 @@ namespace GTNExpertService.Tasks
             {
                 Serilog.Log.Information("TaskManager. Старт инициализации БД Hangfire.");
 
-                Serilog.Log.Information(UnitOfWorkBase.BuildConnectionString(ConnectionConsts.ShedulerConnectionParams));
+                Serilog.Log.Information(UnitOfWorkBase.BuildConnectionString(ConnectionConsts.SchedulerConnectionParams));
 
                 string dbFullPath = System.IO.Path.Combine(dbPath, "Hangfire.db");
                 // A failed delete is only logged, so startup continues on the old file and

@@ -39,7 +39,7 @@ namespace GTNExpertService.Tasks
         {
             get
             {
-                return (int)WindowsGTNExpertServiceStateConst.CarRegistrationEndCheck;
+                return WindowsGTNExpertServiceStateConst.CarRegistrationEndCheck;
             }
         }
 

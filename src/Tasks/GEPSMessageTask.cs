@@ -559,7 +559,7 @@ namespace GTNExpertService.Tasks
     
     protected override int taskTypeId
     {
-      get { return (int)IS.GTNExpert.Core.Data.Consts.WindowsGTNExpertServiceStateConst.GEPS; }
+      get { return IS.GTNExpert.Core.Data.Consts.WindowsGTNExpertServiceStateConst.GEPS; }
     }
 
     #endregion

@@ -67,7 +67,7 @@ namespace GTNExpertService.Tasks
         {
             get
             {
-                return (int)WindowsGTNExpertServiceStateConst.GoldenRecordUnloading;
+                return WindowsGTNExpertServiceStateConst.GoldenRecordUnloading;
             }
         }
 

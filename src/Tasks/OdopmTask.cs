@@ -44,7 +44,7 @@ namespace GTNExpertService.Tasks
         {
             get
             {
-                return (int)WindowsGTNExpertServiceStateConst.Odopm;
+                return WindowsGTNExpertServiceStateConst.Odopm;
             }
         }
 

@@ -45,7 +45,7 @@ namespace GTNExpertService.Tasks
         {
             get
             {
-                return (int)WindowsGTNExpertServiceStateConst.SendStatements;
+                return WindowsGTNExpertServiceStateConst.SendStatements;
             }
         }
 

@@ -72,7 +72,7 @@ namespace GTNExpertService.Tasks
             {
                 // Option 68 supplies the remote address passed to the client alongside the
                 // endpoint name.
-                RegionOption regionOption = new RegionOptionDAO(unitOfWork).Get(68L);
+                RegionOption regionOption = new RegionOptionDAO(unitOfWork).Get(RegionOption.Consts.USER_CONNECTION_PORT);
                 string transactionId;
                 SMEVServiceClient oSMEVServiceClient = new SMEVServiceClient(_nameEndPoint, regionOption.ValueData);
                 // The returned transaction id is not used and no statistics are updated here.

@@ -69,7 +69,7 @@ namespace GTNExpertService.Tasks
 
                 // Option 387 holds the last send time; option 389 is the maximum look-back in
                 // days.
-                DateTime? lastSendDate = regionOptionDAO.GetDateTimeOption(387L);
+                DateTime? lastSendDate = regionOptionDAO.GetDateTimeOption(RegionOptionConst.LastSendStatementsDate);
 
                 int sendStatementsDepth = regionOptionDAO.GetIntOption(389L);
                 // Lifted comparison: a null lastSendDate stays null. Example: depth 30 and a last

@@ -216,7 +216,7 @@ namespace GTNExpertService.Tasks
       bool newRunningState = CheckRunningState();
       try
       {
-        Serilog.Log.Information($"Task. Обновляем время следующего выполнения по задаче {TaskName}.");
+        Log.Information($"Task. Обновляем время следующего выполнения по задаче {TaskName}.");
           if (newRunningState && !getStatistics().IsExecuting)
           {
             // Finds the Hangfire recurring job by id, which is TaskName. When no job is

@@ -82,7 +82,7 @@ namespace GTNExpertService.Tasks
         {
             using (UnitOfWork unitOfWork = new UnitOfWork(ConnectionConsts.ConnectionParams, false))
             {
-                var regionOptionDAO = new IS.GTNExpert.DAL.Common.RegionOptionDAO(unitOfWork);
+                var regionOptionDAO = new RegionOptionDAO(unitOfWork);
 
                 // Option 362 holds the local start time of day.
                 int startHour = regionOptionDAO.GetTimeOptionHour(362L);

@@ -65,7 +65,7 @@ namespace GTNExpertService.Tasks
 
             using (UnitOfWork unitOfWork = new UnitOfWork(ConnectionConsts.ConnectionParams, false))
             {
-                var regionOptionDAO = new IS.GTNExpert.DAL.Common.RegionOptionDAO(unitOfWork);
+                var regionOptionDAO = new RegionOptionDAO(unitOfWork);
 
                 // Option 387 holds the last send time; option 389 is the maximum look-back in
                 // days.
@@ -105,7 +105,7 @@ namespace GTNExpertService.Tasks
         {
             using (UnitOfWork unitOfWork = new UnitOfWork(ConnectionConsts.ConnectionParams, false))
             {
-                var regionOptionDAO = new IS.GTNExpert.DAL.Common.RegionOptionDAO(unitOfWork);
+                var regionOptionDAO = new RegionOptionDAO(unitOfWork);
                 // Option 386 is the period in minutes, read only when the schedule is built.
                 var intervalMinutes = regionOptionDAO.GetIntOption(386L);
                 return CronBuilder.MinuteInterval(intervalMinutes);

@@ -106,11 +106,11 @@ namespace GTNExpertService.Tasks
             string path = OptionManager.GetAppDataFolder() + @"\GoldenRecordArchives";
 
             // The three steps must run in this order: SendArchive reads registry.zip and
-            // RenameRegisterArchve moves it afterwards. An exception in sending skips the rename,
+            // RenameRegisterArchive moves it afterwards. An exception in sending skips the rename,
             // leaving registry.zip to be deleted by the next run.
-            CreateRegisterArchve(path);
+            CreateRegisterArchive(path);
             SendArchive(path);
-            RenameRegisterArchve(path);
+            RenameRegisterArchive(path);
 
             saveState("Выгрузка завершена.");
         }
@@ -119,7 +119,7 @@ namespace GTNExpertService.Tasks
         /// Создать архив "Золотых записей"
         /// </summary>
         /// <param name="path">Путь к архиву</param>
-        private void CreateRegisterArchve(string path)
+        private void CreateRegisterArchive(string path)
         {
             if (!Directory.Exists(path))
             {
@@ -330,7 +330,7 @@ namespace GTNExpertService.Tasks
         /// Переименовать зип архив. В конце закидываем дату
         /// </summary>
         /// <param name="path">Директория, где находится архив</param>
-        private void RenameRegisterArchve(string path)
+        private void RenameRegisterArchive(string path)
         {
             if (File.Exists(path + @"\registry.zip"))
             {

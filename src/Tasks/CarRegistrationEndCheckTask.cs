@@ -83,7 +83,7 @@ namespace GTNExpertService.Tasks
                 if (isStartCarRegistrationChecking)
                 {
                     CarViewDAO carViewDAO = new CarViewDAO(unitOfWork);
-                    DeregistrationReasonDAO deregistationReasonDAO = new DeregistrationReasonDAO(unitOfWork);
+                    DeregistrationReasonDAO deregistrationReasonDAO = new DeregistrationReasonDAO(unitOfWork);
                     CarDeregistrationOperationDAO deregistrationOperationDAO = new CarDeregistrationOperationDAO(unitOfWork);
                     NotificationDAO notificationDAO = new NotificationDAO(unitOfWork);
                     CarDAO carDAO = new CarDAO(unitOfWork);
@@ -112,7 +112,7 @@ namespace GTNExpertService.Tasks
                                 {
                                     long inspectorId = new PlatformUSMTQueryInfo().GetUser(car.InspectorateCode);
                                     string errMessage;
-                                    DeregisterCar(carDAO, deregistrationOperationDAO, deregistationReasonDAO, inspectorId, car, out errMessage);
+                                    DeregisterCar(carDAO, deregistrationOperationDAO, deregistrationReasonDAO, inspectorId, car, out errMessage);
                                     if (!string.IsNullOrEmpty(errMessage))
                                     {
                                         statistics.Error = errMessage;

@@ -156,8 +156,8 @@ namespace GTNExpertService.Tasks
                 // GetMethod return null and this registration fails.
                 RecurringJob.AddOrUpdate(CheckRunningStatusJobName,
                     System.Linq.Expressions.Expression.Lambda<System.Action>(
-                        (System.Linq.Expressions.Expression)System.Linq.Expressions.Expression.Call(
-                        (System.Linq.Expressions.Expression)null, typeof(TaskManager).GetMethod("CheckRunningStatus", new Type[] { }), new System.Linq.Expressions.Expression[0]), new System.Linq.Expressions.ParameterExpression[0]),
+                        System.Linq.Expressions.Expression.Call(
+                        null, typeof(TaskManager).GetMethod("CheckRunningStatus", new Type[] { }), new System.Linq.Expressions.Expression[0]), new System.Linq.Expressions.ParameterExpression[0]),
                       CheckRunningStatusJobInterval);
             }
             catch (Exception exception)

@@ -155,7 +155,7 @@ namespace GTNExpertService.Tasks
                 // through reflection, so renaming that method or giving it parameters makes
                 // GetMethod return null and this registration fails.
                 RecurringJob.AddOrUpdate(CheckRunningStatusJobName,
-                    System.Linq.Expressions.Expression.Lambda<System.Action>(
+                    System.Linq.Expressions.Expression.Lambda<Action>(
                         System.Linq.Expressions.Expression.Call(
                         null, typeof(TaskManager).GetMethod("CheckRunningStatus", new Type[] { }), new System.Linq.Expressions.Expression[0]), new System.Linq.Expressions.ParameterExpression[0]),
                       CheckRunningStatusJobInterval);

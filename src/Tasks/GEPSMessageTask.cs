@@ -112,8 +112,7 @@ namespace GTNExpertService.Tasks
           if (carsNotification1.Count > 0)
           {
             saveState(string.Format("Получено {0} машин. Отправка сообщений о ТО для уведомления 1", carsNotification1.Count));
-            var agent = new SMEVAgent(isEmulation: false);
-            totalCount += agent.GEPSSendCheckupMessageNotification1(carsNotification1);
+            totalCount += new SMEVAgent(isEmulation: false).GEPSSendCheckupMessageNotification1(carsNotification1);
             // At this point totalCount holds only the stage 1 count, since it started at 0.
             statistics.CheckupMessageCount += totalCount;
 
@@ -128,8 +127,7 @@ namespace GTNExpertService.Tasks
           if (carsNotification2.Count > 0)
           {
             saveState(string.Format("Получено {0} машин. Отправка сообщений о ТО для уведомления 2", carsNotification2.Count));
-            var agent = new SMEVAgent(isEmulation: false);
-            var count = agent.GEPSSendCheckupMessageNotification2(carsNotification2);
+            var count = new SMEVAgent(isEmulation: false).GEPSSendCheckupMessageNotification2(carsNotification2);
             totalCount += count;
             statistics.CheckupMessageCount += count;
 
@@ -228,8 +226,7 @@ namespace GTNExpertService.Tasks
           if (carsNotification1.Count > 0)
           {
             saveState(string.Format("Получено {0} УТМ. Отправка сообщений о УТМ для уведомления 1", carsNotification1.Count));
-            var agent = new SMEVAgent(isEmulation: false);
-            totalCount += agent.GEPSSendCertificateMessageNotification1(carsNotification1);
+            totalCount += new SMEVAgent(isEmulation: false).GEPSSendCertificateMessageNotification1(carsNotification1);
             statistics.CertificateBeforeExpireMessageCount += totalCount;
 
             saveState(string.Format("Отправлено {0} сообщений о УТМ для уведомления 1", totalCount));            
@@ -242,8 +239,7 @@ namespace GTNExpertService.Tasks
           if (carsNotification2.Count > 0)
           {
             saveState(string.Format("Получено {0} УТМ. Отправка сообщений о УТМ для уведомления 2", carsNotification2.Count));
-            var agent = new SMEVAgent(isEmulation: false);
-            var count = agent.GEPSSendCertificateMessageNotification2(carsNotification2);
+            var count = new SMEVAgent(isEmulation: false).GEPSSendCertificateMessageNotification2(carsNotification2);
             totalCount += count;
             statistics.CertificateBeforeExpireMessageCount += count;
 
@@ -275,9 +271,7 @@ namespace GTNExpertService.Tasks
       {
         saveState("Запрос информации об истекающих УТМ для отправки");
 
-        var dao = new CertificateIssueOperationDAO(unitOfWork);
-
-        var views = dao.GetForGEPSCertificateBeforeExpire();
+        var views = new CertificateIssueOperationDAO(unitOfWork).GetForGEPSCertificateBeforeExpire();
 
         if (views.Count > 0)
         {
@@ -310,9 +304,7 @@ namespace GTNExpertService.Tasks
       {
         saveState("Запрос информации о просроченных УТМ для отправки");
 
-        var dao = new CertificateIssueOperationDAO(unitOfWork);
-
-        var views = dao.GetForGEPSCertificateExpired();
+        var views = new CertificateIssueOperationDAO(unitOfWork).GetForGEPSCertificateExpired();
 
         if (views.Count > 0)
         {
@@ -345,9 +337,7 @@ namespace GTNExpertService.Tasks
       {
         saveState("Запрос информации о неоплаченных штрафах для отправки");  
 
-        var dao = new AdministrativeViolationViewDAO(unitOfWork);
-
-        var views = dao.GetNotPaidAdmViolationForGEPS();
+        var views = new AdministrativeViolationViewDAO(unitOfWork).GetNotPaidAdmViolationForGEPS();
         
         if (views.Count > 0)
         {
@@ -379,9 +369,7 @@ namespace GTNExpertService.Tasks
       {
         saveState("Запрос информации об оплаченных штрафах для отправки");  
 
-        var dao = new AdministrativeViolationViewDAO(unitOfWork);
-
-        var views = dao.GetPaidAdmViolationForGEPS();
+        var views = new AdministrativeViolationViewDAO(unitOfWork).GetPaidAdmViolationForGEPS();
         
         if (views.Count > 0)
         {
@@ -452,8 +440,7 @@ namespace GTNExpertService.Tasks
         // overdue ones further down (option 309).
         if (gepsConfiguration.Groups.Contains(GEPSNotificationTypesEnum.Checkup) && regionOption.GetOptionBoolean(302))
         {
-          int count = FindCheckup(unitOfWork);
-          totalCount +=  count;
+          totalCount += FindCheckup(unitOfWork);
         }
 
         if (gepsConfiguration.Groups.Contains(GEPSNotificationTypesEnum.CheckupByDays))
@@ -462,56 +449,48 @@ namespace GTNExpertService.Tasks
           // entered when both stages are off.
           if (regionOption.GetOptionBoolean(345) || regionOption.GetOptionBoolean(347))
           {
-            int count = FindCheckupByDays(unitOfWork);
-            totalCount +=  count;
+            totalCount += FindCheckupByDays(unitOfWork);
           }
         }
 
         if (gepsConfiguration.Groups.Contains(GEPSNotificationTypesEnum.Checkup) && regionOption.GetOptionBoolean(309))
         {
-          int count = FindCheckupExpired(unitOfWork);
-          totalCount +=  count;
+          totalCount += FindCheckupExpired(unitOfWork);
         }
 
         if (gepsConfiguration.Groups.Contains(GEPSNotificationTypesEnum.UTMByDays))
         {
           if (regionOption.GetOptionBoolean(381) || regionOption.GetOptionBoolean(383))
           {
-            int count = FindCertificateByDays(unitOfWork);
-            totalCount +=  count;
+            totalCount += FindCertificateByDays(unitOfWork);
           }
         }
 
         if (gepsConfiguration.Groups.Contains(GEPSNotificationTypesEnum.UTM) && regionOption.GetOptionBoolean(304))
         {
-          int count = FindCertificateBeforeExpire(unitOfWork);
-          totalCount +=  count;
+          totalCount += FindCertificateBeforeExpire(unitOfWork);
         }
 
         if (gepsConfiguration.Groups.Contains(GEPSNotificationTypesEnum.UTM) && regionOption.GetOptionBoolean(305))
         {
-          int count = FindCertificateExpired(unitOfWork);
-          totalCount +=  count;
+          totalCount += FindCertificateExpired(unitOfWork);
         }
 
         if (gepsConfiguration.Groups.Contains(GEPSNotificationTypesEnum.Fines) && regionOption.GetOptionBoolean(306))
         {
-          int countNotPaid = FindNotPaidPenalty(unitOfWork);
-          totalCount +=  countNotPaid;
+          totalCount += FindNotPaidPenalty(unitOfWork);
         }
 
         if (gepsConfiguration.Groups.Contains(GEPSNotificationTypesEnum.Fines) && regionOption.GetOptionBoolean(307))
         {
-          int countPaid = FindPaidPenalty(unitOfWork); 
-          totalCount +=  countPaid;
+          totalCount += FindPaidPenalty(unitOfWork);
         }
 
         saveState("Отправка в ГЭПС завершена");
         
         // The total covers only the groups that ran in this pass. The shared statistics keep the
         // running sum.
-        var statMessage = totalCount > 0 ? $"Отправлено {totalCount} сообщений." : "Отправка не требуется.";
-        saveState(statMessage);
+        saveState(totalCount > 0 ? $"Отправлено {totalCount} сообщений." : "Отправка не требуется.");
         // Status polling comes after sending, so statuses for messages sent in this run can be
         // picked up on a later poll, and it happens only when the SMS adapter is configured.
         if(gepsConfiguration.Adapters.Contains(GEPSAdapterTypeEnum.SMS))

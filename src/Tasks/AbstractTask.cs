@@ -92,8 +92,7 @@ namespace GTNExpertService.Tasks
     /// <returns></returns>
     protected int hourToUTC(int hour)
     {
-      var dt = new DateTime(2000, 01, 01, hour, 0, 0);
-      return dt.ToUniversalTime().Hour;
+      return new DateTime(2000, 01, 01, hour, 0, 0).ToUniversalTime().Hour;
     }
 
     /// <summary>
@@ -232,8 +231,7 @@ namespace GTNExpertService.Tasks
               var timeToExecute = curJob.NextExecution != null ? curJob.NextExecution - DateTime.Now.ToUniversalTime(): throw new ApplicationException("Пустое время следующего выполнения по задаче с TaskId = " + TaskName);
               if (timeToExecute != null)
               {
-                var nextExecText = FormatNextExecutionText(timeToExecute.Value);
-                saveState(nextExecText);
+                saveState(FormatNextExecutionText(timeToExecute.Value));
               }
               else
               {

@@ -62,16 +62,14 @@ namespace GTNExpertService.Tasks
         {
             saveState("Старт отправки в ОДОМП");
 
-            var agent = new SMEVAgent(false);
             // The return value is the number of messages sent; zero is reported as nothing to
             // send.
-            var sent = agent.SendOdopmData();
+            var sent = new SMEVAgent(false).SendOdopmData();
 
           
             statistics.TotalCount = statistics.TotalCount + sent;
             saveState("Отправка в ОДОПМ завершена");
-            string message = sent > 0 ? $"Отправлено {sent} сообщений." : "Отправка не требуется.";
-            saveState(message);
+            saveState(sent > 0 ? $"Отправлено {sent} сообщений." : "Отправка не требуется.");
         }
 
         /// <summary>
@@ -90,9 +88,7 @@ namespace GTNExpertService.Tasks
 
                 // Converted to UTC because Cron.Daily takes the hour in the scheduler's time zone;
                 // the minute needs no conversion.
-                int startHourUTC = hourToUTC(startHour);
-
-                return Cron.Daily(startHourUTC, startMinute);
+                return Cron.Daily(hourToUTC(startHour), startMinute);
             }
         }
 

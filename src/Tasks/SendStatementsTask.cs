@@ -85,13 +85,11 @@ namespace GTNExpertService.Tasks
                     // A date on or before 1900-01-01 is treated as unset and nothing is sent.
                     if (lastSendDate > new DateTime(1900, 1, 1))
                     {
-                        var agent = new SMEVAgent(false);
-                        var sent = agent.SmevSendStatements(lastSendDate.Value);                     
+                        var sent = new SMEVAgent(false).SmevSendStatements(lastSendDate.Value);                     
 
                         statistics.TotalCount = statistics.TotalCount + sent;
                         saveState("Отправка Заявлений в ЕЛК завершена");
-                        string message = sent > 0 ? $"Отправлено {sent} сообщений." : "Отправка не требуется.";
-                        saveState(message);
+                        saveState(sent > 0 ? $"Отправлено {sent} сообщений." : "Отправка не требуется.");
                     }
                 }
             }
@@ -105,10 +103,8 @@ namespace GTNExpertService.Tasks
         {
             using (UnitOfWork unitOfWork = new UnitOfWork(ConnectionConsts.ConnectionParams, false))
             {
-                var regionOptionDAO = new RegionOptionDAO(unitOfWork);
                 // Option 386 is the period in minutes, read only when the schedule is built.
-                var intervalMinutes = regionOptionDAO.GetIntOption(386L);
-                return CronBuilder.MinuteInterval(intervalMinutes);
+                return CronBuilder.MinuteInterval(new RegionOptionDAO(unitOfWork).GetIntOption(386L));
             }
         }
 

@@ -79,8 +79,7 @@ namespace GTNExpertService.Tasks
             // so turning the option off between scheduling and the run makes this pass do nothing.
             using (UnitOfWork unitOfWork = new UnitOfWork(ConnectionConsts.ConnectionParams, false))
             {
-                bool isStartCarRegistrationChecking = new RegionOptionDAO(unitOfWork).GetOptionBoolean(390L);
-                if (isStartCarRegistrationChecking)
+                if (new RegionOptionDAO(unitOfWork).GetOptionBoolean(390L))
                 {
                     CarViewDAO carViewDAO = new CarViewDAO(unitOfWork);
                     DeregistrationReasonDAO deregistrationReasonDAO = new DeregistrationReasonDAO(unitOfWork);

@@ -116,9 +116,7 @@ namespace GTNExpertService.Tasks
                 {
                     // Reads the list once and removes each entry by id, including CheckStatus,
                     // which the constructor registers again afterwards.
-                    var recurringJobs = connection.GetRecurringJobs();
-
-                    foreach (var recurringJob in recurringJobs)
+                    foreach (var recurringJob in connection.GetRecurringJobs())
                     {
                         Serilog.Log.Information($"TaskManager. Очистка очереди. Удаление задачи {recurringJob.Id}.");
                         RecurringJob.RemoveIfExists(recurringJob.Id);

@@ -86,8 +86,7 @@ namespace GTNExpertService.Tasks
                     CarDeregistrationOperationDAO deregistrationOperationDAO = new CarDeregistrationOperationDAO(unitOfWork);
                     NotificationDAO notificationDAO = new NotificationDAO(unitOfWork);
                     CarDAO carDAO = new CarDAO(unitOfWork);
-                    DateTime today;
-                    today = DateTime.Now.Date;
+                    DateTime today = DateTime.Now.Date;
                     // The query takes registrations ending within the next seven days (today + 7);
                     // cars already past the end date are included as well, and those are the ones
                     // deregistered below.

@@ -212,8 +212,8 @@ namespace GTNExpertService.Tasks
           throw new ApplicationException($"Период второго уведомления не может быть отрицательным! Сейчас второе за {notificationDaysPeriod2} дн.");
         }
 
-        var carsNotification1 = new List<RegisterCertificateView>();
-        var carsNotification2 = new List<RegisterCertificateView>();
+        var certificatesNotification1 = new List<RegisterCertificateView>();
+        var certificatesNotification2 = new List<RegisterCertificateView>();
         int totalCount = 0;
 
         if (notificationDaysPeriod1 != 0)
@@ -221,12 +221,12 @@ namespace GTNExpertService.Tasks
           saveState($"Поиск УТМ для уведомления №1 за {notificationDaysPeriod1} дн.");
           // The window rule matches the inspection version: (period 2, period 1) for notice 1 and
           // (0, period 2) for notice 2.
-          carsNotification1 = dao.GetForGEPSCertificateNotificationByDays(notificationDaysPeriod2, notificationDaysPeriod1);
+          certificatesNotification1 = dao.GetForGEPSCertificateNotificationByDays(notificationDaysPeriod2, notificationDaysPeriod1);
 
-          if (carsNotification1.Count > 0)
+          if (certificatesNotification1.Count > 0)
           {
-            saveState(string.Format("Получено {0} УТМ. Отправка сообщений о УТМ для уведомления 1", carsNotification1.Count));
-            totalCount += new SMEVAgent(isEmulation: false).GEPSSendCertificateMessageNotification1(carsNotification1);
+            saveState(string.Format("Получено {0} УТМ. Отправка сообщений о УТМ для уведомления 1", certificatesNotification1.Count));
+            totalCount += new SMEVAgent(isEmulation: false).GEPSSendCertificateMessageNotification1(certificatesNotification1);
             statistics.CertificateBeforeExpireMessageCount += totalCount;
 
             saveState(string.Format("Отправлено {0} сообщений о УТМ для уведомления 1", totalCount));            
@@ -235,18 +235,18 @@ namespace GTNExpertService.Tasks
         if (notificationDaysPeriod2 != 0)
         {
           saveState($"Поиск УТМ для уведомления №2 за {notificationDaysPeriod2} дн.");
-          carsNotification2 = dao.GetForGEPSCertificateNotificationByDays(0, notificationDaysPeriod2);
-          if (carsNotification2.Count > 0)
+          certificatesNotification2 = dao.GetForGEPSCertificateNotificationByDays(0, notificationDaysPeriod2);
+          if (certificatesNotification2.Count > 0)
           {
-            saveState(string.Format("Получено {0} УТМ. Отправка сообщений о УТМ для уведомления 2", carsNotification2.Count));
-            var count = new SMEVAgent(isEmulation: false).GEPSSendCertificateMessageNotification2(carsNotification2);
+            saveState(string.Format("Получено {0} УТМ. Отправка сообщений о УТМ для уведомления 2", certificatesNotification2.Count));
+            var count = new SMEVAgent(isEmulation: false).GEPSSendCertificateMessageNotification2(certificatesNotification2);
             totalCount += count;
             statistics.CertificateBeforeExpireMessageCount += count;
 
             saveState(string.Format("Отправлено {0} сообщений о УТМ для уведомления 2", count));            
           }
         }
-        if(carsNotification1.Count == 0 && carsNotification2.Count ==0)
+        if(certificatesNotification1.Count == 0 && certificatesNotification2.Count ==0)
         {
           saveState("УТМ для отправки не обнаружено");
         }        

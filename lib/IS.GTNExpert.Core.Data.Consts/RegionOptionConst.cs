@@ -11,7 +11,7 @@ namespace IS.GTNExpert.Core.Data.Consts
         /// <summary>Address of the PGU service; the same option GetStatusRPGURegionMoscow reads as 107.</summary>
         public const long UrlConnectEPGU = 107;
 
-        /// <summary>Time the statements were last sent to the ELK; SendStatementsTask reads it as 387.</summary>
+        /// <summary>Time the statements were last sent to the ELK, which SendStatementsTask reads and SMEVAgent writes.</summary>
         public const long LastSendStatementsDate = 387;
     }
 

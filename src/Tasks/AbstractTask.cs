@@ -23,7 +23,7 @@ namespace GTNExpertService.Tasks
   {
     #region Переменные
 
-    protected bool _isInSheduler;
+    protected bool _isInScheduler;
     private string EventSourceName = EventLogConsts.Source;
     private string EventLogName = EventLogConsts.Log;
 
@@ -41,14 +41,14 @@ namespace GTNExpertService.Tasks
     /// The state text is saved before the field changes, so the log line appears while the old
     /// value still holds.
     /// </summary>
-    public bool IsInSheduler { get { return _isInSheduler; } set {
+    public bool IsInScheduler { get { return _isInScheduler; } set {
       if (value) {
         saveState("Инициализация задачи");  
       }
       else {
         saveState("Выполнение остановлено");
       }
-      _isInSheduler = value;
+      _isInScheduler = value;
     } }
 
     /// <summary>
@@ -58,7 +58,7 @@ namespace GTNExpertService.Tasks
     /// </summary>
     public AbstractTask()
     {
-      _isInSheduler = false;
+      _isInScheduler = false;
       InitializeEventLog();
       var directoryPath = Path.Combine(AdministrationDAO.GetAppDataFolder(), "logService");
 

@@ -10,7 +10,7 @@ namespace GTNExpertService.Tasks
         /// Set only by TaskManager.StartTask and StopTask to mirror whether the recurring job
         /// exists.
         /// </summary>
-        bool IsInSheduler { get; set; }
+        bool IsInScheduler { get; set; }
 
        
         

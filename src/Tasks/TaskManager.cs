@@ -32,7 +32,7 @@ namespace GTNExpertService.Tasks
         /// </summary>
         /// <param name="dbPath">Полный путь до файла с БД шелдуллера.</param>
         /// <exception cref="ApplicationException">Вызывается при возникновении ошибки в методе. Является оберткой для свойства InnerException.</exception>
-        private void InitializeSheduler(string dbPath)
+        private void InitializeScheduler(string dbPath)
         {
             try
             {
@@ -144,8 +144,8 @@ namespace GTNExpertService.Tasks
                 // Built before the scheduler exists so CheckStatus gets the ten-second cron in the
                 // AddOrUpdate below.
                 CheckRunningStatusJobInterval = CronBuilder.SecondInterval(10);
-                InitializeSheduler(dbPath);
-                // Must run after InitializeSheduler, because JobStorage.Current is only set by
+                InitializeScheduler(dbPath);
+                // Must run after InitializeScheduler, because JobStorage.Current is only set by
                 // UseSQLiteStorage.
                 ClearJobs();
                 Serilog.Log.Information("TaskManager. Создание задачи CheckStatus.");
@@ -189,13 +189,13 @@ namespace GTNExpertService.Tasks
                             // and removed only on the opposite change, so a steady state leaves the
                             // scheduler untouched.
                             var result = task.UpdateExecutingState();
-                            Serilog.Log.Information($"TaskManager. Получено состояния {result} для задачи {task.TaskName}. IsInSheduler = {task.IsInSheduler}");
+                            Serilog.Log.Information($"TaskManager. Получено состояния {result} для задачи {task.TaskName}. IsInScheduler = {task.IsInScheduler}");
 
-                            if (result && !task.IsInSheduler)
+                            if (result && !task.IsInScheduler)
                             {
                                 StartTask(task.TaskName);
                             }
-                            else if (!result && task.IsInSheduler)
+                            else if (!result && task.IsInScheduler)
                             {
                                 StopTask(task.TaskName);
                             }
@@ -304,7 +304,7 @@ namespace GTNExpertService.Tasks
                           task.GetCronInterval());
                 // Set only after AddOrUpdate succeeds, so a failure leaves the flag false and the
                 // next check tries again.
-                task.IsInSheduler = true;
+                task.IsInScheduler = true;
             }
             catch (Exception exception)
             {
@@ -334,7 +334,7 @@ namespace GTNExpertService.Tasks
                 // RemoveIfExists does nothing if the job is not there, so stopping a task that is
                 // not scheduled still just clears the flag.
                 RecurringJob.RemoveIfExists(taskName);
-                task.IsInSheduler = false;
+                task.IsInScheduler = false;
             }
             catch (Exception exception)
             {

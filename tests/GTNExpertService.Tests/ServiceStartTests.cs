@@ -88,7 +88,7 @@ namespace GTNExpertService.Tests
         private class ListTask : ITask
         {
             public string TaskName { get; set; }
-            public bool IsInSheduler { get; set; }
+            public bool IsInScheduler { get; set; }
             public Action Check = () => { };
             public void Execute() { }
             public string GetCronInterval() { return Cron.Daily(); }

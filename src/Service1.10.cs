@@ -184,11 +184,11 @@ namespace GTNExpertService
                     erpStatistics.State = "Ошибка запуска автозапросов СМЭВ3!";
                     var fullMessage = Helper.GetFullMessage(ex);
                     var serialize = Helper.Serialize(erpStatistics);
-                    // Error text is cut so the serialized statistics stay within maxLenght; the
+                    // Error text is cut so the serialized statistics stay within maxLength; the
                     // serialized length is taken before Error is set, so the old Error value is
                     // included in that measure.
-                    erpStatistics.Error = fullMessage.Length > maxLenght - serialize.Length
-                        ? fullMessage.Substring(0, maxLenght - serialize.Length)
+                    erpStatistics.Error = fullMessage.Length > maxLength - serialize.Length
+                        ? fullMessage.Substring(0, maxLength - serialize.Length)
                         : fullMessage;
 
                     Helper.WriteTextToBase(Helper.Serialize(erpStatistics), (int)WindowsGTNExpertServiceStateConst.ERP,
@@ -260,8 +260,8 @@ namespace GTNExpertService
                     smev29Statistics.State = "Ошибка при запуске опроса очереди СМЭВ Архангельска!";
                     var fullMessage = Helper.GetFullMessage(ex);
                     var serialize = Helper.Serialize(smev29Statistics);
-                    smev29Statistics.Error = fullMessage.Length > maxLenght - serialize.Length
-                        ? fullMessage.Substring(0, maxLenght - serialize.Length)
+                    smev29Statistics.Error = fullMessage.Length > maxLength - serialize.Length
+                        ? fullMessage.Substring(0, maxLength - serialize.Length)
                         : fullMessage;
 
                     Helper.WriteTextToBase(Helper.Serialize(smev29Statistics), (int)WindowsGTNExpertServiceStateConst.Smev29, eventLog1, "StartSmev29: " + fullMessage);
@@ -299,9 +299,9 @@ namespace GTNExpertService
 
                     var serialize = Helper.Serialize(smev29Statistics);
                     // Same truncation as elsewhere, applied to resultText so the statistics fit
-                    // within maxLenght.
-                    smev29Statistics.Error = resultText.Length > maxLenght - serialize.Length
-                        ? resultText.Substring(0, maxLenght - serialize.Length)
+                    // within maxLength.
+                    smev29Statistics.Error = resultText.Length > maxLength - serialize.Length
+                        ? resultText.Substring(0, maxLength - serialize.Length)
                         : resultText;
 
                     Helper.WriteTextToBase(Helper.Serialize(smev29Statistics), (int)WindowsGTNExpertServiceStateConst.Smev29, eventLog1);
@@ -460,8 +460,8 @@ namespace GTNExpertService
                             fnsStatistics.State = "Ошибка передачи в ФНС СМЭВ3!";
                             var fullMessage = Helper.GetFullMessage(ex);
                             var serialize = Helper.Serialize(fnsStatistics);
-                            fnsStatistics.Error = fullMessage.Length > maxLenght - serialize.Length
-                                ? fullMessage.Substring(0, maxLenght - serialize.Length)
+                            fnsStatistics.Error = fullMessage.Length > maxLength - serialize.Length
+                                ? fullMessage.Substring(0, maxLength - serialize.Length)
                                 : fullMessage;
 
                             Helper.WriteTextToBase(Helper.Serialize(fnsStatistics), (int)WindowsGTNExpertServiceStateConst.SendImns,
@@ -476,8 +476,8 @@ namespace GTNExpertService
                     fnsStatistics.State = "Ошибка запуска отправки передачи в ФНС СМЭВ3!";
                     var fullMessage = Helper.GetFullMessage(ex);
                     var serialize = Helper.Serialize(fnsStatistics);
-                    fnsStatistics.Error = fullMessage.Length > maxLenght - serialize.Length
-                        ? fullMessage.Substring(0, maxLenght - serialize.Length)
+                    fnsStatistics.Error = fullMessage.Length > maxLength - serialize.Length
+                        ? fullMessage.Substring(0, maxLength - serialize.Length)
                         : fullMessage;
 
                     Helper.WriteTextToBase(Helper.Serialize(fnsStatistics), (int)WindowsGTNExpertServiceStateConst.SendImns,
@@ -575,8 +575,8 @@ namespace GTNExpertService
                              gasuStatistica.State = "Ошибка отправки показателей в ГАС Управление!";
                              var fullMessage = Helper.GetFullMessage(ex);
                              var serialize = Helper.Serialize(gasuStatistica);
-                             gasuStatistica.Error = fullMessage.Length > maxLenght - serialize.Length
-                                 ? fullMessage.Substring(0, maxLenght - serialize.Length)
+                             gasuStatistica.Error = fullMessage.Length > maxLength - serialize.Length
+                                 ? fullMessage.Substring(0, maxLength - serialize.Length)
                                  : fullMessage;
 
                              Helper.WriteTextToBase(Helper.Serialize(gasuStatistica), (int)WindowsGTNExpertServiceStateConst.Gasu,
@@ -591,8 +591,8 @@ namespace GTNExpertService
                     gasuStatistica.State = "Ошибка запуска отправки показателей в ГАС Управление!";
                     var fullMessage = Helper.GetFullMessage(ex);
                     var serialize = Helper.Serialize(gasuStatistica);
-                    gasuStatistica.Error = fullMessage.Length > maxLenght - serialize.Length
-                        ? fullMessage.Substring(0, maxLenght - serialize.Length)
+                    gasuStatistica.Error = fullMessage.Length > maxLength - serialize.Length
+                        ? fullMessage.Substring(0, maxLength - serialize.Length)
                         : fullMessage;
 
                     Helper.WriteTextToBase(Helper.Serialize(gasuStatistica), (int)WindowsGTNExpertServiceStateConst.Gasu,

@@ -225,7 +225,7 @@ namespace GTNExpertService
             /// </summary>
             private void sendStatusRequestdelegate()
             {
-                Helper.WriteStatusToBase("Получен ответ.", OptionManager.PeriodQuerySMEV3StatusRequest, sMEV3StatusRequestStatistics, eventLog1);
+                Helper.WriteStatusToBase("Получен ответ.", OptionManager.PeriodQuerySMEV3StatusRequest, smev3StatusRequestStatistics, eventLog1);
             }
 
             /// <summary>
@@ -234,7 +234,7 @@ namespace GTNExpertService
             /// </summary>
             private void nosendStatusRequestdelegate()
             {
-                Helper.WriteStatusToBase("Нет ответа.", OptionManager.PeriodQueryEmptySMEV3StatusRequest, sMEV3StatusRequestStatistics, eventLog1);
+                Helper.WriteStatusToBase("Нет ответа.", OptionManager.PeriodQueryEmptySMEV3StatusRequest, smev3StatusRequestStatistics, eventLog1);
             }
 
             private void gisgmpChargesDelegate()

@@ -161,37 +161,37 @@ namespace GTNExpertService
                                 }
                                 else
                                 {
-                                    _GISGPMQueryStatistic = new GISGPMStatistica();
+                                    _GISGMPQueryStatistic = new GISGPMStatistica();
                                 }
                             }
                             catch (Exception ex)
                             {
                                 string error = $@"GetPaymentDocumentGISGMP_autoGISGMPPayment: {Helper.GetFullMessage(ex)}";
-                                _GISGPMQueryStatistic.TotalError++;
+                                _GISGMPQueryStatistic.TotalError++;
                                 // The flag is cleared here as well, because an exception inside
                                 // QueryGisGmp would skip the reset that follows the call and block
                                 // every later tick.
                                 gisGmp.IsQuery = false;
-                                new Thread(() => Helper.WriteStatusToBase("Ошибка!", periodTimer, _GISGPMQueryStatistic, eventLog1, error)).Start();
+                                new Thread(() => Helper.WriteStatusToBase("Ошибка!", periodTimer, _GISGMPQueryStatistic, eventLog1, error)).Start();
                             }
                         }));
                 }
                 catch (Exception ex)
                 {
-                    _GISGPMQueryStatistic.State = "Ошибка запуска автозапросов ГИС ГМП!";
+                    _GISGMPQueryStatistic.State = "Ошибка запуска автозапросов ГИС ГМП!";
                     var error = Helper.GetFullMessage(ex);
-                    var statisticsErrorToShow = Helper.Serialize(_GISGPMQueryStatistic);
+                    var statisticsErrorToShow = Helper.Serialize(_GISGMPQueryStatistic);
                     // The error text is cut so that the serialized statistics plus the error fit
-                    // within maxLenght. For example, with a limit of 4000 and 600 characters of
+                    // within maxLength. For example, with a limit of 4000 and 600 characters of
                     // statistics, at most 3400 characters of the error are kept.
-                    _GISGPMQueryStatistic.Error = error.Length > maxLenght - statisticsErrorToShow.Length ? error.Substring(0, maxLenght - statisticsErrorToShow.Length) : error;
-                    Helper.WriteTextToBase(Helper.Serialize(_GISGPMQueryStatistic), (int)Consts.WindowsGTNExpertServiceStateConst.GisGmp, eventLog1, $@"GetPaymentDocumentGISGMP: {error}");
+                    _GISGMPQueryStatistic.Error = error.Length > maxLength - statisticsErrorToShow.Length ? error.Substring(0, maxLength - statisticsErrorToShow.Length) : error;
+                    Helper.WriteTextToBase(Helper.Serialize(_GISGMPQueryStatistic), (int)Consts.WindowsGTNExpertServiceStateConst.GisGmp, eventLog1, $@"GetPaymentDocumentGISGMP: {error}");
                 }
             }
 
             public void QueryGisGmp()
             {
-                _GISGPMQueryStatistic.Error = null;
+                _GISGMPQueryStatistic.Error = null;
                 string state = string.Empty;
                 string error = string.Empty;
 
@@ -239,9 +239,9 @@ namespace GTNExpertService
                                 // 10:30-11:00 and 11:00-11:10, the last one clipped to currentDT.
                                 while (toDateQuery < currentDT)
                                 {
-                                    _GISGPMQueryStatistic.State = "Идёт выполнение запроса...";
-                                    _GISGPMQueryStatistic.LastDate = DateTime.Now;
-                                    Helper.WriteTextToBase(Helper.Serialize(_GISGPMQueryStatistic), (int)Consts.WindowsGTNExpertServiceStateConst.GisGmp, eventLog1);
+                                    _GISGMPQueryStatistic.State = "Идёт выполнение запроса...";
+                                    _GISGMPQueryStatistic.LastDate = DateTime.Now;
+                                    Helper.WriteTextToBase(Helper.Serialize(_GISGMPQueryStatistic), (int)Consts.WindowsGTNExpertServiceStateConst.GisGmp, eventLog1);
                                     var regionOptionGISGMPVersionSMEV = new RegionOptionDAO(unitOfWork).Get(221);
                                     string gisGmpVersionSMEV = regionOptionGISGMPVersionSMEV != null && !string.IsNullOrEmpty(regionOptionGISGMPVersionSMEV.ValueData) ? regionOptionGISGMPVersionSMEV.ValueData : string.Empty;
                                     List<SMEVQuestion> smevQuestions = null;
@@ -300,7 +300,7 @@ namespace GTNExpertService
                                             response = proxyClient.RequestPaymentsByPeriod(fromDateQuery, toDateQuery, null, true).ToList();
                                             countGISGMPPayments += response.Count;
 
-                                            _GISGPMQueryStatistic.PaymentCountQueries++;
+                                            _GISGMPQueryStatistic.PaymentCountQueries++;
                                             foreach (GISGMPPayment Payment in response)
                                             {
                                                 // Each payment is saved in its own unit of work, so
@@ -330,7 +330,7 @@ namespace GTNExpertService
                                             quittancesResponse = proxyClient.RequestQuittancesByPeriod(fromDateQuery, toDateQuery, null, true).ToList();
                                             proxyClient.Close();
 
-                                            _GISGPMQueryStatistic.QuitanceCountQueries++;
+                                            _GISGMPQueryStatistic.QuitanceCountQueries++;
                                             foreach (GISGMPQuittance quittance in quittancesResponse)
                                             {
                                                 using (UnitOfWork unitOfWorkForPayment = new UnitOfWork(false))
@@ -354,8 +354,8 @@ namespace GTNExpertService
 
                                             try
                                             {
-                                                _GISGPMQueryStatistic.State = $"Выполнен запрос за период {fromDateQuery:dd.MM.yyyy HH:mm} - {toDateQuery:dd.MM.yyyy HH:mm}";
-                                                Helper.WriteTextToBase(Helper.Serialize(_GISGPMQueryStatistic), (int)Consts.WindowsGTNExpertServiceStateConst.GisGmp, eventLog1);
+                                                _GISGMPQueryStatistic.State = $"Выполнен запрос за период {fromDateQuery:dd.MM.yyyy HH:mm} - {toDateQuery:dd.MM.yyyy HH:mm}";
+                                                Helper.WriteTextToBase(Helper.Serialize(_GISGMPQueryStatistic), (int)Consts.WindowsGTNExpertServiceStateConst.GisGmp, eventLog1);
                                             }
                                             catch (Exception ex)
                                             {
@@ -375,18 +375,18 @@ namespace GTNExpertService
 
                                             if (isLoadingPayment)
                                             {
-                                                _GISGPMQueryStatistic.ErrorPaymentCountQueries++;
-                                                _GISGPMQueryStatistic.PaymentCountQueries++;
+                                                _GISGMPQueryStatistic.ErrorPaymentCountQueries++;
+                                                _GISGMPQueryStatistic.PaymentCountQueries++;
                                             }
                                             else
                                             {
-                                                _GISGPMQueryStatistic.ErrorQuitanceCountQueries++;
-                                                _GISGPMQueryStatistic.QuitanceCountQueries++;
+                                                _GISGMPQueryStatistic.ErrorQuitanceCountQueries++;
+                                                _GISGMPQueryStatistic.QuitanceCountQueries++;
                                             }
                                             isLastQueryWithError = true;
-                                            _GISGPMQueryStatistic.State = errorResultString1;
-                                            _GISGPMQueryStatistic.Error = error;
-                                            Helper.WriteTextToBase(Helper.Serialize(_GISGPMQueryStatistic), (int)Consts.WindowsGTNExpertServiceStateConst.GisGmp, eventLog1);
+                                            _GISGMPQueryStatistic.State = errorResultString1;
+                                            _GISGMPQueryStatistic.Error = error;
+                                            Helper.WriteTextToBase(Helper.Serialize(_GISGMPQueryStatistic), (int)Consts.WindowsGTNExpertServiceStateConst.GisGmp, eventLog1);
                                             // The pause between retries is PeriodQueryErrorGISGMP,
                                             // in seconds. The timer thread is blocked for that
                                             // whole time.
@@ -477,7 +477,7 @@ namespace GTNExpertService
                 {
                     // The final status is written on a separate thread so that slow logging does
                     // not hold up the timer callback.
-                    new Thread(() => Helper.WriteStatusToBase(state, OptionManager.PeriodQueryGISGMP, _GISGPMQueryStatistic, eventLog1, string.IsNullOrEmpty(error) ? null : error)).Start();
+                    new Thread(() => Helper.WriteStatusToBase(state, OptionManager.PeriodQueryGISGMP, _GISGMPQueryStatistic, eventLog1, string.IsNullOrEmpty(error) ? null : error)).Start();
                 }
                 catch (Exception ex)
                 {
@@ -557,7 +557,7 @@ namespace GTNExpertService
                     paymentByChargesStatistics.State = "Ошибка запуска автозапросов СМЭВ3!";
                     var error = Helper.GetFullMessage(ex);
                     var statisticsErrorToShow = Helper.Serialize(paymentByChargesStatistics);
-                    paymentByChargesStatistics.Error = error.Length > maxLenght - statisticsErrorToShow.Length ? error.Substring(0, maxLenght - statisticsErrorToShow.Length) : error;
+                    paymentByChargesStatistics.Error = error.Length > maxLength - statisticsErrorToShow.Length ? error.Substring(0, maxLength - statisticsErrorToShow.Length) : error;
                     Helper.WriteTextToBase(Helper.Serialize(paymentByChargesStatistics), (int)Consts.WindowsGTNExpertServiceStateConst.PaymentForCharges, eventLog1, $@"GetPaymentByCharges: {error}");
                 }
             }

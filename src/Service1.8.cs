@@ -577,9 +577,9 @@ namespace GTNExpertService
                     string text = Helper.GetFullMessage(ex);
                     string result = Helper.Serialize(gisgmpChargesStatistics);
                     // The error text is cut so that the serialized statistics plus the text stay
-                    // within maxLenght. Example: maxLenght 4000 and a 1500-character serialized
+                    // within maxLength. Example: maxLength 4000 and a 1500-character serialized
                     // object leave room for 2500 characters of error text.
-                    gisgmpChargesStatistics.Error = text.Length > maxLenght - result.Length ? text.Substring(0, maxLenght - result.Length) : text;
+                    gisgmpChargesStatistics.Error = text.Length > maxLength - result.Length ? text.Substring(0, maxLength - result.Length) : text;
                     Helper.WriteTextToBase(Helper.Serialize(gisgmpChargesStatistics), (int)WindowsGTNExpertServiceStateConst.GisGmpCharges, eventLog1, "StartSendGisGmpCharges: " + text);
                 }
 

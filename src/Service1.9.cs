@@ -169,11 +169,11 @@ namespace GTNExpertService
                             }
                             string str4 = Helper.Serialize(this.gisgmpChargesStatistics);
                             // Error is cut so that the serialized statistics, measured here before
-                            // the new error text is added, stay within maxLenght. For example,
-                            // with maxLenght 4000 and 900 characters of serialized state, at most
+                            // the new error text is added, stay within maxLength. For example,
+                            // with maxLength 4000 and 900 characters of serialized state, at most
                             // 3100 characters of resultText are kept. The serialized state already
                             // holds the previous Error, so the room shrinks as errors pile up.
-                            this.gisgmpChargesStatistics.Error = (resultText.Length > (this.maxLenght - str4.Length)) ? resultText.Substring(0, this.maxLenght - str4.Length) : resultText;
+                            this.gisgmpChargesStatistics.Error = (resultText.Length > (this.maxLength - str4.Length)) ? resultText.Substring(0, this.maxLength - str4.Length) : resultText;
                             Helper.WriteTextToBase(Helper.Serialize(this.gisgmpChargesStatistics), (int)WindowsGTNExpertServiceStateConst.GisGmpCharges, this.eventLog1, null, null);
                             Thread.Sleep(0x1388);
                         }
@@ -442,8 +442,8 @@ namespace GTNExpertService
                     string resultText = Helper.GetFullMessage(ex);
                     string errorResult = Helper.Serialize(mailStatistics);
                     // The same truncation rule as for the charge errors applies: Error is cut so
-                    // the serialized statistics fit within maxLenght.
-                    this.mailStatistics.Error = (resultText.Length > (this.maxLenght - errorResult.Length)) ? resultText.Substring(0, maxLenght - errorResult.Length) : resultText;
+                    // the serialized statistics fit within maxLength.
+                    this.mailStatistics.Error = (resultText.Length > (this.maxLength - errorResult.Length)) ? resultText.Substring(0, maxLength - errorResult.Length) : resultText;
                     Helper.WriteTextToBase(Helper.Serialize(this.mailStatistics), (int)WindowsGTNExpertServiceStateConst.SendMailRPGU, this.eventLog1, "StartSendMailRPGU: " + resultText, null);
                 }
             }

@@ -245,9 +245,9 @@ namespace GTNExpertService
 
                     var lenStatistics = Helper.Serialize(smev3Statistics);
                     // The error text is cut so that the serialized statistics plus the error fit
-                    // within maxLenght. Example: maxLenght 4000 with 1000 characters of serialized
+                    // within maxLength. Example: maxLength 4000 with 1000 characters of serialized
                     // statistics leaves room for 3000 characters of error.
-                    smev3Statistics.Error = error.Length > maxLenght - lenStatistics.Length ? error.Substring(0, maxLenght - lenStatistics.Length) : error;
+                    smev3Statistics.Error = error.Length > maxLength - lenStatistics.Length ? error.Substring(0, maxLength - lenStatistics.Length) : error;
 
                     Helper.WriteTextToBase(Helper.Serialize(smev3Statistics), (int)WindowsGTNExpertServiceStateConst.SMEV3, eventLog1, "StartGetResponseSMEV3: " + error);
                 }
@@ -328,7 +328,7 @@ namespace GTNExpertService
 
                     var error = Helper.GetFullMessage(e);
                     var lenStatistics = Helper.Serialize(smev3Statistics);
-                    smev3Statistics.Error = error.Length > maxLenght - lenStatistics.Length ? error.Substring(0, maxLenght - lenStatistics.Length) : error;
+                    smev3Statistics.Error = error.Length > maxLength - lenStatistics.Length ? error.Substring(0, maxLength - lenStatistics.Length) : error;
 
                     Helper.WriteTextToBase(Helper.Serialize(smev3Statistics), (int)WindowsGTNExpertServiceStateConst.SMEV3, eventLog1, "StartGetResponseSMEV3: " + error);
                 }
@@ -540,7 +540,7 @@ namespace GTNExpertService
                                     }
                                     else
                                     {
-                                        sMEV3StatusRequestStatistics = new SMEV3StatusRequestStatistics();
+                                        smev3StatusRequestStatistics = new SMEV3StatusRequestStatistics();
                                     }
                                 }
                             }
@@ -548,17 +548,17 @@ namespace GTNExpertService
                         catch (Exception e)
                         {
                             var error = "StartGetRequestStatusSMEV3: " + Helper.GetFullMessage(e);
-                            sMEV3StatusRequestStatistics.TotalErrorCount++;
+                            smev3StatusRequestStatistics.TotalErrorCount++;
 
                             // AsyncProcessingStatus errors keep the normal status period. Others
                             // sleep toward the error period.
                             if (e.Message.Contains("AsyncProcessingStatus"))
                             {
-                                new Thread(() => Helper.WriteStatusToBase("Ошибка!", OptionManager.PeriodQuerySMEV3StatusRequest, sMEV3StatusRequestStatistics, eventLog1, error)).Start();
+                                new Thread(() => Helper.WriteStatusToBase("Ошибка!", OptionManager.PeriodQuerySMEV3StatusRequest, smev3StatusRequestStatistics, eventLog1, error)).Start();
                             }
                             else
                             {
-                                new Thread(() => Helper.WriteStatusToBase("Ошибка.", OptionManager.PeriodQueryErrorSMEV3StatusRequest, sMEV3StatusRequestStatistics, eventLog1, error)).Start();
+                                new Thread(() => Helper.WriteStatusToBase("Ошибка.", OptionManager.PeriodQueryErrorSMEV3StatusRequest, smev3StatusRequestStatistics, eventLog1, error)).Start();
                                 // Example: error period 60 and status period 15 give a 46000 ms
                                 // pause.
                                 Thread.Sleep((OptionManager.PeriodQueryErrorSMEV3StatusRequest - OptionManager.PeriodQuerySMEV3StatusRequest + 1) * 1000);
@@ -574,13 +574,13 @@ namespace GTNExpertService
                 }
                 catch (Exception e)
                 {
-                    sMEV3StatusRequestStatistics.State = "Ошибка запуска автозапросов статусов СМЭВ3!";
+                    smev3StatusRequestStatistics.State = "Ошибка запуска автозапросов статусов СМЭВ3!";
 
                     var error = Helper.GetFullMessage(e);
-                    var lenStatistics = Helper.Serialize(sMEV3StatusRequestStatistics);
-                    sMEV3StatusRequestStatistics.Error = error.Length > maxLenght - lenStatistics.Length ? error.Substring(0, maxLenght - lenStatistics.Length) : error;
+                    var lenStatistics = Helper.Serialize(smev3StatusRequestStatistics);
+                    smev3StatusRequestStatistics.Error = error.Length > maxLength - lenStatistics.Length ? error.Substring(0, maxLength - lenStatistics.Length) : error;
 
-                    Helper.WriteTextToBase(Helper.Serialize(sMEV3StatusRequestStatistics), (int)WindowsGTNExpertServiceStateConst.StatusRequest, eventLog1, "StartGetRequestStatusSMEV3: " + error);
+                    Helper.WriteTextToBase(Helper.Serialize(smev3StatusRequestStatistics), (int)WindowsGTNExpertServiceStateConst.StatusRequest, eventLog1, "StartGetRequestStatusSMEV3: " + error);
                 }
             }
 
@@ -589,11 +589,11 @@ namespace GTNExpertService
                 // Filled by the call below. A non-empty name counts as one received status.
                 var nameResponse = string.Empty;
 
-                sMEV3StatusRequestStatistics.State = "Идёт выполнение запроса...";
-                sMEV3StatusRequestStatistics.LastDate = DateTime.Now;
-                sMEV3StatusRequestStatistics.Error = null;
+                smev3StatusRequestStatistics.State = "Идёт выполнение запроса...";
+                smev3StatusRequestStatistics.LastDate = DateTime.Now;
+                smev3StatusRequestStatistics.Error = null;
                 
-                Helper.WriteTextToBase(Helper.Serialize(sMEV3StatusRequestStatistics), (int)WindowsGTNExpertServiceStateConst.StatusRequest, eventLog1);
+                Helper.WriteTextToBase(Helper.Serialize(smev3StatusRequestStatistics), (int)WindowsGTNExpertServiceStateConst.StatusRequest, eventLog1);
                 
                 var regionOptionDAO = new RegionOptionDAO(uow);
 
@@ -603,11 +603,11 @@ namespace GTNExpertService
 
                 if (!string.IsNullOrEmpty(nameResponse))
                 {
-                    sMEV3StatusRequestStatistics.CountStatuses++;                    
+                    smev3StatusRequestStatistics.CountStatuses++;                    
                 }
                 else
                 {
-                    sMEV3StatusRequestStatistics.NoAnswer++;
+                    smev3StatusRequestStatistics.NoAnswer++;
                 }
 
                 client.Close();
@@ -616,11 +616,11 @@ namespace GTNExpertService
                 // extra sleep. Any other result is treated as a received answer.
                 if (!b.Equals("Нет ответов для обработки"))
                 {
-                    new Thread(() => Helper.WriteStatusToBase("Получен ответ.", OptionManager.PeriodQuerySMEV3StatusRequest, sMEV3StatusRequestStatistics, eventLog1)).Start();
+                    new Thread(() => Helper.WriteStatusToBase("Получен ответ.", OptionManager.PeriodQuerySMEV3StatusRequest, smev3StatusRequestStatistics, eventLog1)).Start();
                 }
                 else
                 {
-                    new Thread(() => Helper.WriteStatusToBase("Нет ответа.", OptionManager.PeriodQueryEmptySMEV3StatusRequest, sMEV3StatusRequestStatistics, eventLog1)).Start();
+                    new Thread(() => Helper.WriteStatusToBase("Нет ответа.", OptionManager.PeriodQueryEmptySMEV3StatusRequest, smev3StatusRequestStatistics, eventLog1)).Start();
                     // Example: empty period 60 and status period 15 give a 46000 ms pause.
                     Thread.Sleep((OptionManager.PeriodQueryEmptySMEV3StatusRequest - OptionManager.PeriodQuerySMEV3StatusRequest + 1) * 1000);
                 }
@@ -687,8 +687,8 @@ namespace GTNExpertService
 
                     var lenStatistics = Helper.Serialize(slotsStatistics);
                     // The error is truncated so that the serialized statistics with the error fit
-                    // within maxLenght.
-                    slotsStatistics.Error = error.Length > maxLenght - lenStatistics.Length ? error.Substring(0, maxLenght - lenStatistics.Length) : error;
+                    // within maxLength.
+                    slotsStatistics.Error = error.Length > maxLength - lenStatistics.Length ? error.Substring(0, maxLength - lenStatistics.Length) : error;
 
                     Helper.WriteTextToBase(Helper.Serialize(slotsStatistics), (int)WindowsGTNExpertServiceStateConst.Slots, eventLog1, "StartGetSlots: " + error);
                 }

@@ -490,7 +490,7 @@ namespace GTNExpertService
             /// <summary>
             /// максимальный размер передаваемого блоки данных
             /// </summary>
-            public int maxLenght = 3890;
+            public int maxLength = 3890;
             /// <summary>
             /// период запроса информационных сообщений
             /// в миллисекундах 1 минута
@@ -544,7 +544,7 @@ namespace GTNExpertService
             /// <summary>
             /// Статистика запроса статуса запросов СМЭВ3
             /// </summary>
-            IS.GTNExpert.Core.Data.SMEV3StatusRequestStatistics sMEV3StatusRequestStatistics = new IS.GTNExpert.Core.Data.SMEV3StatusRequestStatistics();
+            IS.GTNExpert.Core.Data.SMEV3StatusRequestStatistics smev3StatusRequestStatistics = new IS.GTNExpert.Core.Data.SMEV3StatusRequestStatistics();
 
             #endregion Статистика по обмену информационными сообщениями SMEV3
             #region Статистика по обмену информационными сообщениями SMEV3
@@ -587,7 +587,7 @@ namespace GTNExpertService
             /// <summary>
             /// Статистика обмена информационними сообщениями с ГИС ГМП
             /// </summary>
-            IS.GTNExpert.Core.Data.GISGPMStatistica _GISGPMQueryStatistic = new IS.GTNExpert.Core.Data.GISGPMStatistica();
+            IS.GTNExpert.Core.Data.GISGPMStatistica _GISGMPQueryStatistic = new IS.GTNExpert.Core.Data.GISGPMStatistica();
 
             #endregion Статистика по ГИС ГМП
 

@@ -90,11 +90,11 @@ namespace GTNExpertService
                     epguStatistics.State = message;
                     string error = Helper.GetFullMessage(e);
                     string s = Helper.Serialize(epguStatistics);
-                    // The error text is cut so that it fits in maxLenght together with the rest of
-                    // the serialized statistics. For example, with maxLenght 4000 and 1000
+                    // The error text is cut so that it fits in maxLength together with the rest of
+                    // the serialized statistics. For example, with maxLength 4000 and 1000
                     // characters already serialized, at most 3000 characters of the error are
                     // kept.
-                    epguStatistics.Error = (error.Length > maxLenght-s.Length) ? error.Substring(0, maxLenght - s.Length) : error;
+                    epguStatistics.Error = (error.Length > maxLength-s.Length) ? error.Substring(0, maxLength - s.Length) : error;
                     Helper.WriteTextToBase(Helper.Serialize(epguStatistics), (int)IS.GTNExpert.Core.Data.Consts.WindowsGTNExpertServiceStateConst.EPGU, eventLog1, $"StartGetResponseEPGU: {Helper.GetFullMessage(e)}");
                 }
             }

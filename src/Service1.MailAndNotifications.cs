@@ -437,13 +437,13 @@ namespace GTNExpertService
                             {
                                 // The deadline is now plus the days left. A null period counts as
                                 // 0, giving today's date.
-                                var imlementationTime = DateTime.Now
+                                var implementationTime = DateTime.Now
                                     .AddDays(epguStatement.LeftImplementationPeriod.GetValueOrDefault());
                                 text.Append(Environment.NewLine);
                                 text.Append("№ заявления на ПГУ: " + epguStatement.PguId +
                                             ". Запрашиваемая услуга: " + epguStatement.ServiceCodeName +
                                             ". Заявитель: " + epguStatement.FullName +
-                                            ". Исполнить до: " + imlementationTime.ToShortDateString() + ".");
+                                            ". Исполнить до: " + implementationTime.ToShortDateString() + ".");
                             }
 
                             var notificationDAO = new NotificationDAO(uow);
@@ -525,7 +525,7 @@ namespace GTNExpertService
                 }
                 catch (Exception ex)
                 {
-                    LogRpguNewAnswersCheckEroor(ex);
+                    LogRpguNewAnswersCheckError(ex);
                 }
                 finally
                 {
@@ -598,11 +598,11 @@ namespace GTNExpertService
                 }
                 catch (Exception ex)
                 {
-                    LogRpguNewAnswersCheckEroor(ex);
+                    LogRpguNewAnswersCheckError(ex);
                 }
             }
 
-            private void LogRpguNewAnswersCheckEroor(Exception e)
+            private void LogRpguNewAnswersCheckError(Exception e)
             {
                 var errortext = Helper.GetFullMessage(e);
                 while (!Helper.TryAppendLine(OptionManager.LogPath("RpguNewAnswers_LOGS"), errortext))

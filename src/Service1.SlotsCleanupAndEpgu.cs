@@ -198,11 +198,11 @@ namespace GTNExpertService
                     string error = Helper.GetFullMessage(ex);
                     string serialized = Helper.Serialize(smevCleanStatistics);
                     // The error text is cut so that the serialized statistics plus the error fit
-                    // within maxLenght. The serialized length is measured before Error is
+                    // within maxLength. The serialized length is measured before Error is
                     // assigned, so the limit is measured against the other fields only. For
-                    // example, with maxLenght 4000 and 600 characters of other fields, the error
+                    // example, with maxLength 4000 and 600 characters of other fields, the error
                     // is cut to 3400 characters.
-                    smevCleanStatistics.Error = error.Length > maxLenght - serialized.Length ? error.Substring(0, maxLenght - serialized.Length) : error;
+                    smevCleanStatistics.Error = error.Length > maxLength - serialized.Length ? error.Substring(0, maxLength - serialized.Length) : error;
                     Helper.WriteTextToBase(Helper.Serialize(smevCleanStatistics), (int)WindowsGTNExpertServiceStateConst.SmevClean, eventLog1, "StartSmevAutoclean: " + error);
                     // This resets the running flag even when a clean queued earlier may still be
                     // executing on a pool thread.
@@ -290,8 +290,8 @@ namespace GTNExpertService
                     string error = Helper.GetFullMessage(ex);
                     string serialized = Helper.Serialize(notificationsCleanStatistics);
                     // The error is cut the same way as in the SMEV branch. The cut length is
-                    // maxLenght minus the length of the statistics serialized before Error is set.
-                    notificationsCleanStatistics.Error = error.Length > maxLenght - serialized.Length ? error.Substring(0, maxLenght - serialized.Length) : error;
+                    // maxLength minus the length of the statistics serialized before Error is set.
+                    notificationsCleanStatistics.Error = error.Length > maxLength - serialized.Length ? error.Substring(0, maxLength - serialized.Length) : error;
                     Helper.WriteTextToBase(Helper.Serialize(notificationsCleanStatistics), (int)WindowsGTNExpertServiceStateConst.NotificationsClean, eventLog1, "StartNotificationsAutoclean: " + error);
                     _notificationsCleanStarted = false;
                 }
@@ -421,7 +421,7 @@ namespace GTNExpertService
                     epguStatistics.State = "Ошибка запуска запросов заявлений РПГУ!";
                     string error = Helper.GetFullMessage(ex);
                     string serialized = Helper.Serialize(epguStatistics);
-                    epguStatistics.Error = error.Length > maxLenght - serialized.Length ? error.Substring(0, maxLenght - serialized.Length) : error;
+                    epguStatistics.Error = error.Length > maxLength - serialized.Length ? error.Substring(0, maxLength - serialized.Length) : error;
                     Helper.WriteTextToBase(Helper.Serialize(epguStatistics), (int)WindowsGTNExpertServiceStateConst.EPGU, eventLog1, "StartEPGU: " + error);
                 }
             }

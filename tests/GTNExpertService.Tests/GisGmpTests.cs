@@ -112,7 +112,7 @@ namespace GTNExpertService.Tests
             Database.SetOption(80, "60");
             Database.SetOption(103, "");
             var question = Database.Insert("INSERT INTO SMEVQuestionSet (Type, QueryDate, IsGotResult) VALUES (@p0, @p1, 0)", SMEVQuestionTypeConsts.GISGMPPaymentsAutoSmev3, DateTime.Now);
-            var statistics = (GISGPMStatistica)LoggerType.GetField("_GISGPMQueryStatistic", Members).GetValue(logger);
+            var statistics = (GISGPMStatistica)LoggerType.GetField("_GISGMPQueryStatistic", Members).GetValue(logger);
             var run = new Thread(() => LoggerType.GetMethod("QueryGisGmp").Invoke(logger, null));
             run.Start();
 

@@ -77,11 +77,11 @@ namespace GTNExpertService
 
                         backupClearStatistics.DeletedBackupsPeriod = deleteDate;
 
-                        var d = new System.IO.DirectoryInfo(Path);
+                        var directory = new System.IO.DirectoryInfo(Path);
 
                         // Files are sorted oldest first, so the last element is the newest
                         // candidate.
-                        var files = d.GetFiles("*.bak")
+                        var files = directory.GetFiles("*.bak")
                             .Where(x => x.CreationTime < deleteDate)
                             .OrderBy(x => x.CreationTime)
                             .ToList();
@@ -346,8 +346,8 @@ namespace GTNExpertService
                 // to the end of today. The payment and receipt types get two days in the second
                 // check. EPGU status changes get seven days.
                 var startDate = DateTime.Now.Date.AddDays(-1).StartOfDay();                
-                var startDate2 = DateTime.Now.Date.AddDays(-7).StartOfDay();
-                var startDate3 = DateTime.Now.Date.AddDays(-2).StartOfDay();
+                var statusStartDate = DateTime.Now.Date.AddDays(-7).StartOfDay();
+                var paymentStartDate = DateTime.Now.Date.AddDays(-2).StartOfDay();
                 var endDate = DateTime.Now.EndOfDay();
 
                 smev3Statistics.State = "Идёт выполнение запроса...";
@@ -400,22 +400,22 @@ namespace GTNExpertService
                                                                 x.Type == SMEVQuestionTypeConsts.GisGmpPaymentsRealizationsSmev3 ||
                                                                 x.Type == SMEVQuestionTypeConsts.GisGmpReceiptRealizationsSmev3 
                                                                                                                         )
-                                                             && (x.QueryDate >= startDate3 && x.QueryDate <= endDate));
+                                                             && (x.QueryDate >= paymentStartDate && x.QueryDate <= endDate));
                 }
 
                 // Only statuses that already carry a PackageId and changed within the last seven
                 // days count as pending.
-                var isEPSGUStatuses = uow.DbSet<EPGUStatementStatus>().Any(x => x.PackageId != null && (x.StatusChangeDate >= startDate2 && x.StatusChangeDate <= endDate));
+                var isEPGUStatuses = uow.DbSet<EPGUStatementStatus>().Any(x => x.PackageId != null && (x.StatusChangeDate >= statusStartDate && x.StatusChangeDate <= endDate));
 
 
-                if (any || isEPSGUStatuses)
+                if (any || isEPGUStatuses)
                 {
                     var portEntity = regionOptionDAO.Get(RegionOption.Consts.USER_CONNECTION_PORT);
                     var client = new SMEVServiceClient(_nameEndPoint, portEntity.ValueData);
 
                     // The call sets nameResponse to the type of the answer it handled. That name
                     // selects which counter is incremented below.
-                    var b = client.GetResponseSmev3(ref nameResponse, false, null, null, false);
+                    var result = client.GetResponseSmev3(ref nameResponse, false, null, null, false);
 
                     // Each tick handles at most one answer, so exactly one counter moves per tick.
                     // A name matching none of the branches is not counted at all.
@@ -492,7 +492,7 @@ namespace GTNExpertService
 
                     // The exact returned text for "no answers to process" selects the longer
                     // empty-queue period. Any other text is treated as a received answer.
-                    if (!b.Equals("Нет ответов для обработки"))
+                    if (!result.Equals("Нет ответов для обработки"))
                     {
                         new Thread(() => Helper.WriteStatusToBase("Получен ответ.", OptionManager.PeriodQuerySMEV3, smev3Statistics, eventLog1)).Start();
                     }
@@ -599,7 +599,7 @@ namespace GTNExpertService
 
                 var port = regionOptionDAO.Get(RegionOption.Consts.USER_CONNECTION_PORT);
                 var client = new SMEVServiceClient(_nameEndPoint, port.ValueData);
-                var b = client.GetStatusRequestSmev3(ref nameResponse, false, null, null);
+                var result = client.GetStatusRequestSmev3(ref nameResponse, false, null, null);
 
                 if (!string.IsNullOrEmpty(nameResponse))
                 {
@@ -614,7 +614,7 @@ namespace GTNExpertService
 
                 // The exact "no answers to process" text selects the empty-queue period and the
                 // extra sleep. Any other result is treated as a received answer.
-                if (!b.Equals("Нет ответов для обработки"))
+                if (!result.Equals("Нет ответов для обработки"))
                 {
                     new Thread(() => Helper.WriteStatusToBase("Получен ответ.", OptionManager.PeriodQuerySMEV3StatusRequest, smev3StatusRequestStatistics, eventLog1)).Start();
                 }

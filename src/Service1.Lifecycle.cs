@@ -88,7 +88,7 @@ namespace GTNExpertService
                 AppDomain.CurrentDomain.UnhandledException += unhandledExceptionHandler;
 
                 // A blank or missing taskDbPath setting falls back to the application data folder.
-                var taskDbPath = !string.IsNullOrWhiteSpace(_taskDbPath) ? _taskDbPath : AdministrationDAO.GetAppDataFolder();
+                var taskDbPath = !string.IsNullOrWhiteSpace(TaskDbPath) ? TaskDbPath : AdministrationDAO.GetAppDataFolder();
 
                 taskManager = new TaskManager(taskDbPath);
 
@@ -147,7 +147,7 @@ namespace GTNExpertService
             eventLog1.WriteEntry("GTNExpertService stopped");
         }
 
-        private static string _taskDbPath
+        private static string TaskDbPath
         {
             get
             {
@@ -175,9 +175,9 @@ namespace GTNExpertService
                 {
                     try
                     {
-                        using (UnitOfWork obj = new UnitOfWork(OptionManager.ServerName, OptionManager.DatabaseName, OptionManager.AdminLogin, OptionManager.AdminPassword))
+                        using (UnitOfWork db = new UnitOfWork(OptionManager.ServerName, OptionManager.DatabaseName, OptionManager.AdminLogin, OptionManager.AdminPassword))
                         {
-                            IS.GTNExpert.Platform.Core.Data.RegionOption option = new RegionOptionDAO(obj).Get(251);
+                            IS.GTNExpert.Platform.Core.Data.RegionOption option = new RegionOptionDAO(db).Get(251);
                             return option.ValueData == "1";
                         }
 
@@ -449,10 +449,10 @@ namespace GTNExpertService
 
             #endregion private fields
 
-            public Logger(EventLog el1, BackgroundWorker bkw)
+            public Logger(EventLog eventLog, BackgroundWorker worker)
             {
-                this.eventLog1 = el1;
-                this.usmtByScheduleWorker = bkw;
+                this.eventLog1 = eventLog;
+                this.usmtByScheduleWorker = worker;
             }
             /// <summary>
             /// Each StatusQuery instance tracks the status of one exchange channel for
@@ -991,31 +991,31 @@ namespace GTNExpertService
 
                         //регионные настройки для выполнения запросов к полному жкх
                         var regionOptionDAO = new RegionOptionDAO(db);
-                        var r_16_1_0_28 = regionOptionDAO.Get(203);
+                        var loadPaymentOption = regionOptionDAO.Get(203);
                         // Any value other than "1", including an empty one, turns automatic
                         // payment loading off.
-                        isLoadPaymentForCharges = r_16_1_0_28.ValueData == "1" ? true : false;
-                        var r_16_1_0_29 = regionOptionDAO.Get(204);
+                        isLoadPaymentForCharges = loadPaymentOption.ValueData == "1" ? true : false;
+                        var periodLoadPaymentOption = regionOptionDAO.Get(204);
                         // Convert.ToInt32 throws on a non-numeric value. The catch then resets
                         // every setting to its default, not only this one.
-                        periodLoadPaymentForCharges = Convert.ToInt32(r_16_1_0_29.ValueData);
+                        periodLoadPaymentForCharges = Convert.ToInt32(periodLoadPaymentOption.ValueData);
 
-                        var r_133_1_2 = regionOptionDAO.Get(205);
-                        periodQueryLoadPaymentForCharges = Convert.ToInt32(r_133_1_2.ValueData);
+                        var periodQueryLoadPaymentOption = regionOptionDAO.Get(205);
+                        periodQueryLoadPaymentForCharges = Convert.ToInt32(periodQueryLoadPaymentOption.ValueData);
 
                         #region SMEV3 настройки
 
-                        var r_172_0 = regionOptionDAO.Get(192);
+                        var autoQuerySmev3Option = regionOptionDAO.Get(192);
                         // A missing option is read as false. Option 284 below is not checked for
                         // null, so if it is missing the whole block falls back to the defaults.
-                        this.isStartAutoQuerySMEV3 = r_172_0 != null && r_172_0.ValueData == "1";
+                        this.isStartAutoQuerySMEV3 = autoQuerySmev3Option != null && autoQuerySmev3Option.ValueData == "1";
 
-                        var r_97_0 = regionOptionDAO.Get(161);
-                        this.isFnsSMEV3 = r_97_0 != null && r_97_0.ValueData == "1";
+                        var fnsSmev3Option = regionOptionDAO.Get(161);
+                        this.isFnsSMEV3 = fnsSmev3Option != null && fnsSmev3Option.ValueData == "1";
 
-                        var option_284_0 = regionOptionDAO.Get(284);
+                        var sendImnsSmev3Option = regionOptionDAO.Get(284);
 
-                        this.isSendImnsSmev3 = option_284_0.ValueData == "1";
+                        this.isSendImnsSmev3 = sendImnsSmev3Option.ValueData == "1";
 
                         #endregion
                     }

@@ -89,12 +89,12 @@ namespace GTNExpertService
                     const string message = "Ошибка запуска автозапросов РПГУ!";
                     epguStatistics.State = message;
                     string error = Helper.GetFullMessage(e);
-                    string s = Helper.Serialize(epguStatistics);
+                    string serialized = Helper.Serialize(epguStatistics);
                     // The error text is cut so that it fits in maxLength together with the rest of
                     // the serialized statistics. For example, with maxLength 4000 and 1000
                     // characters already serialized, at most 3000 characters of the error are
                     // kept.
-                    epguStatistics.Error = (error.Length > maxLength-s.Length) ? error.Substring(0, maxLength - s.Length) : error;
+                    epguStatistics.Error = (error.Length > maxLength-serialized.Length) ? error.Substring(0, maxLength - serialized.Length) : error;
                     Helper.WriteTextToBase(Helper.Serialize(epguStatistics), (int)IS.GTNExpert.Core.Data.Consts.WindowsGTNExpertServiceStateConst.EPGU, eventLog1, $"StartGetResponseEPGU: {Helper.GetFullMessage(e)}");
                 }
             }
@@ -326,7 +326,7 @@ namespace GTNExpertService
                             StealingSvrRequest(item);
                             RegistrationRequest(item);
                             USMTRequest(item);
-                            bool physical = false;
+                            bool fieldsMissing = false;
                             // An FNS request is sent only when identifiers of the right length are
                             // present: for a physical person of group 2, a 12-digit INN and a
                             // 15-digit OGRN; for a legal entity, a 10-digit INN and a 13-digit
@@ -341,9 +341,9 @@ namespace GTNExpertService
                             }
                             else if (!item.IsPhysical || item.PhysicalPersonGroup == 2)
                             {
-                                physical = true;
+                                fieldsMissing = true;
                             }
-                            if (physical)
+                            if (fieldsMissing)
                             {
                                 string otv = "";
                                 if (item.IsPhysical)
@@ -412,23 +412,23 @@ namespace GTNExpertService
                     wrapper.DiscardPsmSerie = car.PsmSerie;
                     // A number that cannot be parsed leaves the field unset, so the search goes
                     // ahead without that number.
-                    if (Int32.TryParse(car.PsmNumber, out int txtDiscardPsmNumber)) wrapper.DiscardPsmNumber = txtDiscardPsmNumber;
+                    if (Int32.TryParse(car.PsmNumber, out int psmNumber)) wrapper.DiscardPsmNumber = psmNumber;
                     wrapper.DiscardSvrSerie = car.SvrSerie;
-                    if (Int32.TryParse(car.SvrNumber, out int txtDiscardSvrNumber)) wrapper.DiscardSvrNumber = txtDiscardSvrNumber;
+                    if (Int32.TryParse(car.SvrNumber, out int svrNumber)) wrapper.DiscardSvrNumber = svrNumber;
 
-                    string txtGrz = car.Grz;
+                    string grz = car.Grz;
 
                     // Only a plate written without spaces is split here, and only when it is 8 or 9
                     // characters long: characters 0–3 as the number and 4–5 as the series; the
                     // region code after them is not searched.
-                    if (txtGrz != null && txtGrz.IndexOf(" ") == -1)
+                    if (grz != null && grz.IndexOf(" ") == -1)
                     {
                         ///Если все-таки регистрационный знак записан вместе
-                        if (txtGrz.Length == 8 ||
-                            txtGrz.Length == 9)
+                        if (grz.Length == 8 ||
+                            grz.Length == 9)
                         {
-                            if (Int32.TryParse(txtGrz.Substring(0, 4), out int grzNumber)) wrapper.GrzNumber = grzNumber;
-                            wrapper.GrzSerie = txtGrz.Substring(4, 2);
+                            if (Int32.TryParse(grz.Substring(0, 4), out int grzNumber)) wrapper.GrzNumber = grzNumber;
+                            wrapper.GrzSerie = grz.Substring(4, 2);
                         }
                     }
 
@@ -528,8 +528,8 @@ namespace GTNExpertService
                     CarView view = new CarView();
                     // Only the PSM series and number are filled in, so this check searches the
                     // stolen special-product register by document alone.
-                    if (Int32.TryParse(car.PsmNumber, out int txtDiscardPsmNumber))
-                        view.DiscardPsmNumber = txtDiscardPsmNumber;
+                    if (Int32.TryParse(car.PsmNumber, out int psmNumber))
+                        view.DiscardPsmNumber = psmNumber;
                     view.DiscardPsmSerie = car.PsmSerie;
 
                     using (UnitOfWork unitOfWork = new UnitOfWork(ConnectionConsts.ConnectionStringServer))

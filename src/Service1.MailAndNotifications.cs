@@ -95,13 +95,13 @@ namespace GTNExpertService
                             // apart from the uow that is being read in the loop.
                             using (var unitOfWork = new UnitOfWork(ConnectionConsts.ConnectionStringServer))
                             {
-                                var sms = new EPGUMail
+                                var epguMail = new EPGUMail
                                 {
                                     PguId = statement.PguId,
                                     Type = "MFC",
                                     SendDate = DateTime.Now
                                 };
-                                unitOfWork.Add(sms);
+                                unitOfWork.Add(epguMail);
                                 unitOfWork.SaveChangesWithoutCheck();
                             }
                         }
@@ -120,13 +120,13 @@ namespace GTNExpertService
 
                 try
                 {
-                    var listMfc = new EPGUMailDAO(uow).GetPguIdMailCheckup();
+                    var listCheckup = new EPGUMailDAO(uow).GetPguIdMailCheckup();
                     var textMail = new RegionOptionDAO(uow).Get(233)?.ValueData;
                     printLogSendMail("Отправка уведомлений по осмотру машины:" + Environment.NewLine +
-                                     (listMfc != null && listMfc.Count > 0
+                                     (listCheckup != null && listCheckup.Count > 0
                                          ? "Текст письма: " + textMail + Environment.NewLine
                                          : "Заявлений для уведомлений нет!" + Environment.NewLine));
-                    foreach (var pguId in listMfc)
+                    foreach (var pguId in listCheckup)
                     {
                         try
                         {
@@ -161,13 +161,13 @@ namespace GTNExpertService
                                     "Уведомление по заявлению " + statement.CustomClaimNumber, text);
                             using (var unitOfWork = new UnitOfWork(ConnectionConsts.ConnectionStringServer))
                             {
-                                var sms = new EPGUMail
+                                var epguMail = new EPGUMail
                                 {
                                     PguId = statement.PguId,
                                     Type = "Checkup",
                                     SendDate = DateTime.Now
                                 };
-                                unitOfWork.Add(sms);
+                                unitOfWork.Add(epguMail);
                                 unitOfWork.SaveChangesWithoutCheck();
                             }
                         }
@@ -191,16 +191,16 @@ namespace GTNExpertService
                     var exams = new ExamDAO(uow).GetListExamMail();
                     foreach (var exam in exams)
                     {
-                        var listMfc = new EPGUMailDAO(uow).GetPguIdMailExam(exam.Id, exam.Institution_Id,
+                        var listExam = new EPGUMailDAO(uow).GetPguIdMailExam(exam.Id, exam.Institution_Id,
                             exam.Institution_Guid);
                         // Option 234 is read again for every exam. An exception outside the inner
                         // try ends the whole exam block, including the exams not yet processed.
                         var textMail = new RegionOptionDAO(uow).Get(234)?.ValueData;
                         printLogSendMail("Отправка уведомлений по экзаменам:" + Environment.NewLine +
-                                         (listMfc != null && listMfc.Count > 0
+                                         (listExam != null && listExam.Count > 0
                                              ? "Текст письма: " + textMail + Environment.NewLine
                                              : "Заявлений для уведомлений нет!" + Environment.NewLine));
-                        foreach (var pguId in listMfc)
+                        foreach (var pguId in listExam)
                         {
                             try
                             {
@@ -233,13 +233,13 @@ namespace GTNExpertService
                                         "Уведомление по заявлению " + statement.CustomClaimNumber, text);
                                 using (var unitOfWork = new UnitOfWork(ConnectionConsts.ConnectionStringServer))
                                 {
-                                    var sms = new EPGUMail
+                                    var epguMail = new EPGUMail
                                     {
                                         PguId = statement.PguId,
                                         Type = "Exam",
                                         SendDate = DateTime.Now
                                     };
-                                    unitOfWork.Add(sms);
+                                    unitOfWork.Add(epguMail);
                                     unitOfWork.SaveChangesWithoutCheck();
                                 }
                             }

@@ -68,13 +68,13 @@ namespace GTNExpertService
                         }
                         catch (Exception ex)
                         {
-                            string str1 = "GetSlotsByStatementsSqlConnection: " + Helper.GetFullMessage(ex);
+                            string error = "GetSlotsByStatementsSqlConnection: " + Helper.GetFullMessage(ex);
                             isNotError = false;
                             slotsStatistics.TotalErrorCount++;
                             // Status is written on a separate thread so that the scheduled caller
                             // is not blocked. The message text is captured before the thread
                             // starts.
-                            new Thread(() => Helper.WriteStatusToBase("Запись на прием (Отсутствует подключение к БД!)", OptionManager.PeriodQuerySlots, slotsStatistics, eventLog1, str1)).Start();
+                            new Thread(() => Helper.WriteStatusToBase("Запись на прием (Отсутствует подключение к БД!)", OptionManager.PeriodQuerySlots, slotsStatistics, eventLog1, error)).Start();
                         }
 
                         try
@@ -90,15 +90,15 @@ namespace GTNExpertService
                                         // statements cost 2N HTTP round trips. Any HTTP error
                                         // status makes GetResponse throw a WebException, which
                                         // ends the whole loop at the outer catch.
-                                        HttpWebRequest httpWebRequest1 = (HttpWebRequest)WebRequest.Create(OptionManager.UrlSlots + "/login?username=" + OptionManager.LoginSlots + "&password=" + OptionManager.PasswordSlots);
-                                        httpWebRequest1.Method = "GET";
-                                        httpWebRequest1.Accept = "application/json";
-                                        HttpWebResponse response1 = (HttpWebResponse)httpWebRequest1.GetResponse();
-                                        StreamReader streamReader1 = new StreamReader(response1.GetResponseStream());
-                                        string cookiesresponse = response1.GetResponseHeader("Set-Cookie");
+                                        HttpWebRequest loginRequest = (HttpWebRequest)WebRequest.Create(OptionManager.UrlSlots + "/login?username=" + OptionManager.LoginSlots + "&password=" + OptionManager.PasswordSlots);
+                                        loginRequest.Method = "GET";
+                                        loginRequest.Accept = "application/json";
+                                        HttpWebResponse loginResponse = (HttpWebResponse)loginRequest.GetResponse();
+                                        StreamReader loginReader = new StreamReader(loginResponse.GetResponseStream());
+                                        string cookiesresponse = loginResponse.GetResponseHeader("Set-Cookie");
                                         StringBuilder strAnswerCookie = new StringBuilder();
-                                        strAnswerCookie.Append(streamReader1.ReadToEnd());
-                                        response1.Close();
+                                        strAnswerCookie.Append(loginReader.ReadToEnd());
+                                        loginResponse.Close();
 
                                         HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(OptionManager.UrlSlots + "/equeue/appointments?orderid=" + statementView.PguId);
                                         httpWebRequest.Method = "GET";
@@ -124,13 +124,13 @@ namespace GTNExpertService
                                         StringBuilder strAnswer = new StringBuilder();
                                         strAnswer.Append(streamReader.ReadToEnd());
 
-                                        var ser = new System.Web.Script.Serialization.JavaScriptSerializer();
+                                        var serializer = new System.Web.Script.Serialization.JavaScriptSerializer();
                                         // If the response body is the JSON literal null,
                                         // Deserialize returns null and the foreach below throws.
-                                        List<Logger.OccupiedSlot> deserializedProduct = ser.Deserialize<List<Logger.OccupiedSlot>>(strAnswer.ToString());
+                                        List<Logger.OccupiedSlot> occupiedSlots = serializer.Deserialize<List<Logger.OccupiedSlot>>(strAnswer.ToString());
                                         response.Close();
 
-                                        foreach (Service1.Logger.OccupiedSlot data in deserializedProduct)
+                                        foreach (Service1.Logger.OccupiedSlot data in occupiedSlots)
                                         {
                                             // The option is looked up per slot, not per statement.
                                             // If GetByCode returns null for the inspectorate code,
@@ -151,9 +151,9 @@ namespace GTNExpertService
                         }
                         catch (Exception ex)
                         {
-                            string str1 = "GetSlotsByStatementsExistsBD: " + Helper.GetFullMessage(ex);
+                            string error = "GetSlotsByStatementsExistsBD: " + Helper.GetFullMessage(ex);
                             slotsStatistics.TotalErrorCount++;
-                            new Thread(() => Helper.WriteStatusToBase("Ошибка при запросе записей на приём!)", OptionManager.PeriodQuerySlots, slotsStatistics, eventLog1, str1)).Start();
+                            new Thread(() => Helper.WriteStatusToBase("Ошибка при запросе записей на приём!)", OptionManager.PeriodQuerySlots, slotsStatistics, eventLog1, error)).Start();
                         }
 
                         // The probe connection is closed explicitly. The using block would close
@@ -163,10 +163,10 @@ namespace GTNExpertService
                 }
                 catch (Exception ex)
                 {
-                    string str1 = "GetSlotsByStatements: " + Helper.GetFullMessage(ex);
+                    string error = "GetSlotsByStatements: " + Helper.GetFullMessage(ex);
 
                     slotsStatistics.TotalErrorCount++;
-                    new Thread(() => Helper.WriteStatusToBase("Ошибка при проверке доступности!)", OptionManager.PeriodQuerySlots, slotsStatistics, eventLog1, str1)).Start();
+                    new Thread(() => Helper.WriteStatusToBase("Ошибка при проверке доступности!)", OptionManager.PeriodQuerySlots, slotsStatistics, eventLog1, error)).Start();
                 }
 
                 slotsStatistics.CountRecordSlots = slotsStatistics.CountRecordSlots + count;

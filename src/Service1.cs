@@ -27,15 +27,15 @@ namespace GTNExpertService
                 // machine check always read current server data.
                 using (UnitOfWork unitOfWork = new UnitOfWork(ConnectionConsts.ConnectionStringServer))
                 {
-                    Inspectorate cachedCode = new InspectorateDAO(unitOfWork).GetZeroInspectorate(Current.RegionCode);
+                    Inspectorate zeroInspectorate = new InspectorateDAO(unitOfWork).GetZeroInspectorate(Current.RegionCode);
                     // The user found by the zero inspectorate's code is kept in a static field on
                     // Service1, so every later use of AutoInspectorForCheckSmev sees the value
                     // from the most recent load.
-                    Service1.AutoInspectorForCheckSmev = new PlatformUSMTQueryInfo().GetUser(cachedCode.Code);
+                    Service1.AutoInspectorForCheckSmev = new PlatformUSMTQueryInfo().GetUser(zeroInspectorate.Code);
                     // Registers or checks this machine's network number against the zero
                     // inspectorate's id; it runs after the user lookup because it needs
                     // AutoInspectorForCheckSmev.
-                    new NetMachineDAO(unitOfWork).CheckMachineName(Current.NetNumber, cachedCode.Id, true, Service1.AutoInspectorForCheckSmev);
+                    new NetMachineDAO(unitOfWork).CheckMachineName(Current.NetNumber, zeroInspectorate.Id, true, Service1.AutoInspectorForCheckSmev);
                 }
             }
 
@@ -117,11 +117,11 @@ namespace GTNExpertService
                             List<USMTInformationMessage> allNotSent = ((DateTime.Now.Hour <= 6) ? new USMTInformationMessageDAO(unitOfWork).GetAllNotSent() : new USMTInformationMessageDAO(unitOfWork).GetAllNotSent(11L));
                             // The DAOs are created lazily, only when a message of their event type
                             // first appears, and then reused for the rest of the loop.
-                            USMTDeletedRecordsDAO uSMTDeletedRecordsDAO = null;
-                            USMTCarRestrictionAboutRegistrationDAO uSMTCarRestrictionAboutRegistrationDAO = null;
-                            USMTWrittenOrStealingSpecialDocumentDAO uSMTWrittenOrStealingSpecialDocumentDAO = null;
-                            USMTUnavailableDocumentsDAO uSMTUnavailableDocumentsDAO = null;
-                            USMTExcludeDateFromTheRegistryDAO uSMTExcludeDateFromTheRegistryDAO = null;
+                            USMTDeletedRecordsDAO usmtDeletedRecordsDAO = null;
+                            USMTCarRestrictionAboutRegistrationDAO usmtCarRestrictionAboutRegistrationDAO = null;
+                            USMTWrittenOrStealingSpecialDocumentDAO usmtWrittenOrStealingSpecialDocumentDAO = null;
+                            USMTUnavailableDocumentsDAO usmtUnavailableDocumentsDAO = null;
+                            USMTExcludeDateFromTheRegistryDAO usmtExcludeDateFromTheRegistryDAO = null;
                             if (allNotSent.Count != 0)
                             {
                                 foreach (USMTInformationMessage usmtinf in allNotSent)
@@ -139,28 +139,28 @@ namespace GTNExpertService
                                         long? eventType_Id = usmtinf.EventType_Id;
                                         if (eventType_Id == 11)
                                         {
-                                            (uSMTDeletedRecordsDAO ?? (uSMTDeletedRecordsDAO = new USMTDeletedRecordsDAO(unitOfWork))).GetById(usmtinf.USMTDeletedRecords_Id.Value).Status = 1;
+                                            (usmtDeletedRecordsDAO ?? (usmtDeletedRecordsDAO = new USMTDeletedRecordsDAO(unitOfWork))).GetById(usmtinf.USMTDeletedRecords_Id.Value).Status = 1;
                                         }
                                         else
                                         {
                                             eventType_Id = usmtinf.EventType_Id;
                                             if (eventType_Id == 19)
                                             {
-                                                (uSMTCarRestrictionAboutRegistrationDAO ?? (uSMTCarRestrictionAboutRegistrationDAO = new USMTCarRestrictionAboutRegistrationDAO(unitOfWork))).GetById(usmtinf.USMTObject_Id.Value).Status = 1;
+                                                (usmtCarRestrictionAboutRegistrationDAO ?? (usmtCarRestrictionAboutRegistrationDAO = new USMTCarRestrictionAboutRegistrationDAO(unitOfWork))).GetById(usmtinf.USMTObject_Id.Value).Status = 1;
                                             }
                                             else
                                             {
                                                 eventType_Id = usmtinf.EventType_Id;
                                                 if (eventType_Id == 20)
                                                 {
-                                                    (uSMTWrittenOrStealingSpecialDocumentDAO ?? (uSMTWrittenOrStealingSpecialDocumentDAO = new USMTWrittenOrStealingSpecialDocumentDAO(unitOfWork))).GetById(usmtinf.USMTObject_Id.Value).Status = 1;
+                                                    (usmtWrittenOrStealingSpecialDocumentDAO ?? (usmtWrittenOrStealingSpecialDocumentDAO = new USMTWrittenOrStealingSpecialDocumentDAO(unitOfWork))).GetById(usmtinf.USMTObject_Id.Value).Status = 1;
                                                 }
                                                 else
                                                 {
                                                     eventType_Id = usmtinf.EventType_Id;
                                                     if (eventType_Id == 21)
                                                     {
-                                                        (uSMTUnavailableDocumentsDAO ?? (uSMTUnavailableDocumentsDAO = new USMTUnavailableDocumentsDAO(unitOfWork))).GetById(usmtinf.USMTObject_Id.Value).Status = 1;
+                                                        (usmtUnavailableDocumentsDAO ?? (usmtUnavailableDocumentsDAO = new USMTUnavailableDocumentsDAO(unitOfWork))).GetById(usmtinf.USMTObject_Id.Value).Status = 1;
                                                     }
                                                     else
                                                     {
@@ -169,7 +169,7 @@ namespace GTNExpertService
                                                         // same exclude-date registry table.
                                                         if (eventType_Id == 22 || eventType_Id == 24 || eventType_Id == 23)
                                                         {
-                                                            (uSMTExcludeDateFromTheRegistryDAO ?? (uSMTExcludeDateFromTheRegistryDAO = new USMTExcludeDateFromTheRegistryDAO(unitOfWork))).GetById(usmtinf.USMTObject_Id.Value).Status = 1;
+                                                            (usmtExcludeDateFromTheRegistryDAO ?? (usmtExcludeDateFromTheRegistryDAO = new USMTExcludeDateFromTheRegistryDAO(unitOfWork))).GetById(usmtinf.USMTObject_Id.Value).Status = 1;
                                                         }
                                                     }
                                                 }
@@ -355,14 +355,14 @@ namespace GTNExpertService
                     eventLog1.WriteEntry("BackupStart " + Helper.GetFullMessage(ex), EventLogEntryType.Error, (int)WindowsGTNExpertServiceStateConst.Buckup);
                     // Reports the failure in the same XML shape as Backup() so the status reader
                     // can parse it.
-                    string text2 = "<Backup><Состояние>Ошибка!</Состояние><BackupDate>" + $"{DateTime.Now:dd.MM.yyyy HH:mm}" + "</BackupDate><BackupSuccess>false</BackupSuccess><NextDateBackup>" + $"{OptionManager.NextDateBackup:dd.MM.yyyy HH:mm}" + "</NextDateBackup></Backup>";
-                    Helper.Base(WindowsGTNExpertServiceStateConst.Buckup, text2, eventLog1);
+                    string objectstr = "<Backup><Состояние>Ошибка!</Состояние><BackupDate>" + $"{DateTime.Now:dd.MM.yyyy HH:mm}" + "</BackupDate><BackupSuccess>false</BackupSuccess><NextDateBackup>" + $"{OptionManager.NextDateBackup:dd.MM.yyyy HH:mm}" + "</NextDateBackup></Backup>";
+                    Helper.Base(WindowsGTNExpertServiceStateConst.Buckup, objectstr, eventLog1);
                 }
             }
 
             public string Path => OptionManager.FolderBackup;
 
-            private string _backupPath
+            private string BackupPath
             {
                 get
                 {
@@ -397,7 +397,7 @@ namespace GTNExpertService
                         else
                         {
                             isBegunOtherThread = true;
-                            if (BackupDatabase(OptionManager.DatabaseName, OptionManager.AdminLogin, OptionManager.AdminPassword, OptionManager.ServerName, _backupPath, out text))
+                            if (BackupDatabase(OptionManager.DatabaseName, OptionManager.AdminLogin, OptionManager.AdminPassword, OptionManager.ServerName, BackupPath, out text))
                             {
                                 objectstr = "<Backup><Состояние>Резервирование успешно выполнено</Состояние><BackupDate>" + $"{DateTime.Now:dd.MM.yyyy HH:mm}" + "</BackupDate><BackupSuccess>true</BackupSuccess><NextDateBackup>" + $"{OptionManager.NextDateBackup:dd.MM.yyyy HH:mm}" + "</NextDateBackup></Backup>";
                                 OptionManager.BackupResult.BackupSuccess = true;
@@ -419,8 +419,8 @@ namespace GTNExpertService
                 {
                     isBegunOtherThread = false;
                     eventLog1.WriteEntry("Backup " + Helper.GetFullMessage(ex), EventLogEntryType.Error, (int)WindowsGTNExpertServiceStateConst.Buckup);
-                    string text3 = "<Backup><Состояние>Ошибка!" + Helper.GetFullMessage(ex) + "</Состояние><BackupDate>" + $"{DateTime.Now:dd.MM.yyyy HH:mm}" + "</BackupDate><BackupSuccess>false</BackupSuccess><NextDateBackup>" + $"{OptionManager.NextDateBackup:dd.MM.yyyy HH:mm}" + "</NextDateBackup></Backup>";
-                    Helper.Base(WindowsGTNExpertServiceStateConst.Buckup, text3, eventLog1);
+                    string objectstr = "<Backup><Состояние>Ошибка!" + Helper.GetFullMessage(ex) + "</Состояние><BackupDate>" + $"{DateTime.Now:dd.MM.yyyy HH:mm}" + "</BackupDate><BackupSuccess>false</BackupSuccess><NextDateBackup>" + $"{OptionManager.NextDateBackup:dd.MM.yyyy HH:mm}" + "</NextDateBackup></Backup>";
+                    Helper.Base(WindowsGTNExpertServiceStateConst.Buckup, objectstr, eventLog1);
                     OptionManager.BackupResult.BackupMessage = Helper.GetFullMessage(ex);
                     OptionManager.BackupResult.BackupDate = DateTime.Now;
                     OptionManager.Save();
@@ -512,8 +512,8 @@ namespace GTNExpertService
                     catch (Exception ex)
                     {
                         eventLog1.WriteEntry("BackupClearStart " + Helper.GetFullMessage(ex), EventLogEntryType.Error, (int)WindowsGTNExpertServiceStateConst.BackupClear);
-                        string objectstr2 = "<BackupClear><Состояние>Ошибка!</Состояние><BackupClearDate>" + $"{DateTime.Now:dd.MM.yyyy HH:mm}" + "</BackupClearDate><BackupClearSuccess>false</BackupClearSuccess><NextBackupClearDate>" + $"{OptionManager.NextBackupClearDate:dd.MM.yyyy HH:mm}" + "</NextBackupClearDate></BackupClear>";
-                        Helper.Base(WindowsGTNExpertServiceStateConst.BackupClear, objectstr2, eventLog1);
+                        string objectstr = "<BackupClear><Состояние>Ошибка!</Состояние><BackupClearDate>" + $"{DateTime.Now:dd.MM.yyyy HH:mm}" + "</BackupClearDate><BackupClearSuccess>false</BackupClearSuccess><NextBackupClearDate>" + $"{OptionManager.NextBackupClearDate:dd.MM.yyyy HH:mm}" + "</NextBackupClearDate></BackupClear>";
+                        Helper.Base(WindowsGTNExpertServiceStateConst.BackupClear, objectstr, eventLog1);
                         _backupClearStarted = false;
                     }
                 }

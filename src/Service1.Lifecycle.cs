@@ -279,7 +279,7 @@ namespace GTNExpertService
 
                     using (UnitOfWork db = new UnitOfWork(false))
                     {
-                        IS.GTNExpert.Platform.Core.Data.RegionOption option = new RegionOptionDAO(db).Get(137);
+                        IS.GTNExpert.Platform.Core.Data.RegionOption option = new RegionOptionDAO(db).Get((long)RegionOptionId.UsmtStart);
                         // Clearing this option and the UsmtExchangeStarted flag marks the exchange
                         // as stopped, so it can be started again later.
                         option.ValueData = "0";
@@ -495,7 +495,7 @@ namespace GTNExpertService
             /// период запроса информационных сообщений
             /// в миллисекундах 1 минута
             /// </summary>
-            int periodQueryInformationMessage = 1000 * 60;
+            int periodQueryInformationMessage = Intervals.OneMinute;
 
             #region Статистика по обмену информационными сообщениями USMT
 
@@ -991,7 +991,7 @@ namespace GTNExpertService
 
                         //регионные настройки для выполнения запросов к полному жкх
                         var regionOptionDAO = new RegionOptionDAO(db);
-                        var loadPaymentOption = regionOptionDAO.Get(203);
+                        var loadPaymentOption = regionOptionDAO.Get((long)RegionOptionId.DownloadPaymentByCharges);
                         // Any value other than "1", including an empty one, turns automatic
                         // payment loading off.
                         isLoadPaymentForCharges = loadPaymentOption.ValueData == "1" ? true : false;
@@ -1005,7 +1005,7 @@ namespace GTNExpertService
 
                         #region SMEV3 настройки
 
-                        var autoQuerySmev3Option = regionOptionDAO.Get(192);
+                        var autoQuerySmev3Option = regionOptionDAO.Get((long)RegionOptionId.StartAutoQuerySMEV3);
                         // A missing option is read as false. Option 284 below is not checked for
                         // null, so if it is missing the whole block falls back to the defaults.
                         this.isStartAutoQuerySMEV3 = autoQuerySmev3Option != null && autoQuerySmev3Option.ValueData == "1";
@@ -1013,7 +1013,7 @@ namespace GTNExpertService
                         var fnsSmev3Option = regionOptionDAO.Get(161);
                         this.isFnsSMEV3 = fnsSmev3Option != null && fnsSmev3Option.ValueData == "1";
 
-                        var sendImnsSmev3Option = regionOptionDAO.Get(284);
+                        var sendImnsSmev3Option = regionOptionDAO.Get((long)RegionOptionConstEnum.IsAutorSmev3StartSendingFns);
 
                         this.isSendImnsSmev3 = sendImnsSmev3Option.ValueData == "1";
 

@@ -385,7 +385,7 @@ namespace GTNExpertService
                         // The start flag stored under option 202 is read again on every timer tick
                         // at line 412. This allows polling to be switched off without a restart,
                         // while the timer itself keeps running.
-                        isStartEPGU = Helper.LoadIsStartFromBase(202);
+                        isStartEPGU = Helper.LoadIsStartFromBase((long)RegionOptionId.StartAutoQuery);
 
                         if (isStartEPGU)
                         {
@@ -401,7 +401,7 @@ namespace GTNExpertService
                             IS.GTNExpert.Platform.DAL.Common.Current.RegionCode = (byte)new IS.GTNExpert.Platform.DAL.Common.DbVersionDAO(unitOfWork)
                                                                             .Get().RegionCode;
 
-                            if (Helper.LoadIsStartFromBase(49))
+                            if (Helper.LoadIsStartFromBase(RegionOptionConst.ConfigEnableEPGU))
                             {
                                 if ((Byte)IS.GTNExpert.Platform.DAL.Common.Current.RegionCode == 50)
                                 {
@@ -467,7 +467,7 @@ namespace GTNExpertService
                     {
                         try
                         {
-                            isStartEPGU = Helper.LoadIsStartFromBase(202);
+                            isStartEPGU = Helper.LoadIsStartFromBase((long)RegionOptionId.StartAutoQuery);
 
                             OptionManager.LoadEpgu();
                             if (isStartEPGU)
@@ -560,7 +560,7 @@ namespace GTNExpertService
                     using (UnitOfWork unitOfWork = new UnitOfWork(ConnectionConsts.ConnectionStringServer))
                     {
                         // The PGU service address is read from region option 107.
-                        RegionOption regionOptionServiceUrl = new RegionOptionDAO(unitOfWork).Get(107);
+                        RegionOption regionOptionServiceUrl = new RegionOptionDAO(unitOfWork).Get(RegionOptionConst.UrlConnectEPGU);
                     
                         IS.GTNExpert.DAL.EPGU.PguServiceReference.PguSendService50Client client = new IS.GTNExpert.DAL.EPGU.PguServiceReference.PguSendService50Client(_nameEndPointEPGU, regionOptionServiceUrl.ValueData);
                         // Only applications whose status is in this list are polled. The DAO

@@ -112,7 +112,7 @@ namespace GTNExpertService
                         backupClearStatistics.Error = error;
                         backupClearStatistics.State = "Ошибка";
 
-                        eventLog1.WriteEntry("BackupClear " + error, System.Diagnostics.EventLogEntryType.Error, (int)WindowsGTNExpertServiceStateConst.BackupClear);
+                        eventLog1.WriteEntry("BackupClear " + error, System.Diagnostics.EventLogEntryType.Error, WindowsGTNExpertServiceStateConst.BackupClear);
                     }
                     finally
                     {
@@ -125,7 +125,7 @@ namespace GTNExpertService
                         backupClearStatistics.NextClearDate = OptionManager.NextBackupClearDate;
 
 
-                        Helper.Base((int)WindowsGTNExpertServiceStateConst.BackupClear,
+                        Helper.Base(WindowsGTNExpertServiceStateConst.BackupClear,
                                             Helper.Serialize(backupClearStatistics), eventLog1);
 
                         // The flag is reset last, still inside the lock, so a waiting caller sees
@@ -154,7 +154,7 @@ namespace GTNExpertService
                         backupClearStatistics.State = "Данные отсутствуют";
                     }
 
-                    Helper.Base((int)WindowsGTNExpertServiceStateConst.BackupClear, Helper.Serialize(backupClearStatistics), eventLog1);
+                    Helper.Base(WindowsGTNExpertServiceStateConst.BackupClear, Helper.Serialize(backupClearStatistics), eventLog1);
                 }
             }
 
@@ -182,7 +182,7 @@ namespace GTNExpertService
                                     // The start flag is reread from the database on every tick, so
                                     // polling can be switched on or off without restarting the
                                     // service.
-                                    isStartAutoQuerySMEV3 = Helper.LoadIsStartFromBase((int)WindowsGTNExpertServiceStateConst.SMEV3);
+                                    isStartAutoQuerySMEV3 = Helper.LoadIsStartFromBase(WindowsGTNExpertServiceStateConst.SMEV3);
                                     Helper.CheckStatusQuery(smev3, isStartAutoQuerySMEV3);
 
                                     // IsQuery prevents a new request while the previous tick's
@@ -249,7 +249,7 @@ namespace GTNExpertService
                     // statistics leaves room for 3000 characters of error.
                     smev3Statistics.Error = error.Length > maxLength - lenStatistics.Length ? error.Substring(0, maxLength - lenStatistics.Length) : error;
 
-                    Helper.WriteTextToBase(Helper.Serialize(smev3Statistics), (int)WindowsGTNExpertServiceStateConst.SMEV3, eventLog1, "StartGetResponseSMEV3: " + error);
+                    Helper.WriteTextToBase(Helper.Serialize(smev3Statistics), WindowsGTNExpertServiceStateConst.SMEV3, eventLog1, "StartGetResponseSMEV3: " + error);
                 }
             }
 
@@ -280,7 +280,7 @@ namespace GTNExpertService
                                 {
                                     // The start flag is reread from the database on each tick, so
                                     // toggling it takes effect without a restart.
-                                    isStartAutoQuerySMEV3 = Helper.LoadIsStartFromBase((int)WindowsGTNExpertServiceStateConst.SMEV3);
+                                    isStartAutoQuerySMEV3 = Helper.LoadIsStartFromBase(WindowsGTNExpertServiceStateConst.SMEV3);
                                     Helper.CheckStatusQuery(smev3, isStartAutoQuerySMEV3);
 
                                     if (isStartAutoQuerySMEV3)
@@ -330,7 +330,7 @@ namespace GTNExpertService
                     var lenStatistics = Helper.Serialize(smev3Statistics);
                     smev3Statistics.Error = error.Length > maxLength - lenStatistics.Length ? error.Substring(0, maxLength - lenStatistics.Length) : error;
 
-                    Helper.WriteTextToBase(Helper.Serialize(smev3Statistics), (int)WindowsGTNExpertServiceStateConst.SMEV3, eventLog1, "StartGetResponseSMEV3: " + error);
+                    Helper.WriteTextToBase(Helper.Serialize(smev3Statistics), WindowsGTNExpertServiceStateConst.SMEV3, eventLog1, "StartGetResponseSMEV3: " + error);
                 }
             }
 
@@ -355,7 +355,7 @@ namespace GTNExpertService
                 smev3Statistics.Error = null;
                 // The "in progress" state is written before the call, so the status record shows
                 // activity during a slow request.
-                Helper.WriteTextToBase(Helper.Serialize(smev3Statistics), (int)WindowsGTNExpertServiceStateConst.SMEV3, eventLog1);
+                Helper.WriteTextToBase(Helper.Serialize(smev3Statistics), WindowsGTNExpertServiceStateConst.SMEV3, eventLog1);
 
                 var any = uow.DbSet<SMEVQuestion>().Any(x => !x.IsGotResult &&
                                                              (
@@ -529,7 +529,7 @@ namespace GTNExpertService
                                 {
                                     // Status polling has its own start flag in the database,
                                     // separate from the answer polling.
-                                    isStartAutoQuerySMEV3StatusRequest = Helper.LoadIsStartFromBase((int)WindowsGTNExpertServiceStateConst.StatusRequest);
+                                    isStartAutoQuerySMEV3StatusRequest = Helper.LoadIsStartFromBase(WindowsGTNExpertServiceStateConst.StatusRequest);
                                     Helper.CheckStatusQuery(statusRequest, isStartAutoQuerySMEV3StatusRequest);
 
                                     if (isStartAutoQuerySMEV3StatusRequest)
@@ -580,7 +580,7 @@ namespace GTNExpertService
                     var lenStatistics = Helper.Serialize(smev3StatusRequestStatistics);
                     smev3StatusRequestStatistics.Error = error.Length > maxLength - lenStatistics.Length ? error.Substring(0, maxLength - lenStatistics.Length) : error;
 
-                    Helper.WriteTextToBase(Helper.Serialize(smev3StatusRequestStatistics), (int)WindowsGTNExpertServiceStateConst.StatusRequest, eventLog1, "StartGetRequestStatusSMEV3: " + error);
+                    Helper.WriteTextToBase(Helper.Serialize(smev3StatusRequestStatistics), WindowsGTNExpertServiceStateConst.StatusRequest, eventLog1, "StartGetRequestStatusSMEV3: " + error);
                 }
             }
 
@@ -593,7 +593,7 @@ namespace GTNExpertService
                 smev3StatusRequestStatistics.LastDate = DateTime.Now;
                 smev3StatusRequestStatistics.Error = null;
                 
-                Helper.WriteTextToBase(Helper.Serialize(smev3StatusRequestStatistics), (int)WindowsGTNExpertServiceStateConst.StatusRequest, eventLog1);
+                Helper.WriteTextToBase(Helper.Serialize(smev3StatusRequestStatistics), WindowsGTNExpertServiceStateConst.StatusRequest, eventLog1);
                 
                 var regionOptionDAO = new RegionOptionDAO(uow);
 
@@ -690,7 +690,7 @@ namespace GTNExpertService
                     // within maxLength.
                     slotsStatistics.Error = error.Length > maxLength - lenStatistics.Length ? error.Substring(0, maxLength - lenStatistics.Length) : error;
 
-                    Helper.WriteTextToBase(Helper.Serialize(slotsStatistics), (int)WindowsGTNExpertServiceStateConst.Slots, eventLog1, "StartGetSlots: " + error);
+                    Helper.WriteTextToBase(Helper.Serialize(slotsStatistics), WindowsGTNExpertServiceStateConst.Slots, eventLog1, "StartGetSlots: " + error);
                 }
             }
         }

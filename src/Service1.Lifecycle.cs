@@ -313,13 +313,13 @@ namespace GTNExpertService
                         // An inner failure is logged under the USMT event id, so one bad progress
                         // report does not end the handler.
                         eventLog1.WriteEntry("usmtByScheduleWorker_ProgressChangedBase: "
-                            + Helper.GetFullMessage(ex), EventLogEntryType.Error, (int)WindowsGTNExpertServiceStateConst.USMT);
+                            + Helper.GetFullMessage(ex), EventLogEntryType.Error, WindowsGTNExpertServiceStateConst.USMT);
                     }
                 }
             }
             catch (Exception ex)
             {
-                eventLog1.WriteEntry("usmtByScheduleWorker_ProgressChanged: " + Helper.GetFullMessage(ex), EventLogEntryType.Error, (int)WindowsGTNExpertServiceStateConst.USMT);
+                eventLog1.WriteEntry("usmtByScheduleWorker_ProgressChanged: " + Helper.GetFullMessage(ex), EventLogEntryType.Error, WindowsGTNExpertServiceStateConst.USMT);
             }
 
         }
@@ -372,7 +372,7 @@ namespace GTNExpertService
             }
             catch (Exception ex)
             {
-                eventLog1.WriteEntry(Helper.GetFullMessage(ex), EventLogEntryType.Error, (int)WindowsGTNExpertServiceStateConst.USMT);
+                eventLog1.WriteEntry(Helper.GetFullMessage(ex), EventLogEntryType.Error, WindowsGTNExpertServiceStateConst.USMT);
             }
         }
 

@@ -43,7 +43,7 @@ namespace GTNExpertService
                                 // The run flag is reloaded from the database on every tick, so
                                 // switching the EPGU service on or off takes effect at the next
                                 // tick without a restart.
-                                isStartEPGU = Helper.LoadIsStartFromBase((int) IS.GTNExpert.Core.Data.Consts.WindowsGTNExpertServiceStateConst.EPGU);
+                                isStartEPGU = Helper.LoadIsStartFromBase(IS.GTNExpert.Core.Data.Consts.WindowsGTNExpertServiceStateConst.EPGU);
                                 OptionManager.LoadEpgu();
                                 Helper.CheckStatusQuery(epgu, isStartEPGU);
                                 // Querying happens only for region code 50, with the run flag set
@@ -95,7 +95,7 @@ namespace GTNExpertService
                     // characters already serialized, at most 3000 characters of the error are
                     // kept.
                     epguStatistics.Error = (error.Length > maxLength-serialized.Length) ? error.Substring(0, maxLength - serialized.Length) : error;
-                    Helper.WriteTextToBase(Helper.Serialize(epguStatistics), (int)IS.GTNExpert.Core.Data.Consts.WindowsGTNExpertServiceStateConst.EPGU, eventLog1, $"StartGetResponseEPGU: {Helper.GetFullMessage(e)}");
+                    Helper.WriteTextToBase(Helper.Serialize(epguStatistics), IS.GTNExpert.Core.Data.Consts.WindowsGTNExpertServiceStateConst.EPGU, eventLog1, $"StartGetResponseEPGU: {Helper.GetFullMessage(e)}");
                 }
             }
 
@@ -123,7 +123,7 @@ namespace GTNExpertService
 
                     // The "in progress" state is saved before any SOAP call, so the status is
                     // visible while a long query is running.
-                    Helper.WriteTextToBase(Helper.Serialize(epguStatistics), (int)IS.GTNExpert.Core.Data.Consts.WindowsGTNExpertServiceStateConst.EPGU, eventLog1);
+                    Helper.WriteTextToBase(Helper.Serialize(epguStatistics), IS.GTNExpert.Core.Data.Consts.WindowsGTNExpertServiceStateConst.EPGU, eventLog1);
 
                     epguStatistics.TotalCount += 1;
                     List<long> list = new List<long>();
@@ -389,7 +389,7 @@ namespace GTNExpertService
                 }
                 catch (Exception ex)
                 {
-                    eventLog1.WriteEntry("CheckRegistrationEPGU: " + Helper.GetFullMessage(ex), EventLogEntryType.Error, (int) IS.GTNExpert.Core.Data.Consts.WindowsGTNExpertServiceStateConst.EPGU);
+                    eventLog1.WriteEntry("CheckRegistrationEPGU: " + Helper.GetFullMessage(ex), EventLogEntryType.Error, IS.GTNExpert.Core.Data.Consts.WindowsGTNExpertServiceStateConst.EPGU);
                 }
             }
 
@@ -501,13 +501,13 @@ namespace GTNExpertService
                         catch (System.Exception es)
                         {
                             eventLog1.WriteEntry("StealingRequestTry: " + Helper.GetFullMessage(es),
-                                EventLogEntryType.Error, (int) IS.GTNExpert.Core.Data.Consts.WindowsGTNExpertServiceStateConst.EPGU);
+                                EventLogEntryType.Error, IS.GTNExpert.Core.Data.Consts.WindowsGTNExpertServiceStateConst.EPGU);
                         }
                     }
                 }
                 catch (Exception ex)
                 {
-                    eventLog1.WriteEntry("StealingRequest: " + Helper.GetFullMessage(ex), EventLogEntryType.Error, (int) IS.GTNExpert.Core.Data.Consts.WindowsGTNExpertServiceStateConst.EPGU);
+                    eventLog1.WriteEntry("StealingRequest: " + Helper.GetFullMessage(ex), EventLogEntryType.Error, IS.GTNExpert.Core.Data.Consts.WindowsGTNExpertServiceStateConst.EPGU);
                 }
             }
 
@@ -592,13 +592,13 @@ namespace GTNExpertService
                         catch (System.Exception es)
                         {
                             eventLog1.WriteEntry("StealingPsmRequestTry: " + Helper.GetFullMessage(es),
-                                EventLogEntryType.Error, (int) IS.GTNExpert.Core.Data.Consts.WindowsGTNExpertServiceStateConst.EPGU);
+                                EventLogEntryType.Error, IS.GTNExpert.Core.Data.Consts.WindowsGTNExpertServiceStateConst.EPGU);
                         }
                     }
                 }
                 catch (Exception ex)
                 {
-                    eventLog1.WriteEntry("StealingPsmRequest: " + Helper.GetFullMessage(ex), EventLogEntryType.Error, (int) IS.GTNExpert.Core.Data.Consts.WindowsGTNExpertServiceStateConst.EPGU);
+                    eventLog1.WriteEntry("StealingPsmRequest: " + Helper.GetFullMessage(ex), EventLogEntryType.Error, IS.GTNExpert.Core.Data.Consts.WindowsGTNExpertServiceStateConst.EPGU);
                 }
             }
 

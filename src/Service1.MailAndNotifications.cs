@@ -45,7 +45,7 @@ namespace GTNExpertService
                     mailStatistics.Error = "";
                     mailStatistics.State = "Идёт отправка уведомлений...";
                     mailStatistics.LastDate = DateTime.Now;
-                    Helper.WriteTextToBase(Helper.Serialize(mailStatistics), (int)WindowsGTNExpertServiceStateConst.SendMailRPGU, eventLog1, null, null);
+                    Helper.WriteTextToBase(Helper.Serialize(mailStatistics), WindowsGTNExpertServiceStateConst.SendMailRPGU, eventLog1, null, null);
                     var listMfc = new EPGUMailDAO(uow).GetPguIdMailMfc();
                     var textMail = new RegionOptionDAO(uow).Get(232)?.ValueData;
                     printLogSendMail("Отправка уведомлений по МФЦ:" + Environment.NewLine +
@@ -115,7 +115,7 @@ namespace GTNExpertService
                 catch (Exception ex)
                 {
                     eventLog1.WriteEntry("SendMailRPGUMfc: " + Helper.GetFullMessage(ex), EventLogEntryType.Error,
-                        (int)WindowsGTNExpertServiceStateConst.SendMailRPGU);
+                        WindowsGTNExpertServiceStateConst.SendMailRPGU);
                 }
 
                 try
@@ -181,7 +181,7 @@ namespace GTNExpertService
                 catch (Exception ex)
                 {
                     eventLog1.WriteEntry("SendMailRPGUCheckup: " + Helper.GetFullMessage(ex), EventLogEntryType.Error,
-                        (int)WindowsGTNExpertServiceStateConst.SendMailRPGU);
+                        WindowsGTNExpertServiceStateConst.SendMailRPGU);
                 }
 
                 // Exam notices are collected per exam. Each exam has its own institution id and
@@ -254,7 +254,7 @@ namespace GTNExpertService
                 catch (Exception ex)
                 {
                     eventLog1.WriteEntry("SendMailRPGUExam: " + Helper.GetFullMessage(ex), EventLogEntryType.Error,
-                        (int)WindowsGTNExpertServiceStateConst.SendMailRPGU);
+                        WindowsGTNExpertServiceStateConst.SendMailRPGU);
                 }
                 // The counter goes up once per run of all three blocks, whatever their outcome.
                 mailStatistics.TotalCount++;
@@ -296,7 +296,7 @@ namespace GTNExpertService
                     printLogSendMail("Ошибка при отправке: " + Helper.GetFullMessage(exw) + "Почта " + email +
                                      Environment.NewLine);
                     eventLog1.WriteEntry("SendMailRPGU: " + Helper.GetFullMessage(exw), EventLogEntryType.Error,
-                        (int)WindowsGTNExpertServiceStateConst.SendMailRPGU);
+                        WindowsGTNExpertServiceStateConst.SendMailRPGU);
                     // The exception is rethrown after logging so the caller's per-application
                     // catch stops the remaining sends for that statement.
                     throw new System.ApplicationException(Helper.GetFullMessage(exw));
@@ -317,7 +317,7 @@ namespace GTNExpertService
                 catch (Exception exw)
                 {
                     eventLog1.WriteEntry(Helper.GetFullMessage(exw), EventLogEntryType.Error,
-                        (int)WindowsGTNExpertServiceStateConst.USMT);
+                        WindowsGTNExpertServiceStateConst.USMT);
                 }
             }
 
@@ -382,7 +382,7 @@ namespace GTNExpertService
                     }
 
                     eventLog1.WriteEntry(text, EventLogEntryType.Error,
-                        (int)WindowsGTNExpertServiceStateConst.UnpaidViolationsCheck);
+                        WindowsGTNExpertServiceStateConst.UnpaidViolationsCheck);
                 }
                 finally
                 {
@@ -472,7 +472,7 @@ namespace GTNExpertService
                     }
 
                     eventLog1.WriteEntry(text, EventLogEntryType.Error,
-                        (int)WindowsGTNExpertServiceStateConst.RpguExpiringApplicationsCheck);
+                        WindowsGTNExpertServiceStateConst.RpguExpiringApplicationsCheck);
                 }
                 finally
                 {
@@ -610,7 +610,7 @@ namespace GTNExpertService
                 }
 
                 eventLog1.WriteEntry(errortext, EventLogEntryType.Error,
-                    (int)WindowsGTNExpertServiceStateConst.NewEpguAnswersCheck);
+                    WindowsGTNExpertServiceStateConst.NewEpguAnswersCheck);
             }
 
             #endregion /Обработка ответов по заявлениям с ЕПГУ в СМЭВ

@@ -203,7 +203,7 @@ namespace GTNExpertService
                     // example, with maxLength 4000 and 600 characters of other fields, the error
                     // is cut to 3400 characters.
                     smevCleanStatistics.Error = error.Length > maxLength - serialized.Length ? error.Substring(0, maxLength - serialized.Length) : error;
-                    Helper.WriteTextToBase(Helper.Serialize(smevCleanStatistics), (int)WindowsGTNExpertServiceStateConst.SmevClean, eventLog1, "StartSmevAutoclean: " + error);
+                    Helper.WriteTextToBase(Helper.Serialize(smevCleanStatistics), WindowsGTNExpertServiceStateConst.SmevClean, eventLog1, "StartSmevAutoclean: " + error);
                     // This resets the running flag even when a clean queued earlier may still be
                     // executing on a pool thread.
                     _smevLogsCleanStarted = false;
@@ -246,9 +246,9 @@ namespace GTNExpertService
                             string error = "Ошибка: " + Helper.GetFullMessage(ex);
                             smevCleanStatistics.Error = error;
                             smevCleanStatistics.State = "Ошибка";
-                            eventLog1.WriteEntry("SmevClean " + error, EventLogEntryType.Error, (int)WindowsGTNExpertServiceStateConst.SmevClean);
+                            eventLog1.WriteEntry("SmevClean " + error, EventLogEntryType.Error, WindowsGTNExpertServiceStateConst.SmevClean);
                             string serialized = Helper.Serialize(smevCleanStatistics);
-                            Helper.Base((int)WindowsGTNExpertServiceStateConst.SmevClean, serialized, eventLog1);
+                            Helper.Base(WindowsGTNExpertServiceStateConst.SmevClean, serialized, eventLog1);
                         }
                         finally
                         {
@@ -292,7 +292,7 @@ namespace GTNExpertService
                     // The error is cut the same way as in the SMEV branch. The cut length is
                     // maxLength minus the length of the statistics serialized before Error is set.
                     notificationsCleanStatistics.Error = error.Length > maxLength - serialized.Length ? error.Substring(0, maxLength - serialized.Length) : error;
-                    Helper.WriteTextToBase(Helper.Serialize(notificationsCleanStatistics), (int)WindowsGTNExpertServiceStateConst.NotificationsClean, eventLog1, "StartNotificationsAutoclean: " + error);
+                    Helper.WriteTextToBase(Helper.Serialize(notificationsCleanStatistics), WindowsGTNExpertServiceStateConst.NotificationsClean, eventLog1, "StartNotificationsAutoclean: " + error);
                     _notificationsCleanStarted = false;
                 }
             }
@@ -330,8 +330,8 @@ namespace GTNExpertService
                             string error = "Ошибка: " + Helper.GetFullMessage(ex);
                             notificationsCleanStatistics.Error = error;
                             notificationsCleanStatistics.State = "Ошибка";
-                            eventLog1.WriteEntry("NotificationsClean " + error, EventLogEntryType.Error, (int)WindowsGTNExpertServiceStateConst.NotificationsClean);
-                            Helper.Base((int)WindowsGTNExpertServiceStateConst.NotificationsClean, Helper.Serialize(notificationsCleanStatistics), eventLog1);
+                            eventLog1.WriteEntry("NotificationsClean " + error, EventLogEntryType.Error, WindowsGTNExpertServiceStateConst.NotificationsClean);
+                            Helper.Base(WindowsGTNExpertServiceStateConst.NotificationsClean, Helper.Serialize(notificationsCleanStatistics), eventLog1);
                         }
                         finally
                         {
@@ -403,12 +403,12 @@ namespace GTNExpertService
 
                             if (Helper.LoadIsStartFromBase(RegionOptionConst.ConfigEnableEPGU))
                             {
-                                if ((Byte)IS.GTNExpert.Platform.DAL.Common.Current.RegionCode == 50)
+                                if (IS.GTNExpert.Platform.DAL.Common.Current.RegionCode == 50)
                                 {
                                     StartGetResponseEPGU();
                                     StartGetStatusEPGU(true);
                                 }
-                                else if ((Byte)IS.GTNExpert.Platform.DAL.Common.Current.RegionCode == 77)
+                                else if (IS.GTNExpert.Platform.DAL.Common.Current.RegionCode == 77)
                                 {
                                     StartGetStatusEPGU(false);
                                 }
@@ -422,7 +422,7 @@ namespace GTNExpertService
                     string error = Helper.GetFullMessage(ex);
                     string serialized = Helper.Serialize(epguStatistics);
                     epguStatistics.Error = error.Length > maxLength - serialized.Length ? error.Substring(0, maxLength - serialized.Length) : error;
-                    Helper.WriteTextToBase(Helper.Serialize(epguStatistics), (int)WindowsGTNExpertServiceStateConst.EPGU, eventLog1, "StartEPGU: " + error);
+                    Helper.WriteTextToBase(Helper.Serialize(epguStatistics), WindowsGTNExpertServiceStateConst.EPGU, eventLog1, "StartEPGU: " + error);
                 }
             }
 
@@ -486,19 +486,19 @@ namespace GTNExpertService
                                 }
                                 catch (Exception exception)
                                 {
-                                    eventLog1.WriteEntry("StartGetStatusEPGU_autoEPGUStatus: " + Helper.GetFullMessage(exception), EventLogEntryType.Error, (int)WindowsGTNExpertServiceStateConst.EPGU);
+                                    eventLog1.WriteEntry("StartGetStatusEPGU_autoEPGUStatus: " + Helper.GetFullMessage(exception), EventLogEntryType.Error, WindowsGTNExpertServiceStateConst.EPGU);
                                 }
                             }
                         }
                         catch (Exception exception)
                         {
-                            eventLog1.WriteEntry("StartGetStatusEPGU_Exception: " + Helper.GetFullMessage(exception), EventLogEntryType.Error, (int)WindowsGTNExpertServiceStateConst.EPGU);
+                            eventLog1.WriteEntry("StartGetStatusEPGU_Exception: " + Helper.GetFullMessage(exception), EventLogEntryType.Error, WindowsGTNExpertServiceStateConst.EPGU);
                         }
                     });
                 }
                 catch (Exception e)
                 {
-                    eventLog1.WriteEntry("StartGetStatusEPGU: " + Helper.GetFullMessage(e), EventLogEntryType.Error, (int)WindowsGTNExpertServiceStateConst.EPGU);
+                    eventLog1.WriteEntry("StartGetStatusEPGU: " + Helper.GetFullMessage(e), EventLogEntryType.Error, WindowsGTNExpertServiceStateConst.EPGU);
                 }
             }
 
@@ -546,7 +546,7 @@ namespace GTNExpertService
                 }
                 catch (Exception e)
                 {
-                    eventLog1.WriteEntry("GetStatusSmevService: " + Helper.GetFullMessage(e), EventLogEntryType.Error, (int)WindowsGTNExpertServiceStateConst.EPGU);
+                    eventLog1.WriteEntry("GetStatusSmevService: " + Helper.GetFullMessage(e), EventLogEntryType.Error, WindowsGTNExpertServiceStateConst.EPGU);
                 }
             }
 
@@ -576,7 +576,7 @@ namespace GTNExpertService
                         }
                         catch (Exception e)
                         {
-                            eventLog1.WriteEntry("StartGetStatusEPGU_ClaimRegistration: " + Helper.GetFullMessage(e), EventLogEntryType.Error, (int)WindowsGTNExpertServiceStateConst.EPGU);
+                            eventLog1.WriteEntry("StartGetStatusEPGU_ClaimRegistration: " + Helper.GetFullMessage(e), EventLogEntryType.Error, WindowsGTNExpertServiceStateConst.EPGU);
                         }
 
                         string certificateStatusString = "41,42,77";
@@ -588,7 +588,7 @@ namespace GTNExpertService
                         }
                         catch (Exception e)
                         {
-                            eventLog1.WriteEntry("StartGetStatusEPGU_ClaimRegistration: " + Helper.GetFullMessage(e), EventLogEntryType.Error, (int)WindowsGTNExpertServiceStateConst.EPGU);
+                            eventLog1.WriteEntry("StartGetStatusEPGU_ClaimRegistration: " + Helper.GetFullMessage(e), EventLogEntryType.Error, WindowsGTNExpertServiceStateConst.EPGU);
                         }
 
                         // The client is closed before the notification passes. If an earlier step
@@ -662,7 +662,7 @@ namespace GTNExpertService
                 }
                 catch (Exception e)
                 {
-                    eventLog1.WriteEntry("GetStatusRPGURegionMoscow: " + Helper.GetFullMessage(e), EventLogEntryType.Error, (int)WindowsGTNExpertServiceStateConst.EPGU);
+                    eventLog1.WriteEntry("GetStatusRPGURegionMoscow: " + Helper.GetFullMessage(e), EventLogEntryType.Error, WindowsGTNExpertServiceStateConst.EPGU);
                 }
             }
             #endregion

@@ -71,7 +71,7 @@ namespace GTNExpertService
                     usmtInformationStatistics.LastDate = DateTime.Now;
                     // The running state is written before any sending, so the stored status shows
                     // the round as in progress even if it later hangs.
-                    Helper.WriteTextToBase(Helper.Serialize(usmtInformationStatistics), (int)WindowsGTNExpertServiceStateConst.ReadInformationMessage, eventLog1);
+                    Helper.WriteTextToBase(Helper.Serialize(usmtInformationStatistics), WindowsGTNExpertServiceStateConst.ReadInformationMessage, eventLog1);
                     SendInformationMessage();
                     ReadInformationMessage();
                 }
@@ -219,7 +219,7 @@ namespace GTNExpertService
                     // Appended, not assigned, so this text sits next to any earlier send error of
                     // the same round.
                     errorSendInformation = errorSendInformation + "SendInformationMessage: " + Helper.GetFullMessage(e);
-                    eventLog1.WriteEntry(Helper.PrepareEventLogMessage("SendInformationMessage: " + Helper.GetFullMessage(e)), EventLogEntryType.Error, (int)WindowsGTNExpertServiceStateConst.ReadInformationMessage);
+                    eventLog1.WriteEntry(Helper.PrepareEventLogMessage("SendInformationMessage: " + Helper.GetFullMessage(e)), EventLogEntryType.Error, WindowsGTNExpertServiceStateConst.ReadInformationMessage);
                 }
             }
 
@@ -271,7 +271,7 @@ namespace GTNExpertService
                             errorReadInformation = "ReadInformationMessage: " + Helper.GetFullMessage(ex);
                             USMTInformationStatistics uSMTInformationStatistics;
                             (uSMTInformationStatistics = usmtInformationStatistics).State = uSMTInformationStatistics.State + "Ошибка!";
-                            eventLog1.WriteEntry(errorReadInformation, EventLogEntryType.Error, (int)WindowsGTNExpertServiceStateConst.ReadInformationMessage);
+                            eventLog1.WriteEntry(errorReadInformation, EventLogEntryType.Error, WindowsGTNExpertServiceStateConst.ReadInformationMessage);
                         }
                         finally
                         {
@@ -352,7 +352,7 @@ namespace GTNExpertService
                 }
                 catch (Exception ex)
                 {
-                    eventLog1.WriteEntry("BackupStart " + Helper.GetFullMessage(ex), EventLogEntryType.Error, (int)WindowsGTNExpertServiceStateConst.Buckup);
+                    eventLog1.WriteEntry("BackupStart " + Helper.GetFullMessage(ex), EventLogEntryType.Error, WindowsGTNExpertServiceStateConst.Buckup);
                     // Reports the failure in the same XML shape as Backup() so the status reader
                     // can parse it.
                     string objectstr = "<Backup><Состояние>Ошибка!</Состояние><BackupDate>" + $"{DateTime.Now:dd.MM.yyyy HH:mm}" + "</BackupDate><BackupSuccess>false</BackupSuccess><NextDateBackup>" + $"{OptionManager.NextDateBackup:dd.MM.yyyy HH:mm}" + "</NextDateBackup></Backup>";
@@ -418,7 +418,7 @@ namespace GTNExpertService
                 catch (Exception ex)
                 {
                     isBegunOtherThread = false;
-                    eventLog1.WriteEntry("Backup " + Helper.GetFullMessage(ex), EventLogEntryType.Error, (int)WindowsGTNExpertServiceStateConst.Buckup);
+                    eventLog1.WriteEntry("Backup " + Helper.GetFullMessage(ex), EventLogEntryType.Error, WindowsGTNExpertServiceStateConst.Buckup);
                     string objectstr = "<Backup><Состояние>Ошибка!" + Helper.GetFullMessage(ex) + "</Состояние><BackupDate>" + $"{DateTime.Now:dd.MM.yyyy HH:mm}" + "</BackupDate><BackupSuccess>false</BackupSuccess><NextDateBackup>" + $"{OptionManager.NextDateBackup:dd.MM.yyyy HH:mm}" + "</NextDateBackup></Backup>";
                     Helper.Base(WindowsGTNExpertServiceStateConst.Buckup, objectstr, eventLog1);
                     OptionManager.BackupResult.BackupMessage = Helper.GetFullMessage(ex);
@@ -484,7 +484,7 @@ namespace GTNExpertService
                     errorMessage = Helper.GetFullMessage(ex).Replace("'", "");
                     errorMessage = errorMessage + Environment.NewLine + "Возможно у вас не хватает прав на доступ к резервной копии. Для проверки прав нажмите кнопку \"Проверка прав доступа\".";
                     result = false;
-                    eventLog1.WriteEntry("BackupDatabase " + errorMessage, EventLogEntryType.Error, (int)WindowsGTNExpertServiceStateConst.Buckup);
+                    eventLog1.WriteEntry("BackupDatabase " + errorMessage, EventLogEntryType.Error, WindowsGTNExpertServiceStateConst.Buckup);
                 }
                 return result;
             }
@@ -511,7 +511,7 @@ namespace GTNExpertService
                     }
                     catch (Exception ex)
                     {
-                        eventLog1.WriteEntry("BackupClearStart " + Helper.GetFullMessage(ex), EventLogEntryType.Error, (int)WindowsGTNExpertServiceStateConst.BackupClear);
+                        eventLog1.WriteEntry("BackupClearStart " + Helper.GetFullMessage(ex), EventLogEntryType.Error, WindowsGTNExpertServiceStateConst.BackupClear);
                         string objectstr = "<BackupClear><Состояние>Ошибка!</Состояние><BackupClearDate>" + $"{DateTime.Now:dd.MM.yyyy HH:mm}" + "</BackupClearDate><BackupClearSuccess>false</BackupClearSuccess><NextBackupClearDate>" + $"{OptionManager.NextBackupClearDate:dd.MM.yyyy HH:mm}" + "</NextBackupClearDate></BackupClear>";
                         Helper.Base(WindowsGTNExpertServiceStateConst.BackupClear, objectstr, eventLog1);
                         _backupClearStarted = false;

@@ -239,7 +239,7 @@ namespace GTNExpertService
                         flagReadMessage = true;
                         try
                         {
-                            USMTFunction uSMTFunction = new USMTFunction
+                            USMTFunction usmtFunction = new USMTFunction
                             {
                                 usmtDatabaseName = OptionManager.UsmtDatabaseName,
                                 usmtServerName = OptionManager.UsmtServerName,
@@ -248,7 +248,7 @@ namespace GTNExpertService
                             };
                             // Returns the ids of the replies read, and fills listUSMTStatement
                             // with the replies passed on to EPGU processing below.
-                            list = uSMTFunction.ReadMessagge(out listUSMTStatement);
+                            list = usmtFunction.ReadMessagge(out listUSMTStatement);
                             countRead = list.Count;
                             // Example: 3 sent, 1 delete sent and 2 replies read give "4
                             // запрос(ов). 2 ответ(ов)."

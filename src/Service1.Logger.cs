@@ -70,9 +70,8 @@ namespace GTNExpertService
                         {
                             // The status is written on a separate thread, so the timer callback
                             // does not wait on the database write.
-                            ThreadStart start = () => Helper.WriteStatusToBase("Ошибка!", OptionManager.PeriodQueryEPGU,
-                                epguStatistics, eventLog1, $"StartGetResponseEPGUTry: {Helper.GetFullMessage(ex)}");
-                            new Thread(start).Start();
+                            new Thread(() => Helper.WriteStatusToBase("Ошибка!", OptionManager.PeriodQueryEPGU,
+                                epguStatistics, eventLog1, $"StartGetResponseEPGUTry: {Helper.GetFullMessage(ex)}")).Start();
                         }
                         finally
                         {
@@ -453,9 +452,7 @@ namespace GTNExpertService
                         IS.GTNExpert.UI.Stealing.Infrastructure.StealingCarChecker stealingCarChecker =
                             new IS.GTNExpert.UI.Stealing.Infrastructure.StealingCarChecker();
                         stealingCarChecker.CheckCar(wrapper);
-                        var messageBack = stealingCarChecker.ShowStealingIfFound(false);
-
-                        isFound = messageBack;
+                        isFound = stealingCarChecker.ShowStealingIfFound(false);
                         var carInfo = stealingCarChecker.resultList.FirstOrDefault();
                         IS.GTNExpert.Core.Data.Stealing stealingOne = null;
                         if (carInfo != null)
@@ -548,9 +545,8 @@ namespace GTNExpertService
                         long? stealingId = null;
 
                         IS.GTNExpert.UI.Stealing.Infrastructure.StealingSpecialDocumentChecker stealingSpecialDocumentChecker = new IS.GTNExpert.UI.Stealing.Infrastructure.StealingSpecialDocumentChecker();
-                        var Check = stealingSpecialDocumentChecker
+                        isFound = stealingSpecialDocumentChecker
                             .CheckDocuments(view, false);
-                        isFound = Check;
 
                         var stealingOnePsm = stealingSpecialDocumentChecker.StealingSpecialDocumentList.FirstOrDefault();
 

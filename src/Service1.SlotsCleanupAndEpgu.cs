@@ -247,8 +247,7 @@ namespace GTNExpertService
                             smevCleanStatistics.Error = error;
                             smevCleanStatistics.State = "Ошибка";
                             eventLog1.WriteEntry("SmevClean " + error, EventLogEntryType.Error, WindowsGTNExpertServiceStateConst.SmevClean);
-                            string serialized = Helper.Serialize(smevCleanStatistics);
-                            Helper.Base(WindowsGTNExpertServiceStateConst.SmevClean, serialized, eventLog1);
+                            Helper.Base(WindowsGTNExpertServiceStateConst.SmevClean, Helper.Serialize(smevCleanStatistics), eventLog1);
                         }
                         finally
                         {

@@ -58,10 +58,8 @@ namespace GTNExpertService
             {
                 try
                 {
-                    USMTInformationStatistics obj = usmtInformationStatistics;
-                    int totalCount;
                     // Counts every round, including ones that later fail.
-                    obj.TotalCount = (totalCount = obj.TotalCount) + 1;
+                    usmtInformationStatistics.TotalCount++;
                     usmtInformationStatistics.Error = null;
                     // The per-round error texts and counters are reset here, so the totals added
                     // in ReadInformationMessage cover only this round.
@@ -77,9 +75,7 @@ namespace GTNExpertService
                 }
                 catch (Exception e)
                 {
-                    USMTInformationStatistics obj2 = usmtInformationStatistics;
-                    int totalErrorCount;
-                    obj2.TotalErrorCount = (totalErrorCount = obj2.TotalErrorCount) + 1;
+                    usmtInformationStatistics.TotalErrorCount++;
                     string error = "SendInformationMessage: " + Helper.GetFullMessage(e);
                     // The error status is written on a separate thread so a slow or failing
                     // database write cannot block the timer callback.
@@ -100,14 +96,13 @@ namespace GTNExpertService
                     if (!flagSend)
                     {
                         flagSend = true;
-                        USMTFunction uSMTFunction = new USMTFunction
+                        USMTFunction usmtFunction = new USMTFunction
                         {
                             usmtDatabaseName = OptionManager.UsmtDatabaseName,
                             usmtServerName = OptionManager.UsmtServerName,
                             usmtDbAdminLogin = OptionManager.UsmtAdminLogin,
                             usmtDbAdminPassword = OptionManager.UsmtAdminPassword
                         };
-                        USMTFunction usmtFunction = uSMTFunction;
                         using (UnitOfWork unitOfWork = new UnitOfWork(ConnectionConsts.ConnectionStringServer))
                         {
                             string errorMessage = string.Empty;
@@ -143,28 +138,24 @@ namespace GTNExpertService
                                         }
                                         else
                                         {
-                                            eventType_Id = usmtinf.EventType_Id;
                                             if (eventType_Id == 19)
                                             {
                                                 (usmtCarRestrictionAboutRegistrationDAO ?? (usmtCarRestrictionAboutRegistrationDAO = new USMTCarRestrictionAboutRegistrationDAO(unitOfWork))).GetById(usmtinf.USMTObject_Id.Value).Status = 1;
                                             }
                                             else
                                             {
-                                                eventType_Id = usmtinf.EventType_Id;
                                                 if (eventType_Id == 20)
                                                 {
                                                     (usmtWrittenOrStealingSpecialDocumentDAO ?? (usmtWrittenOrStealingSpecialDocumentDAO = new USMTWrittenOrStealingSpecialDocumentDAO(unitOfWork))).GetById(usmtinf.USMTObject_Id.Value).Status = 1;
                                                 }
                                                 else
                                                 {
-                                                    eventType_Id = usmtinf.EventType_Id;
                                                     if (eventType_Id == 21)
                                                     {
                                                         (usmtUnavailableDocumentsDAO ?? (usmtUnavailableDocumentsDAO = new USMTUnavailableDocumentsDAO(unitOfWork))).GetById(usmtinf.USMTObject_Id.Value).Status = 1;
                                                     }
                                                     else
                                                     {
-                                                        eventType_Id = usmtinf.EventType_Id;
                                                         // Event types 22, 23 and 24 all mark a record in the
                                                         // same exclude-date registry table.
                                                         if (eventType_Id == 22 || eventType_Id == 24 || eventType_Id == 23)
@@ -179,7 +170,6 @@ namespace GTNExpertService
                                         // later failure cannot undo the sent marks already stored
                                         // for earlier messages.
                                         unitOfWork.SaveChanges();
-                                        eventType_Id = usmtinf.EventType_Id;
                                         if (eventType_Id == 11)
                                         {
                                             countDeleteSend++;
@@ -213,9 +203,7 @@ namespace GTNExpertService
                 catch (Exception e)
                 {
                     flagSend = false;
-                    USMTInformationStatistics obj = usmtInformationStatistics;
-                    int totalErrorCount;
-                    obj.TotalErrorCount = (totalErrorCount = obj.TotalErrorCount) + 1;
+                    usmtInformationStatistics.TotalErrorCount++;
                     // Appended, not assigned, so this text sits next to any earlier send error of
                     // the same round.
                     errorSendInformation = errorSendInformation + "SendInformationMessage: " + Helper.GetFullMessage(e);
@@ -265,12 +253,9 @@ namespace GTNExpertService
                         }
                         catch (Exception ex)
                         {
-                            USMTInformationStatistics obj = usmtInformationStatistics;
-                            int totalErrorCount;
-                            obj.TotalErrorCount = (totalErrorCount = obj.TotalErrorCount) + 1;
+                            usmtInformationStatistics.TotalErrorCount++;
                             errorReadInformation = "ReadInformationMessage: " + Helper.GetFullMessage(ex);
-                            USMTInformationStatistics uSMTInformationStatistics;
-                            (uSMTInformationStatistics = usmtInformationStatistics).State = uSMTInformationStatistics.State + "Ошибка!";
+                            usmtInformationStatistics.State += "Ошибка!";
                             eventLog1.WriteEntry(errorReadInformation, EventLogEntryType.Error, WindowsGTNExpertServiceStateConst.ReadInformationMessage);
                         }
                         finally
@@ -297,9 +282,7 @@ namespace GTNExpertService
                 }
                 catch (Exception e)
                 {
-                    USMTInformationStatistics obj = usmtInformationStatistics;
-                    int totalErrorCount;
-                    obj.TotalErrorCount = (totalErrorCount = obj.TotalErrorCount) + 1;
+                    usmtInformationStatistics.TotalErrorCount++;
                     new Thread((ThreadStart)delegate
                     {
                         Helper.WriteStatusToBase("Ошибка!", periodQueryInformationMessage / 1000, usmtInformationStatistics, eventLog1, "ReadInformationMessage: " + Helper.GetFullMessage(e));
@@ -337,11 +320,9 @@ namespace GTNExpertService
                     // has passed.
                     if (UseBackup && (!OptionManager.NextDateBackup.HasValue || OptionManager.NextDateBackup < DateTime.Now))
                     {
-                        long periodBackup = OptionManager.PeriodBackup;
-                        DateTime? now = null;
                         // The next date is stored before the backup starts, so a backup that fails
                         // or runs long does not start again on the next timer tick.
-                        OptionManager.NextDateBackup = SetPeriod(periodBackup, now);
+                        OptionManager.NextDateBackup = SetPeriod(OptionManager.PeriodBackup);
                         OptionManager.Save();
                         Thread thread = new Thread((ThreadStart)delegate
                         {

@@ -112,7 +112,7 @@ namespace GTNExpertService
                         backupClearStatistics.Error = error;
                         backupClearStatistics.State = "Ошибка";
 
-                        eventLog1.WriteEntry("BackupClear " + error, System.Diagnostics.EventLogEntryType.Error, WindowsGTNExpertServiceStateConst.BackupClear);
+                        eventLog1.WriteEntry("BackupClear " + error, EventLogEntryType.Error, WindowsGTNExpertServiceStateConst.BackupClear);
                     }
                     finally
                     {

@@ -409,7 +409,7 @@ namespace GTNExpertService
 
             EventLog eventLog1;
             BackgroundWorker usmtByScheduleWorker;
-            private System.Threading.Timer _timerInformationMessage;
+            private Timer _timerInformationMessage;
             private Thread _autoSlots;
             private Thread _autoGISGMPPayment;
             private Thread _autoUSMT;
@@ -463,15 +463,15 @@ namespace GTNExpertService
             StatusQuery epgu = new StatusQuery();
             StatusQuery slots = new StatusQuery();
             StatusQuery paymentForCharges = new StatusQuery();
-            private System.Threading.Timer _timerBackup;
-            private System.Threading.Timer _timerBackupClear;
-            private System.Threading.Timer _notificationsClean;
-            private System.Threading.Timer _smevLogClean;
-            private System.Threading.Timer _unpaidViolationsCheck;
-            private System.Threading.Timer _expiredEpguApplicationsCheck;
-            private System.Threading.Timer _newEpguAnswersCheck;
-            private System.Threading.Timer _certDateCheck;
-            private System.Threading.Timer _attractionCheck;
+            private Timer _timerBackup;
+            private Timer _timerBackupClear;
+            private Timer _notificationsClean;
+            private Timer _smevLogClean;
+            private Timer _unpaidViolationsCheck;
+            private Timer _expiredEpguApplicationsCheck;
+            private Timer _newEpguAnswersCheck;
+            private Timer _certDateCheck;
+            private Timer _attractionCheck;
             StatusQuery epguSmev3 = new StatusQuery();
             StatusQuery gisgmpCharge = new StatusQuery();
             StatusQuery sendMail = new StatusQuery();
@@ -502,7 +502,7 @@ namespace GTNExpertService
             /// <summary>
             /// Статистика обмена информационними сообщениями c USMT
             /// </summary>
-            IS.GTNExpert.Core.Data.USMTInformationStatistics usmtInformationStatistics = new IS.GTNExpert.Core.Data.USMTInformationStatistics();
+            USMTInformationStatistics usmtInformationStatistics = new USMTInformationStatistics();
 
             /// <summary>
             /// Код ошибки на отправке
@@ -527,7 +527,7 @@ namespace GTNExpertService
             /// <summary>
             /// Статистика Бэкапа
             /// </summary>
-            IS.GTNExpert.Core.Data.BackupClearStatistics backupClearStatistics = new IS.GTNExpert.Core.Data.BackupClearStatistics();
+            BackupClearStatistics backupClearStatistics = new BackupClearStatistics();
 
             #endregion Статистика бэкапа
 
@@ -539,12 +539,12 @@ namespace GTNExpertService
             /// <summary>
             /// Статистика обмена информационними сообщениями SMEV3
             /// </summary>
-            IS.GTNExpert.Core.Data.SMEV3Statistica smev3Statistics = new IS.GTNExpert.Core.Data.SMEV3Statistica();
+            SMEV3Statistica smev3Statistics = new SMEV3Statistica();
 
             /// <summary>
             /// Статистика запроса статуса запросов СМЭВ3
             /// </summary>
-            IS.GTNExpert.Core.Data.SMEV3StatusRequestStatistics smev3StatusRequestStatistics = new IS.GTNExpert.Core.Data.SMEV3StatusRequestStatistics();
+            SMEV3StatusRequestStatistics smev3StatusRequestStatistics = new SMEV3StatusRequestStatistics();
 
             #endregion Статистика по обмену информационными сообщениями SMEV3
             #region Статистика по обмену информационными сообщениями SMEV3
@@ -552,7 +552,7 @@ namespace GTNExpertService
             /// <summary>
             /// Статистика обмена информационними сообщениями РИТУАЛ
             /// </summary>
-            IS.GTNExpert.Core.Data.SlotsStatistics slotsStatistics = new IS.GTNExpert.Core.Data.SlotsStatistics();
+            SlotsStatistics slotsStatistics = new SlotsStatistics();
 
             #endregion Статистика по обмену информационными сообщениями РИТУАЛ
             #region Статистика по удалению записей из таблиц для записи СМЭВа
@@ -560,7 +560,7 @@ namespace GTNExpertService
             /// <summary>
             /// Время запуска последнего удаления записей
             /// </summary>
-            IS.GTNExpert.Core.Data.SmevLogsCleanStatistics smevCleanStatistics = new IS.GTNExpert.Core.Data.SmevLogsCleanStatistics();
+            SmevLogsCleanStatistics smevCleanStatistics = new SmevLogsCleanStatistics();
 
             #endregion Статистика по удалению записей из таблиц для записи СМЭВа
 
@@ -569,8 +569,8 @@ namespace GTNExpertService
             /// <summary>
             /// Время запуска последнего удаления записей
             /// </summary>
-            IS.GTNExpert.Core.Data.NotificationsCleanStatistics notificationsCleanStatistics =
-                new IS.GTNExpert.Core.Data.NotificationsCleanStatistics();
+            NotificationsCleanStatistics notificationsCleanStatistics =
+                new NotificationsCleanStatistics();
 
             #endregion Статистика по удалению неактуальных сообщений
             #region Статистика по EPGU
@@ -578,7 +578,7 @@ namespace GTNExpertService
             /// <summary>
             /// Статистика по EPGU
             /// </summary>
-            IS.GTNExpert.Core.Data.EPGUStatistics epguStatistics = new IS.GTNExpert.Core.Data.EPGUStatistics();
+            EPGUStatistics epguStatistics = new EPGUStatistics();
 
             #endregion Статистика по EPGU
 
@@ -587,7 +587,7 @@ namespace GTNExpertService
             /// <summary>
             /// Статистика обмена информационними сообщениями с ГИС ГМП
             /// </summary>
-            IS.GTNExpert.Core.Data.GISGPMStatistica _GISGMPQueryStatistic = new IS.GTNExpert.Core.Data.GISGPMStatistica();
+            GISGPMStatistica _GISGMPQueryStatistic = new GISGPMStatistica();
 
             #endregion Статистика по ГИС ГМП
 
@@ -596,7 +596,7 @@ namespace GTNExpertService
             /// <summary>
             /// Статистика выгрузки квитанций на уплату госпошлины (взносов) в ГИС ГМП
             /// </summary>
-            IS.GTNExpert.Core.Data.PaymentByChargesStatistics paymentByChargesStatistics = new IS.GTNExpert.Core.Data.PaymentByChargesStatistics();
+            PaymentByChargesStatistics paymentByChargesStatistics = new PaymentByChargesStatistics();
 
             #endregion Статистика выгрузки квитанций на уплату госпошлины (взносов) в ГИС ГМП
 
@@ -605,7 +605,7 @@ namespace GTNExpertService
             /// <summary>
             /// Статистика обмена информационними сообщениями SMEV3 EPGU
             /// </summary>
-            IS.GTNExpert.Core.Data.SMEV3EPGUStatistics smev3EPGUStatistics = new IS.GTNExpert.Core.Data.SMEV3EPGUStatistics();
+            SMEV3EPGUStatistics smev3EPGUStatistics = new SMEV3EPGUStatistics();
 
             #endregion Статистика по отправки и деактивации услуг РПГУ через SMEV3
 
@@ -619,7 +619,7 @@ namespace GTNExpertService
             /// <summary>
             /// Статистика отправки сообщений в ГИС ГМП об изменении статуса начислений ITR-414
             /// </summary>
-            IS.GTNExpert.Core.Data.GisGmpChargesStatistics gisgmpChargesStatistics = new IS.GTNExpert.Core.Data.GisGmpChargesStatistics();
+            GisGmpChargesStatistics gisgmpChargesStatistics = new GisGmpChargesStatistics();
 
             #endregion Статистика отправки сообщений в ГИС ГМП об изменении статуса начислений
 
@@ -628,7 +628,7 @@ namespace GTNExpertService
             /// <summary>
             /// Статистика отправки писем для заявителей
             /// </summary>
-            IS.GTNExpert.Core.Data.SendMailStatistics mailStatistics = new IS.GTNExpert.Core.Data.SendMailStatistics();
+            SendMailStatistics mailStatistics = new SendMailStatistics();
 
             #endregion Статистика отправки писем для заявителей
 
@@ -637,7 +637,7 @@ namespace GTNExpertService
             /// <summary>
             /// Статистика обмена информационними сообщениями SMEV3 ERP
             /// </summary>
-            IS.GTNExpert.Core.Data.ERPStatistica erpStatistics = new IS.GTNExpert.Core.Data.ERPStatistica();
+            ERPStatistica erpStatistics = new ERPStatistica();
 
             #endregion Статистика по отправки типа услуг в ЕРП/ВЗФ
 
@@ -646,7 +646,7 @@ namespace GTNExpertService
             /// <summary>
             /// Статистика обмена информационними сообщениями SMEV3 SMEV29
             /// </summary>
-            IS.GTNExpert.Core.Data.Smev29Statistics smev29Statistics = new IS.GTNExpert.Core.Data.Smev29Statistics();
+            Smev29Statistics smev29Statistics = new Smev29Statistics();
 
             #endregion Статистика по отправки и деактивации услуг РПГУ через SMEV29
 
@@ -655,7 +655,7 @@ namespace GTNExpertService
             /// <summary>
             /// Статистика обмена информационними сообщениями SMEV3 ФНС
             /// </summary>
-            IS.GTNExpert.Core.Data.SendFNSStatistics fnsStatistics = new IS.GTNExpert.Core.Data.SendFNSStatistics();
+            SendFNSStatistics fnsStatistics = new SendFNSStatistics();
 
             #endregion Статистика по отправки сообщений от ФНС в КПТ
 
@@ -664,7 +664,7 @@ namespace GTNExpertService
             /// <summary>
             /// Статистика обмена информационними сообщениями SMEV3 ГАСУ
             /// </summary>
-            IS.GTNExpert.Core.Data.GasuStatistica gasuStatistica = new IS.GTNExpert.Core.Data.GasuStatistica();
+            GasuStatistica gasuStatistica = new GasuStatistica();
 
             #endregion Статистика по отправки сообщений от ГАСУ в КПТ
 
@@ -859,13 +859,13 @@ namespace GTNExpertService
                 #region Бэкап
 
                 //запуск бэкапа
-                _timerBackup = new System.Threading.Timer(BackupStart);
+                _timerBackup = new Timer(BackupStart);
                 // The first backup check fires one minute after start and then every minute.
                 // Deciding whether a backup is actually due is left to BackupStart.
                 _timerBackup.Change(Intervals.OneMinute, Intervals.OneMinute);
 
                 //запуск очищения бэкапа
-                _timerBackupClear = new System.Threading.Timer(BackupClearStart);
+                _timerBackupClear = new Timer(BackupClearStart);
                 // A due time of 0 runs backup cleanup immediately on a thread-pool thread and then
                 // every five hours. Runs can overlap if one lasts longer than the period, which
                 // the static started flags are meant to guard against.
@@ -876,13 +876,13 @@ namespace GTNExpertService
                 #region Очищение входящих сообщений такси и смэв3 таблиц
 
                 //запуск очисточения
-                _notificationsClean = new System.Threading.Timer(StartNotificationsAutoclean);
+                _notificationsClean = new Timer(StartNotificationsAutoclean);
                 // Notification cleanup and SMEV log cleanup both start immediately and then repeat
                 // every five hours on their own timers.
                 _notificationsClean.Change(0, Intervals.FiveHours);
 
                 //запуск очисточения
-                _smevLogClean = new System.Threading.Timer(StartSmevAutoclean);
+                _smevLogClean = new Timer(StartSmevAutoclean);
                 _smevLogClean.Change(0, Intervals.FiveHours);
 
                 #endregion Очищение входящих сообщений такси и смэв3 таблиц
@@ -890,7 +890,7 @@ namespace GTNExpertService
                 #region Проверка заявлений на оплату
 
                 // неоплаченные заявления
-                _unpaidViolationsCheck = new System.Threading.Timer(StartCheckUnpaidViolations);
+                _unpaidViolationsCheck = new Timer(StartCheckUnpaidViolations);
                 // Unpaid-violation and expiring-application checks run at start and then hourly.
                 // The in-process flags keep a slow run from overlapping the next tick.
                 _unpaidViolationsCheck.Change(0, Intervals.OneHour);
@@ -900,14 +900,14 @@ namespace GTNExpertService
                 #region Проверка истечения срока предоставления услуги заявителю
 
                 // получение отказов и переходим к проверке срока оказания услуги
-                _expiredEpguApplicationsCheck = new System.Threading.Timer(StartCheckExpiringRpguApplication);
+                _expiredEpguApplicationsCheck = new Timer(StartCheckExpiringRpguApplication);
                 _expiredEpguApplicationsCheck.Change(0, Intervals.OneHour);
 
                 #endregion Проверка истечения срока предоставления услуги заявителю
                 
                 #region Проверка достопримечательностей
 
-                _attractionCheck = new System.Threading.Timer(StartCheckAttraction);
+                _attractionCheck = new Timer(StartCheckAttraction);
                 _attractionCheck.Change(0, Intervals.OneDay);
 
                 #endregion
@@ -919,7 +919,7 @@ namespace GTNExpertService
                 // LoadSettingBase above.
                 if (!isFnsSMEV3)
                 {
-                    _newEpguAnswersCheck = new System.Threading.Timer(StartCheckNewEpguAnswers);
+                    _newEpguAnswersCheck = new Timer(StartCheckNewEpguAnswers);
                     _newEpguAnswersCheck.Change(0, Intervals.FiveMinutes);
                 }
 
@@ -927,7 +927,7 @@ namespace GTNExpertService
 
                 #region Проверка даты сертификата
 
-                _certDateCheck = new System.Threading.Timer(StartCheckCertDate);
+                _certDateCheck = new Timer(StartCheckCertDate);
                 _certDateCheck.Change(0, Intervals.FiveHours);
 
                 #endregion
@@ -935,7 +935,7 @@ namespace GTNExpertService
                 #region Информационные сообщения
 
                 //Формируем информационное сообщение
-                _timerInformationMessage = new System.Threading.Timer(StartInformationMessage);
+                _timerInformationMessage = new Timer(StartInformationMessage);
                 // Informational messages are first built at start and then every
                 // periodQueryInformationMessage milliseconds, which is 60 000 ms, so once a
                 // minute.

@@ -66,7 +66,7 @@ namespace GTNExpertService
                                 }
                             }
                         }
-                        catch (System.Exception ex)
+                        catch (Exception ex)
                         {
                             // The status is written on a separate thread, so the timer callback
                             // does not wait on the database write.
@@ -83,7 +83,7 @@ namespace GTNExpertService
 
                 }
 
-                catch (System.Exception e)
+                catch (Exception e)
                 {
                     const string message = "Ошибка запуска автозапросов РПГУ!";
                     epguStatistics.State = message;
@@ -454,7 +454,7 @@ namespace GTNExpertService
                         stealingCarChecker.CheckCar(wrapper);
                         isFound = stealingCarChecker.ShowStealingIfFound(false);
                         var carInfo = stealingCarChecker.resultList.FirstOrDefault();
-                        IS.GTNExpert.Core.Data.Stealing stealingOne = null;
+                        Stealing stealingOne = null;
                         if (carInfo != null)
                             stealingOne = carInfo.StealingList.FirstOrDefault();
 
@@ -495,7 +495,7 @@ namespace GTNExpertService
 
                             }
                         }
-                        catch (System.Exception es)
+                        catch (Exception es)
                         {
                             eventLog1.WriteEntry("StealingRequestTry: " + Helper.GetFullMessage(es),
                                 EventLogEntryType.Error, IS.GTNExpert.Core.Data.Consts.WindowsGTNExpertServiceStateConst.EPGU);
@@ -585,7 +585,7 @@ namespace GTNExpertService
 
                             }
                         }
-                        catch (System.Exception es)
+                        catch (Exception es)
                         {
                             eventLog1.WriteEntry("StealingPsmRequestTry: " + Helper.GetFullMessage(es),
                                 EventLogEntryType.Error, IS.GTNExpert.Core.Data.Consts.WindowsGTNExpertServiceStateConst.EPGU);

@@ -299,7 +299,7 @@ namespace GTNExpertService
                         WindowsGTNExpertServiceStateConst.SendMailRPGU);
                     // The exception is rethrown after logging so the caller's per-application
                     // catch stops the remaining sends for that statement.
-                    throw new System.ApplicationException(Helper.GetFullMessage(exw));
+                    throw new ApplicationException(Helper.GetFullMessage(exw));
                 }
             }
 

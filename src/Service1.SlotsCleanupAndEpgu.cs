@@ -82,7 +82,7 @@ namespace GTNExpertService
                             if (isNotError)
                                 using (UnitOfWork unitOfWork = new UnitOfWork(ConnectionConsts.ConnectionStringServer))
                                 {
-                                    foreach (IS.GTNExpert.Core.Data.EPGUStatementView statementView in new IS.GTNExpert.DAL.EPGU.EPGUStatementViewDAO(unitOfWork).GetForRequestSlots(OptionManager.PeriodDays))
+                                    foreach (EPGUStatementView statementView in new IS.GTNExpert.DAL.EPGU.EPGUStatementViewDAO(unitOfWork).GetForRequestSlots(OptionManager.PeriodDays))
                                     {
                                         #region CookieWebRequest
 
@@ -127,10 +127,10 @@ namespace GTNExpertService
                                         var serializer = new System.Web.Script.Serialization.JavaScriptSerializer();
                                         // If the response body is the JSON literal null,
                                         // Deserialize returns null and the foreach below throws.
-                                        List<Logger.OccupiedSlot> occupiedSlots = serializer.Deserialize<List<Logger.OccupiedSlot>>(strAnswer.ToString());
+                                        List<OccupiedSlot> occupiedSlots = serializer.Deserialize<List<OccupiedSlot>>(strAnswer.ToString());
                                         response.Close();
 
-                                        foreach (Service1.Logger.OccupiedSlot data in occupiedSlots)
+                                        foreach (OccupiedSlot data in occupiedSlots)
                                         {
                                             // The option is looked up per slot, not per statement.
                                             // If GetByCode returns null for the inspectorate code,
@@ -397,17 +397,17 @@ namespace GTNExpertService
                             // it. Region 50 gets response polling plus the PGU status service.
                             // Region 77 gets the SMEV status service only. Any other code starts
                             // nothing.
-                            IS.GTNExpert.Platform.DAL.Common.Current.RegionCode = (byte)new IS.GTNExpert.Platform.DAL.Common.DbVersionDAO(unitOfWork)
-                                                                            .Get().RegionCode;
+                            Current.RegionCode = (byte)new DbVersionDAO(unitOfWork)
+                                .Get().RegionCode;
 
                             if (Helper.LoadIsStartFromBase(RegionOptionConst.ConfigEnableEPGU))
                             {
-                                if (IS.GTNExpert.Platform.DAL.Common.Current.RegionCode == 50)
+                                if (Current.RegionCode == 50)
                                 {
                                     StartGetResponseEPGU();
                                     StartGetStatusEPGU(true);
                                 }
-                                else if (IS.GTNExpert.Platform.DAL.Common.Current.RegionCode == 77)
+                                else if (Current.RegionCode == 77)
                                 {
                                     StartGetStatusEPGU(false);
                                 }
@@ -565,7 +565,7 @@ namespace GTNExpertService
                         // Only applications whose status is in this list are polled. The DAO
                         // receives the list as a comma-separated string.
                         string statusString = "4,3,24,42,60";
-                        List<string> claimIds = new IS.GTNExpert.DAL.EPGU.EPGUCarRegistrationStatementViewDAO(unitOfWork).GetByStatus(statusString, IS.GTNExpert.Platform.DAL.Common.Current.RegionCode);
+                        List<string> claimIds = new IS.GTNExpert.DAL.EPGU.EPGUCarRegistrationStatementViewDAO(unitOfWork).GetByStatus(statusString, Current.RegionCode);
 
                         try
                         {
@@ -579,7 +579,7 @@ namespace GTNExpertService
                         }
 
                         string certificateStatusString = "41,42,77";
-                        List<string> certificateClaimIds = new IS.GTNExpert.DAL.EPGU.EPGUCertificateIssueStatementViewDAO(unitOfWork).GetByStatus(certificateStatusString, IS.GTNExpert.Platform.DAL.Common.Current.RegionCode);
+                        List<string> certificateClaimIds = new IS.GTNExpert.DAL.EPGU.EPGUCertificateIssueStatementViewDAO(unitOfWork).GetByStatus(certificateStatusString, Current.RegionCode);
 
                         try
                         {
@@ -625,7 +625,7 @@ namespace GTNExpertService
                                         throw new ApplicationException(string.Format("Ошибка при создании уведомлений по заявлению РПГУ. Не найдена инспекция по коду: {0}", epgu.Inspectorate));
                                     }
 
-                                    new NotificationDAO(unitOfWork).AddNotificationForInspectorate(inspectorate.Id, textError, IS.GTNExpert.Platform.Core.Data.Consts.NotificationTypeConst.NotificationImportant, IS.GTNExpert.Platform.Core.Data.Consts.NotificationTypeForGroupingConst.EPGU);
+                                    new NotificationDAO(unitOfWork).AddNotificationForInspectorate(inspectorate.Id, textError, NotificationTypeConst.NotificationImportant, NotificationTypeForGroupingConst.EPGU);
                                 }
                             }
                         }
@@ -653,7 +653,7 @@ namespace GTNExpertService
                                         throw new ApplicationException(string.Format("Ошибка при создании уведомлений по заявлению РПГУ. Не найдена инспекция по коду: {0}", epgu.Inspectorate));
                                     }
 
-                                    new NotificationDAO(unitOfWork).AddNotificationForInspectorate(inspectorate.Id, textError, IS.GTNExpert.Platform.Core.Data.Consts.NotificationTypeConst.NotificationImportant, IS.GTNExpert.Platform.Core.Data.Consts.NotificationTypeForGroupingConst.EPGU);
+                                    new NotificationDAO(unitOfWork).AddNotificationForInspectorate(inspectorate.Id, textError, NotificationTypeConst.NotificationImportant, NotificationTypeForGroupingConst.EPGU);
                                 }
                             }
                         }

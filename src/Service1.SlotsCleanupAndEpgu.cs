@@ -215,8 +215,8 @@ namespace GTNExpertService
             /// <param name="callback">Необходим, чтобы метод можно было запускать в потоке c помощью ThreadPool.QueueUserWork.</param>
             private void CleanOutdatedSmevLogs(object callback)
             {
-                // This check and the assignment at line 190 are not atomic. Two pool threads
-                // entering together could both pass the check. The guard at line 166 only narrows
+                // This check and the assignment below are not atomic. Two pool threads entering
+                // together could both pass the check. The guard in StartSmevAutoclean only narrows
                 // that window.
                 if (_smevLogsCleanStarted)
                     return;
@@ -382,7 +382,7 @@ namespace GTNExpertService
                     using (UnitOfWork unitOfWork = new UnitOfWork(ConnectionConsts.ConnectionStringServer))
                     {
                         // The start flag stored under option 202 is read again on every timer tick
-                        // at line 412. This allows polling to be switched off without a restart,
+                        // in StartGetStatusEPGU. This allows polling to be switched off without a restart,
                         // while the timer itself keeps running.
                         isStartEPGU = Helper.LoadIsStartFromBase((long)RegionOptionId.StartAutoQuery);
 
@@ -513,7 +513,8 @@ namespace GTNExpertService
                         RegionOption regionOptionServiceUrl = new RegionOptionDAO(unitOfWork).Get(68);
                     
                         // The service address comes from region option 68. If that option is
-                        // missing, ValueData throws and the failure is logged at line 486.
+                        // missing, ValueData throws and the failure is logged by the catch at the
+                        // end of this method.
                         IS.GTNExpert.DAL.Common.SMEVServiceReference.SMEVServiceClient client = new IS.GTNExpert.DAL.Common.SMEVServiceReference.SMEVServiceClient(_nameEndPoint, regionOptionServiceUrl.ValueData);
                         string messageError = string.Empty;
                         // Both calls are attempted even if the first fails. Their messages are

@@ -433,7 +433,7 @@ namespace GTNExpertService
             private int countDeleteSend;
             private bool flagSend;
             private bool flagReadMessage;
-            private bool isBegunOtherThread;
+            private bool isBackupRunning;
             private static bool _backupClearStarted;
             private static bool _smevLogsCleanStarted;
             private OutdatedEntitiesCleaner smevCleaner;

@@ -363,9 +363,9 @@ namespace GTNExpertService
                 try
                 {
                     string text = "";
-                    // isBegunOtherThread stops overlapping backups. It is set only around
+                    // isBackupRunning stops overlapping backups. It is set only around
                     // BackupDatabase and cleared on both the normal path and the error path.
-                    if (!isBegunOtherThread)
+                    if (!isBackupRunning)
                     {
                         string objectstr = "";
                         if (string.IsNullOrEmpty(Path))
@@ -377,7 +377,7 @@ namespace GTNExpertService
                         }
                         else
                         {
-                            isBegunOtherThread = true;
+                            isBackupRunning = true;
                             if (BackupDatabase(OptionManager.DatabaseName, OptionManager.AdminLogin, OptionManager.AdminPassword, OptionManager.ServerName, BackupPath, out text))
                             {
                                 objectstr = "<Backup><Состояние>Резервирование успешно выполнено</Состояние><BackupDate>" + $"{DateTime.Now:dd.MM.yyyy HH:mm}" + "</BackupDate><BackupSuccess>true</BackupSuccess><NextDateBackup>" + $"{OptionManager.NextDateBackup:dd.MM.yyyy HH:mm}" + "</NextDateBackup></Backup>";
@@ -388,7 +388,7 @@ namespace GTNExpertService
                                 objectstr = "<Backup><Состояние>Резервирование не выполнено: " + text + "</Состояние><BackupDate>" + $"{DateTime.Now:dd.MM.yyyy HH:mm}" + "</BackupDate><BackupSuccess>false</BackupSuccess><NextDateBackup>" + $"{OptionManager.NextDateBackup:dd.MM.yyyy HH:mm}" + "</NextDateBackup></Backup>";
                                 OptionManager.BackupResult.BackupSuccess = false;
                             }
-                            isBegunOtherThread = false;
+                            isBackupRunning = false;
                         }
                         Helper.Base(WindowsGTNExpertServiceStateConst.Buckup, objectstr, eventLog1);
                         OptionManager.BackupResult.BackupMessage = text;
@@ -398,7 +398,7 @@ namespace GTNExpertService
                 }
                 catch (Exception ex)
                 {
-                    isBegunOtherThread = false;
+                    isBackupRunning = false;
                     eventLog1.WriteEntry("Backup " + Helper.GetFullMessage(ex), EventLogEntryType.Error, WindowsGTNExpertServiceStateConst.Buckup);
                     string objectstr = "<Backup><Состояние>Ошибка!" + Helper.GetFullMessage(ex) + "</Состояние><BackupDate>" + $"{DateTime.Now:dd.MM.yyyy HH:mm}" + "</BackupDate><BackupSuccess>false</BackupSuccess><NextDateBackup>" + $"{OptionManager.NextDateBackup:dd.MM.yyyy HH:mm}" + "</NextDateBackup></Backup>";
                     Helper.Base(WindowsGTNExpertServiceStateConst.Buckup, objectstr, eventLog1);

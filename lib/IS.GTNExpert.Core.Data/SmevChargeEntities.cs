@@ -79,7 +79,7 @@ namespace IS.GTNExpert.Core.Data
     }
 
     /// <summary>
-    /// SMEV3 data; named by an alias in Service1.7.cs, no member is used.
+    /// SMEV3 data; named by an alias in Service1.GisGmpPayments.cs, no member is used.
     /// </summary>
     public class SMEV3
     {

@@ -111,7 +111,7 @@ namespace GTNExpertService
                 try
                 {
                     // RegionCode is cast to byte, so a missing value throws and a value over 255
-                    // wraps around. StrtAutoCheck and the EPGU check both read this value.
+                    // wraps around. StartAutoCheck and the EPGU check both read this value.
                     Current.RegionCode = (byte)new DbVersionDAO(new UnitOfWork(ConnectionConsts.ConnectionStringServer)).Get().RegionCode.Value;
                    
                     _autoUSMT = MyTimer(10, () =>
@@ -331,7 +331,7 @@ namespace GTNExpertService
                 // The automatic check only runs for regions listed in the license module checks.
                 if (SMEVServiceLicense.EPGUModule.ListModuleChecks.Contains((int)Current.RegionCode))
                 {
-                    StrtAutoCheck(pguId);
+                    StartAutoCheck(pguId);
                 }
 
                 // Defaults to the empty result. The branches below replace it only when the
@@ -358,7 +358,7 @@ namespace GTNExpertService
                 smev3EPGUStatistics.TotalCount++;
             }
 
-            public void StrtAutoCheck(string pguId)
+            public void StartAutoCheck(string pguId)
             {
                 try
                 {

@@ -7,7 +7,7 @@ using Xunit;
 namespace GTNExpertService.Tests
 {
     /// <summary>
-    /// The checks of driver certificate applications, started as StrtAutoCheck starts them for service group 4.
+    /// The checks of driver certificate applications, started as StartAutoCheck starts them for service group 4.
     /// </summary>
     public class CertificateTests
     {
@@ -86,7 +86,7 @@ namespace GTNExpertService.Tests
 
             foreach (var pguId in new[] { "c-1", "c-2", "c-3", "c-4" })
             {
-                Run(logger, "StrtAutoCheck", pguId);
+                Run(logger, "StartAutoCheck", pguId);
             }
 
             Assert.Equal("3 Найдено удостоверение с данной категорией#" + certificate, Result("c-1", "Certificate"));
@@ -108,8 +108,8 @@ namespace GTNExpertService.Tests
             Application("a-1", "Петров", "Пётр", "Петрович", Birth);
             Application("a-2", "Сидоров", "Сидор", null, Birth);
 
-            Run(logger, "StrtAutoCheck", "a-1");
-            Run(logger, "StrtAutoCheck", "a-2");
+            Run(logger, "StartAutoCheck", "a-1");
+            Run(logger, "StartAutoCheck", "a-2");
 
             Assert.Equal("3 Есть лишение по адм. практике#" + violation, Result("a-1", "Administration"));
             Assert.Equal("2 Отсутствуют лишения по адм. практике", Result("a-2", "Administration"));
@@ -123,8 +123,8 @@ namespace GTNExpertService.Tests
             Application("g-1", "КОЗЛОВ", "андрей", null, Birth);
             Application("g-2", "Козлов", "Андрей", "Сергеевич", Birth.AddYears(1));
 
-            Run(logger, "StrtAutoCheck", "g-1");
-            Run(logger, "StrtAutoCheck", "g-2");
+            Run(logger, "StartAutoCheck", "g-1");
+            Run(logger, "StartAutoCheck", "g-2");
 
             Assert.Equal("3 Есть лишение по матер. ГИБДД#" + deprivation, Result("g-1", "Gibdd"));
             Assert.Equal("2 Отсутствуют лишения по матер. ГИБДД", Result("g-2", "Gibdd"));
@@ -140,15 +140,15 @@ namespace GTNExpertService.Tests
             Application("d-4", "Орлов", "Олег", null, Birth);
 
             Feed("Действующее лишение права управления");
-            Run(logger, "StrtAutoCheck", "d-1");
+            Run(logger, "StartAutoCheck", "d-1");
             Assert.Equal("3 Действующее лишение#" + LastQuestion(), Result("d-1", "Deprivation"));
             Feed("Лишение отсутствует");
-            Run(logger, "StrtAutoCheck", "d-2");
+            Run(logger, "StartAutoCheck", "d-2");
             Assert.Equal("2 Лишения отсутствуют#" + LastQuestion(), Result("d-2", "Deprivation"));
             Feed("Сервис МВД недоступен", fault: true);
-            Run(logger, "StrtAutoCheck", "d-3");
+            Run(logger, "StartAutoCheck", "d-3");
             Assert.Equal("3 Ошибка#" + LastQuestion(), Result("d-3", "Deprivation"));
-            Run(logger, "StrtAutoCheck", "d-4");
+            Run(logger, "StartAutoCheck", "d-4");
             Assert.Equal("1 Запрос принят в обработку#" + LastQuestion(), Result("d-4", "Deprivation"));
 
             var call = Convert.ToString(Database.Scalar("SELECT Arguments FROM SmevServiceCallSet WHERE Operation = 'RequestAdministrativeViolation' ORDER BY Id"));
@@ -165,9 +165,9 @@ namespace GTNExpertService.Tests
             Application("u-2", "Смирнов", "Савва", null, Birth, "PhysicalIdentityDocumentType = 21, PhysicalIdentityDocumentNumber = '4506123456'");
             Application("u-3", "Смирнов", "Савва", null, Birth, "PhysicalIdentityDocumentType = 21, PhysicalIdentityDocumentNumber = '4506 12345'");
 
-            Run(logger, "StrtAutoCheck", "u-1");
-            Run(logger, "StrtAutoCheck", "u-2");
-            Run(logger, "StrtAutoCheck", "u-3");
+            Run(logger, "StartAutoCheck", "u-1");
+            Run(logger, "StartAutoCheck", "u-2");
+            Run(logger, "StartAutoCheck", "u-3");
 
             var message = Convert.ToInt64(Database.Scalar("SELECT Id FROM USMTInformationMessageSet WHERE PguId = 'u-1' AND IsSent = 0"));
             Assert.Equal("1 Запрос принят в обработку#" + message, Result("u-1", "USMT"));
@@ -184,7 +184,7 @@ namespace GTNExpertService.Tests
             var logger = NewLogger();
             Application("m-1", null, "Михаил", null, null, "PracticeC = 1");
 
-            Run(logger, "StrtAutoCheck", "m-1");
+            Run(logger, "StartAutoCheck", "m-1");
 
             var missing = ":" + Environment.NewLine + "Не заполнена фамилия" + Environment.NewLine + "Не заполнена дата рождения";
             Assert.Equal("3 Пожалуйста заполните необходимые поля для запроса на наличие категорий" + missing, Result("m-1", "Certificate"));
@@ -205,7 +205,7 @@ namespace GTNExpertService.Tests
             var violation = Database.Insert("INSERT INTO AdministrationViolationSet (Person_Id, CertificateIsConfiscation, CertificateSerie, CertificateNumber) VALUES (@p0, 1, '77', '1')", person);
             Application("o-1", "О'Нил", "Шон", null, Birth, "PracticeB = 1");
 
-            Run(logger, "StrtAutoCheck", "o-1");
+            Run(logger, "StartAutoCheck", "o-1");
 
             Assert.Equal("3 Найдено удостоверение с данной категорией#" + certificate, Result("o-1", "Certificate"));
             Assert.Equal("3 Есть лишение по адм. практике#" + violation, Result("o-1", "Administration"));
@@ -220,10 +220,10 @@ namespace GTNExpertService.Tests
             var found = Database.Insert("INSERT INTO CertificateIssueOperationSet (Person_Id, Inspectorate_Id, Categories) VALUES (@p0, 1, 'B')", Person("Зайцев Захар", Birth));
             Application("r-2", "Зайцев", "Захар", null, Birth, "PracticeB = 1");
 
-            Run(logger, "StrtAutoCheck", "r-1");
-            Run(logger, "StrtAutoCheck", "r-1");
-            Run(logger, "StrtAutoCheck", "r-2");
-            Run(logger, "StrtAutoCheck", "r-2");
+            Run(logger, "StartAutoCheck", "r-1");
+            Run(logger, "StartAutoCheck", "r-1");
+            Run(logger, "StartAutoCheck", "r-2");
+            Run(logger, "StartAutoCheck", "r-2");
 
             Assert.Equal("2 Удостоверений с данными категориями не найдено", Result("r-1", "Certificate"));
             Assert.Equal("2 Отсутствуют лишения по адм. практике", Result("r-1", "Administration"));
@@ -240,7 +240,7 @@ namespace GTNExpertService.Tests
             Database.Execute("DROP VIEW vwPersonCommon");
             try
             {
-                Run(logger, "StrtAutoCheck", "f-1");
+                Run(logger, "StartAutoCheck", "f-1");
             }
             finally
             {

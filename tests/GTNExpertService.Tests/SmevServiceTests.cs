@@ -204,8 +204,8 @@ namespace GTNExpertService.Tests
             LoggerType.GetProperty("InspectorateAutoId").SetValue(logger, new RegionOption { ValueData = "0" });
             Database.Execute("INSERT INTO EPGUStatementViewSet (PguId, Inspectorate, ServiceGroup) VALUES ('pgu-1', 0, 1), ('pgu-4', 0, 4)");
             var logged = EventLogMessages().Count;
-            Run(logger, "StrtAutoCheck", "pgu-1");
-            Run(logger, "StrtAutoCheck", "pgu-4");
+            Run(logger, "StartAutoCheck", "pgu-1");
+            Run(logger, "StartAutoCheck", "pgu-4");
             var messages = EventLogMessages().Skip(logged).ToList();
             Assert.Single(messages, x => x.StartsWith("CheckRegistrationEPGU: "));
             Assert.Single(messages, x => x.StartsWith("CheckCertificateEPGU: "));

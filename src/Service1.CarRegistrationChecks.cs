@@ -83,7 +83,7 @@ namespace GTNExpertService
 
                             // The order is serie, number, series. The third element stays null for
                             // a 2-character serie.
-                            List<string> dv_docnumber = new List<string>()
+                            List<string> docNumber = new List<string>()
                             {
                                 serie,
                                 car.PsmNumber,
@@ -92,7 +92,7 @@ namespace GTNExpertService
                             // The query goes through the PlatformUSMTInformationMessageDAO type.
                             // Its Id is stored after '#' in the result text below.
                             var usmtView = ((PlatformUSMTInformationMessageDAO) new USMTInformationMessageDAO(uow)).
-                                CreateQueryPSM(dv_docnumber,
+                                CreateQueryPSM(docNumber,
                                     car.PsmIssueDate.Value, null, car.PguId);
 
                             // The status is written only when PguId is set. The statement is
@@ -146,10 +146,10 @@ namespace GTNExpertService
                     // Only the certificate number and serie are filled. The checker sees nothing
                     // else about the vehicle.
                     var carView = new CarView();
-                    int qqq;
-                    if (int.TryParse(car.SvrNumber, out qqq))
+                    int svrNumber;
+                    if (int.TryParse(car.SvrNumber, out svrNumber))
                     {
-                        carView.DiscardSvrNumber = qqq;
+                        carView.DiscardSvrNumber = svrNumber;
                     }
 
                     carView.DiscardSvrSerie = car.SvrSerie;
@@ -304,18 +304,18 @@ namespace GTNExpertService
                                 "OtherAxleNumbers", out otherAxleNumber, true);
 
 
-                            var car1 = new Car();
-                            car1.VIN = car.VIN;
-                            car1.DiscardPsmSerie = car.PsmSerie;
+                            var vinAndPsmCar = new Car();
+                            vinAndPsmCar.VIN = car.VIN;
+                            vinAndPsmCar.DiscardPsmSerie = car.PsmSerie;
                             // Convert.ToInt32 throws on a non-numeric PsmNumber. The outer catch
                             // logs it and status 1 remains.
-                            car1.DiscardPsmNumber = car.PsmNumber == null ? (int?)null : Convert.ToInt32(car.PsmNumber);
+                            vinAndPsmCar.DiscardPsmNumber = car.PsmNumber == null ? (int?)null : Convert.ToInt32(car.PsmNumber);
 
-                            var carCheckVinNumber = new CarDAO(uow).CheckNumbers(car1, "VIN", out vinNumber);
+                            var carCheckVinNumber = new CarDAO(uow).CheckNumbers(vinAndPsmCar, "VIN", out vinNumber);
 
-                            var carCheckPsmSerie = new CarDAO(uow).CheckNumbers(car1, "DiscardPsmSerie", out psmSerieDb);
+                            var carCheckPsmSerie = new CarDAO(uow).CheckNumbers(vinAndPsmCar, "DiscardPsmSerie", out psmSerieDb);
 
-                            var carCheckPsmNumber = new CarDAO(uow).CheckNumbers(car1, "DiscardPsmNumber", out psmNumberDb);
+                            var carCheckPsmNumber = new CarDAO(uow).CheckNumbers(vinAndPsmCar, "DiscardPsmNumber", out psmNumberDb);
 
                             // Only records without a DeregistrationDate count as registered. Later
                             // matches overwrite id, so the reported id belongs to the last active

@@ -59,8 +59,8 @@ namespace GTNExpertService
                             if (car.PhysicalPersonGroup == 2 && car.PhysicalInn != null &&
                                 car.PhysicalInn.Length == 12 && car.PhysicalOgrn != null && car.PhysicalOgrn.Length == 15)
                             {
-                                var sk = new RegionOptionDAO(uow).Get(68);
-                                var ws = new IS.GTNExpert.DAL.Common.SMEVServiceReference.SMEVServiceClient(_nameEndPoint, sk.ValueData);
+                                var regionOptionSMEV3 = new RegionOptionDAO(uow).Get(68);
+                                var ws = new IS.GTNExpert.DAL.Common.SMEVServiceReference.SMEVServiceClient(_nameEndPoint, regionOptionSMEV3.ValueData);
                                 long? id = null;
 
                                     // Region option 161 set to "1" picks the SMEV 3 call; any
@@ -77,9 +77,9 @@ namespace GTNExpertService
                                 {
                                     if (car.PguId != null)
                                     {
-                                        var di = new EPGUCarRegistrationStatementDAO(uow).GetByPguId(car.PguId);
-                                        di.RequestResultFNS = $"Запрос принят в обработку#{id}";
-                                        di.RequestStatusCodeFNS = 1;
+                                        var statement = new EPGUCarRegistrationStatementDAO(uow).GetByPguId(car.PguId);
+                                        statement.RequestResultFNS = $"Запрос принят в обработку#{id}";
+                                        statement.RequestStatusCodeFNS = 1;
                                         uow.SaveChangesWithoutCheck();
                                     }
                                 }
@@ -96,9 +96,9 @@ namespace GTNExpertService
                                 {
                                     if (car.PguId != null)
                                     {
-                                        var di = new EPGUCarRegistrationStatementDAO(uow).GetByPguId(car.PguId);
-                                        di.RequestResultFNS = "Не предусмотрен";
-                                        di.RequestStatusCodeFNS = 4;
+                                        var statement = new EPGUCarRegistrationStatementDAO(uow).GetByPguId(car.PguId);
+                                        statement.RequestResultFNS = "Не предусмотрен";
+                                        statement.RequestStatusCodeFNS = 4;
                                         uow.SaveChangesWithoutCheck();
                                     }
                                 }
@@ -128,11 +128,11 @@ namespace GTNExpertService
                                     s += "пожалуйста заполните необходимые поля для запроса из ФНС.";
                                     if (car.PguId != null)
                                     {
-                                        var di = new EPGUCarRegistrationStatementDAO(uow).GetByPguId(car.PguId);
-                                        di.RequestResultFNS = string.Format("Ошибка{0}",
+                                        var statement = new EPGUCarRegistrationStatementDAO(uow).GetByPguId(car.PguId);
+                                        statement.RequestResultFNS = string.Format("Ошибка{0}",
                                                 s
                                             );
-                                        di.RequestStatusCodeFNS = 3;
+                                        statement.RequestStatusCodeFNS = 3;
                                         uow.SaveChangesWithoutCheck();
                                     }
                                 }
@@ -142,8 +142,8 @@ namespace GTNExpertService
                         {
                             if (car.JuridicalInn != null && car.JuridicalInn.Length == 10 && car.JuridicalOgrn != null && car.JuridicalOgrn.Length == 13)
                             {
-                                var sk = new RegionOptionDAO(uow).Get(68);
-                                var ws = new IS.GTNExpert.DAL.Common.SMEVServiceReference.SMEVServiceClient(_nameEndPoint, sk.ValueData);
+                                var regionOptionSMEV3 = new RegionOptionDAO(uow).Get(68);
+                                var ws = new IS.GTNExpert.DAL.Common.SMEVServiceReference.SMEVServiceClient(_nameEndPoint, regionOptionSMEV3.ValueData);
                                long? id = null;
 
                                     // The first argument (true here, false for individuals) tells
@@ -158,9 +158,9 @@ namespace GTNExpertService
                                 {
                                     if (car.PguId != null)
                                     {
-                                        var di = new EPGUCarRegistrationStatementDAO(uow).GetByPguId(car.PguId);
-                                        di.RequestResultFNS = $"Запрос принят в обработку#{id}";
-                                        di.RequestStatusCodeFNS = 1;
+                                        var statement = new EPGUCarRegistrationStatementDAO(uow).GetByPguId(car.PguId);
+                                        statement.RequestResultFNS = $"Запрос принят в обработку#{id}";
+                                        statement.RequestStatusCodeFNS = 1;
                                         uow.SaveChangesWithoutCheck();
                                     }
                                 }
@@ -192,11 +192,11 @@ namespace GTNExpertService
                                 
                                 if (car.PguId != null)
                                 {
-                                    var di = new EPGUCarRegistrationStatementDAO(uow).GetByPguId(car.PguId);
-                                    di.RequestResultFNS = string.Format("Ошибка{0}",
+                                    var statement = new EPGUCarRegistrationStatementDAO(uow).GetByPguId(car.PguId);
+                                    statement.RequestResultFNS = string.Format("Ошибка{0}",
                                             s
                                        );
-                                    di.RequestStatusCodeFNS = 3;
+                                    statement.RequestStatusCodeFNS = 3;
                                     uow.SaveChangesWithoutCheck();
                                 }
                             }
@@ -219,11 +219,11 @@ namespace GTNExpertService
             {
                 try
                 {
-                    foreach (var t in listClaim)
+                    foreach (var claimId in listClaim)
                     {
                         using (var uow = new UnitOfWork(ConnectionConsts.ConnectionStringServer))
                         {
-                            var ed = new EPGUCertificateIssueStatementDAO(uow).GetById(t);
+                            var statement = new EPGUCertificateIssueStatementDAO(uow).GetById(claimId);
                             // "0" means no auto inspector is set up. Clearing Current.Inspector
                             // makes the next check throw rather than keep the inspector left from
                             // an earlier claim.
@@ -247,11 +247,11 @@ namespace GTNExpertService
 
                             // Each request method catches and logs its own errors, so a failure in
                             // one does not stop the requests that follow for the same claim.
-                            CertificateRequest(ed);
-                            AdministrationRequest(ed);
-                            GibddRequest(ed);
-                            DeprivationInfoRequest(ed);
-                            USMTRequest(ed);
+                            CertificateRequest(statement);
+                            AdministrationRequest(statement);
+                            GibddRequest(statement);
+                            DeprivationInfoRequest(statement);
+                            USMTRequest(statement);
 
                         }
 
@@ -301,14 +301,14 @@ namespace GTNExpertService
 
                                 if (certificate.PguId != null)
                                 {
-                                    var di = new EPGUCertificateIssueStatementDAO(uow).GetByPguId(certificate.PguId);
-                                    di.RequestResultCertificate = "Запрос принят в обработку";
-                                    di.RequestStatusCodeCertificate = 1;
+                                    var statement = new EPGUCertificateIssueStatementDAO(uow).GetByPguId(certificate.PguId);
+                                    statement.RequestResultCertificate = "Запрос принят в обработку";
+                                    statement.RequestStatusCodeCertificate = 1;
                                     uow.SaveChangesWithoutCheck();
-                                    certificate = di;
+                                    certificate = statement;
                                 }
 
-                                    string cat = "";
+                                    string foundCategories = "";
                                     bool find = false;
                                     // Both sides drop spaces, quotes, apostrophes, *, (, ), -, _
                                     // and # and upper-case the rest, so "Ivanov Ivan Ivanovich"
@@ -321,7 +321,7 @@ namespace GTNExpertService
                                     // inspectorate filter compare each row with itself and the
                                     // search covers all inspectorates. SQL matches names only; the
                                     // birth date is checked in memory afterwards.
-                                    var drReader =
+                                    var foundCertificates =
                                         uow.ExecuteQuery<FoundPersonCert>(@"Select id, Categories, NameNew, BirthDate from (
                                 Select id, Categories,UPPER(
                                 REPLACE(REPLACE(REPLACE(REPLACE(REPLACE(REPLACE(REPLACE(REPLACE(REPLACE(Fullname,' ',''),'#',''),'_',''),'-',''),')',''),'(',''),'*',''),'""',''),'''','')) as NameNew,
@@ -352,17 +352,17 @@ namespace GTNExpertService
                                                 return false;
                                             }).ToList();
 
-                                    if (drReader.Count>0)
+                                    if (foundCertificates.Count>0)
                                     {
-                                        foreach (var item in drReader)
+                                        foreach (var item in foundCertificates)
                                         {
                                             // Each found certificate's Categories are added with a
                                             // trailing comma, for example "B,C" and "D" give
                                             // "B,C,D,". The later Contains(item + ",") checks
                                             // depend on that trailing comma. Without it the last
                                             // category of each row would never match.
-                                            cat += item.Categories;
-                                            cat += ",";
+                                            foundCategories += item.Categories;
+                                            foundCategories += ",";
                                         }
                                     }
                                     // A category is requested if any of its theory or practice
@@ -370,55 +370,55 @@ namespace GTNExpertService
                                     // the duplicates do no harm because the loop below stops at
                                     // the first match. The list order decides which category is
                                     // reported, with AI checked first and Эл.пр. last.
-                                    List<string> buf = new List<string>();
-                                    if (certificate.TheoryAI == true) buf.Add("AI");
-                                    if (certificate.PracticeAI == true) buf.Add("AI");
-                                    if (certificate.TheoryAII == true) buf.Add("AII");
-                                    if (certificate.PracticeAII == true) buf.Add("AII");
-                                    if (certificate.TheoryAIII == true) buf.Add("AIII");
-                                    if (certificate.PracticeAIII == true) buf.Add("AIII");
-                                    if (certificate.TheoryAIV == true) buf.Add("AIV");
-                                    if (certificate.PracticeAIV == true) buf.Add("AIV");
-                                    if (certificate.TheoryBOperationOfCar == true) buf.Add("B");
-                                    if (certificate.TheoryBSafeExploitation == true) buf.Add("B");
-                                    if (certificate.PracticeB == true) buf.Add("B");
-                                    if (certificate.TheoryCOperationOfCar == true) buf.Add("C");
-                                    if (certificate.TheoryCSafeExploitation == true) buf.Add("C");
-                                    if (certificate.PracticeC == true) buf.Add("C");
-                                    if (certificate.TheoryDOperationOfCar == true) buf.Add("D");
-                                    if (certificate.TheoryDSafeExploitation == true) buf.Add("D");
-                                    if (certificate.PracticeD == true) buf.Add("D");
-                                    if (certificate.TheoryEOperationOfCar == true) buf.Add("E");
-                                    if (certificate.TheoryESafeExploitation == true) buf.Add("E");
-                                    if (certificate.PracticeE == true) buf.Add("E");
-                                    if (certificate.TheoryFOperationOfCar == true) buf.Add("F");
-                                    if (certificate.TheoryFSafeExploitation == true) buf.Add("F");
-                                    if (certificate.PracticeF == true) buf.Add("F");
-                                    if (certificate.TheoryPDD == true) buf.Add("ПДД");
-                                    if (certificate.TheoryElectricDrive == true) buf.Add("Эл.пр.");
-                                    if (certificate.PracticeElectricDrive == true) buf.Add("Эл.пр.");
-                                    string cat2 = null;
-                                    foreach (var item in buf)
+                                    List<string> requestedCategories = new List<string>();
+                                    if (certificate.TheoryAI == true) requestedCategories.Add("AI");
+                                    if (certificate.PracticeAI == true) requestedCategories.Add("AI");
+                                    if (certificate.TheoryAII == true) requestedCategories.Add("AII");
+                                    if (certificate.PracticeAII == true) requestedCategories.Add("AII");
+                                    if (certificate.TheoryAIII == true) requestedCategories.Add("AIII");
+                                    if (certificate.PracticeAIII == true) requestedCategories.Add("AIII");
+                                    if (certificate.TheoryAIV == true) requestedCategories.Add("AIV");
+                                    if (certificate.PracticeAIV == true) requestedCategories.Add("AIV");
+                                    if (certificate.TheoryBOperationOfCar == true) requestedCategories.Add("B");
+                                    if (certificate.TheoryBSafeExploitation == true) requestedCategories.Add("B");
+                                    if (certificate.PracticeB == true) requestedCategories.Add("B");
+                                    if (certificate.TheoryCOperationOfCar == true) requestedCategories.Add("C");
+                                    if (certificate.TheoryCSafeExploitation == true) requestedCategories.Add("C");
+                                    if (certificate.PracticeC == true) requestedCategories.Add("C");
+                                    if (certificate.TheoryDOperationOfCar == true) requestedCategories.Add("D");
+                                    if (certificate.TheoryDSafeExploitation == true) requestedCategories.Add("D");
+                                    if (certificate.PracticeD == true) requestedCategories.Add("D");
+                                    if (certificate.TheoryEOperationOfCar == true) requestedCategories.Add("E");
+                                    if (certificate.TheoryESafeExploitation == true) requestedCategories.Add("E");
+                                    if (certificate.PracticeE == true) requestedCategories.Add("E");
+                                    if (certificate.TheoryFOperationOfCar == true) requestedCategories.Add("F");
+                                    if (certificate.TheoryFSafeExploitation == true) requestedCategories.Add("F");
+                                    if (certificate.PracticeF == true) requestedCategories.Add("F");
+                                    if (certificate.TheoryPDD == true) requestedCategories.Add("ПДД");
+                                    if (certificate.TheoryElectricDrive == true) requestedCategories.Add("Эл.пр.");
+                                    if (certificate.PracticeElectricDrive == true) requestedCategories.Add("Эл.пр.");
+                                    string matchedCategory = null;
+                                    foreach (var item in requestedCategories)
                                     {
                                         // Matching is by substring with a trailing comma, so a
                                         // short code can match the tail of a longer one: "AI," is
                                         // contained in "AII,". Requested AI therefore counts as
                                         // found when only AII is stored.
-                                        if (!string.IsNullOrEmpty(cat) && cat.Contains(item + ","))
+                                        if (!string.IsNullOrEmpty(foundCategories) && foundCategories.Contains(item + ","))
                                         {
                                             find = true;
-                                            cat2 = item;
+                                            matchedCategory = item;
                                             break;
                                         }
                                     }
 
                                     // The id is taken from the last matching row, not the first.
-                                    // When cat2 is null, cat2 + "," is just ",", so any row gives
-                                    // an id even though find stays false.
+                                    // When matchedCategory is null, matchedCategory + "," is just
+                                    // ",", so any row gives an id even though find stays false.
                                     long? id = null;
-                                    foreach (var item in drReader)
+                                    foreach (var item in foundCertificates)
                                     {
-                                        if ((item.Categories + ",").Contains(cat2 + ","))
+                                        if ((item.Categories + ",").Contains(matchedCategory + ","))
                                         {
                                             id = item.Id;
                                         }
@@ -434,9 +434,9 @@ namespace GTNExpertService
                                             if (!(certificate.RequestResultCertificate == "Удостоверений с данными категориями не найдено" &&
                                                   certificate.RequestStatusCodeCertificate ==2))
                                             {
-                                                var di = new EPGUCertificateIssueStatementDAO(uow).GetByPguId(certificate.PguId);
-                                                di.RequestResultCertificate = "Удостоверений с данными категориями не найдено";
-                                                di.RequestStatusCodeCertificate = 2;
+                                                var statement = new EPGUCertificateIssueStatementDAO(uow).GetByPguId(certificate.PguId);
+                                                statement.RequestResultCertificate = "Удостоверений с данными категориями не найдено";
+                                                statement.RequestStatusCodeCertificate = 2;
                                                 uow.SaveChangesWithoutCheck();
                                             }
                                         }
@@ -451,9 +451,9 @@ namespace GTNExpertService
                                             if (!(certificate.RequestResultCertificate == "Найдено удостоверение с данной категорией#" + id &&
                                                   certificate.RequestStatusCodeCertificate ==3))
                                             {
-                                                var di = new EPGUCertificateIssueStatementDAO(uow).GetByPguId(certificate.PguId);
-                                                di.RequestResultCertificate = "Найдено удостоверение с данной категорией#" + id;
-                                                di.RequestStatusCodeCertificate = 3;
+                                                var statement = new EPGUCertificateIssueStatementDAO(uow).GetByPguId(certificate.PguId);
+                                                statement.RequestResultCertificate = "Найдено удостоверение с данной категорией#" + id;
+                                                statement.RequestStatusCodeCertificate = 3;
                                                 uow.SaveChangesWithoutCheck();
                                             }
                                         }
@@ -467,9 +467,9 @@ namespace GTNExpertService
                                 // Unlike the other branches there is no PguId check here. For an
                                 // application with a null PguId, a failed lookup or a null result
                                 // goes to the outer catch and is logged.
-                                var di = new EPGUCertificateIssueStatementDAO(uow).GetByPguId(certificate.PguId);
-                                di.RequestResultCertificate = s;
-                                di.RequestStatusCodeCertificate = 3;
+                                var statement = new EPGUCertificateIssueStatementDAO(uow).GetByPguId(certificate.PguId);
+                                statement.RequestResultCertificate = s;
+                                statement.RequestStatusCodeCertificate = 3;
                                 uow.SaveChangesWithoutCheck();
                             }
                         }
@@ -477,9 +477,9 @@ namespace GTNExpertService
                         {
                             if (certificate.PguId != null)
                             {
-                                var di = new EPGUCertificateIssueStatementDAO(uow).GetByPguId(certificate.PguId);
-                                di.RequestResultCertificate = "Не предусмотрен";
-                                di.RequestStatusCodeCertificate = 4;
+                                var statement = new EPGUCertificateIssueStatementDAO(uow).GetByPguId(certificate.PguId);
+                                statement.RequestResultCertificate = "Не предусмотрен";
+                                statement.RequestStatusCodeCertificate = 4;
                                 uow.SaveChangesWithoutCheck();
                             }
                         }

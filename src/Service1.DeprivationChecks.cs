@@ -39,26 +39,26 @@ namespace GTNExpertService {
                     using (UnitOfWork dc = new UnitOfWork(ConnectionConsts.ConnectionStringServer))
                     {
                         var messages = "";
-                        var e1 = "";
-                        var e2 = "";
-                        var e3 = "";
+                        var surnameError = "";
+                        var firstNameError = "";
+                        var birthDateError = "";
 
                         // Surname, first name and birth date are all required. Each missing field
                         // adds its own line to the message.
                         if (string.IsNullOrWhiteSpace(certificate.PhysicalSurname))
                         {
-                            e1 = "Не заполнена фамилия"+Environment.NewLine;
+                            surnameError = "Не заполнена фамилия"+Environment.NewLine;
                         }
                         if (string.IsNullOrWhiteSpace(certificate.PhysicalFirstname))
                         {
-                            e2 = "Не заполнено имя" + Environment.NewLine;
+                            firstNameError = "Не заполнено имя" + Environment.NewLine;
                         }
                         if (!certificate.PhysicalBirthDate.HasValue)
                         {
-                            e3 = "Не заполнена дата рождения";
+                            birthDateError = "Не заполнена дата рождения";
                         }
 
-                        messages = e1 + e2 + e3;
+                        messages = surnameError + firstNameError + birthDateError;
                         if (!string.IsNullOrWhiteSpace(messages))
                         {
                             messages = "Пожалуйста заполните необходимые поля для запроса на лишение по адм. практике:" + Environment.NewLine + messages;
@@ -93,7 +93,7 @@ namespace GTNExpertService {
                             // "Ivanov-Petrov  Ivan" becomes "IVANOVPETROVIVAN". This C# chain and
                             // the SQL REPLACE chain must strip the same characters, or no stored
                             // name will match.
-                            long? person = dc.ExecuteQuery<FoundPerson>(@"Select Id, NameNew, BirthDate from (
+                            long? personId = dc.ExecuteQuery<FoundPerson>(@"Select Id, NameNew, BirthDate from (
                     Select
                     id,UPPER(
                     REPLACE(REPLACE(REPLACE(REPLACE(REPLACE(REPLACE(REPLACE(REPLACE(REPLACE(Name,' ',''),'#',''),'_',''),'-',''),')',''),'(',''),'*',''),'""',''),'''','')) as NameNew,
@@ -102,11 +102,11 @@ namespace GTNExpertService {
                 where p.NameNew={0}", newName, null).ToList().Where(x => x.NameNew == newName && x.BirthDate == certificate.PhysicalBirthDate).Select(x => x.Id).FirstOrDefault();
 
                             bool administrativeViolationExist = false;
-                            long? lastStealingId = null;
+                            long? administrativeViolationId = null;
 
-                            if (person != null)
+                            if (personId != null)
                             {
-                                var p = new PersonViewDAO(dc).GetById(person.Value);
+                                var p = new PersonViewDAO(dc).GetById(personId.Value);
 
                                 if (p.IsDeprivation == true)
                                 {
@@ -121,12 +121,12 @@ namespace GTNExpertService {
                                     if (administrativeViolation != null)
                                     {
                                         administrativeViolationExist = true;
-                                        lastStealingId = administrativeViolation.Id;
+                                        administrativeViolationId = administrativeViolation.Id;
                                     }
                                     else
                                     {
                                         administrativeViolationExist = false;
-                                        lastStealingId = null;
+                                        administrativeViolationId = null;
                                     }
                                 }
                             }
@@ -151,10 +151,10 @@ namespace GTNExpertService {
                                     // The found record's Id goes after '#' so the status text
                                     // points at the violation itself. The write is skipped when
                                     // text and code already match.
-                                    if (certificate.RequestResultAdministration != "Есть лишение по адм. практике#" + lastStealingId || certificate.RequestStatusCodeAdministration != 3)
+                                    if (certificate.RequestResultAdministration != "Есть лишение по адм. практике#" + administrativeViolationId || certificate.RequestStatusCodeAdministration != 3)
                                     {
                                         var certificateStatement = new EPGUCertificateIssueStatementDAO(dc).GetByPguId(certificate.PguId);
-                                        certificateStatement.RequestResultAdministration = "Есть лишение по адм. практике#" + lastStealingId;
+                                        certificateStatement.RequestResultAdministration = "Есть лишение по адм. практике#" + administrativeViolationId;
                                         certificateStatement.RequestStatusCodeAdministration = 3;
                                         dc.SaveChangesWithoutCheck();
                                     }
@@ -193,24 +193,24 @@ namespace GTNExpertService {
                     using (UnitOfWork dc = new UnitOfWork(ConnectionConsts.ConnectionStringServer))
                     {
                         var messages = "";
-                        var e1 = "";
-                        var e2 = "";
-                        var e3 = "";
+                        var surnameError = "";
+                        var firstNameError = "";
+                        var birthDateError = "";
 
                         if (string.IsNullOrWhiteSpace(certificate.PhysicalSurname))
                         {
-                            e1 = "Не заполнена фамилия" + Environment.NewLine;
+                            surnameError = "Не заполнена фамилия" + Environment.NewLine;
                         }
                         if (string.IsNullOrWhiteSpace(certificate.PhysicalFirstname))
                         {
-                            e2 = "Не заполнено имя" + Environment.NewLine;
+                            firstNameError = "Не заполнено имя" + Environment.NewLine;
                         }
                         if (!certificate.PhysicalBirthDate.HasValue)
                         {
-                            e3 = "Не заполнена дата рождения";
+                            birthDateError = "Не заполнена дата рождения";
                         }
 
-                        messages = e1 + e2 + e3;
+                        messages = surnameError + firstNameError + birthDateError;
                         if (!string.IsNullOrWhiteSpace(messages))
                         {
                             messages = "Пожалуйста заполните необходимые поля для запроса по матер. ГИБДД:" + Environment.NewLine + messages;
@@ -227,13 +227,13 @@ namespace GTNExpertService {
                                 certificate = certificateStatement;
                             }
 
-                            var exUser = false;
+                            var deprivationFound = false;
 
                             // The middle name clause is added only when a middle name is given, so
                             // an applicant without one matches records with any middle name.
                             // Comparison is case-insensitive, and the birth date must match
                             // exactly.
-                            var users = dc.ExecuteQuery<GibddDeprivation>(@"Select p.* from GibddDeprivationSet p
+                            var deprivations = dc.ExecuteQuery<GibddDeprivation>(@"Select p.* from GibddDeprivationSet p
                                 where UPPER(p.Surname)=UPPER({0}) AND UPPER(p.Firstname)=UPPER({1})" +
                                 (certificate.PhysicalMiddlename != null ? "AND UPPER(p.Middlename)=UPPER({2})" : "")
                                 + " AND p.BirthDate={3}",
@@ -243,18 +243,18 @@ namespace GTNExpertService {
                                     certificate.PhysicalBirthDate).ToList();
 
                             // An empty list means no deprivation was found and gives code 2.
-                            if (users != null)
+                            if (deprivations != null)
                             {
-                                if (users.Count > 0)
+                                if (deprivations.Count > 0)
                                 {
-                                    exUser = true;
+                                    deprivationFound = true;
                                 }
                             }
 
                             // Only the first matching record's Id is recorded when several match.
-                            var gibddDeprId = exUser ? users.First().Id : (long?)null;
+                            var gibddDeprId = deprivationFound ? deprivations.First().Id : (long?)null;
 
-                            if (exUser == false)
+                            if (deprivationFound == false)
                             {
                                 if (certificate.PguId != null)
                                 {
@@ -312,24 +312,24 @@ namespace GTNExpertService {
                     using (UnitOfWork dc = new UnitOfWork(ConnectionConsts.ConnectionStringServer))
                     {
                         var messages = "";
-                        var e1 = "";
-                        var e2 = "";
-                        var e3 = "";
+                        var surnameError = "";
+                        var firstNameError = "";
+                        var birthDateError = "";
 
                         if (string.IsNullOrWhiteSpace(certificate.PhysicalSurname))
                         {
-                            e1 = "Не заполнена фамилия" + Environment.NewLine;
+                            surnameError = "Не заполнена фамилия" + Environment.NewLine;
                         }
                         if (string.IsNullOrWhiteSpace(certificate.PhysicalFirstname))
                         {
-                            e2 = "Не заполнено имя" + Environment.NewLine;
+                            firstNameError = "Не заполнено имя" + Environment.NewLine;
                         }
                         if (!certificate.PhysicalBirthDate.HasValue)
                         {
-                            e3 = "Не заполнена дата рождения";
+                            birthDateError = "Не заполнена дата рождения";
                         }
 
-                        messages = e1 + e2 + e3;
+                        messages = surnameError + firstNameError + birthDateError;
                         if (!string.IsNullOrWhiteSpace(messages))
                         {
                             messages = "Пожалуйста заполните необходимые поля для запроса МВД:" + Environment.NewLine + messages;
@@ -346,11 +346,11 @@ namespace GTNExpertService {
                             }
 
                             // The endpoint address comes from region option 68's ValueData.
-                            var regionoption = new RegionOptionDAO(dc).Get(68L);
+                            var regionOptionSMEV3 = new RegionOptionDAO(dc).Get(68L);
                             // The request goes out with incoming false and no user or
                             // certificate-issue Id. A missing licence number or document number is
                             // sent as an empty string instead of null.
-                            var guid = new SMEVServiceClient(_nameEndPoint, regionoption.ValueData).
+                            var questionId = new SMEVServiceClient(_nameEndPoint, regionOptionSMEV3.ValueData).
                                         RequestAdministrativeViolation(incoming: false,
                                             inspectorId: IS.GTNExpert.Platform.DAL.Common.Current.Inspector_Id,
                                             userId: null,
@@ -364,41 +364,41 @@ namespace GTNExpertService {
                                             docSeria: certificate.PhysicalIdentityDocumentNumber != null ? certificate.PhysicalIdentityDocumentNumber : "",
                                             regNumber: "",
                                             docType: "");
-                            // The returned guid is used to read back the stored question at once.
-                            // If q3 is null, no branch runs and the status stays at "accepted"
+                            // The returned id is used to read back the stored question at once.
+                            // If question is null, no branch runs and the status stays at "accepted"
                             // with code 1.
-                            var q3 = new SMEVQuestionDAO(dc).GetById(guid);
-                            if (q3 != null && q3.IsGotResult)
+                            var question = new SMEVQuestionDAO(dc).GetById(questionId);
+                            if (question != null && question.IsGotResult)
                             {
                                 // The outcome is chosen by substring matching on the reply's short
                                 // text. The first branch wins: "Оконченное лишение" counts as no
                                 // deprivation, so these phrases must not overlap with "Действующее
                                 // лишение" checked next. Any other text with a result is stored as
                                 // an error.
-                                if (q3.ShortResultText.Contains("Лишение отсутствует") || q3.ShortResultText.Contains("Лишения отсутствуют") || q3.ShortResultText.Contains("Постановления по данному лицу не найдены") || q3.ShortResultText.Contains("Оконченное лишение"))
+                                if (question.ShortResultText.Contains("Лишение отсутствует") || question.ShortResultText.Contains("Лишения отсутствуют") || question.ShortResultText.Contains("Постановления по данному лицу не найдены") || question.ShortResultText.Contains("Оконченное лишение"))
                                 {
                                     if (certificate.PguId != null)
                                     {
                                         // The question Id is appended so the status can be traced
                                         // to the SMEV question. Rewriting happens only when text
                                         // or code differ.
-                                        if (certificate.RequestResultDeprivation != "Лишения отсутствуют#" + q3.Id || certificate.RequestStatusCodeDeprivation != 2)
+                                        if (certificate.RequestResultDeprivation != "Лишения отсутствуют#" + question.Id || certificate.RequestStatusCodeDeprivation != 2)
                                         {
                                             var certificateStatement = new EPGUCertificateIssueStatementDAO(dc).GetByPguId(certificate.PguId);
-                                            certificateStatement.RequestResultDeprivation = "Лишения отсутствуют#" + q3.Id;
+                                            certificateStatement.RequestResultDeprivation = "Лишения отсутствуют#" + question.Id;
                                             certificateStatement.RequestStatusCodeDeprivation = 2;
                                             dc.SaveChangesWithoutCheck();
                                         }
                                     }
                                 }
-                                else if (q3.ShortResultText.Contains("Действующее лишение"))
+                                else if (question.ShortResultText.Contains("Действующее лишение"))
                                 {
                                     if (certificate.PguId != null)
                                     {
-                                        if (certificate.RequestResultDeprivation != "Действующее лишение#" + q3.Id || certificate.RequestStatusCodeDeprivation != 3)
+                                        if (certificate.RequestResultDeprivation != "Действующее лишение#" + question.Id || certificate.RequestStatusCodeDeprivation != 3)
                                         {
                                             var certificateStatement = new EPGUCertificateIssueStatementDAO(dc).GetByPguId(certificate.PguId);
-                                            certificateStatement.RequestResultDeprivation = "Действующее лишение#" + q3.Id;
+                                            certificateStatement.RequestResultDeprivation = "Действующее лишение#" + question.Id;
                                             certificateStatement.RequestStatusCodeDeprivation = 3;
                                             dc.SaveChangesWithoutCheck();
                                         }
@@ -408,19 +408,19 @@ namespace GTNExpertService {
                                 {
                                     if (certificate.PguId != null)
                                     {
-                                        if (certificate.RequestResultDeprivation != "При запросе возникла ошибка#" + q3.Id || certificate.RequestStatusCodeDeprivation != 3)
+                                        if (certificate.RequestResultDeprivation != "При запросе возникла ошибка#" + question.Id || certificate.RequestStatusCodeDeprivation != 3)
                                         {
                                             var certificateStatement = new EPGUCertificateIssueStatementDAO(dc).GetByPguId(certificate.PguId);
-                                            certificateStatement.RequestResultDeprivation = "При запросе возникла ошибка#" + q3.Id;
+                                            certificateStatement.RequestResultDeprivation = "При запросе возникла ошибка#" + question.Id;
                                             certificateStatement.RequestStatusCodeDeprivation = 3;
                                             dc.SaveChangesWithoutCheck();
                                         }
                                     }
                                 }
                             }
-                            else if (q3 != null && !q3.IsGotResult)
+                            else if (question != null && !question.IsGotResult)
                             {
-                                if (q3.ShortResultText.Contains("Ошибка"))
+                                if (question.ShortResultText.Contains("Ошибка"))
                                 {
                                     if (certificate.PguId != null)
                                     {
@@ -428,10 +428,10 @@ namespace GTNExpertService {
                                         // to point at, so the full ResultText goes into the
                                         // status. Otherwise the Id follows '#'. For example, Id 0
                                         // gives "Ошибка: <text>", and Id 57 gives "Ошибка#57".
-                                        if (certificate.RequestResultDeprivation != "Ошибка" + (q3.Id == 0 ? ": " + q3.ResultText : "#" + q3.Id) || certificate.RequestStatusCodeDeprivation != 3)
+                                        if (certificate.RequestResultDeprivation != "Ошибка" + (question.Id == 0 ? ": " + question.ResultText : "#" + question.Id) || certificate.RequestStatusCodeDeprivation != 3)
                                         {
                                             var certificateStatement = new EPGUCertificateIssueStatementDAO(dc).GetByPguId(certificate.PguId);
-                                            certificateStatement.RequestResultDeprivation = "Ошибка" + (q3.Id == 0 ? ": " + q3.ResultText : "#" + q3.Id);
+                                            certificateStatement.RequestResultDeprivation = "Ошибка" + (question.Id == 0 ? ": " + question.ResultText : "#" + question.Id);
                                             certificateStatement.RequestStatusCodeDeprivation = 3;
                                             dc.SaveChangesWithoutCheck();
                                         }
@@ -444,10 +444,10 @@ namespace GTNExpertService {
                                     // pick up the result.
                                     if (certificate.PguId != null)
                                     {
-                                        if (certificate.RequestResultDeprivation != "Запрос принят в обработку#" + q3.Id || certificate.RequestStatusCodeDeprivation != 1)
+                                        if (certificate.RequestResultDeprivation != "Запрос принят в обработку#" + question.Id || certificate.RequestStatusCodeDeprivation != 1)
                                         {
                                             var certificateStatement = new EPGUCertificateIssueStatementDAO(dc).GetByPguId(certificate.PguId);
-                                            certificateStatement.RequestResultDeprivation = "Запрос принят в обработку#" + q3.Id;
+                                            certificateStatement.RequestResultDeprivation = "Запрос принят в обработку#" + question.Id;
                                             certificateStatement.RequestStatusCodeDeprivation = 1;
                                             dc.SaveChangesWithoutCheck();
                                         }

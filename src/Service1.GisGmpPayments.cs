@@ -112,18 +112,18 @@ namespace GTNExpertService
                             // '#'.
                             if (certificate.PguId != null)
                             {
-                                EPGUCertificateIssueStatement EPGUCertificateIssueStatement = new EPGUCertificateIssueStatementDAO(unitOfWork).GetByPguId(certificate.PguId);
-                                EPGUCertificateIssueStatement.RequestResultUSMT = "Запрос принят в обработку#" + informationMessage.Id.ToString();
-                                EPGUCertificateIssueStatement.RequestStatusCodeUSMT = 1;
+                                EPGUCertificateIssueStatement statement = new EPGUCertificateIssueStatementDAO(unitOfWork).GetByPguId(certificate.PguId);
+                                statement.RequestResultUSMT = "Запрос принят в обработку#" + informationMessage.Id.ToString();
+                                statement.RequestStatusCodeUSMT = 1;
 
                                 unitOfWork.SaveChangesWithoutCheck();
                             }
                         }
                         else
                         {
-                            EPGUCertificateIssueStatement EPGUCertificateIssueStatement = new EPGUCertificateIssueStatementDAO(unitOfWork).GetByPguId(certificate.PguId);
-                            EPGUCertificateIssueStatement.RequestResultUSMT = validateResult;
-                            EPGUCertificateIssueStatement.RequestStatusCodeUSMT = 3;
+                            EPGUCertificateIssueStatement statement = new EPGUCertificateIssueStatementDAO(unitOfWork).GetByPguId(certificate.PguId);
+                            statement.RequestResultUSMT = validateResult;
+                            statement.RequestStatusCodeUSMT = 3;
 
                             unitOfWork.SaveChangesWithoutCheck();
                         }
@@ -208,16 +208,16 @@ namespace GTNExpertService
 
                         unitOfWork = new UnitOfWork(ConnectionConsts.ConnectionStringServer);
 
-                        var regionOption80 = new RegionOptionDAO(unitOfWork).Get(79);
+                        var regionOptionLastEndDate = new RegionOptionDAO(unitOfWork).Get(79);
                         // Option 79 holds the end of the last loaded window and becomes the start
                         // of this run; option 80 is the window length in minutes. If either fails
                         // to parse, nothing is queried and the run reports a settings error
                         // instead.
-                        if (int.TryParse(new RegionOptionDAO(unitOfWork).Get(80).ValueData, out int intervalPeriodQueryMinuteFromOption80) && DateTime.TryParse(regionOption80.ValueData, out DateTime endDateQueryFromOption80))
+                        if (int.TryParse(new RegionOptionDAO(unitOfWork).Get(80).ValueData, out int intervalPeriodQueryMinuteFromOption80) && DateTime.TryParse(regionOptionLastEndDate.ValueData, out DateTime endDateQueryFromOption79))
                         {
                             try
                             {
-                                DateTime beginDateQuery = endDateQueryFromOption80;
+                                DateTime beginDateQuery = endDateQueryFromOption79;
                                 DateTime currentDT = DateTime.Now;
                                 List<GISGMPPayment> response = new List<GISGMPPayment>();
                                 List<GISGMPQuittance> quittancesResponse = new List<GISGMPQuittance>();
@@ -301,7 +301,7 @@ namespace GTNExpertService
                                             countGISGMPPayments += response.Count;
 
                                             _GISGMPQueryStatistic.PaymentCountQueries++;
-                                            foreach (GISGMPPayment Payment in response)
+                                            foreach (GISGMPPayment payment in response)
                                             {
                                                 // Each payment is saved in its own unit of work, so
                                                 // a payment that fails does not undo the ones before
@@ -309,7 +309,7 @@ namespace GTNExpertService
                                                 // store some payments again.
                                                 using (UnitOfWork unitOfWorkForPayment = new UnitOfWork(false))
                                                 {
-                                                    GISGMPPayment gisgmpPayment = new GISGMPPaymentDAO(unitOfWorkForPayment).CreateGISGMPPayment(unitOfWorkForPayment, Payment);
+                                                    GISGMPPayment gisgmpPayment = new GISGMPPaymentDAO(unitOfWorkForPayment).CreateGISGMPPayment(unitOfWorkForPayment, payment);
                                                     unitOfWorkForPayment.SaveChanges();
 
                                                     // Option 207 set to "1" turns on matching each saved

@@ -49,7 +49,7 @@ namespace GTNExpertService
                 Helper.WriteTextToBase(Helper.Serialize(this.gisgmpChargesStatistics), (int)WindowsGTNExpertServiceStateConst.GisGmpCharges, this.eventLog1, null, null);
                 IS.GTNExpert.DAL.Common.RegionOptionDAO dao = new IS.GTNExpert.DAL.Common.RegionOptionDAO(uow);
                 string valueData = dao.Get(371L)?.ValueData;
-                IS.GTNExpert.DAL.GISGMP.GISGMPChargeDAO dao2 = new IS.GTNExpert.DAL.GISGMP.GISGMPChargeDAO(uow);
+                IS.GTNExpert.DAL.GISGMP.GISGMPChargeDAO chargeDao = new IS.GTNExpert.DAL.GISGMP.GISGMPChargeDAO(uow);
                 int days;
                 // A missing or non-numeric option value falls back to a 7-day window for selecting
                 // unsent charges.
@@ -57,8 +57,8 @@ namespace GTNExpertService
                 {
                     days = 7;
                 }
-                List<IS.GTNExpert.Core.Data.GISGMPCharge> list = dao2.GetFromPguNotSended(days);
-                string str3 = dao.Get(0xdd).ValueData;
+                List<IS.GTNExpert.Core.Data.GISGMPCharge> list = chargeDao.GetFromPguNotSended(days);
+                string gisGmpVersionSMEV = dao.Get(0xdd).ValueData;
                 resultText = string.Empty;
                 IS.GTNExpert.DAL.SMEV.SMEVAgent agent = new IS.GTNExpert.DAL.SMEV.SMEVAgent(false);
                 IS.GTNExpert.Core.Data.SMEVQuestion answer = new IS.GTNExpert.Core.Data.SMEVQuestion();
@@ -71,35 +71,35 @@ namespace GTNExpertService
                 }
                 if (list.Count > 0)
                 {
-                    int num2 = 0;
-                    int num3 = 0;
+                    int sentCount = 0;
+                    int errorCount = 0;
                     foreach (IS.GTNExpert.Core.Data.GISGMPCharge charge in list)
                     {
                         try
                         {
-                            bool? nullable = null;
-                            IS.GTNExpert.BLL.EPGU.EPGUStatementViewBLL ebll = new IS.GTNExpert.BLL.EPGU.EPGUStatementViewBLL(Current.UserRights, uow);
-                            IS.GTNExpert.Core.Data.EPGUStatementView epgu = ebll.GetByPguId(charge.PguId);
-                            bool view = ebll.CheckEndStatus(epgu, Current.RegionCode, false);
+                            bool? isSent = null;
+                            IS.GTNExpert.BLL.EPGU.EPGUStatementViewBLL statementViewBll = new IS.GTNExpert.BLL.EPGU.EPGUStatementViewBLL(Current.UserRights, uow);
+                            IS.GTNExpert.Core.Data.EPGUStatementView statementView = statementViewBll.GetByPguId(charge.PguId);
+                            bool isEndStatus = statementViewBll.CheckEndStatus(statementView, Current.RegionCode, false);
                             // Which AddCharge path runs depends on the SMEV version string read
                             // from option 0xdd. In the other path a charge whose ChangeStatusText
                             // contains "в обработке" is not sent.
-                            if (IS.Core.Data.GISGMPHelper.CheckVersionGisGmpFromVersionSmev(str3, true, false, false))
+                            if (IS.Core.Data.GISGMPHelper.CheckVersionGisGmpFromVersionSmev(gisGmpVersionSMEV, true, false, false))
                             {
-                                // When the application has reached its end status (view is true),
-                                // no callback is passed, so the application is not moved to the
-                                // waiting-for-payment status.
-                                nullable = new bool?(agent.AddCharge(charge, view ? null : new CreateEpguStatus8WithSend(IS.GTNExpert.DAL.GISGMP.GISGMPChargeDAO.SetStatusWaitForPayment)));
+                                // When the application has reached its end status (isEndStatus is
+                                // true), no callback is passed, so the application is not moved to
+                                // the waiting-for-payment status.
+                                isSent = new bool?(agent.AddCharge(charge, isEndStatus ? null : new CreateEpguStatus8WithSend(IS.GTNExpert.DAL.GISGMP.GISGMPChargeDAO.SetStatusWaitForPayment)));
                             }
                             else if (!charge.ChangeStatusText.Contains("в обработке"))
                             {
-                                nullable = new bool?(agent.AddCharge(charge, view ? null : new CreateEpguStatus8WithSend(IS.GTNExpert.DAL.GISGMP.GISGMPChargeDAO.SetStatusWaitForPayment)));
+                                isSent = new bool?(agent.AddCharge(charge, isEndStatus ? null : new CreateEpguStatus8WithSend(IS.GTNExpert.DAL.GISGMP.GISGMPChargeDAO.SetStatusWaitForPayment)));
                             }
-                            // Counters and the progress state are updated only when nullable holds
+                            // Counters and the progress state are updated only when isSent holds
                             // true.
-                            if ((nullable.HasValue && nullable.Value))
+                            if ((isSent.HasValue && isSent.Value))
                             {
-                                num2++;
+                                sentCount++;
                                 // A charge with no IsFromPgu value is counted as a regular charge,
                                 // the same as false.
                                 if (charge.IsFromPgu.HasValue)
@@ -120,11 +120,11 @@ namespace GTNExpertService
                                 this.gisgmpChargesStatistics.TotalCount++;
                                 if (!string.IsNullOrWhiteSpace(this.gisgmpChargesStatistics.Error))
                                 {
-                                    this.gisgmpChargesStatistics.State = string.Format("Идёт отправка начислений. Отправлено {0} из {1}. {2} с ошибкой", num2, list.Count, num3);
+                                    this.gisgmpChargesStatistics.State = string.Format("Идёт отправка начислений. Отправлено {0} из {1}. {2} с ошибкой", sentCount, list.Count, errorCount);
                                 }
                                 else
                                 {
-                                    this.gisgmpChargesStatistics.State = string.Format("Идёт отправка начислений. Отправлено {0} из {1}.", num2, list.Count);
+                                    this.gisgmpChargesStatistics.State = string.Format("Идёт отправка начислений. Отправлено {0} из {1}.", sentCount, list.Count);
                                 }
                                 Helper.WriteTextToBase(Helper.Serialize(this.gisgmpChargesStatistics), (int)WindowsGTNExpertServiceStateConst.GisGmpCharges, this.eventLog1, null, null);
                                 // A 5000 ms pause follows each sent charge, and each failed one,
@@ -137,7 +137,7 @@ namespace GTNExpertService
                             // One failing charge does not stop the loop. It is counted, logged to
                             // the event log and the stored statistics, and the next charge is
                             // tried.
-                            num3++;
+                            errorCount++;
                             if (charge.IsFromPgu.HasValue)
                             {
                                 if (charge.IsFromPgu.Value)
@@ -161,24 +161,24 @@ namespace GTNExpertService
                             this.eventLog1.WriteEntry("StatisticGisGmpCharges: " + Helper.GetFullMessage(exception) + " charge.BillSupplierBillID :" + charge.BillSupplierBillID, EventLogEntryType.Error, (int)WindowsGTNExpertServiceStateConst.GisGmpCharges);
                             if (!string.IsNullOrWhiteSpace(this.gisgmpChargesStatistics.Error))
                             {
-                                this.gisgmpChargesStatistics.State = string.Format("Идёт отправка начислений. Отправлено {0} из {1}. {2} с ошибкой", num2, list.Count, num3);
+                                this.gisgmpChargesStatistics.State = string.Format("Идёт отправка начислений. Отправлено {0} из {1}. {2} с ошибкой", sentCount, list.Count, errorCount);
                             }
                             else
                             {
-                                this.gisgmpChargesStatistics.State = string.Format("Идёт отправка начислений. Отправлено {0} из {1}.", num2, list.Count);
+                                this.gisgmpChargesStatistics.State = string.Format("Идёт отправка начислений. Отправлено {0} из {1}.", sentCount, list.Count);
                             }
-                            string str4 = Helper.Serialize(this.gisgmpChargesStatistics);
+                            string serializedStatistics = Helper.Serialize(this.gisgmpChargesStatistics);
                             // Error is cut so that the serialized statistics, measured here before
                             // the new error text is added, stay within maxLength. For example,
                             // with maxLength 4000 and 900 characters of serialized state, at most
                             // 3100 characters of resultText are kept. The serialized state already
                             // holds the previous Error, so the room shrinks as errors pile up.
-                            this.gisgmpChargesStatistics.Error = (resultText.Length > (this.maxLength - str4.Length)) ? resultText.Substring(0, this.maxLength - str4.Length) : resultText;
+                            this.gisgmpChargesStatistics.Error = (resultText.Length > (this.maxLength - serializedStatistics.Length)) ? resultText.Substring(0, this.maxLength - serializedStatistics.Length) : resultText;
                             Helper.WriteTextToBase(Helper.Serialize(this.gisgmpChargesStatistics), (int)WindowsGTNExpertServiceStateConst.GisGmpCharges, this.eventLog1, null, null);
                             Thread.Sleep(0x1388);
                         }
                     }
-                    string state = string.IsNullOrWhiteSpace(this.gisgmpChargesStatistics.Error) ? "Выполнено." : ("Выполнено. " + num3.ToString() + " с ошибками.");
+                    string state = string.IsNullOrWhiteSpace(this.gisgmpChargesStatistics.Error) ? "Выполнено." : ("Выполнено. " + errorCount.ToString() + " с ошибками.");
                     // The final status is written on its own thread so this method can go straight
                     // into its sleep. The lambda captures the local state string and the shared
                     // statistics object, so later changes to that object before the write may show
@@ -244,9 +244,9 @@ namespace GTNExpertService
                                     // automatically.
                                     loader.isDeleteCertificate = false;
                                     Helper.PrintLog(string.Format("{0:dd.MM.yyyy в HH:mm:ss} Поиск удаленных записей УДОСТОВЕРЕНИЯ: ", DateTime.Now), this.eventLog1);
-                                    List<IS.GTNExpert.Platform.Core.Data.USMTDeletedRecordsView> uSMTDeletedRecordsView = dao.GetWithFilter(null, false, false, false, true, false, false, false, false, false, false, null, true);
+                                    List<IS.GTNExpert.Platform.Core.Data.USMTDeletedRecordsView> deletedCertificates = dao.GetWithFilter(null, false, false, false, true, false, false, false, false, false, false, null, true);
                                     Helper.PrintLog(string.Format("{0:dd.MM.yyyy в HH:mm:ss} Поиск удаленных записей ВРЕМЕН. УДОСТОВЕРЕНИЯ: ", DateTime.Now), this.eventLog1);
-                                    List<IS.GTNExpert.Platform.Core.Data.USMTDeletedRecordsView> uSMTDeletedRecordsView2 = dao.GetWithFilter(null, false, false, false, false, true, false, false, false, false, false, null, true);
+                                    List<IS.GTNExpert.Platform.Core.Data.USMTDeletedRecordsView> deletedTempCertificates = dao.GetWithFilter(null, false, false, false, false, true, false, false, false, false, false, null, true);
 
                                     // The option is set to DeleteRecords and saved before marking.
                                     // In the regular pass this value stops certificate records
@@ -255,42 +255,42 @@ namespace GTNExpertService
                                     uow.SaveChanges();
                                     // GetWithFilter results may be null or empty, and
                                     // MarkForSending is called only for non-empty lists.
-                                    if(uSMTDeletedRecordsView != null && uSMTDeletedRecordsView.Count > 0)
+                                    if(deletedCertificates != null && deletedCertificates.Count > 0)
                                     {
-                                        dao.MarkForSending(uSMTDeletedRecordsView, reasonRemoval, worker, true);
+                                        dao.MarkForSending(deletedCertificates, reasonRemoval, worker, true);
                                     }
-                                    if (uSMTDeletedRecordsView2 != null && uSMTDeletedRecordsView2.Count > 0)
+                                    if (deletedTempCertificates != null && deletedTempCertificates.Count > 0)
                                     {
-                                        dao.MarkForSending(uSMTDeletedRecordsView2, reasonRemoval, worker, true);
+                                        dao.MarkForSending(deletedTempCertificates, reasonRemoval, worker, true);
                                     }
                                 }
                                 else if (!loader.isEndDelete)
                                 {
                                     Helper.PrintLog(string.Format("{0:dd.MM.yyyy в HH:mm:ss} Поиск удаленных записей: ", DateTime.Now), this.eventLog1);
                                     Helper.PrintLog(string.Format("{0:dd.MM.yyyy в HH:mm:ss} Поиск удаленных записей МАШИНЫ: ", DateTime.Now), this.eventLog1);
-                                    List<IS.GTNExpert.Platform.Core.Data.USMTDeletedRecordsView> uSMTDeletedRecordsView = dao.GetWithFilter(null, true, false, false, false, false, false, false, false, false, false, null, true);
+                                    List<IS.GTNExpert.Platform.Core.Data.USMTDeletedRecordsView> deletedCars = dao.GetWithFilter(null, true, false, false, false, false, false, false, false, false, false, null, true);
                                     Helper.PrintLog(string.Format("{0:dd.MM.yyyy в HH:mm:ss} Поиск удаленных записей ВРЕМЕН. РЕГИСТРАЦИЯ: ", DateTime.Now), this.eventLog1);
-                                    List<IS.GTNExpert.Platform.Core.Data.USMTDeletedRecordsView> uSMTDeletedRecordsView2 = dao.GetWithFilter(null, false, true, false, false, false, false, false, false, false, false, null, true);
+                                    List<IS.GTNExpert.Platform.Core.Data.USMTDeletedRecordsView> deletedTempRegistrations = dao.GetWithFilter(null, false, true, false, false, false, false, false, false, false, false, null, true);
                                     Helper.PrintLog(string.Format("{0:dd.MM.yyyy в HH:mm:ss} Поиск удаленных записей АДМ. ПРАКТИКА: ", DateTime.Now), this.eventLog1);
-                                    List<IS.GTNExpert.Platform.Core.Data.USMTDeletedRecordsView> uSMTDeletedRecordsView3 = dao.GetWithFilter(null, false, false, true, false, false, false, false, false, false, false, null, true);
+                                    List<IS.GTNExpert.Platform.Core.Data.USMTDeletedRecordsView> deletedAdmPractice = dao.GetWithFilter(null, false, false, true, false, false, false, false, false, false, false, null, true);
                                     Helper.PrintLog(string.Format("{0:dd.MM.yyyy в HH:mm:ss} Поиск удаленных записей СПЕЦПРОДУКЦИЯ: ", DateTime.Now), this.eventLog1);
-                                    List<IS.GTNExpert.Platform.Core.Data.USMTDeletedRecordsView> uSMTDeletedRecordsView4 = dao.GetWithFilter(null, false, false, false, false, false, true, false, false, false, false, null, true);
+                                    List<IS.GTNExpert.Platform.Core.Data.USMTDeletedRecordsView> deletedSpecialDocuments = dao.GetWithFilter(null, false, false, false, false, false, true, false, false, false, false, null, true);
                                     
-                                    if (uSMTDeletedRecordsView != null && uSMTDeletedRecordsView.Count > 0)
+                                    if (deletedCars != null && deletedCars.Count > 0)
                                     {
-                                        dao.MarkForSending(uSMTDeletedRecordsView, reasonRemoval, worker, true);
+                                        dao.MarkForSending(deletedCars, reasonRemoval, worker, true);
                                     }
-                                    if (uSMTDeletedRecordsView2 != null && uSMTDeletedRecordsView2.Count > 0)
+                                    if (deletedTempRegistrations != null && deletedTempRegistrations.Count > 0)
                                     {
-                                        dao.MarkForSending(uSMTDeletedRecordsView2, reasonRemoval, worker, true);
+                                        dao.MarkForSending(deletedTempRegistrations, reasonRemoval, worker, true);
                                     }
-                                    if (uSMTDeletedRecordsView3 != null && uSMTDeletedRecordsView3.Count > 0)
+                                    if (deletedAdmPractice != null && deletedAdmPractice.Count > 0)
                                     {
-                                        dao.MarkForSending(uSMTDeletedRecordsView3, reasonRemoval, worker, true);
+                                        dao.MarkForSending(deletedAdmPractice, reasonRemoval, worker, true);
                                     }
-                                    if (uSMTDeletedRecordsView4 != null && uSMTDeletedRecordsView4.Count > 0)
+                                    if (deletedSpecialDocuments != null && deletedSpecialDocuments.Count > 0)
                                     {
-                                        dao.MarkForSending(uSMTDeletedRecordsView4, reasonRemoval, worker, true);
+                                        dao.MarkForSending(deletedSpecialDocuments, reasonRemoval, worker, true);
                                     }
                                     // Certificate and temporary-certificate deletions are taken in
                                     // the regular pass only while the option does not yet hold
@@ -298,37 +298,37 @@ namespace GTNExpertService
                                     if (lastDate.ValueData != IS.GTNExpert.Platform.Core.Data.Consts.USMTNameLastUploadConst.DeleteRecords)
                                     {
                                         Helper.PrintLog(string.Format("{0:dd.MM.yyyy в HH:mm:ss} Поиск удаленных записей УДОСТОВЕРЕНИЯ: ", DateTime.Now), this.eventLog1);
-                                        List<IS.GTNExpert.Platform.Core.Data.USMTDeletedRecordsView> uSMTDeletedRecordsView5 = dao.GetWithFilter(null, false, false, false, true, false, false, false, false, false, false, null, true);
+                                        List<IS.GTNExpert.Platform.Core.Data.USMTDeletedRecordsView> deletedCertificates = dao.GetWithFilter(null, false, false, false, true, false, false, false, false, false, false, null, true);
                                         Helper.PrintLog(string.Format("{0:dd.MM.yyyy в HH:mm:ss} Поиск удаленных записей ВРЕМЕН. УДОСТОВЕРЕНИЯ: ", DateTime.Now), this.eventLog1);
-                                        List<IS.GTNExpert.Platform.Core.Data.USMTDeletedRecordsView> uSMTDeletedRecordsView6 = dao.GetWithFilter(null, false, false, false, false, true, false, false, false, false, false, null, true);
-                                        if ((uSMTDeletedRecordsView5 != null && uSMTDeletedRecordsView5.Count > 0) || (uSMTDeletedRecordsView6 != null && uSMTDeletedRecordsView6.Count > 0))
+                                        List<IS.GTNExpert.Platform.Core.Data.USMTDeletedRecordsView> deletedTempCertificates = dao.GetWithFilter(null, false, false, false, false, true, false, false, false, false, false, null, true);
+                                        if ((deletedCertificates != null && deletedCertificates.Count > 0) || (deletedTempCertificates != null && deletedTempCertificates.Count > 0))
                                         {
-                                            USMTCertificateDAO cert_dao = new USMTCertificateDAO(uow);
-                                            USMTTempCertificateDAO cert_temp_dao = new USMTTempCertificateDAO(uow);
+                                            USMTCertificateDAO certificateDao = new USMTCertificateDAO(uow);
+                                            USMTTempCertificateDAO tempCertificateDao = new USMTTempCertificateDAO(uow);
                                             // Certificates are marked only when neither
                                             // certificate table has records without confirmation.
                                             // Otherwise the found counts are added to
                                             // loader.countCertificateDelete and nothing is marked.
-                                            if (cert_dao.RecordsWithoutConfirmation() == 0 && cert_temp_dao.RecordsWithoutConfirmation() == 0)
+                                            if (certificateDao.RecordsWithoutConfirmation() == 0 && tempCertificateDao.RecordsWithoutConfirmation() == 0)
                                             {
                                                 // The option is saved before marking, so the
                                                 // certificate branch is not entered again in a later
                                                 // regular pass even if marking fails partway.
                                                 lastDate.ValueData = IS.GTNExpert.Platform.Core.Data.Consts.USMTNameLastUploadConst.DeleteRecords;
                                                 uow.SaveChanges();
-                                                if (uSMTDeletedRecordsView5 != null && uSMTDeletedRecordsView5.Count > 0)
+                                                if (deletedCertificates != null && deletedCertificates.Count > 0)
                                                 {
-                                                    dao.MarkForSending(uSMTDeletedRecordsView5, reasonRemoval, worker, true);
+                                                    dao.MarkForSending(deletedCertificates, reasonRemoval, worker, true);
                                                 }
-                                                if (uSMTDeletedRecordsView6 != null && uSMTDeletedRecordsView6.Count > 0)
+                                                if (deletedTempCertificates != null && deletedTempCertificates.Count > 0)
                                                 {
-                                                    dao.MarkForSending(uSMTDeletedRecordsView6, reasonRemoval, worker, true);
+                                                    dao.MarkForSending(deletedTempCertificates, reasonRemoval, worker, true);
                                                 }
                                             }
                                             else
                                             {
-                                                loader.countCertificateDelete += (uSMTDeletedRecordsView5 != null && uSMTDeletedRecordsView5.Count > 0) ? uSMTDeletedRecordsView5.Count : 0;
-                                                loader.countCertificateDelete += (uSMTDeletedRecordsView6 != null && uSMTDeletedRecordsView6.Count > 0) ? uSMTDeletedRecordsView6.Count : 0;
+                                                loader.countCertificateDelete += (deletedCertificates != null && deletedCertificates.Count > 0) ? deletedCertificates.Count : 0;
+                                                loader.countCertificateDelete += (deletedTempCertificates != null && deletedTempCertificates.Count > 0) ? deletedTempCertificates.Count : 0;
                                             }
                                         }
                                     }

@@ -59,9 +59,9 @@ namespace GTNExpertService
 
                         #region Получение сертификата
 
-                        string addressSmevv3 = new RegionOptionDAO(uow).Get(68).ValueData;
+                        string addressSmev3 = new RegionOptionDAO(uow).Get(68).ValueData;
 
-                        var gisGmpInfo = new SMEVServiceClient(_nameEndPoint, addressSmevv3).GetGisGmpInfo();
+                        var gisGmpInfo = new SMEVServiceClient(_nameEndPoint, addressSmev3).GetGisGmpInfo();
 
                         // An unparsable certificate date ends the check without a notice or a log
                         // entry.
@@ -81,8 +81,8 @@ namespace GTNExpertService
                         int deltaDays = (certDateEnd - DateTime.Now).Days;
                         // Length in days of the month ending on the expiry date, so 28 to 31
                         // depending on that month; used as the "one month left" threshold.
-                        int deltaMounth = (certDateEnd - certDateEnd.AddMonths(-1)).Days;
-                        List<int> daysDeltaNotificationCertificateList = new List<int>() { 7, 14, 21, deltaMounth };
+                        int deltaMonth = (certDateEnd - certDateEnd.AddMonths(-1)).Days;
+                        List<int> daysDeltaNotificationCertificateList = new List<int>() { 7, 14, 21, deltaMonth };
 
                         foreach (int day in daysDeltaNotificationCertificateList)
                         {
@@ -168,8 +168,8 @@ namespace GTNExpertService
                                     OptionManager.NextDateSendERP = DateTime.Now.AddDays(1);
                                     OptionManager.Save();
 
-                                    string addressSmevv3 = new RegionOptionDAO(uow).Get(68).ValueData;
-                                    SMEVServiceClient smevv3 = new SMEVServiceClient(_nameEndPoint, addressSmevv3);
+                                    string addressSmev3 = new RegionOptionDAO(uow).Get(68).ValueData;
+                                    SMEVServiceClient smev3Client = new SMEVServiceClient(_nameEndPoint, addressSmev3);
 
                                     erpStatistics.TotalCount++;
                                 }
@@ -357,16 +357,16 @@ namespace GTNExpertService
                         else
                             throw new Exception($"Ошибка при получении инспекции для отправки в ФНС СМЭВ 3");
 
-                        if (Int64.TryParse(sInspectorId, out long sInspectorIdInt))
+                        if (Int64.TryParse(sInspectorId, out long parsedInspectorId))
                         {
-                            Inspector inspector = new InspectorDAO(uow).GetById(sInspectorIdInt);
+                            Inspector inspector = new InspectorDAO(uow).GetById(parsedInspectorId);
                             imnsLoader.inspectorFirstname = inspector.Firstname;
                             imnsLoader.inspectorMiddlename = inspector.Middlename;
                             imnsLoader.inspectorSurname = inspector.Surname;
                             imnsLoader.inspectorFullName = inspector.Surname + " " + inspector.Firstname + " " + inspector.Middlename;
                             // inspectorId is set only after the inspector is loaded, so a caller
                             // sees it non-null only on success.
-                            inspectorId = sInspectorIdInt;
+                            inspectorId = parsedInspectorId;
                         }
                         else
                             throw new Exception($"Ошибка при получении инспектора для отправки в ФНС СМЭВ 3");

@@ -38,45 +38,45 @@ namespace GTNExpertService
                     var regionOptionDao = new RegionOptionDAO(unitOfWork);
                     // Each check is on only when its region option holds exactly "1"; any other
                     // value, including an empty one, turns it off.
-                    var bool320 = regionOptionDao.Get(320).ValueData == "1";
-                    var bool354 = regionOptionDao.Get(354).ValueData == "1";
-                    var bool355 = regionOptionDao.Get(355).ValueData == "1";
-                    var bool356 = regionOptionDao.Get(356).ValueData == "1";
-                    var bool357 = regionOptionDao.Get(357).ValueData == "1";
-                    var bool391 = regionOptionDao.Get(391).ValueData == "1";
-                    var bool392 = regionOptionDao.Get(392).ValueData == "1";
+                    var checkCheckupExpired = regionOptionDao.Get(320).ValueData == "1";
+                    var checkRegistrationExpired = regionOptionDao.Get(354).ValueData == "1";
+                    var checkPlacementExpired = regionOptionDao.Get(355).ValueData == "1";
+                    var checkCertificateExpired = regionOptionDao.Get(356).ValueData == "1";
+                    var checkLongSuspension = regionOptionDao.Get(357).ValueData == "1";
+                    var checkCheckupExpiring = regionOptionDao.Get(391).ValueData == "1";
+                    var checkRegistrationExpiring = regionOptionDao.Get(392).ValueData == "1";
                     // Checks run per inspectorate in a fixed order: each expired check is followed
                     // by its one-month-ahead counterpart where one exists (320 then 391, 354 then
                     // 392).
                     foreach (Inspectorate inspectorate in inspectorates)
                     {
-                        if (bool320)
+                        if (checkCheckupExpired)
                         {
                             // Each call takes its own DateTime.Now, so checks for one inspectorate
                             // may use slightly different reference times.
                             SendAttractionCheckNotificationForInspectorate(320, DateTime.Now, "Истёк срок", "с просроченным сроком", inspectorate);
                         }
-                        if (bool391)
+                        if (checkCheckupExpiring)
                         {
                             SendAttractionCheckNotificationForInspectorate(391, DateTime.Now, "Через месяц истекает срок", "с истекающим сроком", inspectorate);
                         }
-                        if (bool354)
+                        if (checkRegistrationExpired)
                         {
                             SendAttractionCheckNotificationForInspectorate(354, DateTime.Now, "Истёк срок", "с просроченным сроком", inspectorate);
                         }
-                        if (bool392)
+                        if (checkRegistrationExpiring)
                         {
                             SendAttractionCheckNotificationForInspectorate(392, DateTime.Now, "Через месяц истекает срок", "с истекающим сроком", inspectorate);
                         }
-                        if (bool355)
+                        if (checkPlacementExpired)
                         {
                             SendAttractionCheckNotificationForInspectorate(355, DateTime.Now, "Истёк срок", "с просроченным сроком", inspectorate);
                         }
-                        if (bool356)
+                        if (checkCertificateExpired)
                         {
                             SendAttractionCheckNotificationForInspectorate(356, DateTime.Now, "Истёк срок", "с просроченным сроком", inspectorate);
                         }
-                        if (bool357)
+                        if (checkLongSuspension)
                         {
                             SendAttractionCheckNotificationForInspectorate(357, DateTime.Now, "Истёк срок", "с просроченным сроком", inspectorate);
                         }
@@ -152,36 +152,36 @@ namespace GTNExpertService
                                 break;
                         }
 
-                        foreach (var axes in data)
+                        foreach (var ownerAttractions in data)
                         {
                             // Placeholders are out of order on purpose: {2} is the event phrase,
                             // {1} the term name, {0} the owner name, giving "event term ... owner
                             // name:".
-                            string text = string.Format("{2} {1} аттракционов у владельца {0}:" + Environment.NewLine, axes.Key.Item2, name, eventStr);
-                            foreach (var axe in axes)
+                            string text = string.Format("{2} {1} аттракционов у владельца {0}:" + Environment.NewLine, ownerAttractions.Key.Item2, name, eventStr);
+                            foreach (var attraction in ownerAttractions)
                             {
 
                                 // Each ride adds a line of its own after the header; the date that
                                 // follows depends on which check is running.
-                                text += Environment.NewLine + (string.Format("Тип {0}, название {1}, заводской номер {2}, ГРЗ {3}, ", axe.AttractionType, axe.AttractionMark, axe.WorkNumber, axe.AttractionGrz));
+                                text += Environment.NewLine + (string.Format("Тип {0}, название {1}, заводской номер {2}, ГРЗ {3}, ", attraction.AttractionType, attraction.AttractionMark, attraction.WorkNumber, attraction.AttractionGrz));
                                 switch (optionType)
                                 {
                                     case 320:
                                     case 391:
-                                        text += string.Format("дата следующего ТО {0:dd.MM.yyyy}", axe.TechnicalEndCheckupDate);
+                                        text += string.Format("дата следующего ТО {0:dd.MM.yyyy}", attraction.TechnicalEndCheckupDate);
                                         break;
                                     case 354:
                                     case 392:
-                                        text += string.Format("дата окончания права пользования {0:dd.MM.yyyy}", axe.DateEndRegistration);
+                                        text += string.Format("дата окончания права пользования {0:dd.MM.yyyy}", attraction.DateEndRegistration);
                                         break;
                                     case 355:
-                                        text += string.Format("дата окончания размещения {0:dd.MM.yyyy}", axe.DateEndPlacement);
+                                        text += string.Format("дата окончания размещения {0:dd.MM.yyyy}", attraction.DateEndPlacement);
                                         break;
                                     case 356:
-                                        text += string.Format("дата окончания действия сертификата {0:dd.MM.yyyy}", axe.CurrentCertificateEndDate);
+                                        text += string.Format("дата окончания действия сертификата {0:dd.MM.yyyy}", attraction.CurrentCertificateEndDate);
                                         break;
                                     case 357:
-                                        text += string.Format("дата приостановки {0:dd.MM.yyyy}", axe.DateSuspension);
+                                        text += string.Format("дата приостановки {0:dd.MM.yyyy}", attraction.DateSuspension);
                                         break;
                                 }
                             }
@@ -194,24 +194,24 @@ namespace GTNExpertService
 
                         // data.Count() re-enumerates the grouping, giving the number of owners,
                         // not of rides.
-                        string data2 =
+                        string summary =
                             string.Format("Для инспекции {0} найдено {1} владельцев аттракционов {3} {2}", inspectorate.Name,
                                 data.Count(), name, (string)eventInfoStr);
-                        while (!Helper.TryAppendLine(OptionManager.LogPath("CheckAttraction_LOGS"), data2));
+                        while (!Helper.TryAppendLine(OptionManager.LogPath("CheckAttraction_LOGS"), summary));
                         // The event id is AttractionTO for every check type, so entries differ
                         // only in their text.
-                        eventLog1.WriteEntry(data2, EventLogEntryType.Information, (int) WindowsGTNExpertServiceStateConst.AttractionTO);
+                        eventLog1.WriteEntry(summary, EventLogEntryType.Information, (int) WindowsGTNExpertServiceStateConst.AttractionTO);
                     }
                 }
                 catch (Exception allExc)
                 {
                     // A fresh unit of work is opened here to look up the option type's name for
                     // the message.
-                    string text2;
+                    string errorText;
                     using (UnitOfWork unitOfWork = new UnitOfWork(false))
-                        text2 = $"ОШИБКА {new OptionTypeDAO(unitOfWork).GetById(optionType).Name}: {Helper.GetFullMessage(allExc)}";
-                    while (!Helper.TryAppendLine(OptionManager.LogPath("CheckAttraction_LOGS"), text2));
-                    eventLog1.WriteEntry(text2, EventLogEntryType.Error, (int) WindowsGTNExpertServiceStateConst.AttractionTO);
+                        errorText = $"ОШИБКА {new OptionTypeDAO(unitOfWork).GetById(optionType).Name}: {Helper.GetFullMessage(allExc)}";
+                    while (!Helper.TryAppendLine(OptionManager.LogPath("CheckAttraction_LOGS"), errorText));
+                    eventLog1.WriteEntry(errorText, EventLogEntryType.Error, (int) WindowsGTNExpertServiceStateConst.AttractionTO);
                 }
             }
 

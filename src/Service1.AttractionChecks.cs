@@ -87,7 +87,7 @@ namespace GTNExpertService
                 {
                     string text = Helper.GetFullMessage(ex);
                     while (!Helper.TryAppendLine(OptionManager.LogPath("CheckAttraction_LOGS"), text));
-                    eventLog1.WriteEntry(text, EventLogEntryType.Error, (int) WindowsGTNExpertServiceStateConst.AttractionTO);
+                    eventLog1.WriteEntry(text, EventLogEntryType.Error, WindowsGTNExpertServiceStateConst.AttractionTO);
                 }
                 finally
                 {
@@ -200,7 +200,7 @@ namespace GTNExpertService
                         while (!Helper.TryAppendLine(OptionManager.LogPath("CheckAttraction_LOGS"), summary));
                         // The event id is AttractionTO for every check type, so entries differ
                         // only in their text.
-                        eventLog1.WriteEntry(summary, EventLogEntryType.Information, (int) WindowsGTNExpertServiceStateConst.AttractionTO);
+                        eventLog1.WriteEntry(summary, EventLogEntryType.Information, WindowsGTNExpertServiceStateConst.AttractionTO);
                     }
                 }
                 catch (Exception allExc)
@@ -211,7 +211,7 @@ namespace GTNExpertService
                     using (UnitOfWork unitOfWork = new UnitOfWork(false))
                         errorText = $"ОШИБКА {new OptionTypeDAO(unitOfWork).GetById(optionType).Name}: {Helper.GetFullMessage(allExc)}";
                     while (!Helper.TryAppendLine(OptionManager.LogPath("CheckAttraction_LOGS"), errorText));
-                    eventLog1.WriteEntry(errorText, EventLogEntryType.Error, (int) WindowsGTNExpertServiceStateConst.AttractionTO);
+                    eventLog1.WriteEntry(errorText, EventLogEntryType.Error, WindowsGTNExpertServiceStateConst.AttractionTO);
                 }
             }
 

@@ -130,7 +130,7 @@ namespace GTNExpertService
 
                     // All failures are logged to the event log and swallowed, so one bad statement
                     // does not stop the caller. The event id comes from the EPGU state constant.
-                    eventLog1.WriteEntry("USMTRequestCar: " + Helper.GetFullMessage(ex), EventLogEntryType.Error, (int)(Consts.WindowsGTNExpertServiceStateConst.EPGU));
+                    eventLog1.WriteEntry("USMTRequestCar: " + Helper.GetFullMessage(ex), EventLogEntryType.Error, Consts.WindowsGTNExpertServiceStateConst.EPGU);
 
                 }
             }
@@ -222,14 +222,14 @@ namespace GTNExpertService
                         catch (Exception exception)
                         {
                             eventLog1.WriteEntry("StealingSvrRequestTry: " + Helper.GetFullMessage(exception),
-                                EventLogEntryType.Error, (int)(Consts.WindowsGTNExpertServiceStateConst.EPGU));
+                                EventLogEntryType.Error, Consts.WindowsGTNExpertServiceStateConst.EPGU);
                         }
                     }
                 }
                 catch (Exception ex)
                 {
                     eventLog1.WriteEntry("StealingSvrRequest: " + Helper.GetFullMessage(ex), EventLogEntryType.Error,
-                        (int)(Consts.WindowsGTNExpertServiceStateConst.EPGU));
+                        Consts.WindowsGTNExpertServiceStateConst.EPGU);
                 }
             }
 
@@ -508,7 +508,7 @@ namespace GTNExpertService
                         catch (Exception exception)
                         {
                             eventLog1.WriteEntry("RegistrationRequestTry: " + Helper.GetFullMessage(exception),
-                                EventLogEntryType.Error, (int)(Consts.WindowsGTNExpertServiceStateConst.EPGU));
+                                EventLogEntryType.Error, Consts.WindowsGTNExpertServiceStateConst.EPGU);
                         }
                     }
                 }
@@ -517,7 +517,7 @@ namespace GTNExpertService
                     // The PguId is included so the failing statement can be identified from the
                     // log entry alone.
                     eventLog1.WriteEntry("RegistrationRequest: " + car.PguId + " " + Helper.GetFullMessage(ex), EventLogEntryType.Error,
-                        (int)(Consts.WindowsGTNExpertServiceStateConst.EPGU));
+                        Consts.WindowsGTNExpertServiceStateConst.EPGU);
                 }
             }
         }

@@ -61,7 +61,7 @@ namespace GTNExpertService
                     string error = $@"QueryPaymentByCharges: {Helper.GetFullMessage(ex)}";
                     paymentByChargesStatistics.TotalErrorCount += 1;
                     paymentByChargesStatistics.Error = error;
-                    eventLog1.WriteEntry(error, EventLogEntryType.Error, (int)WindowsGTNExpertServiceStateConst.PaymentForCharges);
+                    eventLog1.WriteEntry(error, EventLogEntryType.Error, WindowsGTNExpertServiceStateConst.PaymentForCharges);
                     result = "Ошибка при запросе платежей по начислениям!";
                 }
             }

@@ -177,7 +177,7 @@ namespace GTNExpertService {
                 {
                     // The source name in each log entry tells which of the three checks failed.
                     // All three use the EPGU event id.
-                    eventLog1.WriteEntry("AdministrationRequest: " + Helper.GetFullMessage(ex), EventLogEntryType.Error, (int)Consts.WindowsGTNExpertServiceStateConst.EPGU);
+                    eventLog1.WriteEntry("AdministrationRequest: " + Helper.GetFullMessage(ex), EventLogEntryType.Error, Consts.WindowsGTNExpertServiceStateConst.EPGU);
                 }
             }
 
@@ -296,7 +296,7 @@ namespace GTNExpertService {
                 }
                 catch (Exception ex)
                 {
-                    eventLog1.WriteEntry("GibddRequest: " + Helper.GetFullMessage(ex), EventLogEntryType.Error, (int)Consts.WindowsGTNExpertServiceStateConst.EPGU);
+                    eventLog1.WriteEntry("GibddRequest: " + Helper.GetFullMessage(ex), EventLogEntryType.Error, Consts.WindowsGTNExpertServiceStateConst.EPGU);
                 }
             }
 
@@ -469,7 +469,7 @@ namespace GTNExpertService {
                 }
                 catch (Exception ex)
                 {
-                    eventLog1.WriteEntry("DeprivationInfoRequest: " + Helper.GetFullMessage(ex), EventLogEntryType.Error, (int)Consts.WindowsGTNExpertServiceStateConst.EPGU);
+                    eventLog1.WriteEntry("DeprivationInfoRequest: " + Helper.GetFullMessage(ex), EventLogEntryType.Error, Consts.WindowsGTNExpertServiceStateConst.EPGU);
                 }
             }
         }

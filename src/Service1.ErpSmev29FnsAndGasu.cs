@@ -128,7 +128,7 @@ namespace GTNExpertService
                     // Spins until the log file write succeeds; it blocks this thread for as long
                     // as the file stays locked.
                     while (!Helper.TryAppendLine(OptionManager.LogPath("CheckCertDate_LOGS"), message)) { }
-                    eventLog1.WriteEntry(message, EventLogEntryType.Error, (int)WindowsGTNExpertServiceStateConst.CertificateExpiringCheck);
+                    eventLog1.WriteEntry(message, EventLogEntryType.Error, WindowsGTNExpertServiceStateConst.CertificateExpiringCheck);
                 }
                 finally
                 {
@@ -191,7 +191,7 @@ namespace GTNExpertService
                         ? fullMessage.Substring(0, maxLength - serialize.Length)
                         : fullMessage;
 
-                    Helper.WriteTextToBase(Helper.Serialize(erpStatistics), (int)WindowsGTNExpertServiceStateConst.ERP,
+                    Helper.WriteTextToBase(Helper.Serialize(erpStatistics), WindowsGTNExpertServiceStateConst.ERP,
                         eventLog1, "ERPSendStart: " + fullMessage);
                 }
             }
@@ -264,7 +264,7 @@ namespace GTNExpertService
                         ? fullMessage.Substring(0, maxLength - serialize.Length)
                         : fullMessage;
 
-                    Helper.WriteTextToBase(Helper.Serialize(smev29Statistics), (int)WindowsGTNExpertServiceStateConst.Smev29, eventLog1, "StartSmev29: " + fullMessage);
+                    Helper.WriteTextToBase(Helper.Serialize(smev29Statistics), WindowsGTNExpertServiceStateConst.Smev29, eventLog1, "StartSmev29: " + fullMessage);
                 }
             }
             /// <summary>
@@ -277,7 +277,7 @@ namespace GTNExpertService
 
                 smev29Statistics.State = "Идёт опрос очереди СМЭВ Архангельска...";
                 smev29Statistics.LastDate = DateTime.Now;
-                Helper.WriteTextToBase(Helper.Serialize(smev29Statistics), (int)WindowsGTNExpertServiceStateConst.Smev29, eventLog1);
+                Helper.WriteTextToBase(Helper.Serialize(smev29Statistics), WindowsGTNExpertServiceStateConst.Smev29, eventLog1);
 
                 resultText = string.Empty;
                 SMEVAgent smevAgent = new SMEVAgent(false);
@@ -289,13 +289,13 @@ namespace GTNExpertService
                     smev29Statistics.TotalCount = smev29Statistics.TotalCount + result;
 
                     smev29Statistics.State = "Идет опрос очереди СМЭВ Архангельска. Принято " + smev29Statistics.TotalCount.ToString() + " заявлений";
-                    Helper.WriteTextToBase(Helper.Serialize(smev29Statistics), (int)WindowsGTNExpertServiceStateConst.Smev29, eventLog1);
+                    Helper.WriteTextToBase(Helper.Serialize(smev29Statistics), WindowsGTNExpertServiceStateConst.Smev29, eventLog1);
                 }
                 catch (Exception ex)
                 {
                     smev29Statistics.TotalErrorCount++;
                     resultText = resultText + "Ошибка при опросе очереди СМЭВ Архангельска " + Helper.GetFullMessage(ex) + "." + Environment.NewLine;
-                    eventLog1.WriteEntry("Smev29Statistics: " + Helper.GetFullMessage(ex), EventLogEntryType.Error, (int)WindowsGTNExpertServiceStateConst.Smev29);
+                    eventLog1.WriteEntry("Smev29Statistics: " + Helper.GetFullMessage(ex), EventLogEntryType.Error, WindowsGTNExpertServiceStateConst.Smev29);
 
                     var serialize = Helper.Serialize(smev29Statistics);
                     // Same truncation as elsewhere, applied to resultText so the statistics fit
@@ -304,7 +304,7 @@ namespace GTNExpertService
                         ? resultText.Substring(0, maxLength - serialize.Length)
                         : resultText;
 
-                    Helper.WriteTextToBase(Helper.Serialize(smev29Statistics), (int)WindowsGTNExpertServiceStateConst.Smev29, eventLog1);
+                    Helper.WriteTextToBase(Helper.Serialize(smev29Statistics), WindowsGTNExpertServiceStateConst.Smev29, eventLog1);
                 }
             }
             /// <summary>
@@ -389,7 +389,7 @@ namespace GTNExpertService
             {
                 fnsStatistics.State = state;
                 Helper.WriteTextToBase(Helper.Serialize(fnsStatistics),
-                                            (int)WindowsGTNExpertServiceStateConst.SendImns,
+                                            WindowsGTNExpertServiceStateConst.SendImns,
                                             eventLog1);
             }
 
@@ -464,7 +464,7 @@ namespace GTNExpertService
                                 ? fullMessage.Substring(0, maxLength - serialize.Length)
                                 : fullMessage;
 
-                            Helper.WriteTextToBase(Helper.Serialize(fnsStatistics), (int)WindowsGTNExpertServiceStateConst.SendImns,
+                            Helper.WriteTextToBase(Helper.Serialize(fnsStatistics), WindowsGTNExpertServiceStateConst.SendImns,
                                 eventLog1, "SendFNSStart: " + fullMessage);
                         }
                     });
@@ -480,7 +480,7 @@ namespace GTNExpertService
                         ? fullMessage.Substring(0, maxLength - serialize.Length)
                         : fullMessage;
 
-                    Helper.WriteTextToBase(Helper.Serialize(fnsStatistics), (int)WindowsGTNExpertServiceStateConst.SendImns,
+                    Helper.WriteTextToBase(Helper.Serialize(fnsStatistics), WindowsGTNExpertServiceStateConst.SendImns,
                         eventLog1, "SendFNSStart: " + fullMessage);
                 }
             }
@@ -523,7 +523,7 @@ namespace GTNExpertService
             {
                 gasuStatistica.State = state;
                 Helper.WriteTextToBase(Helper.Serialize(gasuStatistica),
-                    (int)WindowsGTNExpertServiceStateConst.Gasu,
+                    WindowsGTNExpertServiceStateConst.Gasu,
                     eventLog1);
             }
 
@@ -579,7 +579,7 @@ namespace GTNExpertService
                                  ? fullMessage.Substring(0, maxLength - serialize.Length)
                                  : fullMessage;
 
-                             Helper.WriteTextToBase(Helper.Serialize(gasuStatistica), (int)WindowsGTNExpertServiceStateConst.Gasu,
+                             Helper.WriteTextToBase(Helper.Serialize(gasuStatistica), WindowsGTNExpertServiceStateConst.Gasu,
                                  eventLog1, "StartGasu: " + fullMessage);
                          }
                      });
@@ -595,7 +595,7 @@ namespace GTNExpertService
                         ? fullMessage.Substring(0, maxLength - serialize.Length)
                         : fullMessage;
 
-                    Helper.WriteTextToBase(Helper.Serialize(gasuStatistica), (int)WindowsGTNExpertServiceStateConst.Gasu,
+                    Helper.WriteTextToBase(Helper.Serialize(gasuStatistica), WindowsGTNExpertServiceStateConst.Gasu,
                         eventLog1, "StartGasu: " + fullMessage);
                 }
             }

@@ -86,7 +86,7 @@ namespace GTNExpertService
                                 catch (Exception ex)
                                 {
                                     eventLog1.WriteEntry($"FNSRequest: {ex.GetFullMessage()}", EventLogEntryType.Error,
-                                        (int) Consts.WindowsGTNExpertServiceStateConst.EPGU);
+                                        Consts.WindowsGTNExpertServiceStateConst.EPGU);
                                 }
                             }
                             else
@@ -167,7 +167,7 @@ namespace GTNExpertService
                                 catch (Exception ex)
                                 {
                                     eventLog1.WriteEntry($"FNSRequest: {ex.GetFullMessage()}", EventLogEntryType.Error,
-                                        (int) Consts.WindowsGTNExpertServiceStateConst.EPGU);
+                                        Consts.WindowsGTNExpertServiceStateConst.EPGU);
                                 }
                             }
                             else
@@ -206,7 +206,7 @@ namespace GTNExpertService
                 catch (Exception ex)
                 {
                     eventLog1.WriteEntry($"FNSRequest: {ex.GetFullMessage()}", EventLogEntryType.Error,
-                        (int) Consts.WindowsGTNExpertServiceStateConst.EPGU);
+                        Consts.WindowsGTNExpertServiceStateConst.EPGU);
                 }
             }
 
@@ -260,7 +260,7 @@ namespace GTNExpertService
                 catch (Exception ex)
                 {
                     eventLog1.WriteEntry($"CheckCertificateEPGU: {ex.GetFullMessage()}", EventLogEntryType.Error,
-                    (int) Consts.WindowsGTNExpertServiceStateConst.EPGU);
+                    Consts.WindowsGTNExpertServiceStateConst.EPGU);
                 }
             }
             
@@ -488,7 +488,7 @@ namespace GTNExpertService
                 catch (Exception ex)
                 {
                     eventLog1.WriteEntry($"CertificateRequest: {ex.GetFullMessage()}", EventLogEntryType.Error,
-                        (int) Consts.WindowsGTNExpertServiceStateConst.EPGU);
+                        Consts.WindowsGTNExpertServiceStateConst.EPGU);
                 }
             }
         }

@@ -46,7 +46,7 @@ namespace GTNExpertService
                 this.gisgmpChargesStatistics.LastDate = new DateTime?(DateTime.Now);
                 // The "sending" state and start time are stored before any work, so a crash later
                 // in the run leaves that state visible.
-                Helper.WriteTextToBase(Helper.Serialize(this.gisgmpChargesStatistics), (int)WindowsGTNExpertServiceStateConst.GisGmpCharges, this.eventLog1, null, null);
+                Helper.WriteTextToBase(Helper.Serialize(this.gisgmpChargesStatistics), WindowsGTNExpertServiceStateConst.GisGmpCharges, this.eventLog1, null, null);
                 IS.GTNExpert.DAL.Common.RegionOptionDAO dao = new IS.GTNExpert.DAL.Common.RegionOptionDAO(uow);
                 string valueData = dao.Get(371L)?.ValueData;
                 IS.GTNExpert.DAL.GISGMP.GISGMPChargeDAO chargeDao = new IS.GTNExpert.DAL.GISGMP.GISGMPChargeDAO(uow);
@@ -126,7 +126,7 @@ namespace GTNExpertService
                                 {
                                     this.gisgmpChargesStatistics.State = string.Format("Идёт отправка начислений. Отправлено {0} из {1}.", sentCount, list.Count);
                                 }
-                                Helper.WriteTextToBase(Helper.Serialize(this.gisgmpChargesStatistics), (int)WindowsGTNExpertServiceStateConst.GisGmpCharges, this.eventLog1, null, null);
+                                Helper.WriteTextToBase(Helper.Serialize(this.gisgmpChargesStatistics), WindowsGTNExpertServiceStateConst.GisGmpCharges, this.eventLog1, null, null);
                                 // A 5000 ms pause follows each sent charge, and each failed one,
                                 // to space out requests.
                                 Thread.Sleep(0x1388);
@@ -158,7 +158,7 @@ namespace GTNExpertService
                             // through the out parameter in full. Only the stored Error copy is
                             // truncated.
                             resultText = string.Concat(new object[] { resultText, "Ошибка при отправке начисления ", charge.BillSupplierBillID, ": ", Helper.GetFullMessage(exception), "." }) + Environment.NewLine;
-                            this.eventLog1.WriteEntry("StatisticGisGmpCharges: " + Helper.GetFullMessage(exception) + " charge.BillSupplierBillID :" + charge.BillSupplierBillID, EventLogEntryType.Error, (int)WindowsGTNExpertServiceStateConst.GisGmpCharges);
+                            this.eventLog1.WriteEntry("StatisticGisGmpCharges: " + Helper.GetFullMessage(exception) + " charge.BillSupplierBillID :" + charge.BillSupplierBillID, EventLogEntryType.Error, WindowsGTNExpertServiceStateConst.GisGmpCharges);
                             if (!string.IsNullOrWhiteSpace(this.gisgmpChargesStatistics.Error))
                             {
                                 this.gisgmpChargesStatistics.State = string.Format("Идёт отправка начислений. Отправлено {0} из {1}. {2} с ошибкой", sentCount, list.Count, errorCount);
@@ -174,7 +174,7 @@ namespace GTNExpertService
                             // 3100 characters of resultText are kept. The serialized state already
                             // holds the previous Error, so the room shrinks as errors pile up.
                             this.gisgmpChargesStatistics.Error = (resultText.Length > (this.maxLength - serializedStatistics.Length)) ? resultText.Substring(0, this.maxLength - serializedStatistics.Length) : resultText;
-                            Helper.WriteTextToBase(Helper.Serialize(this.gisgmpChargesStatistics), (int)WindowsGTNExpertServiceStateConst.GisGmpCharges, this.eventLog1, null, null);
+                            Helper.WriteTextToBase(Helper.Serialize(this.gisgmpChargesStatistics), WindowsGTNExpertServiceStateConst.GisGmpCharges, this.eventLog1, null, null);
                             Thread.Sleep(0x1388);
                         }
                     }
@@ -341,7 +341,7 @@ namespace GTNExpertService
                                 // An error also ends the pass, so the loop idles instead of
                                 // retrying at once.
                                 loader.isEndDelete = true;
-                                this.eventLog1.WriteEntry("Ошибка при формирование записей на удаление: " + ExceptionHelper.GetFullMessage(exc), EventLogEntryType.Error, (int)WindowsGTNExpertServiceStateConst.DeleteRecords);
+                                this.eventLog1.WriteEntry("Ошибка при формирование записей на удаление: " + ExceptionHelper.GetFullMessage(exc), EventLogEntryType.Error, WindowsGTNExpertServiceStateConst.DeleteRecords);
                             }
                         }
                         // While isEndDelete is true this loop only checks for cancellation once a
@@ -358,7 +358,7 @@ namespace GTNExpertService
                 }
                 catch (Exception ex)
                 {
-                    this.eventLog1.WriteEntry("FormationDeleteRecords: " + ExceptionHelper.GetFullMessage(ex), EventLogEntryType.Error, (int)WindowsGTNExpertServiceStateConst.DeleteRecords);
+                    this.eventLog1.WriteEntry("FormationDeleteRecords: " + ExceptionHelper.GetFullMessage(ex), EventLogEntryType.Error, WindowsGTNExpertServiceStateConst.DeleteRecords);
                 }
             }
 
@@ -444,7 +444,7 @@ namespace GTNExpertService
                     // The same truncation rule as for the charge errors applies: Error is cut so
                     // the serialized statistics fit within maxLength.
                     this.mailStatistics.Error = (resultText.Length > (this.maxLength - errorResult.Length)) ? resultText.Substring(0, maxLength - errorResult.Length) : resultText;
-                    Helper.WriteTextToBase(Helper.Serialize(this.mailStatistics), (int)WindowsGTNExpertServiceStateConst.SendMailRPGU, this.eventLog1, "StartSendMailRPGU: " + resultText, null);
+                    Helper.WriteTextToBase(Helper.Serialize(this.mailStatistics), WindowsGTNExpertServiceStateConst.SendMailRPGU, this.eventLog1, "StartSendMailRPGU: " + resultText, null);
                 }
             }
         }

@@ -131,7 +131,7 @@ namespace GTNExpertService
                 }
                 catch (Exception ex)
                 {
-                    this.eventLog1.WriteEntry($@"USMTRequestCertificate: {Helper.GetFullMessage(ex)}", EventLogEntryType.Error, (int)Consts.WindowsGTNExpertServiceStateConst.EPGU);
+                    this.eventLog1.WriteEntry($@"USMTRequestCertificate: {Helper.GetFullMessage(ex)}", EventLogEntryType.Error, Consts.WindowsGTNExpertServiceStateConst.EPGU);
                 }
             }
             #endregion
@@ -185,7 +185,7 @@ namespace GTNExpertService
                     // within maxLength. For example, with a limit of 4000 and 600 characters of
                     // statistics, at most 3400 characters of the error are kept.
                     _GISGMPQueryStatistic.Error = error.Length > maxLength - statisticsErrorToShow.Length ? error.Substring(0, maxLength - statisticsErrorToShow.Length) : error;
-                    Helper.WriteTextToBase(Helper.Serialize(_GISGMPQueryStatistic), (int)Consts.WindowsGTNExpertServiceStateConst.GisGmp, eventLog1, $@"GetPaymentDocumentGISGMP: {error}");
+                    Helper.WriteTextToBase(Helper.Serialize(_GISGMPQueryStatistic), Consts.WindowsGTNExpertServiceStateConst.GisGmp, eventLog1, $@"GetPaymentDocumentGISGMP: {error}");
                 }
             }
 
@@ -241,7 +241,7 @@ namespace GTNExpertService
                                 {
                                     _GISGMPQueryStatistic.State = "Идёт выполнение запроса...";
                                     _GISGMPQueryStatistic.LastDate = DateTime.Now;
-                                    Helper.WriteTextToBase(Helper.Serialize(_GISGMPQueryStatistic), (int)Consts.WindowsGTNExpertServiceStateConst.GisGmp, eventLog1);
+                                    Helper.WriteTextToBase(Helper.Serialize(_GISGMPQueryStatistic), Consts.WindowsGTNExpertServiceStateConst.GisGmp, eventLog1);
                                     var regionOptionGISGMPVersionSMEV = new RegionOptionDAO(unitOfWork).Get(221);
                                     string gisGmpVersionSMEV = regionOptionGISGMPVersionSMEV != null && !string.IsNullOrEmpty(regionOptionGISGMPVersionSMEV.ValueData) ? regionOptionGISGMPVersionSMEV.ValueData : string.Empty;
                                     List<SMEVQuestion> smevQuestions = null;
@@ -355,11 +355,11 @@ namespace GTNExpertService
                                             try
                                             {
                                                 _GISGMPQueryStatistic.State = $"Выполнен запрос за период {fromDateQuery:dd.MM.yyyy HH:mm} - {toDateQuery:dd.MM.yyyy HH:mm}";
-                                                Helper.WriteTextToBase(Helper.Serialize(_GISGMPQueryStatistic), (int)Consts.WindowsGTNExpertServiceStateConst.GisGmp, eventLog1);
+                                                Helper.WriteTextToBase(Helper.Serialize(_GISGMPQueryStatistic), Consts.WindowsGTNExpertServiceStateConst.GisGmp, eventLog1);
                                             }
                                             catch (Exception ex)
                                             {
-                                                eventLog1.WriteEntry($@"GetPaymentDocumentGISGMPTrueFillFormStatistic: {Helper.GetFullMessage(ex)}", EventLogEntryType.Error, (int)Consts.WindowsGTNExpertServiceStateConst.GisGmp);
+                                                eventLog1.WriteEntry($@"GetPaymentDocumentGISGMPTrueFillFormStatistic: {Helper.GetFullMessage(ex)}", EventLogEntryType.Error, Consts.WindowsGTNExpertServiceStateConst.GisGmp);
                                             }
 
                                             unitOfWork.SaveChangesWithoutCheck();
@@ -370,7 +370,7 @@ namespace GTNExpertService
                                             error = $@"GetPaymentDocumentGISGMPwhile: {Helper.GetFullMessage(ex)}";
                                             proxyClient?.Abort();
 
-                                            eventLog1.WriteEntry(error, EventLogEntryType.Error, (int)Consts.WindowsGTNExpertServiceStateConst.GisGmp);
+                                            eventLog1.WriteEntry(error, EventLogEntryType.Error, Consts.WindowsGTNExpertServiceStateConst.GisGmp);
                                             int periodQueryError = OptionManager.PeriodQueryErrorGISGMP;
 
                                             if (isLoadingPayment)
@@ -386,7 +386,7 @@ namespace GTNExpertService
                                             isLastQueryWithError = true;
                                             _GISGMPQueryStatistic.State = errorResultString1;
                                             _GISGMPQueryStatistic.Error = error;
-                                            Helper.WriteTextToBase(Helper.Serialize(_GISGMPQueryStatistic), (int)Consts.WindowsGTNExpertServiceStateConst.GisGmp, eventLog1);
+                                            Helper.WriteTextToBase(Helper.Serialize(_GISGMPQueryStatistic), Consts.WindowsGTNExpertServiceStateConst.GisGmp, eventLog1);
                                             // The pause between retries is PeriodQueryErrorGISGMP,
                                             // in seconds. The timer thread is blocked for that
                                             // whole time.
@@ -429,7 +429,7 @@ namespace GTNExpertService
                             catch (Exception ex)
                             {
                                 error = $@"GetPaymentDocumentGISGMP_autoGISGMPPaymentTry: {Helper.GetFullMessage(ex)}";
-                                eventLog1.WriteEntry(error, EventLogEntryType.Error, (int)Consts.WindowsGTNExpertServiceStateConst.GisGmp);
+                                eventLog1.WriteEntry(error, EventLogEntryType.Error, Consts.WindowsGTNExpertServiceStateConst.GisGmp);
                                 state = "Ошибка запуска!";
                             }
                         }
@@ -448,7 +448,7 @@ namespace GTNExpertService
                 catch (Exception ex)
                 {
                     error = $@"GetPaymentDocumentGISGMP_autoGISGMPPayment: {Helper.GetFullMessage(ex)}";
-                    eventLog1.WriteEntry(error, EventLogEntryType.Error, (int)Consts.WindowsGTNExpertServiceStateConst.GisGmp);
+                    eventLog1.WriteEntry(error, EventLogEntryType.Error, Consts.WindowsGTNExpertServiceStateConst.GisGmp);
                     state = "Ошибка при получении парамметров!!";
                 }
 
@@ -470,7 +470,7 @@ namespace GTNExpertService
                 }
                 catch (Exception ex)
                 {
-                    eventLog1.WriteEntry($@"GetPaymentDocumentGISGMPbeginDateFromBaseBack: {Helper.GetFullMessage(ex)}", EventLogEntryType.Error, (int)Consts.WindowsGTNExpertServiceStateConst.GisGmp);
+                    eventLog1.WriteEntry($@"GetPaymentDocumentGISGMPbeginDateFromBaseBack: {Helper.GetFullMessage(ex)}", EventLogEntryType.Error, Consts.WindowsGTNExpertServiceStateConst.GisGmp);
                 }
 
                 try
@@ -481,7 +481,7 @@ namespace GTNExpertService
                 }
                 catch (Exception ex)
                 {
-                    eventLog1.WriteEntry($@"GetPaymentDocumentGISGMPFillFormStatistic: {Helper.GetFullMessage(ex)}", EventLogEntryType.Error, (int)Consts.WindowsGTNExpertServiceStateConst.GisGmp);
+                    eventLog1.WriteEntry($@"GetPaymentDocumentGISGMPFillFormStatistic: {Helper.GetFullMessage(ex)}", EventLogEntryType.Error, Consts.WindowsGTNExpertServiceStateConst.GisGmp);
                 }
             }
             #endregion
@@ -511,7 +511,7 @@ namespace GTNExpertService
                                         paymentForCharges.IsQuery = true;
                                         paymentByChargesStatistics.State = "Идёт выполнение запроса...";
                                         paymentByChargesStatistics.LastDate = DateTime.Now;
-                                        Helper.WriteTextToBase(Helper.Serialize(paymentByChargesStatistics), (int)Consts.WindowsGTNExpertServiceStateConst.PaymentForCharges, eventLog1);
+                                        Helper.WriteTextToBase(Helper.Serialize(paymentByChargesStatistics), Consts.WindowsGTNExpertServiceStateConst.PaymentForCharges, eventLog1);
 
                                         paymentByChargesStatistics.TotalCount+=1;
 
@@ -558,7 +558,7 @@ namespace GTNExpertService
                     var error = Helper.GetFullMessage(ex);
                     var statisticsErrorToShow = Helper.Serialize(paymentByChargesStatistics);
                     paymentByChargesStatistics.Error = error.Length > maxLength - statisticsErrorToShow.Length ? error.Substring(0, maxLength - statisticsErrorToShow.Length) : error;
-                    Helper.WriteTextToBase(Helper.Serialize(paymentByChargesStatistics), (int)Consts.WindowsGTNExpertServiceStateConst.PaymentForCharges, eventLog1, $@"GetPaymentByCharges: {error}");
+                    Helper.WriteTextToBase(Helper.Serialize(paymentByChargesStatistics), Consts.WindowsGTNExpertServiceStateConst.PaymentForCharges, eventLog1, $@"GetPaymentByCharges: {error}");
                 }
             }
             #endregion

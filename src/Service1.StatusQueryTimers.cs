@@ -102,7 +102,7 @@ namespace GTNExpertService
                 }
                 catch (Exception ex)
                 {
-                    eventLog1.WriteEntry("StartUsmtBySchedule: " + Helper.GetFullMessage(ex), EventLogEntryType.Error, (int)WindowsGTNExpertServiceStateConst.USMT);
+                    eventLog1.WriteEntry("StartUsmtBySchedule: " + Helper.GetFullMessage(ex), EventLogEntryType.Error, WindowsGTNExpertServiceStateConst.USMT);
                 }
             }
 
@@ -143,7 +143,7 @@ namespace GTNExpertService
                 }
                 catch (Exception ex)
                 {
-                    eventLog1.WriteEntry("CheckUsmt: " + Helper.GetFullMessage(ex), EventLogEntryType.Error, (int)WindowsGTNExpertServiceStateConst.USMT);
+                    eventLog1.WriteEntry("CheckUsmt: " + Helper.GetFullMessage(ex), EventLogEntryType.Error, WindowsGTNExpertServiceStateConst.USMT);
                 }
             }
             #endregion
@@ -211,7 +211,7 @@ namespace GTNExpertService
 
                                     smev3EPGUStatistics.State = "Идёт выполнение запроса...";
                                     smev3EPGUStatistics.Error = null;
-                                    Helper.WriteTextToBase(Helper.Serialize(smev3EPGUStatistics), (int)WindowsGTNExpertServiceStateConst.EpguSmev3, eventLog1);
+                                    Helper.WriteTextToBase(Helper.Serialize(smev3EPGUStatistics), WindowsGTNExpertServiceStateConst.EpguSmev3, eventLog1);
 
                                     GetResponseSMEV3EPGU();
 
@@ -277,7 +277,7 @@ namespace GTNExpertService
                     var exText = "StartGetEpguSmev3: " + Helper.GetFullMessage(ex);
                     smev3EPGUStatistics.Error = exText;
                     smev3EPGUStatistics.State = "Ошибка запуска!";
-                    Helper.WriteTextToBase(Helper.Serialize(smev3EPGUStatistics), (int)WindowsGTNExpertServiceStateConst.EpguSmev3, eventLog1);
+                    Helper.WriteTextToBase(Helper.Serialize(smev3EPGUStatistics), WindowsGTNExpertServiceStateConst.EpguSmev3, eventLog1);
                 }
             }
 
@@ -379,7 +379,7 @@ namespace GTNExpertService
                 }
                 catch (Exception ex)
                 {
-                    eventLog1.WriteEntry($"StrtAutoCheck: {Helper.GetFullMessage(ex)}", EventLogEntryType.Error, (int)WindowsGTNExpertServiceStateConst.EpguSmev3);
+                    eventLog1.WriteEntry($"StrtAutoCheck: {Helper.GetFullMessage(ex)}", EventLogEntryType.Error, WindowsGTNExpertServiceStateConst.EpguSmev3);
                 }
 
             }
@@ -407,7 +407,7 @@ namespace GTNExpertService
                             }
                             catch (Exception ex)
                             {
-                                eventLog1.WriteEntry("CheckStatusQuery_LoadIsStartAutoQuerySMEV3: " + Helper.GetFullMessage(ex), EventLogEntryType.Error, (int)WindowsGTNExpertServiceStateConst.SMEV3);
+                                eventLog1.WriteEntry("CheckStatusQuery_LoadIsStartAutoQuerySMEV3: " + Helper.GetFullMessage(ex), EventLogEntryType.Error, WindowsGTNExpertServiceStateConst.SMEV3);
                             }
 
                             try
@@ -417,12 +417,12 @@ namespace GTNExpertService
                                 {
                                     int count = GetSlotsByStatements();
                                     slotsStatistics.State = count == 0 ? "Нет новых записей на приём!" : string.Format("Выполнено. Принято Новых записей на приём {0}. ", count);
-                                    Helper.WriteTextToBase(Helper.Serialize(slotsStatistics), (int)WindowsGTNExpertServiceStateConst.Slots, eventLog1);
+                                    Helper.WriteTextToBase(Helper.Serialize(slotsStatistics), WindowsGTNExpertServiceStateConst.Slots, eventLog1);
                                 }
                             }
                             catch (Exception ex)
                             {
-                                eventLog1.WriteEntry("CheckStatusQuery_GetSlotsByStatements: " + Helper.GetFullMessage(ex), EventLogEntryType.Error, (int)WindowsGTNExpertServiceStateConst.Slots);
+                                eventLog1.WriteEntry("CheckStatusQuery_GetSlotsByStatements: " + Helper.GetFullMessage(ex), EventLogEntryType.Error, WindowsGTNExpertServiceStateConst.Slots);
                             }
                                                        
                             try
@@ -443,7 +443,7 @@ namespace GTNExpertService
                             }
                             catch (Exception ex)
                             {
-                                eventLog1.WriteEntry("CheckStatusQuery_StartEPGU: " + Helper.GetFullMessage(ex), EventLogEntryType.Error, (int)WindowsGTNExpertServiceStateConst.EPGU);
+                                eventLog1.WriteEntry("CheckStatusQuery_StartEPGU: " + Helper.GetFullMessage(ex), EventLogEntryType.Error, WindowsGTNExpertServiceStateConst.EPGU);
                             }
 
                             #region GISGMP
@@ -458,7 +458,7 @@ namespace GTNExpertService
                             }
                             catch (Exception ex)
                             {
-                                eventLog1.WriteEntry("CheckStatusQuery_GetPaymentDocumentGISGMP: " + Helper.GetFullMessage(ex), EventLogEntryType.Error, (int)WindowsGTNExpertServiceStateConst.GisGmp);
+                                eventLog1.WriteEntry("CheckStatusQuery_GetPaymentDocumentGISGMP: " + Helper.GetFullMessage(ex), EventLogEntryType.Error, WindowsGTNExpertServiceStateConst.GisGmp);
                             }
                             #endregion
 
@@ -477,17 +477,17 @@ namespace GTNExpertService
                                     try
                                     {
                                         paymentByChargesStatistics.State = string.IsNullOrEmpty(result) ? "Выполнено!" : result;
-                                        Helper.WriteTextToBase(Helper.Serialize(paymentByChargesStatistics), (int)WindowsGTNExpertServiceStateConst.PaymentForCharges, eventLog1);
+                                        Helper.WriteTextToBase(Helper.Serialize(paymentByChargesStatistics), WindowsGTNExpertServiceStateConst.PaymentForCharges, eventLog1);
                                     }
                                     catch (Exception ex)
                                     {
-                                        eventLog1.WriteEntry("GetPaymentByChargesBase: " + Helper.GetFullMessage(ex), EventLogEntryType.Error, (int)WindowsGTNExpertServiceStateConst.PaymentForCharges);
+                                        eventLog1.WriteEntry("GetPaymentByChargesBase: " + Helper.GetFullMessage(ex), EventLogEntryType.Error, WindowsGTNExpertServiceStateConst.PaymentForCharges);
                                     }
                                 }
                             }
                             catch (Exception ex)
                             {
-                                eventLog1.WriteEntry("CheckStatusQuery_GetPaymentByCharges: " + Helper.GetFullMessage(ex), EventLogEntryType.Error, (int)WindowsGTNExpertServiceStateConst.PaymentForCharges);
+                                eventLog1.WriteEntry("CheckStatusQuery_GetPaymentByCharges: " + Helper.GetFullMessage(ex), EventLogEntryType.Error, WindowsGTNExpertServiceStateConst.PaymentForCharges);
                             }
                               
                             try
@@ -508,7 +508,7 @@ namespace GTNExpertService
                             }
                             catch (Exception ex)
                             {
-                                eventLog1.WriteEntry("CheckStatusQuery_GetResponseSMEV3EPGU: " + Helper.GetFullMessage(ex), EventLogEntryType.Error, (int)WindowsGTNExpertServiceStateConst.EpguSmev3);
+                                eventLog1.WriteEntry("CheckStatusQuery_GetResponseSMEV3EPGU: " + Helper.GetFullMessage(ex), EventLogEntryType.Error, WindowsGTNExpertServiceStateConst.EpguSmev3);
                             }
                             #endregion
                         }
@@ -580,7 +580,7 @@ namespace GTNExpertService
                     // within maxLength. Example: maxLength 4000 and a 1500-character serialized
                     // object leave room for 2500 characters of error text.
                     gisgmpChargesStatistics.Error = text.Length > maxLength - result.Length ? text.Substring(0, maxLength - result.Length) : text;
-                    Helper.WriteTextToBase(Helper.Serialize(gisgmpChargesStatistics), (int)WindowsGTNExpertServiceStateConst.GisGmpCharges, eventLog1, "StartSendGisGmpCharges: " + text);
+                    Helper.WriteTextToBase(Helper.Serialize(gisgmpChargesStatistics), WindowsGTNExpertServiceStateConst.GisGmpCharges, eventLog1, "StartSendGisGmpCharges: " + text);
                 }
 
 

@@ -196,7 +196,7 @@ namespace GTNExpertService
                         // not of rides.
                         string summary =
                             string.Format("Для инспекции {0} найдено {1} владельцев аттракционов {3} {2}", inspectorate.Name,
-                                data.Count(), name, (string)eventInfoStr);
+                                data.Count(), name, eventInfoStr);
                         while (!Helper.TryAppendLine(OptionManager.LogPath("CheckAttraction_LOGS"), summary));
                         // The event id is AttractionTO for every check type, so entries differ
                         // only in their text.

@@ -89,9 +89,9 @@ namespace GTNExpertService
                                 car.PsmNumber,
                                 series
                             };
-                            // The query goes through the PlatformUSMTInformationMessageDAO type.
-                            // Its Id is stored after '#' in the result text below.
-                            var usmtView = ((PlatformUSMTInformationMessageDAO) new USMTInformationMessageDAO(uow)).
+                            // CreateQueryPSM comes from the PlatformUSMTInformationMessageDAO base
+                            // type. The query's Id is stored after '#' in the result text below.
+                            var usmtView = new USMTInformationMessageDAO(uow).
                                 CreateQueryPSM(docNumber,
                                     car.PsmIssueDate.Value, null, car.PguId);
 

@@ -489,7 +489,7 @@ namespace GTNExpertService
             {
                 try
                 {
-                    var serviceTypeIds = new EPGUServiceTypeDAO(uow).GetByServiceGroup((int)Current.RegionCode);
+                    var serviceTypeIds = new EPGUServiceTypeDAO(uow).GetByServiceGroup(Current.RegionCode);
                     // For region 54, service types 8 and 7 are added if the group lookup lacks
                     // them; Contains checks prevent duplicates.
                     if (Current.RegionCode == 54)

@@ -43,7 +43,7 @@ namespace GTNExpertService
             {
                 this.gisgmpChargesStatistics.Error = string.Empty;
                 this.gisgmpChargesStatistics.State = "Идёт отправка начислений...";
-                this.gisgmpChargesStatistics.LastDate = new DateTime?(DateTime.Now);
+                this.gisgmpChargesStatistics.LastDate = DateTime.Now;
                 // The "sending" state and start time are stored before any work, so a crash later
                 // in the run leaves that state visible.
                 Helper.WriteTextToBase(Helper.Serialize(this.gisgmpChargesStatistics), WindowsGTNExpertServiceStateConst.GisGmpCharges, this.eventLog1, null, null);
@@ -89,11 +89,11 @@ namespace GTNExpertService
                                 // When the application has reached its end status (isEndStatus is
                                 // true), no callback is passed, so the application is not moved to
                                 // the waiting-for-payment status.
-                                isSent = new bool?(agent.AddCharge(charge, isEndStatus ? null : new CreateEpguStatus8WithSend(IS.GTNExpert.DAL.GISGMP.GISGMPChargeDAO.SetStatusWaitForPayment)));
+                                isSent = agent.AddCharge(charge, isEndStatus ? null : new CreateEpguStatus8WithSend(IS.GTNExpert.DAL.GISGMP.GISGMPChargeDAO.SetStatusWaitForPayment));
                             }
                             else if (!charge.ChangeStatusText.Contains("в обработке"))
                             {
-                                isSent = new bool?(agent.AddCharge(charge, isEndStatus ? null : new CreateEpguStatus8WithSend(IS.GTNExpert.DAL.GISGMP.GISGMPChargeDAO.SetStatusWaitForPayment)));
+                                isSent = agent.AddCharge(charge, isEndStatus ? null : new CreateEpguStatus8WithSend(IS.GTNExpert.DAL.GISGMP.GISGMPChargeDAO.SetStatusWaitForPayment));
                             }
                             // Counters and the progress state are updated only when isSent holds
                             // true.

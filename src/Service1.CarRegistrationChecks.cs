@@ -172,8 +172,7 @@ namespace GTNExpertService
                         bool? isStealing = null;
                         long? id = null;
                         var stealingChecker = new StealingSpecialDocumentChecker();
-                        var isStealingCar = stealingChecker.CheckDocuments(carView, false);
-                        isStealing = isStealingCar;
+                        isStealing = stealingChecker.CheckDocuments(carView, false);
                         // The id comes from the first list entry. With an empty list it stays null
                         // and is appended after '#' as an empty string.
                         var carFromList = stealingChecker.StealingSpecialDocumentList.FirstOrDefault();

@@ -68,8 +68,6 @@ namespace GTNExpertService {
                         // and the message is saved with code 3 in the else branch.
                         if (string.IsNullOrWhiteSpace(messages))
                         {
-                            var card = new CarView();
-
                             // The "accepted" status is saved before the search, so the application
                             // shows progress even if a later step throws.
                             if (certificate.PguId != null)

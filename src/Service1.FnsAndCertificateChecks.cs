@@ -297,8 +297,6 @@ namespace GTNExpertService
 
                             if (string.IsNullOrWhiteSpace(s))
                             {
-                                new CarView();
-
                                 if (certificate.PguId != null)
                                 {
                                     var statement = new EPGUCertificateIssueStatementDAO(uow).GetByPguId(certificate.PguId);

@@ -39,7 +39,7 @@ namespace GTNExpertService
     {
         private partial class Logger
         {
-            public void SendGisGmpCharges(IS.GTNExpert.DAL.Common.UnitOfWork uow, out string resultText)
+            public void SendGisGmpCharges(UnitOfWork uow, out string resultText)
             {
                 this.gisgmpChargesStatistics.Error = string.Empty;
                 this.gisgmpChargesStatistics.State = "Идёт отправка начислений...";
@@ -47,9 +47,9 @@ namespace GTNExpertService
                 // The "sending" state and start time are stored before any work, so a crash later
                 // in the run leaves that state visible.
                 Helper.WriteTextToBase(Helper.Serialize(this.gisgmpChargesStatistics), WindowsGTNExpertServiceStateConst.GisGmpCharges, this.eventLog1, null, null);
-                IS.GTNExpert.DAL.Common.RegionOptionDAO dao = new IS.GTNExpert.DAL.Common.RegionOptionDAO(uow);
+                RegionOptionDAO dao = new RegionOptionDAO(uow);
                 string valueData = dao.Get(371L)?.ValueData;
-                IS.GTNExpert.DAL.GISGMP.GISGMPChargeDAO chargeDao = new IS.GTNExpert.DAL.GISGMP.GISGMPChargeDAO(uow);
+                GISGMPChargeDAO chargeDao = new GISGMPChargeDAO(uow);
                 int days;
                 // A missing or non-numeric option value falls back to a 7-day window for selecting
                 // unsent charges.
@@ -57,11 +57,11 @@ namespace GTNExpertService
                 {
                     days = 7;
                 }
-                List<IS.GTNExpert.Core.Data.GISGMPCharge> list = chargeDao.GetFromPguNotSended(days);
+                List<GISGMPCharge> list = chargeDao.GetFromPguNotSended(days);
                 string gisGmpVersionSMEV = dao.Get(0xdd).ValueData;
                 resultText = string.Empty;
-                IS.GTNExpert.DAL.SMEV.SMEVAgent agent = new IS.GTNExpert.DAL.SMEV.SMEVAgent(false);
-                IS.GTNExpert.Core.Data.SMEVQuestion answer = new IS.GTNExpert.Core.Data.SMEVQuestion();
+                SMEVAgent agent = new SMEVAgent(false);
+                SMEVQuestion answer = new SMEVQuestion();
                 if (!agent.CheckServiceVersion(ref answer))
                 {
                     // A version mismatch aborts the whole batch before any charge is touched. The
@@ -73,13 +73,13 @@ namespace GTNExpertService
                 {
                     int sentCount = 0;
                     int errorCount = 0;
-                    foreach (IS.GTNExpert.Core.Data.GISGMPCharge charge in list)
+                    foreach (GISGMPCharge charge in list)
                     {
                         try
                         {
                             bool? isSent = null;
                             IS.GTNExpert.BLL.EPGU.EPGUStatementViewBLL statementViewBll = new IS.GTNExpert.BLL.EPGU.EPGUStatementViewBLL(Current.UserRights, uow);
-                            IS.GTNExpert.Core.Data.EPGUStatementView statementView = statementViewBll.GetByPguId(charge.PguId);
+                            EPGUStatementView statementView = statementViewBll.GetByPguId(charge.PguId);
                             bool isEndStatus = statementViewBll.CheckEndStatus(statementView, Current.RegionCode, false);
                             // Which AddCharge path runs depends on the SMEV version string read
                             // from option 0xdd. In the other path a charge whose ChangeStatusText
@@ -89,11 +89,11 @@ namespace GTNExpertService
                                 // When the application has reached its end status (isEndStatus is
                                 // true), no callback is passed, so the application is not moved to
                                 // the waiting-for-payment status.
-                                isSent = agent.AddCharge(charge, isEndStatus ? null : new CreateEpguStatus8WithSend(IS.GTNExpert.DAL.GISGMP.GISGMPChargeDAO.SetStatusWaitForPayment));
+                                isSent = agent.AddCharge(charge, isEndStatus ? null : new CreateEpguStatus8WithSend(GISGMPChargeDAO.SetStatusWaitForPayment));
                             }
                             else if (!charge.ChangeStatusText.Contains("в обработке"))
                             {
-                                isSent = agent.AddCharge(charge, isEndStatus ? null : new CreateEpguStatus8WithSend(IS.GTNExpert.DAL.GISGMP.GISGMPChargeDAO.SetStatusWaitForPayment));
+                                isSent = agent.AddCharge(charge, isEndStatus ? null : new CreateEpguStatus8WithSend(GISGMPChargeDAO.SetStatusWaitForPayment));
                             }
                             // Counters and the progress state are updated only when isSent holds
                             // true.
@@ -221,7 +221,7 @@ namespace GTNExpertService
                             {
                                 break;
                             }
-                            System.Threading.Thread.Sleep(1000);
+                            Thread.Sleep(1000);
                         }
                         // Cancellation is checked again here because the break above only leaves
                         // the inner wait.
@@ -229,11 +229,11 @@ namespace GTNExpertService
                         {
                             return;
                         }
-                        using (IS.GTNExpert.DAL.Common.UnitOfWork uow = new IS.GTNExpert.DAL.Common.UnitOfWork(ConnectionConsts.ConnectionStringServer))
+                        using (UnitOfWork uow = new UnitOfWork(ConnectionConsts.ConnectionStringServer))
                         {
                             try
                             {
-                                IS.GTNExpert.Platform.Core.Data.RegionOption lastDate = new IS.GTNExpert.DAL.Common.RegionOptionDAO(uow).Get(229L);
+                                RegionOption lastDate = new RegionOptionDAO(uow).Get(229L);
 
                                 USMTDeletedRecordsViewDAO dao = new USMTDeletedRecordsViewDAO(uow);
                                 string reasonRemoval = "Удаление ошибочной записи(автоматически)";
@@ -244,14 +244,14 @@ namespace GTNExpertService
                                     // automatically.
                                     loader.isDeleteCertificate = false;
                                     Helper.PrintLog(string.Format("{0:dd.MM.yyyy в HH:mm:ss} Поиск удаленных записей УДОСТОВЕРЕНИЯ: ", DateTime.Now), this.eventLog1);
-                                    List<IS.GTNExpert.Platform.Core.Data.USMTDeletedRecordsView> deletedCertificates = dao.GetWithFilter(null, false, false, false, true, false, false, false, false, false, false, null, true);
+                                    List<USMTDeletedRecordsView> deletedCertificates = dao.GetWithFilter(null, false, false, false, true, false, false, false, false, false, false, null, true);
                                     Helper.PrintLog(string.Format("{0:dd.MM.yyyy в HH:mm:ss} Поиск удаленных записей ВРЕМЕН. УДОСТОВЕРЕНИЯ: ", DateTime.Now), this.eventLog1);
-                                    List<IS.GTNExpert.Platform.Core.Data.USMTDeletedRecordsView> deletedTempCertificates = dao.GetWithFilter(null, false, false, false, false, true, false, false, false, false, false, null, true);
+                                    List<USMTDeletedRecordsView> deletedTempCertificates = dao.GetWithFilter(null, false, false, false, false, true, false, false, false, false, false, null, true);
 
                                     // The option is set to DeleteRecords and saved before marking.
                                     // In the regular pass this value stops certificate records
                                     // from being selected again.
-                                    lastDate.ValueData = IS.GTNExpert.Platform.Core.Data.Consts.USMTNameLastUploadConst.DeleteRecords;
+                                    lastDate.ValueData = USMTNameLastUploadConst.DeleteRecords;
                                     uow.SaveChanges();
                                     // GetWithFilter results may be null or empty, and
                                     // MarkForSending is called only for non-empty lists.
@@ -268,13 +268,13 @@ namespace GTNExpertService
                                 {
                                     Helper.PrintLog(string.Format("{0:dd.MM.yyyy в HH:mm:ss} Поиск удаленных записей: ", DateTime.Now), this.eventLog1);
                                     Helper.PrintLog(string.Format("{0:dd.MM.yyyy в HH:mm:ss} Поиск удаленных записей МАШИНЫ: ", DateTime.Now), this.eventLog1);
-                                    List<IS.GTNExpert.Platform.Core.Data.USMTDeletedRecordsView> deletedCars = dao.GetWithFilter(null, true, false, false, false, false, false, false, false, false, false, null, true);
+                                    List<USMTDeletedRecordsView> deletedCars = dao.GetWithFilter(null, true, false, false, false, false, false, false, false, false, false, null, true);
                                     Helper.PrintLog(string.Format("{0:dd.MM.yyyy в HH:mm:ss} Поиск удаленных записей ВРЕМЕН. РЕГИСТРАЦИЯ: ", DateTime.Now), this.eventLog1);
-                                    List<IS.GTNExpert.Platform.Core.Data.USMTDeletedRecordsView> deletedTempRegistrations = dao.GetWithFilter(null, false, true, false, false, false, false, false, false, false, false, null, true);
+                                    List<USMTDeletedRecordsView> deletedTempRegistrations = dao.GetWithFilter(null, false, true, false, false, false, false, false, false, false, false, null, true);
                                     Helper.PrintLog(string.Format("{0:dd.MM.yyyy в HH:mm:ss} Поиск удаленных записей АДМ. ПРАКТИКА: ", DateTime.Now), this.eventLog1);
-                                    List<IS.GTNExpert.Platform.Core.Data.USMTDeletedRecordsView> deletedAdmPractice = dao.GetWithFilter(null, false, false, true, false, false, false, false, false, false, false, null, true);
+                                    List<USMTDeletedRecordsView> deletedAdmPractice = dao.GetWithFilter(null, false, false, true, false, false, false, false, false, false, false, null, true);
                                     Helper.PrintLog(string.Format("{0:dd.MM.yyyy в HH:mm:ss} Поиск удаленных записей СПЕЦПРОДУКЦИЯ: ", DateTime.Now), this.eventLog1);
-                                    List<IS.GTNExpert.Platform.Core.Data.USMTDeletedRecordsView> deletedSpecialDocuments = dao.GetWithFilter(null, false, false, false, false, false, true, false, false, false, false, null, true);
+                                    List<USMTDeletedRecordsView> deletedSpecialDocuments = dao.GetWithFilter(null, false, false, false, false, false, true, false, false, false, false, null, true);
                                     
                                     if (deletedCars != null && deletedCars.Count > 0)
                                     {
@@ -295,12 +295,12 @@ namespace GTNExpertService
                                     // Certificate and temporary-certificate deletions are taken in
                                     // the regular pass only while the option does not yet hold
                                     // DeleteRecords.
-                                    if (lastDate.ValueData != IS.GTNExpert.Platform.Core.Data.Consts.USMTNameLastUploadConst.DeleteRecords)
+                                    if (lastDate.ValueData != USMTNameLastUploadConst.DeleteRecords)
                                     {
                                         Helper.PrintLog(string.Format("{0:dd.MM.yyyy в HH:mm:ss} Поиск удаленных записей УДОСТОВЕРЕНИЯ: ", DateTime.Now), this.eventLog1);
-                                        List<IS.GTNExpert.Platform.Core.Data.USMTDeletedRecordsView> deletedCertificates = dao.GetWithFilter(null, false, false, false, true, false, false, false, false, false, false, null, true);
+                                        List<USMTDeletedRecordsView> deletedCertificates = dao.GetWithFilter(null, false, false, false, true, false, false, false, false, false, false, null, true);
                                         Helper.PrintLog(string.Format("{0:dd.MM.yyyy в HH:mm:ss} Поиск удаленных записей ВРЕМЕН. УДОСТОВЕРЕНИЯ: ", DateTime.Now), this.eventLog1);
-                                        List<IS.GTNExpert.Platform.Core.Data.USMTDeletedRecordsView> deletedTempCertificates = dao.GetWithFilter(null, false, false, false, false, true, false, false, false, false, false, null, true);
+                                        List<USMTDeletedRecordsView> deletedTempCertificates = dao.GetWithFilter(null, false, false, false, false, true, false, false, false, false, false, null, true);
                                         if ((deletedCertificates != null && deletedCertificates.Count > 0) || (deletedTempCertificates != null && deletedTempCertificates.Count > 0))
                                         {
                                             USMTCertificateDAO certificateDao = new USMTCertificateDAO(uow);
@@ -314,7 +314,7 @@ namespace GTNExpertService
                                                 // The option is saved before marking, so the
                                                 // certificate branch is not entered again in a later
                                                 // regular pass even if marking fails partway.
-                                                lastDate.ValueData = IS.GTNExpert.Platform.Core.Data.Consts.USMTNameLastUploadConst.DeleteRecords;
+                                                lastDate.ValueData = USMTNameLastUploadConst.DeleteRecords;
                                                 uow.SaveChanges();
                                                 if (deletedCertificates != null && deletedCertificates.Count > 0)
                                                 {
@@ -352,7 +352,7 @@ namespace GTNExpertService
                             {
                                 return;
                             }
-                            System.Threading.Thread.Sleep(1000);
+                            Thread.Sleep(1000);
                         }
                     }
                 }
@@ -395,7 +395,7 @@ namespace GTNExpertService
                                     throw new Exception("Не заполнены настройки");
                                 }
                                    
-                                using (var uow = new IS.GTNExpert.DAL.Common.UnitOfWork(ConnectionConsts.ConnectionStringServer))
+                                using (var uow = new UnitOfWork(ConnectionConsts.ConnectionStringServer))
                                 {
 
                                     Helper.CheckStatusQuery(this.sendMail, OptionManager.IsStartSendMail);
@@ -408,7 +408,7 @@ namespace GTNExpertService
                                     {
                                         // When sending is disabled, the statistics are reset to a
                                         // fresh object.
-                                        this.mailStatistics = new IS.GTNExpert.Core.Data.SendMailStatistics();
+                                        this.mailStatistics = new SendMailStatistics();
                                     }
 
                                 }
@@ -420,7 +420,7 @@ namespace GTNExpertService
                                 // the status is written on a separate thread so the timer callback
                                 // returns promptly.
                                 this.mailStatistics.TotalErrorCount++;
-                                new System.Threading.Thread(() =>
+                                new Thread(() =>
                                 {
                                     Helper.WriteStatusToBase("Ошибка!", 10800, this.mailStatistics, this.eventLog1, error);
                                 }).Start();

@@ -350,7 +350,7 @@ namespace GTNExpertService {
                             // sent as an empty string instead of null.
                             var questionId = new SMEVServiceClient(_nameEndPoint, regionOptionSMEV3.ValueData).
                                         RequestAdministrativeViolation(incoming: false,
-                                            inspectorId: IS.GTNExpert.Platform.DAL.Common.Current.Inspector_Id,
+                                            inspectorId: Current.Inspector_Id,
                                             userId: null,
                                             certificateIssueId: null,
                                             pguId: certificate.PguId,

@@ -245,7 +245,7 @@ namespace GTNExpertService
                                 // After a failure the timer thread sleeps period*60 - period
                                 // seconds, e.g. period 5 gives (300 - 5) * 1000 ms = 295 s,
                                 // pausing further requests.
-                                System.Threading.Thread.Sleep((Convert.ToInt32(periodQuerySmev29.ValueData) * 60 - Convert.ToInt32(periodQuerySmev29.ValueData)) * 1000);
+                                Thread.Sleep((Convert.ToInt32(periodQuerySmev29.ValueData) * 60 - Convert.ToInt32(periodQuerySmev29.ValueData)) * 1000);
                             }
                             finally
                             {

@@ -245,14 +245,14 @@ namespace GTNExpertService
                                     var regionOptionGISGMPVersionSMEV = new RegionOptionDAO(unitOfWork).Get(221);
                                     string gisGmpVersionSMEV = regionOptionGISGMPVersionSMEV != null && !string.IsNullOrEmpty(regionOptionGISGMPVersionSMEV.ValueData) ? regionOptionGISGMPVersionSMEV.ValueData : string.Empty;
                                     List<SMEVQuestion> smevQuestions = null;
-                                    if (IS.Core.Data.GISGMPHelper.CheckVersionGisGmpFromVersionSmev(gisGmpVersionSMEV, false, true))
+                                    if (GISGMPHelper.CheckVersionGisGmpFromVersionSmev(gisGmpVersionSMEV, false, true))
                                         smevQuestions = smevQuestionDAO.GetListIsNotGotResult();
                                     // The request goes out only when the configured version allows
                                     // it, either through the first flag check alone or through the
                                     // second one with no unanswered SMEV questions pending.
                                     // Otherwise this pass waits for earlier questions and does not
                                     // move the window.
-                                    if (IS.Core.Data.GISGMPHelper.CheckVersionGisGmpFromVersionSmev(gisGmpVersionSMEV, true, false) || (IS.Core.Data.GISGMPHelper.CheckVersionGisGmpFromVersionSmev(gisGmpVersionSMEV, false, true) && (smevQuestions == null || smevQuestions.Where(x => x.IsGotResult == false).ToList().Count == 0)))
+                                    if (GISGMPHelper.CheckVersionGisGmpFromVersionSmev(gisGmpVersionSMEV, true, false) || (GISGMPHelper.CheckVersionGisGmpFromVersionSmev(gisGmpVersionSMEV, false, true) && (smevQuestions == null || smevQuestions.Where(x => x.IsGotResult == false).ToList().Count == 0)))
                                     {
                                         bool isLoadingPayment = true;
                                         IS.GTNExpert.DAL.Common.SMEVServiceReference.SMEVServiceClient proxyClient = null;

@@ -229,7 +229,7 @@ namespace GTNExpertService
                                         // PeriodQueryEpguSmev3 60 gives 240 extra seconds. If
                                         // PeriodEmpty is smaller than the query period the product
                                         // is negative and Thread.Sleep throws.
-                                        System.Threading.Thread.Sleep((smev3EPGUStatistics.PeriodEmpty - smev3EPGUStatistics.PeriodQueryEpguSmev3) * 1000);
+                                        Thread.Sleep((smev3EPGUStatistics.PeriodEmpty - smev3EPGUStatistics.PeriodQueryEpguSmev3) * 1000);
                                     }
                                     else if (smev3EPGUStatistics.State == "Создано заявление" || smev3EPGUStatistics.State == "Отмена заявления")
                                     {
@@ -242,7 +242,7 @@ namespace GTNExpertService
                                         // the pause after an error to PeriodError seconds in
                                         // total. A PeriodError below the query period makes the
                                         // argument negative and Sleep throws.
-                                        System.Threading.Thread.Sleep((smev3EPGUStatistics.PeriodError - smev3EPGUStatistics.PeriodQueryEpguSmev3) * 1000);
+                                        Thread.Sleep((smev3EPGUStatistics.PeriodError - smev3EPGUStatistics.PeriodQueryEpguSmev3) * 1000);
                                     }
                                 }
                                 else
@@ -262,7 +262,7 @@ namespace GTNExpertService
                             new Thread(new ThreadStart(() => Helper.WriteStatusToBase("Ошибка!", smev3EPGUStatistics.PeriodError, smev3EPGUStatistics, eventLog1, error))).Start();
                             // This sleep runs inside the catch, so a failure in it escapes the
                             // timer callback; the finally block still clears IsQuery.
-                            System.Threading.Thread.Sleep((smev3EPGUStatistics.PeriodError - smev3EPGUStatistics.PeriodQueryEpguSmev3) * 1000);
+                            Thread.Sleep((smev3EPGUStatistics.PeriodError - smev3EPGUStatistics.PeriodQueryEpguSmev3) * 1000);
                         }
                         finally
                         {
@@ -298,7 +298,7 @@ namespace GTNExpertService
                     }
                     catch
                     {
-                        System.Threading.Thread.Sleep(30000);
+                        Thread.Sleep(30000);
 
                         try
                         {
@@ -308,7 +308,7 @@ namespace GTNExpertService
                         }
                         catch
                         {
-                            System.Threading.Thread.Sleep(30000);
+                            Thread.Sleep(30000);
 
                             try
                             {
@@ -562,7 +562,7 @@ namespace GTNExpertService
                             // The pause lasts period*60 minus period seconds, so together with the
                             // timer period the wait after an error is about period*60 seconds.
                             // Example: period 5 gives (300 - 5) * 1000 = 295000 ms.
-                            System.Threading.Thread.Sleep((OptionManager.PeriodQueryGisGmpCharges * 60 - OptionManager.PeriodQueryGisGmpCharges) * 1000);
+                            Thread.Sleep((OptionManager.PeriodQueryGisGmpCharges * 60 - OptionManager.PeriodQueryGisGmpCharges) * 1000);
                         }
                         finally
                         {

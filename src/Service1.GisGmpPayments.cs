@@ -504,7 +504,7 @@ namespace GTNExpertService
                                     // Option 203 turns this job on or off, and it is read again on
                                     // every tick. While it is off, the statistics are replaced
                                     // with fresh ones.
-                                    isLoadPaymentForCharges = Helper.LoadIsStartFromBase(203);
+                                    isLoadPaymentForCharges = Helper.LoadIsStartFromBase((long)Consts.RegionOptionId.DownloadPaymentByCharges);
                                     Helper.CheckStatusQuery(paymentForCharges, isLoadPaymentForCharges);
                                     if (isLoadPaymentForCharges)
                                     {

@@ -58,7 +58,7 @@ namespace GTNExpertService
                     days = 7;
                 }
                 List<GISGMPCharge> list = chargeDao.GetFromPguNotSended(days);
-                string gisGmpVersionSMEV = dao.Get(0xdd).ValueData;
+                string gisGmpVersionSMEV = dao.Get(221).ValueData;
                 resultText = string.Empty;
                 SMEVAgent agent = new SMEVAgent(false);
                 SMEVQuestion answer = new SMEVQuestion();
@@ -82,7 +82,7 @@ namespace GTNExpertService
                             EPGUStatementView statementView = statementViewBll.GetByPguId(charge.PguId);
                             bool isEndStatus = statementViewBll.CheckEndStatus(statementView, Current.RegionCode, false);
                             // Which AddCharge path runs depends on the SMEV version string read
-                            // from option 0xdd. In the other path a charge whose ChangeStatusText
+                            // from option 221. In the other path a charge whose ChangeStatusText
                             // contains "в обработке" is not sent.
                             if (IS.Core.Data.GISGMPHelper.CheckVersionGisGmpFromVersionSmev(gisGmpVersionSMEV, true, false, false))
                             {
@@ -129,7 +129,7 @@ namespace GTNExpertService
                                 Helper.WriteTextToBase(Helper.Serialize(this.gisgmpChargesStatistics), WindowsGTNExpertServiceStateConst.GisGmpCharges, this.eventLog1, null, null);
                                 // A 5000 ms pause follows each sent charge, and each failed one,
                                 // to space out requests.
-                                Thread.Sleep(0x1388);
+                                Thread.Sleep(5000);
                             }
                         }
                         catch (Exception exception)
@@ -175,7 +175,7 @@ namespace GTNExpertService
                             // holds the previous Error, so the room shrinks as errors pile up.
                             this.gisgmpChargesStatistics.Error = (resultText.Length > (this.maxLength - serializedStatistics.Length)) ? resultText.Substring(0, this.maxLength - serializedStatistics.Length) : resultText;
                             Helper.WriteTextToBase(Helper.Serialize(this.gisgmpChargesStatistics), WindowsGTNExpertServiceStateConst.GisGmpCharges, this.eventLog1, null, null);
-                            Thread.Sleep(0x1388);
+                            Thread.Sleep(5000);
                         }
                     }
                     string state = string.IsNullOrWhiteSpace(this.gisgmpChargesStatistics.Error) ? "Выполнено." : ("Выполнено. " + errorCount.ToString() + " с ошибками.");
@@ -190,14 +190,14 @@ namespace GTNExpertService
                     // one second per configured minute. For example, a period of 5 gives (300 - 5)
                     // * 1000 = 295000 ms, about 4 min 55 s. The status thread is handed the full
                     // 300 seconds.
-                    Thread.Sleep(((OptionManager.PeriodQueryGisGmpCharges * 60) - OptionManager.PeriodQueryGisGmpCharges) * 0x3e8);
+                    Thread.Sleep(((OptionManager.PeriodQueryGisGmpCharges * 60) - OptionManager.PeriodQueryGisGmpCharges) * 1000);
                 }
                 else
                 {
                     new Thread(delegate () {
                         Helper.WriteStatusToBase("Нет начислений для отправки.", OptionManager.PeriodQueryGisGmpCharges * 60, this.gisgmpChargesStatistics, this.eventLog1, null);
                     }).Start();
-                    Thread.Sleep(((OptionManager.PeriodQueryGisGmpCharges * 60) - OptionManager.PeriodQueryGisGmpCharges) * 0x3e8);
+                    Thread.Sleep(((OptionManager.PeriodQueryGisGmpCharges * 60) - OptionManager.PeriodQueryGisGmpCharges) * 1000);
                 }
             }
 

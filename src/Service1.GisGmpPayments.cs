@@ -224,7 +224,7 @@ namespace GTNExpertService
 
                                 SMEVQuestionDAO smevQuestionDAO = new SMEVQuestionDAO(unitOfWork);
 
-                                double endTime = Convert.ToDouble(intervalPeriodQueryMinuteFromOption80);
+                                double windowMinutes = Convert.ToDouble(intervalPeriodQueryMinuteFromOption80);
 
                                 DateTime? fromDateQuery = null;
                                 DateTime toDateQuery = beginDateQuery;
@@ -284,7 +284,7 @@ namespace GTNExpertService
                                             if (isLastQueryWithError == false)
                                             {
                                                 fromDateQuery = toDateQuery;
-                                                toDateQuery = toDateQuery.AddMinutes(endTime);
+                                                toDateQuery = toDateQuery.AddMinutes(windowMinutes);
                                                 if (toDateQuery > currentDT)
                                                     toDateQuery = currentDT;
                                             }
@@ -366,7 +366,7 @@ namespace GTNExpertService
                                         }
                                         catch (Exception ex)
                                         {
-                                            string errorResultString1 = $@"Не удалось загрузить за период с {fromDateQuery:dd.MM.yyyy HH-mm} по {toDateQuery:dd.MM.yyyy HH-mm}.{Environment.NewLine}";
+                                            string errorResultString = $@"Не удалось загрузить за период с {fromDateQuery:dd.MM.yyyy HH-mm} по {toDateQuery:dd.MM.yyyy HH-mm}.{Environment.NewLine}";
                                             error = $@"GetPaymentDocumentGISGMPwhile: {Helper.GetFullMessage(ex)}";
                                             proxyClient?.Abort();
 
@@ -384,7 +384,7 @@ namespace GTNExpertService
                                                 _GISGMPQueryStatistic.QuitanceCountQueries++;
                                             }
                                             isLastQueryWithError = true;
-                                            _GISGMPQueryStatistic.State = errorResultString1;
+                                            _GISGMPQueryStatistic.State = errorResultString;
                                             _GISGMPQueryStatistic.Error = error;
                                             Helper.WriteTextToBase(Helper.Serialize(_GISGMPQueryStatistic), Consts.WindowsGTNExpertServiceStateConst.GisGmp, eventLog1);
                                             // The pause between retries is PeriodQueryErrorGISGMP,
@@ -400,9 +400,9 @@ namespace GTNExpertService
                                         // current window for the next request.
                                         if (smevQuestions != null && smevQuestions.Count > 0)
                                         {
-                                            var lastSmevQuestion = smevQuestions.OrderByDescending(x => x.QueryDate).FirstOrDefault().QueryDate;
+                                            var lastSmevQuestionDate = smevQuestions.OrderByDescending(x => x.QueryDate).FirstOrDefault().QueryDate;
                                             var lastCheckDate = DateTime.Now.AddHours(-12);
-                                            if (lastSmevQuestion < lastCheckDate)
+                                            if (lastSmevQuestionDate < lastCheckDate)
                                             {
                                                 smevQuestionDAO.DeleteAutoGisGmpRequest("ГИС ГМП Квитанции(Авто)");
                                                 smevQuestionDAO.DeleteAutoGisGmpRequest("ГИС ГМП Платежи(Авто)");

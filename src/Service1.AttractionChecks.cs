@@ -27,7 +27,7 @@ namespace GTNExpertService
             /// Runs one full pass over every inspectorate; the flag is raised for the pass and
             /// cleared at the end, also after an error.
             /// </summary>
-            private void CheckAttraction(object callback)
+            private void CheckAttraction(object state)
             {
                 _checkAttractionInProcess = true;
                 try
@@ -223,7 +223,7 @@ namespace GTNExpertService
             /// <summary>
             /// Writes the "response received" status using the SMEV3 status request period.
             /// </summary>
-            private void sendStatusRequestdelegate()
+            private void SendStatusRequestDelegate()
             {
                 Helper.WriteStatusToBase("Получен ответ.", OptionManager.PeriodQuerySMEV3StatusRequest, smev3StatusRequestStatistics, eventLog1);
             }
@@ -232,12 +232,12 @@ namespace GTNExpertService
             /// Writes the "no response" status using its own period, which is kept apart from the
             /// "response received" one.
             /// </summary>
-            private void nosendStatusRequestdelegate()
+            private void NoSendStatusRequestDelegate()
             {
                 Helper.WriteStatusToBase("Нет ответа.", OptionManager.PeriodQueryEmptySMEV3StatusRequest, smev3StatusRequestStatistics, eventLog1);
             }
 
-            private void gisgmpChargesDelegate()
+            private void GisGmpChargesDelegate()
             {
                 // The GIS GMP period is multiplied by 60, so this one option is stored in a unit
                 // 60 times larger than the value WriteStatusToBase takes.

@@ -379,7 +379,7 @@ namespace GTNExpertService
                 }
                 catch (Exception ex)
                 {
-                    eventLog1.WriteEntry($"StrtAutoCheck: {Helper.GetFullMessage(ex)}", EventLogEntryType.Error, WindowsGTNExpertServiceStateConst.EpguSmev3);
+                    eventLog1.WriteEntry($"StartAutoCheck: {Helper.GetFullMessage(ex)}", EventLogEntryType.Error, WindowsGTNExpertServiceStateConst.EpguSmev3);
                 }
 
             }

@@ -333,11 +333,11 @@ namespace GTNExpertService
                 }
                 catch (Exception ex)
                 {
-                    eventLog1.WriteEntry("BackupStart " + Helper.GetFullMessage(ex), EventLogEntryType.Error, WindowsGTNExpertServiceStateConst.Buckup);
+                    eventLog1.WriteEntry("BackupStart " + Helper.GetFullMessage(ex), EventLogEntryType.Error, WindowsGTNExpertServiceStateConst.Backup);
                     // Reports the failure in the same XML shape as Backup() so the status reader
                     // can parse it.
                     string objectstr = "<Backup><Состояние>Ошибка!</Состояние><BackupDate>" + $"{DateTime.Now:dd.MM.yyyy HH:mm}" + "</BackupDate><BackupSuccess>false</BackupSuccess><NextDateBackup>" + $"{OptionManager.NextDateBackup:dd.MM.yyyy HH:mm}" + "</NextDateBackup></Backup>";
-                    Helper.Base(WindowsGTNExpertServiceStateConst.Buckup, objectstr, eventLog1);
+                    Helper.Base(WindowsGTNExpertServiceStateConst.Backup, objectstr, eventLog1);
                 }
             }
 
@@ -390,7 +390,7 @@ namespace GTNExpertService
                             }
                             isBackupRunning = false;
                         }
-                        Helper.Base(WindowsGTNExpertServiceStateConst.Buckup, objectstr, eventLog1);
+                        Helper.Base(WindowsGTNExpertServiceStateConst.Backup, objectstr, eventLog1);
                         OptionManager.BackupResult.BackupMessage = text;
                         OptionManager.BackupResult.BackupDate = DateTime.Now;
                         OptionManager.Save();
@@ -399,9 +399,9 @@ namespace GTNExpertService
                 catch (Exception ex)
                 {
                     isBackupRunning = false;
-                    eventLog1.WriteEntry("Backup " + Helper.GetFullMessage(ex), EventLogEntryType.Error, WindowsGTNExpertServiceStateConst.Buckup);
+                    eventLog1.WriteEntry("Backup " + Helper.GetFullMessage(ex), EventLogEntryType.Error, WindowsGTNExpertServiceStateConst.Backup);
                     string objectstr = "<Backup><Состояние>Ошибка!" + Helper.GetFullMessage(ex) + "</Состояние><BackupDate>" + $"{DateTime.Now:dd.MM.yyyy HH:mm}" + "</BackupDate><BackupSuccess>false</BackupSuccess><NextDateBackup>" + $"{OptionManager.NextDateBackup:dd.MM.yyyy HH:mm}" + "</NextDateBackup></Backup>";
-                    Helper.Base(WindowsGTNExpertServiceStateConst.Buckup, objectstr, eventLog1);
+                    Helper.Base(WindowsGTNExpertServiceStateConst.Backup, objectstr, eventLog1);
                     OptionManager.BackupResult.BackupMessage = Helper.GetFullMessage(ex);
                     OptionManager.BackupResult.BackupDate = DateTime.Now;
                     OptionManager.Save();
@@ -411,7 +411,7 @@ namespace GTNExpertService
             private void SetProgress(object sender, PercentCompleteEventArgs e)
             {
                 string objectstr = string.Format("<Backup><Состояние>Резервирование...</Состояние><BackupDate>" + $"{DateTime.Now:dd.MM.yyyy HH:mm}" + "</BackupDate><Percent>" + e.Percent.ToString() + "</Percent><NextDateBackup>" + $"{OptionManager.NextDateBackup:dd.MM.yyyy HH:mm}" + "</NextDateBackup></Backup>");
-                Helper.Base(WindowsGTNExpertServiceStateConst.Buckup, objectstr, eventLog1);
+                Helper.Base(WindowsGTNExpertServiceStateConst.Backup, objectstr, eventLog1);
             }
 
             public bool BackupDatabase(string databaseName, string userName, string password, string serverName, string destinationPath, out string errorMessage)
@@ -465,7 +465,7 @@ namespace GTNExpertService
                     errorMessage = Helper.GetFullMessage(ex).Replace("'", "");
                     errorMessage = errorMessage + Environment.NewLine + "Возможно у вас не хватает прав на доступ к резервной копии. Для проверки прав нажмите кнопку \"Проверка прав доступа\".";
                     result = false;
-                    eventLog1.WriteEntry("BackupDatabase " + errorMessage, EventLogEntryType.Error, WindowsGTNExpertServiceStateConst.Buckup);
+                    eventLog1.WriteEntry("BackupDatabase " + errorMessage, EventLogEntryType.Error, WindowsGTNExpertServiceStateConst.Backup);
                 }
                 return result;
             }

@@ -20,7 +20,7 @@ namespace IS.GTNExpert.Core.Data.Consts
         public const int ReadInformationMessage = 11;
         public const int GisGmpCharges = 12;
         public const int SendMailRPGU = 13;
-        public const int Buckup = 14;
+        public const int Backup = 14;
         public const int BackupClear = 15;
         public const int StatusRequest = 16;
         public const int AttractionTO = 17;

@@ -182,7 +182,7 @@ namespace GTNExpertService
                                     // The start flag is reread from the database on every tick, so
                                     // polling can be switched on or off without restarting the
                                     // service.
-                                    isStartAutoQuerySMEV3 = Helper.LoadIsStartFromBase(WindowsGTNExpertServiceStateConst.SMEV3);
+                                    isStartAutoQuerySMEV3 = Helper.LoadIsStartFromBase((long)RegionOptionId.StartAutoQuerySMEV3);
                                     Helper.CheckStatusQuery(smev3, isStartAutoQuerySMEV3);
 
                                     // IsQuery prevents a new request while the previous tick's
@@ -280,7 +280,7 @@ namespace GTNExpertService
                                 {
                                     // The start flag is reread from the database on each tick, so
                                     // toggling it takes effect without a restart.
-                                    isStartAutoQuerySMEV3 = Helper.LoadIsStartFromBase(WindowsGTNExpertServiceStateConst.SMEV3);
+                                    isStartAutoQuerySMEV3 = Helper.LoadIsStartFromBase((long)RegionOptionId.StartAutoQuerySMEV3);
                                     Helper.CheckStatusQuery(smev3, isStartAutoQuerySMEV3);
 
                                     if (isStartAutoQuerySMEV3)

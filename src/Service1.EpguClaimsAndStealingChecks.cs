@@ -43,7 +43,7 @@ namespace GTNExpertService
                                 // The run flag is reloaded from the database on every tick, so
                                 // switching the EPGU service on or off takes effect at the next
                                 // tick without a restart.
-                                isStartEPGU = Helper.LoadIsStartFromBase(IS.GTNExpert.Core.Data.Consts.WindowsGTNExpertServiceStateConst.EPGU);
+                                isStartEPGU = Helper.LoadIsStartFromBase((long)IS.GTNExpert.Core.Data.Consts.RegionOptionId.StartAutoQuery);
                                 OptionManager.LoadEpgu();
                                 Helper.CheckStatusQuery(epgu, isStartEPGU);
                                 // Querying happens only for region code 50, with the run flag set

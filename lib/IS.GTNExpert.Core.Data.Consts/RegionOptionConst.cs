@@ -5,10 +5,10 @@ namespace IS.GTNExpert.Core.Data.Consts
     /// </summary>
     public static class RegionOptionConst
     {
-        /// <summary>Download of EPGU applications is on ("1"); the same option StartEPGU reads as 49.</summary>
+        /// <summary>Download of EPGU applications is on ("1"), as StartEPGU reads it.</summary>
         public const long ConfigEnableEPGU = 49;
 
-        /// <summary>Address of the PGU service; the same option GetStatusRPGURegionMoscow reads as 107.</summary>
+        /// <summary>Address of the PGU service, which GetStatusRPGURegionMoscow reads.</summary>
         public const long UrlConnectEPGU = 107;
 
         /// <summary>Time the statements were last sent to the ELK, which SendStatementsTask reads and SMEVAgent writes.</summary>
@@ -32,7 +32,7 @@ namespace IS.GTNExpert.Core.Data.Consts
     /// </summary>
     public enum RegionOptionConstEnum
     {
-        /// <summary>Automatic sending to FNS through SMEV3; LoadSettingBase reads the same option as 284.</summary>
+        /// <summary>Automatic sending to FNS through SMEV3.</summary>
         IsAutorSmev3StartSendingFns = 284,
         IsStartQuerySmev29 = 402,
         PeriodQuerySmev29 = 403,
